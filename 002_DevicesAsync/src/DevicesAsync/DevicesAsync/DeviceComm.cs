@@ -1,0 +1,403 @@
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using NLog;
+using NLog.Fluent;
+using System.IO.Ports;
+using System.Threading;
+using Ixbelio.CommAsync;
+using Ixbelio.Measurement;
+using Ixbelio.Utilities;
+
+namespace Ixbelio.DevicesAsync
+{
+    public abstract class DeviceComm
+    {
+        public static readonly DeviceType[] BootDeviceTypes = new DeviceType[] { DeviceType.ScannerBoot, DeviceType.TransducerBoot, DeviceType.DaqBoot };
+        public static int DefaultTries = 10;
+
+        public abstract DeviceType Type { get; }
+        public abstract Task SetProgramMode();
+        public abstract Task SetNormalMode();
+
+        public string PartNum { get; set; }
+        public string SerialNum { get; set; }
+        public LineStream Stream { get; set; }
+        public bool IsFullDuplex { get { return !(Stream is SerialLineStream); } }
+
+        public Byte Address { get; set; }
+        public string CommandPrefix
+        {
+            get
+            {
+                return GetCommandPrefix(Stream, Address);
+            }
+        }
+
+        #region Command methods
+
+        public async Task<Byte> ReadAddress()
+        {
+            string command = string.Format("{0} AD", CommandPrefix);
+            string result = await Stream.SendAndGetLineAsync(command);
+            Byte addr;
+            if (!Byte.TryParse(result, System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.GetCultureInfo("en-US"), out addr))
+            {
+                throw new DeviceResultException(command, result, "Error reading address of scanner");
+            }
+            return addr;
+        }
+
+        public async Task SetAddress(Byte newAddress)
+        {
+            string command = string.Format("{0} AD {1:X2}", CommandPrefix, newAddress);
+            string packet = await Stream.SendAndGetLineAsync(command);
+            Byte confirmAddress;
+            if (!Byte.TryParse(packet, System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.GetCultureInfo("en-US"), out confirmAddress) || confirmAddress != newAddress)
+            {
+                throw new DeviceResultException(command, packet, "Error setting scanner address");
+            }
+        }
+
+        public async Task<byte> ReadModbusAddress()
+        {
+            string command = string.Format("{0} AD MO", CommandPrefix);
+            string result = await Stream.SendAndGetLineAsync(command);
+            Byte addr;
+            if (!Byte.TryParse(result, out addr))
+            {
+                throw new DeviceResultException(command, result, "Error reading MODBUS address of scanner");
+            }
+            return addr;
+        }
+
+        public async Task SetModbusAddress(byte newAddress)
+        {
+            string command = string.Format("{0} AD MO {1}", CommandPrefix, newAddress);
+            string packet = await Stream.SendAndGetLineAsync(command);
+            Byte confirmAddress;
+            if (!Byte.TryParse(packet, out confirmAddress) || confirmAddress != newAddress)
+            {
+                throw new DeviceResultException(command, packet, "Error setting MODBUS scanner address");
+            }
+        }
+
+        public async Task<string> ReadSerialNum()
+        {
+            string command = string.Format("{0} SE", CommandPrefix);
+            return await Stream.SendAndGetLineAsync(command);
+        }
+
+        public async Task<string> ReadPartNum()
+        {
+            string command = string.Format("{0} PA", CommandPrefix);
+            return await Stream.SendAndGetLineAsync(command);
+        }
+
+        public async Task<string> ReadUserString(int num)
+        {
+            string command = string.Format("{0} EE ST {1}", CommandPrefix, num);
+            return await Stream.SendAndGetLineAsync(command);
+        }
+
+        public async Task WriteUserString(int num, string s)
+        {
+            string command = string.Format("{0} EE ST {1} {2}", CommandPrefix, num, s);
+            await Stream.SendAndGetLineAsync(command);
+        }
+
+        public async Task<PressureUnit> ReadPressureUnit()
+        {
+            string command = string.Format("{0} UN PR", CommandPrefix);
+            return (await Stream.SendAndGetLineAsync(command)).ToPressureUnit();
+        }
+
+        public async Task SetPressureUnit(PressureUnit unit)
+        {
+            string command = string.Format("{0} UN PR {1}", CommandPrefix, unit.ToString());
+            string result = await Stream.SendAndGetLineAsync(command);
+            if (string.Compare(unit.ToString(), result, true) != 0)
+            {
+                throw new DeviceResultException(command, result, "Could not set pressure unit.");
+            }
+        }
+
+        public async Task<TemperatureUnit> ReadTemperatureUnit()
+        {
+            string command = string.Format("{0} UN TE", CommandPrefix);
+            return (await Stream.SendAndGetLineAsync(command)).ToTemperatureUnit();
+        }
+
+        public async Task SetTemperatureUnit(TemperatureUnit unit)
+        {
+            string command = string.Format("{0} UN TE {1}", CommandPrefix, unit.ToString());
+            string result = await Stream.SendAndGetLineAsync(command);
+            if (string.Compare(unit.ToString(), result, true) != 0)
+            {
+                throw new DeviceResultException(command, result, "Could not set temperature unit.");
+            }
+        }
+
+        public async Task<UInt16> ReadEEProm(UInt16 EEPromAddress)
+        {
+            string command = string.Format("{0} EE {1:X4}", CommandPrefix, EEPromAddress);
+            string packet = await Stream.SendAndGetLineAsync(command);
+
+            try
+            {
+                return Convert.ToUInt16(packet, 16);
+            }
+            catch (FormatException ex)
+            {
+                throw new DeviceResultException(command, packet, string.Format("Error reading scanner EEPROM, address {0:X4}", EEPromAddress), ex);
+            }
+        }
+
+        public async Task WriteEEProm(UInt16 EEPromAddress, UInt16 value)
+        {
+            string command = string.Format("{0} EE {1:X4} {2:X4}", CommandPrefix, EEPromAddress, value);
+            string packet = await Stream.SendAndGetLineAsync(command);
+            if (value.ToString("X4") != packet.ToUpper())
+                throw new DeviceResultException(command, packet, "Error writing to scanner eeprom");
+        }
+
+        public async Task<FirmwareVersion> ReadFirmwareVersion()
+        {
+            string command = string.Format("{0} VE", CommandPrefix);
+            string packet = await Stream.SendAndGetLineAsync(command);
+
+            try
+            {
+                return FirmwareVersion.FromString(packet);
+            }
+            catch (Exception ex)
+            {
+                throw new DeviceResultException(command, packet, "Error reading firmware version", ex);
+            }
+        }
+
+        public async Task Reset(Int32 resetTimeout = 4000)
+        {
+            var origTimeout = Stream.Timeout;
+            Stream.Timeout = resetTimeout;
+            string command = String.Format("{0} RE", CommandPrefix);
+            try
+            {
+                var response = await Stream.SendAndGetLineAsync(command);
+                if (string.Compare(response, "reset", true) != 0)
+                {
+                    throw new DeviceResultException(command, response, "Error resetting scanner");
+                }
+            }
+            catch (TimeoutException)
+            {
+                // Timeout is expected while GP reinitialized
+            }
+            await Stream.ReconnectAsync();
+            Stream.Timeout = origTimeout;
+        }
+
+        public async Task CommReset(Int32 resetTimeout = 4000)
+        {
+            var origTimeout = Stream.Timeout;
+            Stream.Timeout = resetTimeout;
+            try
+            {
+                string command = String.Format("{0} RE CO", CommandPrefix);
+                var response = await Stream.SendAndGetLineAsync(command);
+                if (!response.ToLower().Contains("reset"))
+                {
+                    throw new DeviceResultException(command, response, "Error resetting scanner");
+                }
+            }
+            finally
+            {
+                Stream.Timeout = origTimeout;
+            }
+        }
+
+        public async Task AutoZero()
+        {
+            string command = String.Format("{0} ZE", CommandPrefix);
+            await Stream.SendAndGetLineAsync(command);
+        }
+
+        public async Task SetIenaKey(UInt16 key)
+        {
+            string command = string.Format("{0} IE KE {1:X4}", CommandPrefix, key);
+            await Stream.SendAndGetLineAsync(command);
+        }
+
+        public async Task<UInt16> ReadIenaKey()
+        {
+            string command = string.Format("{0} IE KE", CommandPrefix);
+            string result = await Stream.SendAndGetLineAsync(command);
+            UInt16 val;
+            if (!UInt16.TryParse(result, System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.GetCultureInfo("en-US"), out val))
+            {
+                throw new DeviceResultException(command, result, "Error reading IENA key");
+            }
+            return val;
+        }
+
+        public async Task SetIenaEnd(UInt16 end)
+        {
+            string command = string.Format("{0} IE EN {1:X4}", CommandPrefix, end);
+            await Stream.SendAndGetLineAsync(command);
+        }
+
+        public async Task<UInt16> ReadIenaEnd()
+        {
+            string command = string.Format("{0} IE EN", CommandPrefix);
+            string result = await Stream.SendAndGetLineAsync(command);
+            UInt16 val;
+            if (!UInt16.TryParse(result, System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.GetCultureInfo("en-US"), out val))
+            {
+                throw new DeviceResultException(command, result, "Error reading IENA end marker");
+            }
+            return val;
+        }
+
+        public async Task SetIenaStatus(UInt16 end)
+        {
+            string command = string.Format("{0} IE ST {1:X4}", CommandPrefix, end);
+            await Stream.SendAndGetLineAsync(command);
+        }
+
+        public async Task<UInt16> ReadIenaStatus()
+        {
+            string command = string.Format("{0} IE ST", CommandPrefix);
+            string result = await Stream.SendAndGetLineAsync(command);
+            UInt16 val;
+            if (!UInt16.TryParse(result, System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.GetCultureInfo("en-US"), out val))
+            {
+                throw new DeviceResultException(command, result, "Error reading IENA status");
+            }
+            return val;
+        }
+
+        /// <summary>
+        /// Triggers ONE sample per ST SA is received. Call multiple times to read multiple samples.
+        /// </summary>
+        public async Task StreamPressuresSample()
+        {
+            string command = string.Format("{0} ST SA", CommandPrefix);
+            await Stream.SendLineAsync(command);
+        }
+
+        /// <summary>
+        /// Instructs the scanner to begin streaming data for the specified amount of time.
+        /// </summary>
+        public async Task StreamPressures(int time)
+        {
+            string command = string.Format("{0} ST {1}", CommandPrefix, time);
+            await Stream.SendLineAsync(command);
+        }
+
+        public async Task<double> ReadOperatingTemperature()
+        {
+            string command = string.Format("{0} TE OP", CommandPrefix);
+            var result = await Stream.SendAndGetLineAsync(command);
+            double temp; 
+            if (!double.TryParse(result, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out temp))
+            {
+                throw new DeviceResultException(command, result, "Error reading operating temperature");
+            }
+            return temp;
+        }
+
+        /// <summary>
+        /// Gets whether a scanner's MODBUS functionality is locked.
+        /// </summary>
+        /// <returns>True when locked, False when unlocked</returns>
+        public async Task<Boolean> ReadModbusLock()
+        {
+            string command = string.Format("{0} LO", CommandPrefix);
+            string result = await Stream.SendAndGetLineAsync(command);
+            if (result.ToLowerInvariant() == "on")
+                return true;
+            else if (result.ToLowerInvariant() == "off")
+                return false;
+            else
+                throw new DeviceResultException(command, result, "Error reading MODBUS lock");
+        }
+
+        /// <summary>
+        /// Locks or unlocks MODBUS functionality of a scanner.
+        /// </summary>
+        /// <param name="locked">SetModbusLock(true) will lock MODBUS. SetModbusLock(false) will unlock.</param>
+        /// <remarks>Locking causes the scanner to revert to floating point ascii reporting.</remarks>
+        public async Task SetModbusLock(bool locked)
+        {
+            string command = string.Format("{0} LO {1}", CommandPrefix, locked ? "on" : "off");
+            string result = await Stream.SendAndGetLineAsync(command);
+            if (locked && result.ToLowerInvariant() == "on")
+                return;
+            else if (!locked && result.ToLowerInvariant() == "off")
+                return;
+            else
+                throw new DeviceResultException(command, result, "Error setting MODBUS lock");
+        }
+
+        /// <summary>
+        /// Tells a scanner to go to normal operating mode after being unlocked. Use this method when ModBus is unlocked.
+        /// </summary>
+        public async Task ModbusUnlock()
+        {
+            string command = string.Format("{0} LO GO", CommandPrefix);
+            string result = await Stream.SendAndGetLineAsync(command);
+            if (result.ToLowerInvariant().Contains("modbus started"))
+                return;
+            else
+                throw new DeviceResultException(command, result, "Error unlocking MODBUS");
+        }
+
+        #endregion
+
+        #region Static methods
+        /// <summary>
+        /// Gets the device command prefix to be prepended to a command. For serial, it's the hex address, for UDP it's a MAC style address
+        /// </summary>
+        public static string GetCommandPrefix(LineStream stream, byte address)
+        {
+            if (stream is SerialLineStream)
+                return string.Format("${0:X2}", address);
+            else if (stream is TcpLineStream)
+                return string.Empty;
+            else if (stream is UdpLineStream || stream is UdpMultiClientLineStream)
+            {
+                var mac = (stream as IPLineStream).Mac;
+                if (mac == null)
+                    return string.Empty;
+                var bytes = mac.GetAddressBytes();
+                return string.Format("%{0:X2}:{1:X2}:{2:X2}", bytes[3], bytes[4], bytes[5]);
+            }
+            return string.Empty;
+        }
+        #endregion
+
+        #region Repeated task methods
+        public async Task<T> RepeatAsync<T>(int numTries, Func<Task<T>> command)
+        {
+            // Repeat the command numTries times. First success gets returned
+            return await Stream.RepeatAsync<T>(numTries, command);
+        }
+
+        public async Task<T> RepeatAsync<T>(Func<Task<T>> command)
+        {
+            return await RepeatAsync<T>(DefaultTries, command);
+        }
+
+        public async Task RepeatAsync(int numTries, Func<Task> command)
+        {
+            // Repeat the command numTries times. First success gets returned
+            await Stream.RepeatAsync(numTries, command);
+        }
+
+        public async Task RepeatAsync(Func<Task> command)
+        {
+            await RepeatAsync(DefaultTries, command);
+        }
+        #endregion
+    }
+}

@@ -1,0 +1,6 @@
+namespace Ixbelio.DevicesAsync
+{
+    public abstract class DevicePacket
+    {
+    }
+}

@@ -1,0 +1,12 @@
+namespace Ixbelio.Daq
+{
+    using System.Windows.Controls;
+
+    public partial class DaqHWView : UserControl
+    {
+        public DaqHWView()
+        {
+            this.InitializeComponent();
+        }
+    }
+}

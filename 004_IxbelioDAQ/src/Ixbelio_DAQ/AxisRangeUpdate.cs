@@ -1,0 +1,10 @@
+namespace Ixbelio.Daq
+{
+    public enum AxisRangeUpdate
+    {
+        Full,
+        Scrolling,
+        ScrollingFullY,
+        Static,
+    }
+}

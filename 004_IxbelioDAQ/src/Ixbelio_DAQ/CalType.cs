@@ -1,0 +1,8 @@
+namespace Ixbelio.Daq {
+    public enum CalType
+    {
+        None,
+        Zero,
+        Full,
+    }
+}

@@ -1,0 +1,28 @@
+namespace Ixbelio.Daq
+{
+    using System;
+    using System.Windows;
+    using System.Windows.Data;
+    using System.Windows.Media;
+
+    public class FailConverter : IValueConverter
+    {
+        public object Convert(object value, Type targetType,
+        object parameter, System.Globalization.CultureInfo culture)
+        {
+            var val = true;
+            bool b = (bool)value;
+            if (b == val)
+            {
+                return Brushes.Red;
+            }
+            return Brushes.Black;
+        }
+
+        public object ConvertBack(object value, Type targetType, object parameter,
+        System.Globalization.CultureInfo culture)
+        {
+            return false;
+        }
+    }
+}

@@ -1,0 +1,13 @@
+namespace Ixbelio.Daq
+{
+    public enum DeviceStatus
+    {
+        NoSearch,
+        Searching,
+        Found,
+        Missing,
+        Activating,
+        Active,
+        Error
+    }
+}

@@ -1,0 +1,12 @@
+namespace Ixbelio.Daq
+{
+    public enum LeakDir
+    {
+        Leak,
+        Channel,
+        Calibration,
+        Purge,
+        Reference,
+        TrappedPressure,
+    }
+}

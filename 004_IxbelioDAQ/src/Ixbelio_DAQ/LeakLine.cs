@@ -1,0 +1,9 @@
+namespace Ixbelio.Daq
+{
+    public enum LeakLine
+    {
+        Purge,
+        Calibration,
+        Reference,
+    }
+}

@@ -1,0 +1,10 @@
+using Ixbelio.Framework;
+using System.Windows;
+
+namespace Ixbelio.Daq
+{
+    public abstract class DeviceHWViewModel : HWViewModel
+    {
+
+    }
+}

@@ -1,0 +1,97 @@
+namespace Ixbelio.Daq
+{
+    using System.Collections.Generic;
+    using Ixbelio.Framework;
+
+    public class CheckedTreeViewModel: BaseViewModel
+    {
+        private List<CheckedTreeViewItemViewModel> _items;
+
+        public CheckedTreeViewModel(List<CheckedTreeViewItemViewModel> itemsList)
+        {
+            _items = new List<CheckedTreeViewItemViewModel>(itemsList);
+        }
+
+        public CheckedTreeViewModel()
+        {
+            _items = new List<CheckedTreeViewItemViewModel>();
+        }
+
+        public IList<CheckedTreeViewItemViewModel> Items { get { return _items; } }
+
+        public void RecursiveExpand(int numLevels, bool checkedOnly)
+        {
+            if (Items == null)
+            {
+                return;
+            }
+
+            foreach (CheckedTreeViewItemViewModel item in Items)
+            {
+
+                {
+                    if (numLevels > 0)
+                    {
+                        if (checkedOnly && item.IsChecked == false)
+                        {
+                            continue;
+                        }
+
+                        item.RecursiveExpand(numLevels - 1, false);
+                    }
+                    else if (numLevels < 0)
+                    {
+                        if (checkedOnly && item.IsChecked == false)
+                        {
+                            continue;
+                        }
+
+                        item.RecursiveExpand(numLevels, false);
+                    }
+                }
+            }
+        }
+
+        public IEnumerable<T> GetCheckedItems<T>()
+            where T : CheckedTreeViewItemViewModel
+        {
+            List<T> checkedItems = new List<T>();
+            if (Items != null)
+            {
+                foreach (CheckedTreeViewItemViewModel child in Items)
+                {
+                    checkedItems.AddRange(child.GetCheckedItems<T>());
+                }
+            }
+
+            return checkedItems;
+        }
+
+        public bool RecursiveIsChecked()
+        {
+            foreach (CheckedTreeViewItemViewModel child in Items)
+            {
+                if (child.RecursiveIsChecked())
+                {
+                    return true;
+                }
+            }
+
+            return false;
+        }
+
+        public CheckedTreeViewItemViewModel FindSelectedItem()
+        {
+            foreach (var item in Items)
+            {
+                var selected = item.FindSelectedItem();
+                if (selected != null)
+                {
+                    return selected;
+                }
+            }
+
+            return null;
+        }
+    }
+}

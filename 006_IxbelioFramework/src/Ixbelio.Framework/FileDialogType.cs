@@ -1,0 +1,8 @@
+namespace Ixbelio.Framework
+{
+    public enum FileDialogType
+    {
+        Open,
+        Save
+    }
+}
