@@ -14,7 +14,7 @@ namespace Ixbelio.Utilities
         /// </summary>
         /// <param name="value">The value to get the description for.</param>
         /// <returns>The description of the enumeration constant.</returns>
-        public static string GetEnumDescription(Enum value)
+        public static string GetEnumDescription(this Enum value)
         {
             // Using reflection, get the DescriptionAttribute object that is associated
             // with the enumeration constant.
@@ -34,7 +34,7 @@ namespace Ixbelio.Utilities
         /// </summary>
         /// <param name="v">The enumerator.</param>
         /// <returns>Value from attibute, or -1 if not found</returns>
-        public static int GetEnumValue(Enum v)
+        public static int GetEnumValue(this Enum v)
         {
             // Using reflection, get the ValueAttribute object that is associated
             // with the enumeration constant

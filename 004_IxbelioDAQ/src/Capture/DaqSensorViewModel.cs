@@ -55,7 +55,7 @@ namespace Ixbelio.Daq
             {
                 this.IsChecked = false;
                 Channel.IsEnabled = false;
-                Output = new Measurement.Measurement(Double.NaN, new Unit("", Dimension.UNDEFINED));
+                Output = new Measurement.Measurement(Double.NaN, new Unit("", Dimension.Other));
                 NotifyPropertyChanged("IsEnabled");
             }
         }

@@ -62,7 +62,7 @@ namespace Ixbelio.Daq
             string tmp = await _stream.RepeatAsync(() => _stream.SendAndGetLineAsync("PTYPE?"));
             tmp = tmp.Substring(1);
             return tmp.ToUpperInvariant().Contains("ABS") ? PressureType.Absolute :
-                   tmp.ToUpperInvariant().Contains("GA") ? PressureType.Gauge : PressureType.FullScale;
+                   tmp.ToUpperInvariant().Contains("GA") ? PressureType.Gauge : PressureType.Unknown;
         }
 
         /// <summary>

@@ -34,8 +34,8 @@ namespace Ixbelio.Daq
         private Pressure _linePressure;
 
 		private const int SlideWaitTime_s = 30;
-		private static readonly Pressure PressureStep = new Pressure(10, PressureUnit.Psi, PressureType.Undefined);
-		private static readonly Pressure PressureMargin = new Pressure(5, PressureUnit.Psi, PressureType.Undefined);
+		private static readonly Pressure PressureStep = new Pressure(10, PressureUnit.Psi, PressureType.Unknown);
+		private static readonly Pressure PressureMargin = new Pressure(5, PressureUnit.Psi, PressureType.Unknown);
 		
 		#region hw cal/purge
         private bool _externalCalInput;
@@ -67,11 +67,11 @@ namespace Ixbelio.Daq
 						
 			PressureUnit unit = await _scanner.RepeatAsync(_scanner.ReadPressureUnit);
 			value = await _scanner.RepeatAsync(_scanner.ReadSolenoidSlidePressure);
-			Pressure origSlidePressure = new Pressure(Math.Round(value, 0), unit, PressureType.Undefined);
+			Pressure origSlidePressure = new Pressure(Math.Round(value, 0), unit, PressureType.Unknown);
 			Pressure slidePressure = origSlidePressure;
 
 			value = await _scanner.RepeatAsync(_scanner.ReadLinePressure);
-			_linePressure = new Pressure(value, unit, PressureType.Undefined);
+			_linePressure = new Pressure(value, unit, PressureType.Unknown);
 			
 			while (_blockPos != position) {
 				if (cancellationToken.IsCancellationRequested) return false;
@@ -86,7 +86,7 @@ namespace Ixbelio.Daq
 					
 					_blockPos = await _scanner.RepeatAsync(_scanner.GetHallBlockPosition);
 					value = await _scanner.RepeatAsync(_scanner.ReadLinePressure);
-					_linePressure = new Pressure(value, unit, PressureType.Undefined);
+					_linePressure = new Pressure(value, unit, PressureType.Unknown);
 					
 					if (_blockPos == position) {
 						await ReportProgress("");
@@ -100,7 +100,7 @@ namespace Ixbelio.Daq
 				
 				if (_blockPos != position) {
 					value = await _scanner.RepeatAsync(_scanner.ReadLinePressure);
-					_linePressure = new Pressure(value, unit, PressureType.Undefined);
+					_linePressure = new Pressure(value, unit, PressureType.Unknown);
 					if (_linePressure >= slidePressure - PressureMargin) {
 						slidePressure += PressureStep;
 					}
@@ -129,7 +129,7 @@ namespace Ixbelio.Daq
 			if (position == SolenoidPurgePosition.EnclosurePurge) {
 				while (true) {
 					value = await _scanner.RepeatAsync(_scanner.ReadLinePressure);
-					_linePressure = new Pressure(value, _unit, PressureType.Undefined);
+					_linePressure = new Pressure(value, _unit, PressureType.Unknown);
 					if (_linePressure > _maxLinePressureEnclosure) {
                         LineVentViewModel vent = new LineVentViewModel(_scanner, _maxLinePressureEnclosure, null, null, UserOptions.HWVentDelay);
 						await vent.ReadLinePressure();
@@ -149,7 +149,7 @@ namespace Ixbelio.Daq
 			}
 							
 			value = await _scanner.RepeatAsync(_scanner.ReadLinePressure);
-			_linePressure = new Pressure(value, _unit, PressureType.Undefined);
+			_linePressure = new Pressure(value, _unit, PressureType.Unknown);
 			while (true) {
 				if (_linePressure > _maxLinePressure) {
 					LineVentViewModel vent;
@@ -179,7 +179,7 @@ namespace Ixbelio.Daq
 
 			_unit = await _scanner.RepeatAsync(_scanner.ReadPressureUnit);
 			float value = await _scanner.RepeatAsync(_scanner.ReadMaxLinePressureEnclosure);
-			_maxLinePressureEnclosure = new Pressure(value, _unit, PressureType.Undefined);
+			_maxLinePressureEnclosure = new Pressure(value, _unit, PressureType.Unknown);
 
 			if (_blockPos == BlockPosition.Vacuum) return true;
 			if (cancellationToken.IsCancellationRequested) return false;
@@ -212,13 +212,13 @@ namespace Ixbelio.Daq
 						
 			_unit = await _scanner.RepeatAsync(_scanner.ReadPressureUnit);
 			float value = await _scanner.RepeatAsync(_scanner.ReadMaxLinePressureEnclosure);
-			_maxLinePressureEnclosure = new Pressure(value, _unit, PressureType.Undefined);
+			_maxLinePressureEnclosure = new Pressure(value, _unit, PressureType.Unknown);
 			
 			if (_blockPos == BlockPosition.Pressure) return true;
 
 			_unit = await _scanner.RepeatAsync(_scanner.ReadPressureUnit);
 			value = await _scanner.RepeatAsync(_scanner.ReadMaxLinePressureEnclosure);
-			_maxLinePressureEnclosure = new Pressure(value, _unit, PressureType.Undefined);
+			_maxLinePressureEnclosure = new Pressure(value, _unit, PressureType.Unknown);
 
 			if (cancellationToken.IsCancellationRequested) return false;
 			bool success = await SetSolenoids(SolenoidPurgePosition.HalfPurge);
@@ -250,12 +250,12 @@ namespace Ixbelio.Daq
 			_solenoidPos = await _scanner.RepeatAsync<SolenoidPurgePosition>(_scanner.GetSolenoidPurgePosition);
 			_blockPos = await _scanner.RepeatAsync(_scanner.GetHallBlockPosition);
 			float value = await _scanner.RepeatAsync(_scanner.ReadLinePressure);
-			_linePressure = new Pressure(value, _unit, PressureType.Undefined);
+			_linePressure = new Pressure(value, _unit, PressureType.Unknown);
 			_externalCalInput = await _scanner.RepeatAsync(_scanner.ReadCalInput);
 			value = await _scanner.RepeatAsync(_scanner.ReadMaxLinePressure);
-			_maxLinePressure = new Pressure(value, _unit, PressureType.Undefined);
+			_maxLinePressure = new Pressure(value, _unit, PressureType.Unknown);
 			value = await _scanner.RepeatAsync(_scanner.ReadMaxLinePressureEnclosure);
-			_maxLinePressureEnclosure = new Pressure(value, _unit, PressureType.Undefined);
+			_maxLinePressureEnclosure = new Pressure(value, _unit, PressureType.Unknown);
 			_useEnclosurePurge = await _scanner.RepeatAsync<bool>(_scanner.ReadEnclosureVent);
 
 			await ReportProgress();

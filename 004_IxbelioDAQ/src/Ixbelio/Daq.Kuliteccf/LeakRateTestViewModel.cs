@@ -119,7 +119,7 @@ namespace Ixbelio.Daq
                 case 0:
                     return PressureType.Absolute;
                 case 1:
-                    return PressureType.GaugeSealed;
+                    return PressureType.SealedGauge;
             }
             return PressureType.Differential;
         }
@@ -129,7 +129,7 @@ namespace Ixbelio.Daq
             switch (type) {
                 case PressureType.Absolute:
                     return 0;
-                case PressureType.GaugeSealed:
+                case PressureType.SealedGauge:
                 case PressureType.Gauge:
                     return 1;
             }
@@ -302,7 +302,7 @@ namespace Ixbelio.Daq
                 }
                 else {
                     if (pSource.CanGauge) {
-                        await pSource.SetPressureType(PressureType.GaugeSealed);
+                        await pSource.SetPressureType(PressureType.SealedGauge);
                     }
                     else {
                         WindowController.Show(new MessageViewModel("This pressure source does not support gauge pressure values", "Error", icon: MessageIcon.Error));

@@ -39,7 +39,7 @@ namespace Ixbelio.Daq
             }
             catch (DeviceResultException)
             {
-                Pressure = new Pressure(double.NaN, PressureUnit.Psi, PressureType.PSIA);
+                Pressure = new Pressure(double.NaN, PressureUnit.Psi, PressureType.Absolute);
             }
         }
 

@@ -586,7 +586,7 @@ namespace Ixbelio.Daq.ViewModel
             {
                 var sensor = module.Sensors.First();
 
-                return sensor.FullScale.Type == PressureType.Gage || sensor.FullScale.Type == PressureType.Differential;
+                return sensor.FullScale.Type == PressureType.Gauge || sensor.FullScale.Type == PressureType.Differential;
             }
 
             return false;
@@ -594,12 +594,12 @@ namespace Ixbelio.Daq.ViewModel
 
         private bool IsDifferential(Transducer transducer)
         {
-            return transducer.Sensor.FullScale.Type == PressureType.Gage || transducer.Sensor.FullScale.Type == PressureType.Differential;
+            return transducer.Sensor.FullScale.Type == PressureType.Gauge || transducer.Sensor.FullScale.Type == PressureType.Differential;
         }
 
         private bool IsDifferential(DaqSensor daqSensor)
         {
-            return daqSensor.PressureType == PressureType.Gage || daqSensor.PressureType == PressureType.Differential;
+            return daqSensor.PressureType == PressureType.Gauge || daqSensor.PressureType == PressureType.Differential;
         }
 
         public bool Cancelled { get; private set; }

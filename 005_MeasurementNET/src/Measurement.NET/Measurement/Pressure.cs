@@ -10,7 +10,10 @@ namespace Ixbelio.Measurement
         Gauge,
         SealedGauge,
         Unknown,
-        Missing
+        Missing,
+        Compound,
+        Vacuum,
+        DualDifferential
     }
 
     public static class PressureExtensions
@@ -60,6 +63,10 @@ namespace Ixbelio.Measurement
         public Pressure(double value, PressureUnit unit, PressureType type) : base(value, unit)
         {
             Type = type;
+        }
+
+        public Pressure(double value, PressureUnit unit) : this(value, unit, PressureType.Unknown)
+        {
         }
 
         public PressureType Type { get; private set; }

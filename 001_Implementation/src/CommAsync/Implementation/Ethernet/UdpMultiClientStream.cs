@@ -87,11 +87,11 @@ namespace Ixbelio.CommAsync
                     }
                 }
 
-                buffer[size++] = _inBuffer.Take();
+                buffer[offset + size++] = _inBuffer.Take();
 
                 while (_inBuffer.Count > 0 && size < count)
                 {
-                    buffer[size++] = _inBuffer.Take();
+                    buffer[offset + size++] = _inBuffer.Take();
                 }
 
                 return size;

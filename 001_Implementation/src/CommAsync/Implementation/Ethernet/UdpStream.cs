@@ -108,11 +108,11 @@ namespace Ixbelio.CommAsync
         {
             int size = 0;
 
-            buffer[size++] = _inBuffer.Take();
+            buffer[offset + size++] = _inBuffer.Take();
 
             while (_inBuffer.Count > 0 && size < count)
             {
-                buffer[size++] = _inBuffer.Take();
+                buffer[offset + size++] = _inBuffer.Take();
             }
 
             return size;

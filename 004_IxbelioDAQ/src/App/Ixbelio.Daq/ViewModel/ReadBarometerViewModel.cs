@@ -64,7 +64,7 @@ namespace Ixbelio.Daq.ViewModel
             {
                 _baroPressureValue = value;
                 NotifyPropertyChanged("BaroPressureValue");
-                BaroPressure = new Pressure(BaroPressureValue, Unit, PressureType.Gage);
+                BaroPressure = new Pressure(BaroPressureValue, Unit, PressureType.Gauge);
             }
         }
 
@@ -80,7 +80,7 @@ namespace Ixbelio.Daq.ViewModel
                 {
                     _unit = value;
                     NotifyPropertyChanged("Unit");
-                    BaroPressure = new Pressure(BaroPressureValue, Unit, PressureType.Gage);
+                    BaroPressure = new Pressure(BaroPressureValue, Unit, PressureType.Gauge);
                 }
             }
         }

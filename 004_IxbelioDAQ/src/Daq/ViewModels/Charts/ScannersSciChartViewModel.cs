@@ -42,7 +42,7 @@ namespace Ixbelio.Daq
                     sb.Append(ScannerData.ScannerUT.Scanner.SerialNumber);
                 }
 
-                if (Unit.Dimension != Dimension.Dimensionless)
+                if (Unit.Dimension != Dimension.Other)
                 {
                     sb.AppendFormat(" {0}", Unit.DimensionDisplay);
                 }

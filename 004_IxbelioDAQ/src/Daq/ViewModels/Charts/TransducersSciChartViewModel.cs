@@ -36,7 +36,7 @@ namespace Ixbelio.Daq
                     sb.Append("s");
                 }
 
-                if (Unit.Dimension != Dimension.Dimensionless)
+                if (Unit.Dimension != Dimension.Other)
                 {
                     sb.Append(" ");
                     sb.Append(Unit.DimensionDisplay);

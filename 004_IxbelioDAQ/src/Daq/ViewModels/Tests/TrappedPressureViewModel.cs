@@ -485,9 +485,9 @@ namespace Ixbelio.Daq
                 case 0:
                     return PressureType.Absolute;
                 case 1:
-                    return PressureType.Gage;
+                    return PressureType.Gauge;
                 default:
-                    return PressureType.Sealed;
+                    return PressureType.SealedGauge;
             }
         }
 
@@ -497,7 +497,7 @@ namespace Ixbelio.Daq
             {
                 case PressureType.Absolute:
                     return 0;
-                case PressureType.Gage:
+                case PressureType.Gauge:
                 case PressureType.Vacuum:
                     return 1;
                 default:

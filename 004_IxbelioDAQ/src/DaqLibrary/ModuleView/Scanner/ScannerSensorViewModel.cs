@@ -25,7 +25,7 @@ namespace Ixbelio.Daq
             if (Channel.ScannerModule.IsPresent)
             {
                 var unit = PressureUnit.Psi;
-                var type = PressureType.Gage;
+                var type = PressureType.Gauge;
                 try
                 {
                     unit = await Channel.Scanner.ScannerComm.RepeatAsync(() =>

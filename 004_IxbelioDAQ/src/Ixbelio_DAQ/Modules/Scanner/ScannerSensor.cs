@@ -79,7 +79,7 @@ namespace Ixbelio.Daq
             }
             else
             {
-                FullScale = new Pressure(0.0, PressureUnit.Psi, PressureType.Gage);
+                FullScale = new Pressure(0.0, PressureUnit.Psi, PressureType.Gauge);
             }
         }
 

@@ -30,7 +30,7 @@ namespace Ixbelio.Daq
                 FSDisplay = Fullscale.ToString();
                 CanCal = true;
 
-                IsDiff = (FSPressure.Type == PressureType.Gage || FSPressure.Type == PressureType.Differential);
+                IsDiff = (FSPressure.Type == PressureType.Gauge || FSPressure.Type == PressureType.Differential);
                 NegativePressures = IsDiff && UserOptions.CalNegativePressures;
                 PressureValues = new ObservableCollection<EditablePressure>();
                 NumPoints = UserOptions.CalNumPoints;
@@ -143,7 +143,7 @@ namespace Ixbelio.Daq
                 }
                 else
                 {
-                    return PressureType.Current;
+                    return PressureType.Unknown;
                 }
             }
         }
@@ -429,7 +429,7 @@ namespace Ixbelio.Daq
                     negMinPressure = -0.9;
                 }
 
-                if (Fullscale < new Pressure(1, PressureUnit.Bar, PressureType.Gage))
+                if (Fullscale < new Pressure(1, PressureUnit.Bar, PressureType.Gauge))
                 {
                     if (upDown)
                     {

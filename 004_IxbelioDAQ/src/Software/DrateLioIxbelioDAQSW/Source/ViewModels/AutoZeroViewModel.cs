@@ -132,7 +132,7 @@ namespace Ixbelio.Daq
         private bool IsDifferential(Transducer transducer)
         {
             return transducer.Sensor.FullScale.Type == PressureType.Differential ||
-                   transducer.Sensor.FullScale.Type == PressureType.Differential2;
+                   transducer.Sensor.FullScale.Type == PressureType.DualDifferential;
         }
 
         /// <summary>
@@ -150,7 +150,7 @@ namespace Ixbelio.Daq
                     foreach (var sensor in module.Sensors)
                     {
                         if (sensor.FullScale.Type == PressureType.Differential ||
-                            sensor.FullScale.Type == PressureType.Differential2)
+                            sensor.FullScale.Type == PressureType.DualDifferential)
                         {
                             return true;
                         }
@@ -171,7 +171,7 @@ namespace Ixbelio.Daq
             foreach (var sensor in daq.Sensors)
             {
                 if (sensor.PressureType == PressureType.Differential ||
-                    sensor.PressureType == PressureType.Differential2)
+                    sensor.PressureType == PressureType.DualDifferential)
                 {
                     return true;
                 }
