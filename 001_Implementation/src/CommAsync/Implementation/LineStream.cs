@@ -45,7 +45,7 @@ namespace Ixbelio.CommAsync
         public string ReceiveNewLine { get; set; }
 
         /// <summary>
-        /// Time in milliseconds to wait for a reply before a <see cref="TimeoutException"/>.
+        /// Time in milliseconds to wait for a reply before a <see cref="TimeoutException"/>; 0 or less waits forever.
         /// </summary>
         public int Timeout { get; set; }
 
@@ -152,7 +152,7 @@ namespace Ixbelio.CommAsync
             await _callLock.WaitAsync();
             try
             {
-                var deadline = DateTime.UtcNow.AddMilliseconds(Timeout);
+                var deadline = Deadline();
                 while (_received.Count < count)
                 {
                     await FillAsync(deadline);
@@ -245,7 +245,7 @@ namespace Ixbelio.CommAsync
 
         private async Task<string> ReadLineAsync(string newLine)
         {
-            var deadline = DateTime.UtcNow.AddMilliseconds(Timeout);
+            var deadline = Deadline();
             int end;
             while ((end = IndexOf(Encoding.ASCII.GetBytes(newLine))) < 0)
             {
@@ -254,6 +254,11 @@ namespace Ixbelio.CommAsync
             string line = Encoding.ASCII.GetString(_received.GetRange(0, end).ToArray());
             _received.RemoveRange(0, end + newLine.Length);
             return line;
+        }
+
+        private DateTime Deadline()
+        {
+            return Timeout > 0 ? DateTime.UtcNow.AddMilliseconds(Timeout) : DateTime.MaxValue;
         }
 
         private int IndexOf(byte[] pattern)
@@ -280,8 +285,8 @@ namespace Ixbelio.CommAsync
                 _pendingRead = _stream.ReadAsync(_pendingBuffer, 0, _pendingBuffer.Length);
             }
 
-            var remaining = deadline - DateTime.UtcNow;
-            if (!_pendingRead.IsCompleted &&
+            var remaining = deadline == DateTime.MaxValue ? System.Threading.Timeout.InfiniteTimeSpan : deadline - DateTime.UtcNow;
+            if (!_pendingRead.IsCompleted && remaining != System.Threading.Timeout.InfiniteTimeSpan &&
                 (remaining <= TimeSpan.Zero || await Task.WhenAny(_pendingRead, Task.Delay(remaining)) != _pendingRead))
             {
                 throw new TimeoutException(string.Format("No reply from {0} within {1} ms", Name, Timeout));
