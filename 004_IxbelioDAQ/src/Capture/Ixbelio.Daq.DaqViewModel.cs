@@ -156,7 +156,7 @@ namespace Ixbelio.Daq
             catch(TimeoutException tex)
             {
                 var msg = string.Format("Ixbelio DAQ has lost connection with the device.", Environment.NewLine);
-                WindowController.Show(new MessageViewModel(msg, "Error", MessageBoxButton.OKCancel, MessageIcon.Error), true);
+                WindowController.Show(new MessageViewModel(msg, "Error", MessageButtons.OKCancel, MessageIcon.Error), true);
                 System.Windows.Forms.Application.Restart();
                 System.Windows.Application.Current.Shutdown();
             }

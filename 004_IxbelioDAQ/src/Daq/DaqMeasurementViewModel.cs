@@ -1,7 +1,4 @@
-using Ixbelio.Devices;
 using Ixbelio.DevicesAsync;
-using Ixbelio.Headers;
-using Ixbelio.Transducers;
 using Ixbelio.Measurement;
 using System.Threading.Tasks;
 using System;

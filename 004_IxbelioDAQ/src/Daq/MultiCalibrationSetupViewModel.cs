@@ -103,7 +103,7 @@ namespace Ixbelio.Daq
 					}
 					else
 					{
-						WindowController.Show(new MessageViewModel("This pressure source does not support absolute pressure values", "Error", MessageButtons.Ok, MessageIcon.Exclamation));
+						WindowController.Show(new MessageViewModel("This pressure source does not support absolute pressure values", "Error", MessageButtons.OK, MessageIcon.Exclamation));
 						return;
 					}
 				}
@@ -113,7 +113,7 @@ namespace Ixbelio.Daq
 				}
 				else
 				{
-					WindowController.Show(new MessageViewModel("This pressure source does not support gauge pressure values", "Error", MessageButtons.Ok, MessageIcon.Exclamation));
+					WindowController.Show(new MessageViewModel("This pressure source does not support gauge pressure values", "Error", MessageButtons.OK, MessageIcon.Exclamation));
 					return;
 				}
 

@@ -76,7 +76,7 @@ namespace Ixbelio.Daq
 			while (_blockPos != position) {
 				if (cancellationToken.IsCancellationRequested) return false;
 				
-			    var ok = new MessageViewModel(String.Format("Please apply {0} to the purge port", slidePressure), "Calibration", MessageResponse.OKCancel, MessageIcon.Info);
+			    var ok = new MessageViewModel(String.Format("Please apply {0} to the purge port", slidePressure), "Calibration", MessageButtons.OKCancel, MessageIcon.Information);
 				WindowController.Show(ok);
 				if (!ok.OK) return false;
 				
@@ -108,7 +108,7 @@ namespace Ixbelio.Daq
 			}
 			
 			if (slidePressure > origSlidePressure) {
-				var ok = new MessageViewModel("Would you like to store the new slide pressure onto the scanner?", "Calibration", MessageResponse.OKCancel, MessageIcon.Question, true);
+				var ok = new MessageViewModel("Would you like to store the new slide pressure onto the scanner?", "Calibration", MessageButtons.OKCancel, MessageIcon.Question, true);
 				WindowController.Show(ok);
 				if (ok.OK) {
                     await _scanner.RepeatAsync(() => _scanner.WriteSolenoidSlidePressure((float)slidePressure.Value));

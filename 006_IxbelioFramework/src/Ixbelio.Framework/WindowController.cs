@@ -26,12 +26,14 @@ namespace Ixbelio.Framework
             _viewToViewModel.Add(viewModel, view);
         }
 
-        public static void Show(WindowViewModel viewModel, bool modal)
+        public static void Show(WindowViewModel viewModel, bool modal = true, bool ownerWindow = false)
         {
             var window = CreateWindow(viewModel);
 
             if (modal)
             {
+                if (ownerWindow)
+                    window.Owner = _activeWindow;
                 window.ShowDialog();
             }
             else
@@ -117,7 +119,11 @@ namespace Ixbelio.Framework
 
         public static void Dispatch(Action action)
         {
-            _dispatcher.Invoke(action);
+            var dispatcher = _dispatcher ?? Application.Current?.Dispatcher;
+            if (dispatcher == null)
+                action();
+            else
+                dispatcher.Invoke(action);
         }
 
         public static void RefreshCommandStatus()
@@ -139,7 +145,7 @@ namespace Ixbelio.Framework
                 _dispatcher = Dispatcher.CurrentDispatcher;
 
             var viewType = _viewToViewModel[viewModel.GetType()];
-            var window = Activator.CreateInstance(viewType) as Window;
+            var window = (viewType.GetConstructor(Type.EmptyTypes) == null ? Activator.CreateInstance(viewType, viewModel) : Activator.CreateInstance(viewType)) as Window;
             window.DataContext = viewModel;
             viewModel.CloseView = new Action(() =>
             {

@@ -64,7 +64,7 @@ namespace Ixbelio.Daq
                 }
                 catch (Exception ex)
                 {
-                    WindowController.Show(new MessageViewModel(ex.Message, "Error", MessageButton.OK, MessageIcon.Error, false), true);
+                    WindowController.Show(new MessageViewModel(ex.Message, "Error", MessageButtons.OK, MessageIcon.Error, false), true);
                 }
             }
         }
@@ -128,7 +128,7 @@ namespace Ixbelio.Daq
             }
             catch (Exception ex)
             {
-                WindowController.Show(new MessageViewModel(ex.Message, "Error", MessageButton.OK, MessageIcon.Error, false), true);
+                WindowController.Show(new MessageViewModel(ex.Message, "Error", MessageButtons.OK, MessageIcon.Error, false), true);
             }
         }
 

@@ -7,7 +7,6 @@ using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using Ixbelio.Framework;
-using Ixbelio.Framework.WindowMessages;
 using Ixbelio.WpfControls;
 using Ixbelio.Measurement;
 
@@ -136,7 +135,7 @@ namespace Ixbelio.Daq
             }
             catch (Exception ex)
             {
-                WindowController.Show(new MessageViewModel(ex.Message, "Error", MessageType.OK, MessageIcon.Error));
+                WindowController.Show(new MessageViewModel(ex.Message, "Error", MessageButtons.OK, MessageIcon.Error));
             }
         }
 
@@ -235,7 +234,7 @@ namespace Ixbelio.Daq
             }
             catch (Exception ex)
             {
-                WindowController.Show(new MessageViewModel(ex.Message, "Error", MessageType.OK, MessageIcon.Error));
+                WindowController.Show(new MessageViewModel(ex.Message, "Error", MessageButtons.OK, MessageIcon.Error));
             }
         }
 
@@ -289,7 +288,7 @@ namespace Ixbelio.Daq
             }
             catch (Exception ex)
             {
-                WindowController.Show(new MessageViewModel(ex.Message, "Error", MessageType.OK, MessageIcon.Error));
+                WindowController.Show(new MessageViewModel(ex.Message, "Error", MessageButtons.OK, MessageIcon.Error));
             }
         }
 
@@ -348,7 +347,7 @@ namespace Ixbelio.Daq
             }
             catch (Exception ex)
             {
-                WindowController.Show(new MessageViewModel(ex.Message, "Error", MessageType.OK, MessageIcon.Error));
+                WindowController.Show(new MessageViewModel(ex.Message, "Error", MessageButtons.OK, MessageIcon.Error));
             }
         }
 
@@ -391,7 +390,7 @@ namespace Ixbelio.Daq
             }
             catch (Exception ex)
             {
-                WindowController.Show(new MessageViewModel(ex.Message, "Error", MessageType.OK, MessageIcon.Error));
+                WindowController.Show(new MessageViewModel(ex.Message, "Error", MessageButtons.OK, MessageIcon.Error));
             }
         }
 
@@ -475,7 +474,7 @@ namespace Ixbelio.Daq
             }
             catch (Exception ex)
             {
-                WindowController.Show(new MessageViewModel(ex.Message, "Error", MessageType.OK, MessageIcon.Error));
+                WindowController.Show(new MessageViewModel(ex.Message, "Error", MessageButtons.OK, MessageIcon.Error));
             }
         }
 
@@ -528,7 +527,7 @@ namespace Ixbelio.Daq
             }
             catch (Exception ex)
             {
-                WindowController.Show(new MessageViewModel(ex.Message, "Error", MessageType.OK, MessageIcon.Error));
+                WindowController.Show(new MessageViewModel(ex.Message, "Error", MessageButtons.OK, MessageIcon.Error));
             }
         }
 

@@ -475,7 +475,7 @@ namespace Ixbelio.Daq.ViewModel
 
         private void CreateReport()
         {
-            var dlg = WindowController.CreateFileDialog(FileDialogType.SaveFile);
+            var dlg = WindowController.CreateFileDialog(FileDialogType.Save);
             dlg.Title = "Zero calibration report location";
 
             if (UserOptions.ZeroSetDefaultDir)

@@ -172,7 +172,7 @@ namespace Ixbelio.Daq.ViewModel
                     {
                         WindowController.Show(new MessageViewModel(
                             $"Invalid default directory.{Environment.NewLine}{e.Message}",
-                            "", Buttons.OK, MessageIcon.Warning), true);
+                            "", MessageButtons.OK, MessageIcon.Warning), true);
                         save.InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
                     }
                 }

@@ -175,7 +175,7 @@ namespace Ixbelio.Daq.ViewModel
             {
                 WindowController.Show(new WpfControls.MessageViewModel(
                     $"Error communicating with the pressure controller:{Environment.NewLine}{Environment.NewLine}\t{e.Message}",
-                    "Error", WpfControls.Buttons.OK, WpfControls.MessageIcon.Warning), true);
+                    "Error", WpfControls.MessageButtons.OK, WpfControls.MessageIcon.Warning), true);
             }
             if (baroReading != null && baroReading.Value > 0d)
             {

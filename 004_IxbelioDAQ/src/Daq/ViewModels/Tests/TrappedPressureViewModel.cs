@@ -409,7 +409,7 @@ namespace Ixbelio.Daq
         private async Task VentPressureAsync()
         {
             if (Source.Interface == InterfaceType.Manual)
-                WindowController.Show(new MessageViewModel("Please vent the pressure", "Vent", 1, MessageIcon.None, false), true);
+                WindowController.Show(new MessageViewModel("Please vent the pressure", "Vent", MessageButtons.OK, MessageIcon.None, false), true);
             else
                 await this._pSource.Vent();
         }
@@ -434,7 +434,7 @@ namespace Ixbelio.Daq
                 }
 
                 WindowController.Show(new MessageViewModel(
-                    string.Format("Error communicating with the pressure controller:{0}{0}\t{1}", (object)Environment.NewLine, (object)ex.Message), "Error", 1, MessageIcon.Error, false), true);
+                    string.Format("Error communicating with the pressure controller:{0}{0}\t{1}", (object)Environment.NewLine, (object)ex.Message), "Error", MessageButtons.OK, MessageIcon.Error, false), true);
                 if (pSource != null)
                     pSource.Dispose();
                 pressureSource = (PressureSource)null;
@@ -442,7 +442,7 @@ namespace Ixbelio.Daq
             catch (TimeoutException)
             {
                 WindowController.Show(new MessageViewModel(
-                    string.Format("Error communicating with the pressure controller:{0}{0}\tNo response from controller.", (object)Environment.NewLine), "Error", 1, MessageIcon.Error, false), true);
+                    string.Format("Error communicating with the pressure controller:{0}{0}\tNo response from controller.", (object)Environment.NewLine), "Error", MessageButtons.OK, MessageIcon.Error, false), true);
                 if (pSource != null)
                     pSource.Dispose();
                 pressureSource = (PressureSource)null;
@@ -450,7 +450,7 @@ namespace Ixbelio.Daq
             catch (Exception ex)
             {
                 WindowController.Show(new MessageViewModel(
-                    string.Format("Error communicating with the pressure controller:{0}{0}\t{1}", (object)Environment.NewLine, (object)ex.Message), "Error", 1, MessageIcon.Error, false), true);
+                    string.Format("Error communicating with the pressure controller:{0}{0}\t{1}", (object)Environment.NewLine, (object)ex.Message), "Error", MessageButtons.OK, MessageIcon.Error, false), true);
                 if (pSource != null)
                     pSource.Dispose();
                 pressureSource = (PressureSource)null;

@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Forms.DataVisualization.Charting;
 
 using Ixbelio.CommAsync;
-using Ixbelio.Devices;
 using Ixbelio.Framework;
 using Ixbelio.Measurement;
 

@@ -124,7 +124,7 @@ namespace Ixbelio.Daq
             }
             catch (Exception ex)
             {
-                WindowController.Show(new MessageViewModel(ex.Message, "Error", MessageButtons.Ok, MessageIcon.Error));
+                WindowController.Show(new MessageViewModel(ex.Message, "Error", MessageButtons.OK, MessageIcon.Error));
             }
         }
 
@@ -212,7 +212,7 @@ namespace Ixbelio.Daq
             }
             catch (Exception ex)
             {
-                WindowController.Show(new MessageViewModel(ex.Message, "Error", MessageButtons.Ok, MessageIcon.Error));
+                WindowController.Show(new MessageViewModel(ex.Message, "Error", MessageButtons.OK, MessageIcon.Error));
             }
         }
 
@@ -260,7 +260,7 @@ namespace Ixbelio.Daq
                 }
                 catch (Exception ex)
                 {
-                    WindowController.Show(new MessageViewModel(ex.Message, "Error", MessageButtons.Ok, MessageIcon.Error));
+                    WindowController.Show(new MessageViewModel(ex.Message, "Error", MessageButtons.OK, MessageIcon.Error));
                 }
             }
         }

@@ -139,7 +139,7 @@ namespace Ixbelio.Daq
             {
                 MessageViewModel dialog = new MessageViewModel(string.Format("There is unreported data.{0}Create reports now?", Environment.NewLine),
                                                   "Report",
-                                                   MessageBoxButton.YesNoCancel,
+                                                   MessageButtons.YesNoCancel,
                                                    MessageIcon.Question,
                                                    true);
                 WindowController.Show(dialog, true);
@@ -433,7 +433,7 @@ namespace Ixbelio.Daq
 
         public static string GetDir(string name, string startingDir)
             {
-            FileDialog fileDialog = WindowController.CreateFileDialog(FileDialogType.ShowFolders);
+            FileDialog fileDialog = WindowController.CreateFileDialog(FileDialogType.Save);
             fileDialog.Title = string.Format("{0} test report location", name);
             if (startingDir != null)
                 {
@@ -448,7 +448,7 @@ namespace Ixbelio.Daq
                         {
                         WindowController.Show(new MessageViewModel(
                             string.Format("Invalid default directory.{0}{1}", Environment.NewLine, e.Message),
-                            "", MessageBoxButton.OKCancel,
+                            "", MessageButtons.OKCancel,
                             MessageIcon.Error, false), true);
                         fileDialog.InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
                         }

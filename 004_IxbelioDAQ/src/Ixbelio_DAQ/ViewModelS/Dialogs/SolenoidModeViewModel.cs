@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using System.Windows;
 
 
-using Ixbelio.WpfControls;
 using Ixbelio.DevicesAsync;
 using Ixbelio.Framework;
 using Meas = Ixbelio.Measurement;

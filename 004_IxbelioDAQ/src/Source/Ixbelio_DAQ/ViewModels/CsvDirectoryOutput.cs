@@ -1,5 +1,4 @@
 using Ixbelio.DevicesAsync;
-using Ixbelio.Formats;
 using Ixbelio.Framework;
 using System;
 using System.Collections.Generic;

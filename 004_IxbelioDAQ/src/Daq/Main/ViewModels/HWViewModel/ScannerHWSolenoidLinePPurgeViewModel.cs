@@ -2,7 +2,6 @@ using Ixbelio.DevicesAsync;
 using Ixbelio.Framework;
 using Ixbelio.Measurement;
 using Ixbelio.Utilities;
-using Ixbelio.WpfControls;
 using System;
 using System.Threading.Tasks;
 using System.Windows.Input;

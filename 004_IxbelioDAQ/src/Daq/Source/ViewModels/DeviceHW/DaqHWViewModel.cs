@@ -6,7 +6,6 @@ namespace Ixbelio.Daq
 
     using Ixbelio.Framework;
     using Ixbelio.DevicesAsync;
-    using Ixbelio.WpfControls;
 
     using NLog;
     using Ixbelio.Measurement;

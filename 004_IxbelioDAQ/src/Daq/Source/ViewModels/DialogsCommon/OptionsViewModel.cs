@@ -134,7 +134,7 @@ namespace Ixbelio.Daq
                 }
                 catch (Exception ex)
                 {
-                    WindowController.Show(new MessageViewModel(string.Format("Could not open the settings file:{0}{1}", Environment.NewLine, ex.Message), "Error", MessageButtons.Ok, MessageIcon.Error));
+                    WindowController.Show(new MessageViewModel(string.Format("Could not open the settings file:{0}{1}", Environment.NewLine, ex.Message), "Error", MessageButtons.OK, MessageIcon.Error));
                 }
             }
         }
@@ -170,7 +170,7 @@ namespace Ixbelio.Daq
                 }
                 catch (Exception ex)
                 {
-                    WindowController.Show(new MessageViewModel(string.Format("Could not save the settings file:{0}{1}", Environment.NewLine, ex.Message), "Error", MessageButtons.Ok, MessageIcon.Error));
+                    WindowController.Show(new MessageViewModel(string.Format("Could not save the settings file:{0}{1}", Environment.NewLine, ex.Message), "Error", MessageButtons.OK, MessageIcon.Error));
                 }
             }
         }

@@ -103,7 +103,7 @@ namespace Ixbelio.Daq
 
             }
 
-            WindowController.Show(new MessageViewModel("Done", "Auto-zero", 1, MessageIcon.Information));
+            WindowController.Show(new MessageViewModel("Done", "Auto-zero", MessageButtons.OK, MessageIcon.Information));
         }
 
         /// <summary>

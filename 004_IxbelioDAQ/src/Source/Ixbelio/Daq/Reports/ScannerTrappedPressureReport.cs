@@ -71,7 +71,7 @@ namespace Ixbelio.Daq
             }
             catch (Exception ex)
             {
-                WindowController.Show(new MessageViewModel(ex.Message, "Error", MessageButtons.Okay, MessageIcon.Error, false), true);
+                WindowController.Show(new MessageViewModel(ex.Message, "Error", MessageButtons.OK, MessageIcon.Error, false), true);
             }
         }
 
@@ -113,7 +113,7 @@ namespace Ixbelio.Daq
             }
             catch (Exception ex)
             {
-                WindowController.Show(new MessageViewModel(ex.Message, "Error", MessageButtons.Okay, MessageIcon.Error, false), true);
+                WindowController.Show(new MessageViewModel(ex.Message, "Error", MessageButtons.OK, MessageIcon.Error, false), true);
             }
         }
 
@@ -145,7 +145,7 @@ namespace Ixbelio.Daq
             }
             catch (Exception ex)
             {
-                WindowController.Show(new MessageViewModel(ex.Message, "Error", MessageButtons.Okay, MessageIcon.Error, false), true);
+                WindowController.Show(new MessageViewModel(ex.Message, "Error", MessageButtons.OK, MessageIcon.Error, false), true);
             }
         }
 

@@ -311,7 +311,7 @@ namespace Ixbelio.Daq
 
 		void BrowseCal()
 		{
-			Microsoft.Win32.FileDialog dlg = WindowController.CreateFileDialog(FileDialogType.SaveFile);
+			Microsoft.Win32.FileDialog dlg = WindowController.CreateFileDialog(FileDialogType.Save);
 			dlg.Title = "Calibration Report Directory";
 
 			if (!string.IsNullOrWhiteSpace(CalDefaultDir) && System.IO.Directory.Exists(CalDefaultDir))
@@ -328,7 +328,7 @@ namespace Ixbelio.Daq
 
 		void BrowseZero()
 		{
-			Microsoft.Win32.FileDialog dlg = WindowController.CreateFileDialog(FileDialogType.SaveFile);
+			Microsoft.Win32.FileDialog dlg = WindowController.CreateFileDialog(FileDialogType.Save);
 			dlg.Title = "Zero adjustment Report Directory";
 
 			if (!string.IsNullOrWhiteSpace(ZeroDefaultDir) && System.IO.Directory.Exists(ZeroDefaultDir))
@@ -345,7 +345,7 @@ namespace Ixbelio.Daq
 
 		void BrowseCoefs()
 		{
-			Microsoft.Win32.FileDialog dlg = WindowController.CreateFileDialog(FileDialogType.SaveFile);
+			Microsoft.Win32.FileDialog dlg = WindowController.CreateFileDialog(FileDialogType.Save);
 			dlg.Title = "Coefficient report Directory";
 
 			if (!string.IsNullOrWhiteSpace(CoefsDefaultDir) && System.IO.Directory.Exists(CoefsDefaultDir))
