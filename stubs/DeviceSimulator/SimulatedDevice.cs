@@ -1,0 +1,374 @@
+// Stand-in: part of the device simulator that plays the devices for tests and runs.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace Ixbelio.DeviceSimulator
+{
+    /// <summary>
+    /// A simulated device: identity, the state common to all kinds, and a TCP and a UDP command port that share
+    /// one command handler. Each kind answers its own commands in <see cref="KindCommand"/>.
+    /// </summary>
+    public abstract class SimulatedDevice : IDisposable
+    {
+        /// <summary>Returned by a command handler for a command that has no reply.</summary>
+        protected const string NoReply = "\0";
+        protected static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
+        const string UpdateCode = "XXT2WOFSMOYH";
+        static int _count;
+
+        readonly object _sync = new object();
+        readonly List<TcpClient> _clients = new List<TcpClient>();
+        readonly Dictionary<int, string> _userStrings = new Dictionary<int, string>();
+        readonly Dictionary<ushort, ushort> _eeprom = new Dictionary<ushort, ushort>();
+        readonly Dictionary<string, ushort> _iena = new Dictionary<string, ushort> { ["KE"] = 0, ["EN"] = 0, ["ST"] = 0 };
+        TcpListener _listener;
+        UdpClient _udp;
+        volatile bool _reset, _stopped;
+
+        protected SimulatedDevice(string typeCode, string bootCode, string partNumber, int channels)
+        {
+            int n = Interlocked.Increment(ref _count);
+            TypeCode = typeCode;
+            BootCode = bootCode;
+            PartNumber = partNumber;
+            SerialNumber = "SIM" + n.ToString("D5");
+            Mac = new PhysicalAddress(new byte[] { 2, 0, 0, (byte)(n >> 16), (byte)(n >> 8), (byte)n });
+            Channels = Enumerable.Range(0, channels).Select(i => new SimulatedChannel()).ToList();
+        }
+
+        #region Identity
+        public string SerialNumber { get; set; }
+        public string PartNumber { get; set; }
+        public PhysicalAddress Mac { get; set; }
+        /// <summary>Application type code in VE (S1.., T1/T2, D1, I1): it decides which features the host sees.</summary>
+        public string TypeCode { get; set; }
+        public string Version { get; set; } = "4.0.0";
+        /// <summary>Boot loader type code: L1 scanner, M1 transducer, N1 DAQ.</summary>
+        public string BootCode { get; set; }
+        public string BootVersion { get; set; } = "1.11";
+        /// <summary>The device runs its boot loader instead of its application.</summary>
+        public bool Boot { get; set; }
+        public string AppVersion => Version + " x" + TypeCode;
+        /// <summary>UDP command prefix: the last three bytes of the MAC.</summary>
+        public string CommandPrefix => "%" + string.Join(":", Mac.GetAddressBytes().Skip(3).Select(b => b.ToString("X2")));
+        #endregion
+
+        #region Ports
+        public IPAddress IP { get; set; } = IPAddress.Loopback;
+        /// <summary>TCP command port; 0 before <see cref="Start"/> takes any free port.</summary>
+        public int TcpPort { get; set; }
+        /// <summary>UDP command port; 0 before <see cref="Start"/> takes any free port.</summary>
+        public int UdpPort { get; set; }
+        #endregion
+
+        #region State
+        public byte Address { get; set; } = 1;
+        public byte ModbusAddress { get; set; } = 1;
+        public bool ModbusLocked { get; set; }
+        public bool ModbusStarted { get; private set; }
+        /// <summary>"psi" or "bar".</summary>
+        public string PressureUnit { get; set; } = "psi";
+        /// <summary>"F" or "C".</summary>
+        public string TemperatureUnit { get; set; } = "C";
+        /// <summary>Operating temperature, degrees C.</summary>
+        public double Temperature { get; set; } = 25;
+        /// <summary>RS-485 parity name and stop bits (RS PA, RS ST).</summary>
+        public string Parity { get; set; } = "None";
+        public int StopBits { get; set; } = 2;
+        public List<SimulatedChannel> Channels { get; }
+        /// <summary>Seconds of streaming asked by the last ST n (0: stopped).</summary>
+        public int StreamSeconds { get; private set; }
+        /// <summary>Single samples asked by ST SA since the last stop.</summary>
+        public int StreamSamples { get; private set; }
+        /// <summary>Boot loader: FL entered update mode; UP started the update.</summary>
+        public bool UpdateMode { get; private set; }
+        public bool Updating { get; private set; }
+        #endregion
+
+        #region Commands
+        /// <summary>
+        /// Runs one command line as the device does; returns the reply, or null when there is none. Lines with
+        /// another device's prefix are ignored; a blank line stops streaming.
+        /// </summary>
+        public string Execute(string line)
+        {
+            lock (_sync)
+            {
+                var cmd = line.TrimStart();
+                if (cmd.StartsWith("%"))
+                {
+                    int space = cmd.IndexOf(' ');
+                    if (!string.Equals(space < 0 ? cmd : cmd.Substring(0, space), CommandPrefix, StringComparison.OrdinalIgnoreCase))
+                        return null;
+                    cmd = space < 0 ? "" : cmd.Substring(space + 1).TrimStart();
+                }
+                var a = cmd.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                if (a.Length == 0)
+                {
+                    Clear();
+                    return null;
+                }
+                var reply = Boot ? BootCommand(a) : KindCommand(a, cmd) ?? CommonCommand(a, cmd) ?? "Invalid command";
+                return reply == NoReply ? null : reply;
+            }
+        }
+
+        /// <summary>
+        /// The kind's own commands: <paramref name="a"/> is <paramref name="cmd"/> (prefix removed) split on spaces.
+        /// Returns the reply, <see cref="NoReply"/>, or null when the kind does not know the command. Asked before
+        /// the common commands, so a kind may take over one of them.
+        /// </summary>
+        protected virtual string KindCommand(string[] a, string cmd)
+        {
+            return null;
+        }
+
+        /// <summary>What RE does besides closing the TCP connections; stored settings stay.</summary>
+        protected virtual void Reset()
+        {
+            Clear();
+            ModbusStarted = false;
+        }
+
+        void Clear()
+        {
+            StreamSeconds = StreamSamples = 0;
+        }
+
+        string CommonCommand(string[] a, string cmd)
+        {
+            int n = a.Length, i;
+            string p = n > 1 ? a[1].ToUpperInvariant() : "", v = n > 2 ? a[2].ToUpperInvariant() : "";
+            byte b;
+            ushort w, value;
+            switch (a[0].ToUpperInvariant())
+            {
+                case "SE": return SerialNumber;
+                case "PA": return PartNumber;
+                case "VE": return AppVersion;
+                case "AD":
+                    if (n == 1) return Address.ToString("X2");
+                    if (p == "MO")
+                        return n == 2 ? ModbusAddress.ToString(Inv)
+                            : n == 3 && byte.TryParse(v, NumberStyles.None, Inv, out b) ? (ModbusAddress = b).ToString(Inv) : "Invalid address";
+                    return n == 2 && byte.TryParse(p, NumberStyles.HexNumber, Inv, out b) ? (Address = b).ToString("X2") : "Invalid address";
+                case "LO":
+                    if (n == 1) return ModbusLocked ? "on" : "off";
+                    if (n == 2 && p == "GO")
+                    {
+                        if (ModbusLocked) return "Modbus locked";
+                        ModbusStarted = true;
+                        return "Modbus started";
+                    }
+                    if (n != 2 || (p != "ON" && p != "OFF")) return null;
+                    ModbusLocked = p == "ON";
+                    return p.ToLowerInvariant();
+                case "UN":
+                    if (p == "PR" && (n == 2 || v == "PSI" || v == "BAR")) return n == 2 ? PressureUnit : PressureUnit = v.ToLowerInvariant();
+                    if (p == "TE" && (n == 2 || v == "F" || v == "C")) return n == 2 ? TemperatureUnit : TemperatureUnit = v;
+                    return null;
+                case "EE":
+                    if (p == "ST")
+                    {
+                        if (n < 3 || !int.TryParse(a[2], NumberStyles.None, Inv, out i)) return null;
+                        var parts = cmd.Split(new[] { ' ' }, 4);
+                        if (parts.Length > 3) _userStrings[i] = parts[3];
+                        return _userStrings.TryGetValue(i, out var text) ? text : "";
+                    }
+                    if (!Hex(p, out w)) return null;
+                    if (n == 2) return (_eeprom.TryGetValue(w, out value) ? value : (ushort)0xFFFF).ToString("X4");
+                    return n == 3 && Hex(v, out value) ? (_eeprom[w] = value).ToString("X4") : null;
+                case "IE":
+                    if (!_iena.ContainsKey(p)) return null;
+                    if (n == 2) return _iena[p].ToString("X4");
+                    return n == 3 && Hex(v, out w) ? (_iena[p] = w).ToString("X4") : null;
+                case "RE":
+                    if (n == 1)
+                    {
+                        _reset = true;
+                        Reset();
+                        return "reset";
+                    }
+                    if (p != "CO") return null;
+                    Clear();
+                    return "comm reset";
+                case "ZE":
+                    foreach (var channel in Channels)
+                        channel.Offset -= channel.Reading;
+                    return "OK";
+                case "TE":
+                    return p == "OP" ? (TemperatureUnit == "C" ? Temperature : Temperature * 9 / 5 + 32).ToString("0.0#", Inv) : null;
+                case "ST":
+                    if (p == "SA") StreamSamples++;
+                    else if (int.TryParse(p, NumberStyles.None, Inv, out i)) StreamSeconds = i;
+                    else return null;
+                    return NoReply;
+                case "RS":
+                    return p == "PA" ? Parity : p == "ST" ? StopBits.ToString(Inv) : null;
+            }
+            return null;
+        }
+
+        string BootCommand(string[] a)
+        {
+            bool code = a.Length == 2 && a[1] == UpdateCode;
+            switch (a[0].ToUpperInvariant())
+            {
+                case "VE": return BootVersion + " x" + BootCode + "B";
+                case "AV": return AppVersion;
+                case "SE": return SerialNumber;
+                case "PA": return PartNumber;
+                case "FL":
+                    if (!code) break;
+                    UpdateMode = true;
+                    return "update mode";
+                case "UP":
+                    if (!code || !UpdateMode) break;
+                    Updating = true;
+                    return NoReply;
+            }
+            return "Invalid boot command";
+        }
+
+        static bool Hex(string s, out ushort value)
+        {
+            return ushort.TryParse(s, NumberStyles.HexNumber, Inv, out value);
+        }
+        #endregion
+
+        #region Network
+        /// <summary>Opens the TCP and UDP command ports on <see cref="IP"/>.</summary>
+        public void Start()
+        {
+            _listener = new TcpListener(IP, TcpPort);
+            _listener.Start();
+            TcpPort = ((IPEndPoint)_listener.LocalEndpoint).Port;
+            _udp = new UdpClient(new IPEndPoint(IP, UdpPort));
+            UdpPort = ((IPEndPoint)_udp.Client.LocalEndPoint).Port;
+            _ = AcceptLoop();
+            _ = UdpLoop();
+        }
+
+        /// <summary>Closes the ports and every connection.</summary>
+        public void Dispose()
+        {
+            _stopped = true;
+            _listener?.Stop();
+            _udp?.Close();
+            CloseClients();
+        }
+
+        public override string ToString()
+        {
+            return string.Format("{0} {1} SN {2} PN {3} MAC {4} (UDP prefix {5}) on {6} TCP {7} UDP {8}",
+                GetType().Name.Substring("Simulated".Length), Boot ? BootVersion + " x" + BootCode + "B, boot loader of " + AppVersion : AppVersion,
+                SerialNumber, PartNumber, Mac, CommandPrefix, IP, TcpPort, UdpPort);
+        }
+
+        // Runs the whole lines of pending + text and keeps the unfinished rest in pending; returns the replies.
+        string Run(ref string pending, string text)
+        {
+            var lines = (pending + text).Split('\r');
+            pending = lines[lines.Length - 1];
+            return string.Concat(lines.Take(lines.Length - 1).Select(Execute).Where(r => r != null).Select(r => r + "\r"));
+        }
+
+        async Task AcceptLoop()
+        {
+            while (!_stopped)
+            {
+                TcpClient client;
+                try
+                {
+                    client = await _listener.AcceptTcpClientAsync();
+                }
+                catch (Exception)
+                {
+                    return;
+                }
+                lock (_clients)
+                    _clients.Add(client);
+                _ = Serve(client);
+            }
+        }
+
+        async Task Serve(TcpClient client)
+        {
+            var buffer = new byte[4096];
+            string pending = "";
+            try
+            {
+                var stream = client.GetStream();
+                int count;
+                while ((count = await stream.ReadAsync(buffer, 0, buffer.Length)) > 0)
+                {
+                    var reply = Encoding.ASCII.GetBytes(Run(ref pending, Encoding.ASCII.GetString(buffer, 0, count)));
+                    await stream.WriteAsync(reply, 0, reply.Length);
+                    AfterReplies();
+                }
+            }
+            catch (Exception)
+            {
+                // closed by the peer, a reset or Dispose
+            }
+            finally
+            {
+                lock (_clients)
+                    _clients.Remove(client);
+                client.Close();
+            }
+        }
+
+        async Task UdpLoop()
+        {
+            while (!_stopped)
+            {
+                try
+                {
+                    var datagram = await _udp.ReceiveAsync();
+                    string pending = "";
+                    var reply = Encoding.ASCII.GetBytes(Run(ref pending, Encoding.ASCII.GetString(datagram.Buffer)));
+                    if (reply.Length > 0)
+                        _udp.Send(reply, reply.Length, datagram.RemoteEndPoint);
+                    AfterReplies();
+                }
+                catch (SocketException)
+                {
+                }
+                catch (ObjectDisposedException)
+                {
+                    return;
+                }
+            }
+        }
+
+        // After RE has been answered the device restarts: its TCP connections drop.
+        void AfterReplies()
+        {
+            if (_reset)
+            {
+                _reset = false;
+                CloseClients();
+            }
+        }
+
+        void CloseClients()
+        {
+            lock (_clients)
+            {
+                foreach (var client in _clients)
+                    client.Close();
+                _clients.Clear();
+            }
+        }
+        #endregion
+    }
+}
