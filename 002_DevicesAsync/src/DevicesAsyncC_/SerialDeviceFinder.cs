@@ -54,7 +54,7 @@ namespace Ixbelio.DevicesAsync
                     {
                         string retAddr = findTask.Result;
                         //sometimes when connecting to ports, the device might spill out some non-numeric characters.  So remove any non-numeric character
-                        String regTest = "[^0-9, A-F]";
+                        String regTest = "[^0-9A-F]";
                         Regex rgx = new Regex(regTest);
                         retAddr = rgx.Replace(retAddr, "");
                         byte address;
@@ -200,7 +200,7 @@ namespace Ixbelio.DevicesAsync
                     {
                         string retAddr = findTask.Result;
                         //sometimes when connecting to ports, the device might spill out some non-numeric characters.  So remove any non-numeric character
-                        String regTest = "[^0-9, A-F]";
+                        String regTest = "[^0-9A-F]";
                         Regex rgx = new Regex(regTest);
                         retAddr = rgx.Replace(retAddr, "");
                         byte address;

@@ -52,8 +52,8 @@ namespace Ixbelio.Daq
 						{
 							SensorClass sensorClass = sensorUT.Channel.Class;
 							if ((sensorClass == SensorClass.Pressure && Unit.Dimension == Dimension.Pressure) ||
-								(sensorClass == SensorClass.Acceleration && Unit.Dimension == Dimension.Temperature) ||
-								(sensorClass == SensorClass.Sound && Unit.Dimension == Dimension.Sound))
+								(sensorClass == SensorClass.Temperature && Unit.Dimension == Dimension.Temperature) ||
+								(sensorClass == SensorClass.Voltage && Unit.Dimension == Dimension.Voltage))
 							{
 								int channel_num = sensorUT.Channel.ChannelNumber;
 								points.Add(new DataPoint(DaqSciChartViewModel.GetChannelName(sensorUT), time_sec, daqPacket.Values[i][channel_num]));

@@ -75,8 +75,8 @@ namespace Ixbelio.Daq
 				{
 					SensorClass sensorClass = sensorUT.Channel.Class;
 					if ((Unit.Dimension == Dimension.Pressure && sensorClass == SensorClass.Pressure) ||
-						(Unit.Dimension == Dimension.Temperature && (sensorClass == SensorClass.Pressure || sensorClass == SensorClass.Acceleration)) ||
-						(Unit.Dimension == Dimension.Sound && sensorClass == SensorClass.Sound))
+						(Unit.Dimension == Dimension.Temperature && (sensorClass == SensorClass.Pressure || sensorClass == SensorClass.Temperature)) ||
+						(Unit.Dimension == Dimension.Voltage && sensorClass == SensorClass.Voltage))
 					{
 						AddSeries(GetChannelName(sensorUT));
 					}

@@ -265,7 +265,7 @@ namespace Ixbelio.Daq
 			bool success;
 			
 			switch (mode) {
-				case OperationMode.Measure:
+				case OperationMode.Normal:
 					success = await PurgeBlock2Measure(cancellationToken);
 					await ReportProgress();
 					if (!success) return false;
@@ -273,7 +273,7 @@ namespace Ixbelio.Daq
 					await ReportProgress();
 					if (!success) return false;
 					return _blockPos  == BlockPosition.Vacuum && _solenoidPos == SolenoidPurgePosition.EnclosurePurge;
-				case OperationMode.CalPurgeDAQ:
+				case OperationMode.SolenoidCal:
 					success = await PurgeBlock2CalPurge(cancellationToken);
 					await ReportProgress();
 					if (!success) return false;
@@ -288,7 +288,7 @@ namespace Ixbelio.Daq
 						if (!success) return false;
 						return _blockPos == BlockPosition.Pressure && _solenoidPos == SolenoidPurgePosition.EnclosurePurge;
 					}
-				case OperationMode.CalPurgeDUT:
+				case OperationMode.SolenoidPurge:
 					success = await PurgeBlock2CalPurge(cancellationToken);
 					await ReportProgress();
 					if (!success) return false;
@@ -319,15 +319,15 @@ namespace Ixbelio.Daq
 
 		public static OperationMode Readings2SolenoidMode(SolenoidPurgePosition solenoid, BlockPosition block, bool externalCalInput) {
 			if (solenoid == SolenoidPurgePosition.EnclosurePurge && block == BlockPosition.Vacuum)
-				return OperationMode.Measure;
+				return OperationMode.Normal;
 			if (solenoid == SolenoidPurgePosition.PulseSetting && block == BlockPosition.Pressure && externalCalInput)
-				return OperationMode.CalPurgeDAQ;
+				return OperationMode.SolenoidCal;
 			if (solenoid == SolenoidPurgePosition.EnclosurePurge && block == BlockPosition.Pressure && !externalCalInput)
-				return OperationMode.CalPurgeDAQ;
+				return OperationMode.SolenoidCal;
 			if (solenoid == SolenoidPurgePosition.CronaMode && block == BlockPosition.Pressure)
-				return OperationMode.CalPurgeDUT;
+				return OperationMode.SolenoidPurge;
 			else
-			    return OperationMode.Neither;
+			    return OperationMode.Unknown;
 		}
 	}
 }

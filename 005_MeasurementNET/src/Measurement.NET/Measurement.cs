@@ -7,8 +7,7 @@ namespace Ixbelio.Measurement
         Other = 0,
         Pressure = 1,
         Temperature = 2,
-        Voltage = 3,
-        Sound = 4
+        Voltage = 3
     }
 
     public interface IConvertibleMeasurement

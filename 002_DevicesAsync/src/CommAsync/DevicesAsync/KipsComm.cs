@@ -84,9 +84,9 @@ namespace Ixbelio.DevicesAsync
         {
             string str = await Stream.SendAndGetLineAsync(CommandPrefix + " PU");
             if (str.ToLowerInvariant().Contains("purge"))
-                return BlockPosition.CalPurge;
+                return BlockPosition.Pressure;
             else if (str.ToLowerInvariant().Contains("measure"))
-                return BlockPosition.Measure;
+                return BlockPosition.Vacuum;
             else
                 return BlockPosition.Intermediate;
         }

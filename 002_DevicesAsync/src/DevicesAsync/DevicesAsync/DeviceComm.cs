@@ -8,6 +8,7 @@ using System.Threading;
 using Ixbelio.CommAsync;
 using Ixbelio.Measurement;
 using Ixbelio.Utilities;
+using System.Globalization;
 
 namespace Ixbelio.DevicesAsync
 {
@@ -350,6 +351,77 @@ namespace Ixbelio.DevicesAsync
                 return;
             else
                 throw new DeviceResultException(command, result, "Error unlocking MODBUS");
+        }
+
+        /// <summary>Reads streamed bytes until the binary sync stamp that starts every serial packet.</summary>
+        public async Task FindBinarySyncStamp()
+        {
+            var b = new byte[1];
+            for (int i = 0; i < BinarySyncStamp.Length; )
+            {
+                await Stream.ReadBytesAsync(b, 0, 1);
+                i = b[0] == BinarySyncStamp[i] ? i + 1 : b[0] == BinarySyncStamp[0] ? 1 : 0;
+            }
+        }
+
+        #endregion
+
+        #region Command helpers
+
+        /// <summary>Bytes that start every binary packet streamed over a serial line.</summary>
+        public static readonly byte[] BinarySyncStamp = { 0x55, 0xAA, 0x5A, 0xA5 };
+
+        /// <summary>Sends the command string.Format(format, CommandPrefix, args...) and parses its reply; a reply that does not parse raises DeviceResultException.</summary>
+        protected async Task<T> Read<T>(Func<string, T> parse, string format, params object[] args)
+        {
+            string command = string.Format(CultureInfo.InvariantCulture, format, new object[] { CommandPrefix }.Concat(args).ToArray());
+            string result = await Stream.SendAndGetLineAsync(command);
+            try
+            {
+                return parse(result);
+            }
+            catch (Exception ex)
+            {
+                throw new DeviceResultException(command, result, "Unexpected reply from device", ex);
+            }
+        }
+
+        /// <summary>Sends a set command whose last argument is the value set; the device must echo that value.</summary>
+        protected Task Write(string format, params object[] args)
+        {
+            string value = Convert.ToString(args[args.Length - 1], CultureInfo.InvariantCulture);
+            return Read(r => string.Compare(r, value, true) == 0 ? r : throw new FormatException(), format, args);
+        }
+
+        protected static int ParseInt(string s) { return int.Parse(s, CultureInfo.InvariantCulture); }
+        protected static float ParseFloat(string s) { return float.Parse(s, NumberStyles.Float, CultureInfo.InvariantCulture); }
+        protected static double ParseDouble(string s) { return double.Parse(s, NumberStyles.Float, CultureInfo.InvariantCulture); }
+        protected static DateTime ParseDate(string s) { return DateTime.ParseExact(s, "yyyy-MM-dd", CultureInfo.InvariantCulture); }
+        protected static string FormatDate(DateTime d) { return d.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture); }
+        protected static string OnOff(bool on) { return on ? "ON" : "OFF"; }
+        protected static bool ParseOnOff(string s)
+        {
+            switch (s.ToUpperInvariant())
+            {
+                case "ON": return true;
+                case "OFF": return false;
+                default: throw new FormatException();
+            }
+        }
+        protected static T ParseEnum<T>(string s) { return (T)Enum.Parse(typeof(T), s, true); }
+
+        /// <summary>Parses a comma-separated list; a count of 0 or more must match the number of items.</summary>
+        protected static T[] ParseList<T>(string s, int count, Func<string, T> parse)
+        {
+            T[] items = s.Split(',').Select(parse).ToArray();
+            return count < 0 || items.Length == count ? items : throw new FormatException();
+        }
+
+        /// <summary>Parses a pressure answered as "value unit type", e.g. "15 psi Absolute".</summary>
+        protected static Pressure ParsePressure(string s)
+        {
+            string[] t = s.Split(' ');
+            return new Pressure(ParseDouble(t[0]), t[1].ToPressureUnit(), ParseEnum<PressureType>(t[2]));
         }
 
         #endregion

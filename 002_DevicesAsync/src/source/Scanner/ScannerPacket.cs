@@ -51,7 +51,7 @@ namespace Ixbelio.DevicesAsync
 			                       		Samples = new List<ScannerSample>(),
 			                       		TemperaturePacket = false
 			                       	};
-			string[] splits = new ASCIIEncoding().GetString(buffer).Split('\r');
+			string[] splits = new ASCIIEncoding().GetString(buffer).TrimEnd('\r').Split('\r');
 			int i = 0;
 			packet.Status = null;
 
@@ -105,7 +105,7 @@ namespace Ixbelio.DevicesAsync
 				Samples = new List<ScannerSample>(),
 				TemperaturePacket = false
 			};
-			string[] splits = new ASCIIEncoding().GetString(buffer).Split('\r');
+			string[] splits = new ASCIIEncoding().GetString(buffer).TrimEnd('\r').Split('\r');
 			int i = 0;
 			packet.Status = null;
 

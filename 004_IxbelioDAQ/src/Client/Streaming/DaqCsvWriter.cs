@@ -23,8 +23,8 @@ namespace Ixbelio.Daq
         {
             var streamChannels = (DaqSensorViewModel[])_channels;
             _pressureChannels = streamChannels.Where(c => c.Channel.Class == SensorClass.Pressure).ToList();
-            _rtdChannels = streamChannels.Where(c => c.Channel.Class == SensorClass.RTD).ToList();
-            _vChannels = streamChannels.Where(c => c.Channel.Class == SensorClass.Volt).ToList();
+            _rtdChannels = streamChannels.Where(c => c.Channel.Class == SensorClass.Temperature).ToList();
+            _vChannels = streamChannels.Where(c => c.Channel.Class == SensorClass.Voltage).ToList();
             CreateWriters();
         }
         

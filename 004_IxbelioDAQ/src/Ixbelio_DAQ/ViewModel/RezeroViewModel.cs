@@ -95,7 +95,7 @@ namespace Ixbelio.Daq.ViewModel
 
             var absDaqs = daqs.Where(s => s.Class == SensorClass.Pressure && !IsDifferential(s));
             var diffDaqs = daqs.Where(s => s.Class == SensorClass.Pressure && IsDifferential(s));
-            var vDaqs = daqs.Where(s => s.Class == SensorClass.Valve);
+            var vDaqs = daqs.Where(s => s.Class == SensorClass.Voltage);
 
             if (absDaqs.Count() > 0)
             {

@@ -12,14 +12,21 @@ namespace Ixbelio.DevicesAsync
         {
             string command = string.Format("{0} UP {1}", device.CommandPrefix, UpdateModeCode);
             await device.Stream.SendLineAsync(command);
-            var receivePacketTask = device.Stream.GetLineAsync();
-            object t = receivePacketTask;
-            var task = await Task.WhenAny(receivePacketTask, Task.Delay(500));
-            if (t == task)
+            int timeout = device.Stream.Timeout;
+            device.Stream.Timeout = 500;
+            try
             {
+                await device.Stream.GetLineAsync();
                 return false;
             }
-            return true;
+            catch (TimeoutException)
+            {
+                return true;
+            }
+            finally
+            {
+                device.Stream.Timeout = timeout;
+            }
         }
     }
 }

@@ -220,11 +220,11 @@ namespace Ixbelio.DevicesAsync
 
         public static bool operator >(FirmwareVersion left, FirmwareVersion right)
         {
-            return left.CompareTo(right) == 1;
+            return left.CompareTo(right) > 0;
         }
         public static bool operator <(FirmwareVersion left, FirmwareVersion right)
         {
-            return left.CompareTo(right) == -1;
+            return left.CompareTo(right) < 0;
         }
         public static bool operator >=(FirmwareVersion left, FirmwareVersion right)
         {

@@ -295,7 +295,7 @@ namespace Ixbelio.Daq
 
             await this.VentPressureAsync();
 
-            solenoidVM = new SolenoidModeViewModel(this.Scanner, BlockPosition.Test);
+            solenoidVM = new SolenoidModeViewModel(this.Scanner, BlockPosition.Vacuum);
             WindowController.Show(solenoidVM, true);
 
             if (!solenoidVM.IsDone)
@@ -329,7 +329,7 @@ namespace Ixbelio.Daq
                 this.Running = false;
             }
 
-            solenoidVM = new SolenoidModeViewModel(this.Scanner, OperationMode.Calibrate);
+            solenoidVM = new SolenoidModeViewModel(this.Scanner, OperationMode.SolenoidCal);
             WindowController.Show(solenoidVM, true);
             if (!solenoidVM.IsDone)
             {

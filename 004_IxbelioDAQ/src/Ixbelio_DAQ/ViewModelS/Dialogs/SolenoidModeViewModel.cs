@@ -255,7 +255,7 @@ namespace Ixbelio.Daq
             progress.ProgressChanged += Progress_ProgressChanged;
             SolenoidModer moder = new SolenoidModer( this.Scanner.ScannerComm, progress);
 
-            if ( this.DesiredBlockPosotion == BlockPosition.CalPurge)
+            if ( this.DesiredBlockPosotion == BlockPosition.Pressure)
                 this.IsDone = await moder.PurgeBlock2CalPurge( _cts.Token);
             else
                 this.IsDone = await moder.PurgeBlock2Measure( _cts.Token);

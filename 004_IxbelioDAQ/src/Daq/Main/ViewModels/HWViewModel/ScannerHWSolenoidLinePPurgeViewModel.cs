@@ -86,14 +86,14 @@ namespace Ixbelio.Daq
         {
             get
             {
-                if (SolenoidPosition == SolenoidPurgePosition.PressureEnclosurePurge && BlockPosition == BlockPosition.Top)
+                if (SolenoidPosition == SolenoidPurgePosition.EnclosurePurge && BlockPosition == BlockPosition.Vacuum)
                     return OperationMode.Normal;
-                else if (SolenoidPosition == SolenoidPurgePosition.BackPressureTransducerPurge && BlockPosition == BlockPosition.Bottom && ExternalCalInput)
-                    return OperationMode.Calibrate;
-                else if (SolenoidPosition == SolenoidPurgePosition.PressureEnclosurePurge && BlockPosition == BlockPosition.Bottom && !ExternalCalInput)
-                    return OperationMode.Calibrate;
-                else if (SolenoidPosition == SolenoidPurgePosition.Vent && BlockPosition == BlockPosition.Bottom)
-                    return OperationMode.Purge;
+                else if (SolenoidPosition == SolenoidPurgePosition.PulseSetting && BlockPosition == BlockPosition.Pressure && ExternalCalInput)
+                    return OperationMode.SolenoidCal;
+                else if (SolenoidPosition == SolenoidPurgePosition.EnclosurePurge && BlockPosition == BlockPosition.Pressure && !ExternalCalInput)
+                    return OperationMode.SolenoidCal;
+                else if (SolenoidPosition == SolenoidPurgePosition.CronaMode && BlockPosition == BlockPosition.Pressure)
+                    return OperationMode.SolenoidPurge;
                 return OperationMode.Unknown;
             }
         }

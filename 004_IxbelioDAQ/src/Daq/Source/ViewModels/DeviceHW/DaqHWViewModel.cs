@@ -48,14 +48,14 @@ namespace Ixbelio.Daq
 
                 PistonMotorVM = new HWMotorViewModel<PistonMotorPosition>(daq,
                                 daq.KipsComm.MovePistonMotor, daq.KipsComm.GetPistonMotorStatus,
-                                PistonMotorPosition.Open, PistonMotorPosition.Closed, "Piston Motor");
+                                PistonMotorPosition.Measure, PistonMotorPosition.Purge, "Piston Motor");
                 _subViewModels.Add(PistonMotorVM);
                 
                 if(this.Daq.HasLineMotor)
                 {
                     LineMotorVM = new HWMotorViewModel<LineMotorPosition>(daq,
                                     daq.KipsComm.MoveLineMotor, daq.KipsComm.GetLineMotorStatus,
-                                    LineMotorPosition.High, LineMotorPosition.Low, "Line Motor");
+                                    LineMotorPosition.Cal, LineMotorPosition.Purge, "Line Motor");
                     _subViewModels.Add(LineMotorVM);
                 }
             }

@@ -29,11 +29,11 @@ namespace Ixbelio.Daq
             switch(Mode)
             {
                 case OperationMode.Leak:
-                    TargetBlockPos = BlockPosition.Retracted;
+                    TargetBlockPos = BlockPosition.Vacuum;
                     break;
                 case OperationMode.Fill:
                 case OperationMode.Purge:
-                    TargetBlockPos = BlockPosition.Extended;
+                    TargetBlockPos = BlockPosition.Pressure;
                     break;
                 case OperationMode.Other:
                 default:

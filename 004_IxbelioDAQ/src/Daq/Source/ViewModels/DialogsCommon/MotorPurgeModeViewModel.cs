@@ -31,9 +31,9 @@ namespace Ixbelio.Daq
 
             switch (Mode)
             {
-                case OperationMode.Leak: TargetBlockPos = BlockPosition.Retracted; break;
+                case OperationMode.Leak: TargetBlockPos = BlockPosition.Vacuum; break;
                 case OperationMode.Fill:
-                case OperationMode.Purge: TargetBlockPos = BlockPosition.Extended; break;
+                case OperationMode.Purge: TargetBlockPos = BlockPosition.Pressure; break;
                 case OperationMode.Other:
                 default: throw new System.ArgumentException("Cannot go to mode 'Other'", "mode");
             }
@@ -93,9 +93,9 @@ namespace Ixbelio.Daq
             Status = "Moving block";
 
             BlockPosition blockPos;
-            if (TargetBlockPos == BlockPosition.Extended)
+            if (TargetBlockPos == BlockPosition.Pressure)
                 blockPos = await _scanner.ScannerComm.OpenMotorPurge();
-            else if (TargetBlockPos == BlockPosition.Retracted)
+            else if (TargetBlockPos == BlockPosition.Vacuum)
                 blockPos = await _scanner.ScannerComm.CloseMotorPurge();
             else
                 throw new System.InvalidOperationException("Cannot move the block to intermediate position");
