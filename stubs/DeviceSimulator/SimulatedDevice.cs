@@ -83,6 +83,9 @@ namespace Ixbelio.DeviceSimulator
         /// <summary>RS-485 parity name and stop bits (RS PA, RS ST).</summary>
         public string Parity { get; set; } = "None";
         public int StopBits { get; set; } = 2;
+        /// <summary>Operating mode (MD) and the mode the device starts in (MD DE).</summary>
+        public string Mode { get; set; } = "Normal";
+        public string DefaultMode { get; set; } = "Normal";
         public List<SimulatedChannel> Channels { get; }
         /// <summary>Seconds of streaming asked by the last ST n (0: stopped).</summary>
         public int StreamSeconds { get; private set; }
@@ -211,6 +214,10 @@ namespace Ixbelio.DeviceSimulator
                     else if (int.TryParse(p, NumberStyles.None, Inv, out i)) StreamSeconds = i;
                     else return null;
                     return NoReply;
+                case "MD":
+                    if (n == 1) return Mode;
+                    if (p == "DE") return n == 3 ? DefaultMode = a[2] : n == 2 ? DefaultMode : null;
+                    return n == 2 ? Mode = a[1] : null;
                 case "RS":
                     return p == "PA" ? Parity : p == "ST" ? StopBits.ToString(Inv) : null;
             }
