@@ -387,7 +387,7 @@ namespace Ixbelio.DevicesAsync
         }
 
         /// <summary>Sends a set command whose last argument is the value set; the device must echo that value.</summary>
-        protected Task Write(string format, params object[] args)
+        protected internal Task Write(string format, params object[] args)
         {
             string value = Convert.ToString(args[args.Length - 1], CultureInfo.InvariantCulture);
             return Read(r => string.Compare(r, value, true) == 0 ? r : throw new FormatException(), format, args);

@@ -65,7 +65,7 @@ namespace Ixbelio.DevicesAsync
 				{
 					sample.IenaTime = ulong.Parse(splits[i++]);
 				}
-				else if (timestampFormat == TimestampFormat.Ptp)
+				else if (timestampFormat == TimestampFormat.Ptp || timestampFormat == TimestampFormat.Seconds)
 				{
 					sample.PtpTime_s = int.Parse(splits[i++]);
 					sample.PtpTime_ns = int.Parse(splits[i++]);
@@ -119,7 +119,7 @@ namespace Ixbelio.DevicesAsync
 				{
 					sample.IenaTime = ulong.Parse(splits[i++]);
 				}
-				else if (timestampFormat == TimestampFormat.Ptp)
+				else if (timestampFormat == TimestampFormat.Ptp || timestampFormat == TimestampFormat.Seconds)
 				{
 					sample.PtpTime_s = int.Parse(splits[i++]);
 					sample.PtpTime_ns = int.Parse(splits[i++]);
@@ -164,7 +164,7 @@ namespace Ixbelio.DevicesAsync
 			if (addressStamp)
 				samplePacketSize += 2;
 
-			if (timestampFormat == TimestampFormat.Ptp)
+			if (timestampFormat == TimestampFormat.Ptp || timestampFormat == TimestampFormat.Seconds)
 				samplePacketSize += 8;
 			else if (timestampFormat == TimestampFormat.Iena)
 				samplePacketSize += 6;
@@ -175,6 +175,7 @@ namespace Ixbelio.DevicesAsync
 			return packetSize;
 		}
 
+		/// <summary>Binary packet, big-endian: [status u16], then per sample [address u16], [time: IENA 6 bytes; Seconds/PTP int32 s + int32 ns], per A2D a channel byte (bit 7: temperature) and a float32.</summary>
 		public static ScannerPacket ParseBinaryPacket(byte[] buffer, bool addressStamp, bool statusStamp, TimestampFormat timestampFormat, int maxA2Ds)
 		{
 			ScannerPacket packet = new ScannerPacket(false, timestampFormat)
@@ -206,7 +207,7 @@ namespace Ixbelio.DevicesAsync
 					}
 					sample.IenaTime = BitConverter.ToUInt64(buf, 0);
 				}
-				else if (timestampFormat == TimestampFormat.Ptp)
+				else if (timestampFormat == TimestampFormat.Ptp || timestampFormat == TimestampFormat.Seconds)
 				{
 					sample.PtpTime_s = BitConverter.ToInt32(buffer.ReverseEndian32(index), 0);
 					index += 4;
@@ -266,7 +267,7 @@ namespace Ixbelio.DevicesAsync
 					}
 					sample.IenaTime = BitConverter.ToUInt64(buf, 0);
 				}
-				else if (timestampFormat == TimestampFormat.Ptp)
+				else if (timestampFormat == TimestampFormat.Ptp || timestampFormat == TimestampFormat.Seconds)
 				{
 					sample.PtpTime_s = BitConverter.ToInt32(buffer.ReverseEndian32(index), 0);
 					index += 4;
