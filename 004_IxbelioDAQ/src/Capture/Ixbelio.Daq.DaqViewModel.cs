@@ -318,9 +318,9 @@ namespace Ixbelio.Daq
                         return this.Daq.DaqComm.GetSamplesPerPacket();
                     });
                     if(withTemperatures)
-                        packetSize = 12 + (numSamples + 1) * (4 + (4 * this.Daq.NumChannels.Value));
+                        packetSize = 12 + (numSamples + 1) * (4 + (4 * this.Daq.MaxChannels.Value));
                     else
-                        packetSize = 12 + numSamples * (4 + (4 * this.Daq.NumChannels.Value));
+                        packetSize = 12 + numSamples * (4 + (4 * this.Daq.MaxChannels.Value));
 
             }
 

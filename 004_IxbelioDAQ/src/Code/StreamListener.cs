@@ -38,7 +38,8 @@ namespace Ixbelio.Daq
 
     public void AddListener(IPEndPoint endPoint, IStreamParser parser)
     {
-      _ethernetParsers.Add(endPoint, parser);
+      lock (_ethernetParsers)
+        _ethernetParsers.Add(endPoint, parser);
 
       if (!_ethernetListening)
       {
@@ -54,6 +55,7 @@ namespace Ixbelio.Daq
 
     public void RemoveListener(IPEndPoint endPoint)
     {
+      lock (_ethernetParsers)
       if (_ethernetParsers.ContainsKey(endPoint))
       {
         _ethernetParsers.Remove(endPoint);
@@ -77,11 +79,14 @@ namespace Ixbelio.Daq
         }
 
         var data = findTask.Result;
-        if (_ethernetParsers.ContainsKey(data.RemoteEndPoint))
+        IStreamParser parser;
+        lock (_ethernetParsers)
+          _ethernetParsers.TryGetValue(data.RemoteEndPoint, out parser);
+        if (parser != null)
         {
           try
           {
-            _ethernetParsers[data.RemoteEndPoint].ParsePacket(data);
+            parser.ParsePacket(data);
           }
           catch (Exception ex)
           {

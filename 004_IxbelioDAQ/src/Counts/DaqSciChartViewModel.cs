@@ -67,7 +67,7 @@ namespace Ixbelio.Daq
 		private void AddDaq(DaqViewModel daqUT)
 		{
 			Add(new DaqDataViewModel(daqUT, this, Unit));
-			NotifyPropertyChanged("Title");
+			NotifyPropertyChanged("Name");
 
 			foreach (DaqSensorViewModel sensorUT in DaqData.DaqUT.SensorsUT)
 			{
@@ -93,7 +93,7 @@ namespace Ixbelio.Daq
 		{
 			DeviceDataViewModel daqData = DevicesData.Where(t => t.DeviceUT == daqUT && t.Unit == Unit).First();
 			Remove(daqData);
-			NotifyPropertyChanged("Title");
+			NotifyPropertyChanged("Name");
 			foreach (DaqSensorViewModel sensorUT in daqUT.SensorsUT)
 				if (sensorUT.IsChecked)
 					RemoveSeries(GetChannelName(sensorUT));
@@ -121,7 +121,7 @@ namespace Ixbelio.Daq
 			else
 			{
 				RemoveDaq(deviceUT as DaqViewModel);
-				NotifyPropertyChanged("Title");
+				NotifyPropertyChanged("Name");
 				_daqUT = null;
 			}
 		}

@@ -226,7 +226,7 @@ namespace Ixbelio.Daq
         {
             // write settings
             await Comm.RepeatAsync(() => Comm.SetProgramMode());
-            await Comm.RepeatAsync(() => Comm.SetTemperatureUnit(_temperatureUnit));
+            await Comm.RepeatAsync(() => Comm.SetTemperatureUnit(unit));
             await Comm.RepeatAsync(() => Comm.SetNormalMode());
         }
 
@@ -238,7 +238,7 @@ namespace Ixbelio.Daq
         {
             // write settings
             await Comm.RepeatAsync(() => Comm.SetProgramMode());
-            await Comm.RepeatAsync(() => Comm.SetPressureUnit(_pressureUnit));
+            await Comm.RepeatAsync(() => Comm.SetPressureUnit(unit));
             await Comm.RepeatAsync(() => Comm.SetNormalMode());
 
             // reload limits

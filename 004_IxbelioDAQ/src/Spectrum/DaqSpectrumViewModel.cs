@@ -56,14 +56,14 @@ namespace Ixbelio.Daq
 			else
 			{
 				this.RemoveDaq(deviceUT as DaqViewModel);
-				NotifyPropertyChanged("Title");
+				NotifyPropertyChanged("Name");
 			}
 		}
 
 		private void AddDaq(DaqViewModel daqUT)
 		{
 			Add(new DaqFftViewModel(daqUT, this));
-			NotifyPropertyChanged("Title");
+			NotifyPropertyChanged("Name");
 			foreach (DaqSensorViewModel sensorUT in DaqFft.DaqUT.SensorsUT)
 			{
 				if (sensorUT.IsChecked)
@@ -85,7 +85,7 @@ namespace Ixbelio.Daq
 		{
 			DeviceFftViewModel sensorSpectrumViewModel = DevicesFft.Where(t => t.DeviceUT == daqUT).First();
 			base.Remove(sensorSpectrumViewModel);
-			NotifyPropertyChanged("Title");
+			NotifyPropertyChanged("Name");
 			foreach (DaqSensorViewModel sensorUT in daqUT.SensorsUT)
 			{
 				if (sensorUT.IsChecked)

@@ -66,6 +66,7 @@ namespace Ixbelio.Daq
             int col = 1;
             if (UserOptions.StreamSysTime)
             {
+                sheet.Cells[row, col++].Value = "System Date";
                 sheet.Cells[row, col++].Value = "System Time";
                 sheet.Cells[row, col++].Value = "System Time [ns]";
             }

@@ -104,6 +104,7 @@ namespace Ixbelio.Daq
             {
                 if (UserOptions.StreamSysTime)
                 {
+                    sheet.Cells[row, col++].Value = "System Date";
                     sheet.Cells[row, col++].Value = "System Time";
                     sheet.Cells[row, col++].Value = "System Time [ns]";
                 }

@@ -22,7 +22,7 @@ namespace Ixbelio.Daq
       this.IsLocked = UserOptions.StreamSampleLocked;
       this.ModbusLockStatus = this.Device.IsModbusLocked;
 
-      this.GroupMenuItems = new System.Collections.ObjectModel.ObservableCollection<System.Windows.Controls.MenuItem>();
+      this.GroupMenuItems = new System.Collections.ObjectModel.ObservableCollection<object>();
       this.Group = group;
       this.CreateMoveToMenus();
 
@@ -70,7 +70,7 @@ namespace Ixbelio.Daq
       private set;
     }
 
-    public Dictionary<Dimension, Daq.DeviceDataViewModel> DeviceDatas
+    public Dictionary<Dimension, DeviceDataViewModel> DeviceDatas
     {
       get;
       private set;
@@ -303,7 +303,7 @@ namespace Ixbelio.Daq
 
     #region Groups
 
-    public System.Collections.ObjectModel.ObservableCollection<System.Windows.Controls.MenuItem> GroupMenuItems
+    public System.Collections.ObjectModel.ObservableCollection<object> GroupMenuItems
     {
       get;
       private set;

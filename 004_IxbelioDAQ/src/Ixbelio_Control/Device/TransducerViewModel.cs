@@ -163,7 +163,7 @@ namespace Ixbelio.Daq
         public override async Task SetPressureUnitAsync(PressureUnit unit)
         {
 	        Transducer.PressureUnit = unit;
-            await base.SetPressureUnitAsync(unit);
+            await Transducer.SetPressureUnitAsync(unit);
             await MeasureAsync();
         }
 

@@ -53,7 +53,8 @@ namespace Ixbelio.Daq
         public override async Task StreamAsync(StreamOutput streamOutput, bool plot, bool streamTemperatures, StreamListener listener, Ixbelio.Measurement.TemperatureUnit tUnit, Ixbelio.Measurement.PressureUnit pUnit)
         {
             foreach (TransducerViewModel transducerVM in DevicesUT)
-                await transducerVM.StreamAsync(streamOutput, plot, streamTemperatures, listener, tUnit, pUnit);
+                if (transducerVM.IsChecked)
+                    await transducerVM.StreamAsync(streamOutput, plot, streamTemperatures, listener, tUnit, pUnit);
         }
 
         public override async Task StreamAsync(StreamOutput streamOutput, bool plot, bool streamTemperatures, StreamListener listener, System.TimeSpan time, Ixbelio.Measurement.TemperatureUnit tUnit, Ixbelio.Measurement.PressureUnit pUnit)

@@ -1,4 +1,5 @@
 using System.IO;
+using Ixbelio.DevicesAsync;
 using System.Collections.Generic;
 
 using OfficeOpenXml;

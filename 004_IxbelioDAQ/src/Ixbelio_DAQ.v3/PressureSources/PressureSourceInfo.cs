@@ -53,7 +53,7 @@ namespace Ixbelio.Daq {
          heading.Add(new XElement(SerialNumXName, SerialNumber));
          heading.Add(new XElement(TrackingXName, TrackingNumber));
          heading.Add(new XElement(CalDueXName, CalDue));
-         if (Interface == InterfaceType.SerialPort) {
+         if (Interface == InterfaceType.Serial) {
             heading.Add(new XElement(SerialPortXName, SerialPort));
             heading.Add(new XElement(BaudXName, BaudRate));
             heading.Add(new XElement(DataXName, DataBits));
@@ -86,7 +86,7 @@ namespace Ixbelio.Daq {
                IPAddress = IPAddress.Any,
                Port = 0
             };
-            if (info.Interface == InterfaceType.SerialPort) {
+            if (info.Interface == InterfaceType.Serial) {
                info.SerialPort = (string)parameters.Element(SerialPortXName);
                info.BaudRate = (int)parameters.Element(BaudXName);
                info.DataBits = (int)parameters.Element(DataXName);
@@ -122,7 +122,7 @@ namespace Ixbelio.Daq {
          sb.Append(";");
          sb.Append(Channel);
          if(Interface != InterfaceType.Manual) sb.Append(";");
-         if (Interface == InterfaceType.SerialPort) {
+         if (Interface == InterfaceType.Serial) {
             sb.Append(SerialPort);
             sb.Append(";");
             sb.Append(BaudRate);
@@ -153,7 +153,7 @@ namespace Ixbelio.Daq {
             info.UserName = fields[i++];
             info.Channel = fields[i++][0];
 
-            if (info.Interface == InterfaceType.SerialPort) {
+            if (info.Interface == InterfaceType.Serial) {
                info.SerialPort = fields[i++];
                info.BaudRate = int.Parse(fields[i++]);
                info.DataBits = int.Parse(fields[i++]);

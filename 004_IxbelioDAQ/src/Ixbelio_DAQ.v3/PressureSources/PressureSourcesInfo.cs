@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
 using System.Collections.ObjectModel;
+using Ixbelio.CommAsync;
 
 
 namespace Ixbelio.Daq {

@@ -66,7 +66,8 @@ namespace Ixbelio.Daq
 
             var series = _seriesViewModels[point.Name];
             (series.DataSeries as IXyDataSeries<double, double>).Append(point.Time.Value, point.Value);
-
+            if (MinTime < 0) MinTime = point.Time.Value;
+            if (point.Time.Value > MaxTime) MaxTime = point.Time.Value;
         }
 
         public override void SelectAll()

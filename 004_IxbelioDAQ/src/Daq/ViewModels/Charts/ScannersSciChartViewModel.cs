@@ -78,13 +78,13 @@ namespace Ixbelio.Daq
             }
 
             RemoveScanner(deviceUT as ScannerViewModel);
-            NotifyPropertyChanged("Title");
+            NotifyPropertyChanged("Name");
         }
 
         private void AddScanner(ScannerViewModel scannerUT)
         {
             Add(new ScannerDataViewModel(scannerUT, this, Unit));
-            NotifyPropertyChanged("Title");
+            NotifyPropertyChanged("Name");
             for (int id = 0; id < scannerUT.Scanner.MaxChannels; id++)
             {
                 var sensorUT = ScannerData.ScannerUT.SensorUnderTest(id);
@@ -106,11 +106,11 @@ namespace Ixbelio.Daq
                         select t).First();
 
             Remove(data);
-            NotifyPropertyChanged("Title");
+            NotifyPropertyChanged("Name");
 
             for (int id = 0; id < scannerUT.Scanner.MaxChannels; id++)
             {
-                var sensorUT = ScannerData.ScannerUT.SensorUnderTest(id);
+                var sensorUT = scannerUT.SensorUnderTest(id);
                 if (sensorUT != null && sensorUT.IsChecked)
                 {
                     RemoveSeries($"Channel {id}");

@@ -70,7 +70,7 @@ namespace Ixbelio.Daq
             var deviceData = new TransducerDataViewModel(transducerUT, this, Unit);
 
             Add(deviceData);
-            NotifyPropertyChanged("Title");
+            NotifyPropertyChanged("Name");
             AddSeries(deviceData.DeviceUT.Device.SerialNumber);
 
             if (Count == 1)
@@ -91,7 +91,7 @@ namespace Ixbelio.Daq
                         select t).First();
 
             Remove(data);
-            NotifyPropertyChanged("Title");
+            NotifyPropertyChanged("Name");
             RemoveSeries(data.DeviceUT.Device.SerialNumber);   
 
             _transducersUT.Remove(transducerUT);

@@ -171,7 +171,11 @@ namespace Ixbelio.Daq
         private async Task<int[,]> SetStream(bool streamTemperatures, 
             StreamListener listener)
         {
+            _listener = listener;
+            var ethernetComm = Scanner.ScannerComm as IEthernetDeviceComm;
             await Scanner.ScannerComm.SetMode(ScannerMode.Command);
+            await ethernetComm.SetStreamPort(listener.ListenPort);
+            await ethernetComm.SetStreamAddress(_hostIP);
             await Scanner.ScannerComm.SetSyncStamp(false);
             await Scanner.ScannerComm.SetSyncStamp(true);
             await Scanner.ScannerComm.SetAddressStamp(false);
@@ -190,6 +194,7 @@ namespace Ixbelio.Daq
             var streamingChannels =
                 await Scanner.ScannerComm.SetChannels(selectedChannels, Scanner.MaxA2Ds);
             await Scanner.ScannerComm.SetDefaultMode(ScannerMode.Sampling);
+            listener.AddListener(ethernetComm.EndPoint, this);
 
             return streamingChannels;
         }
