@@ -281,8 +281,11 @@ namespace Ixbelio.CommAsync
             if (_pendingRead == null || _pendingStream != _stream)
             {
                 _pendingStream = _stream;
-                _pendingBuffer = new byte[4096];
-                _pendingRead = _stream.ReadAsync(_pendingBuffer, 0, _pendingBuffer.Length);
+                var stream = _stream;
+                var buffer = _pendingBuffer = new byte[4096];
+                // the UDP streams block in Read: give each read its own thread rather than a pool thread
+                _pendingRead = Task.Factory.StartNew(() => stream.Read(buffer, 0, buffer.Length), CancellationToken.None,
+                    TaskCreationOptions.LongRunning, TaskScheduler.Default);
             }
 
             var remaining = deadline == DateTime.MaxValue ? System.Threading.Timeout.InfiniteTimeSpan : deadline - DateTime.UtcNow;
