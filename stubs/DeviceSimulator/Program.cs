@@ -8,9 +8,10 @@ namespace Ixbelio.DeviceSimulator
 {
     static class Program
     {
-        const string Usage = "DeviceSimulator.exe [--scanner|--kdaq|--kips|--transducer IP[:PORT] [TYPE] [boot]]...\n" +
+        const string Usage = "DeviceSimulator.exe [--discovery IP[:PORT]] [--scanner|--kdaq|--kips|--transducer IP[:PORT] [TYPE] [boot]]...\n" +
             "  PORT is both the TCP and the UDP command port (0 or none: any free port); TYPE is the VE type code\n" +
-            "  (e.g. S7); boot runs the boot loader. No options: one device of each kind on 127.0.0.1.";
+            "  (e.g. S7); boot runs the boot loader. No devices: one of each kind on 127.0.0.1. --discovery: where\n" +
+            "  discovery requests are answered (default 127.0.0.1, any free port).";
 
         static readonly Dictionary<string, Func<SimulatedDevice>> Kinds = new Dictionary<string, Func<SimulatedDevice>>
         {
@@ -28,10 +29,15 @@ namespace Ixbelio.DeviceSimulator
                 {
                     for (int i = 0; i < args.Length; i++)
                     {
+                        if (args[i] == "--discovery")
+                        {
+                            sim.Discovery = EndPoint(args[++i]);
+                            continue;
+                        }
                         var device = sim.Add(Kinds[args[i]]());
-                        var endPoint = args[++i].Split(':');
-                        device.IP = IPAddress.Parse(endPoint[0]);
-                        device.TcpPort = device.UdpPort = endPoint.Length > 1 ? int.Parse(endPoint[1]) : 0;
+                        var endPoint = EndPoint(args[++i]);
+                        device.IP = endPoint.Address;
+                        device.TcpPort = device.UdpPort = endPoint.Port;
                         for (; i + 1 < args.Length && !args[i + 1].StartsWith("--"); i++)
                         {
                             if (args[i + 1] == "boot") device.Boot = true;
@@ -50,11 +56,19 @@ namespace Ixbelio.DeviceSimulator
                 }
                 foreach (var device in sim.Devices)
                     Console.WriteLine(device);
+                Console.WriteLine("Discovery (\"%FF:FF:FF DI\") on UDP " + sim.Discovery);
                 Console.WriteLine("Running; Enter or Ctrl+C stops.");
                 if (Console.ReadLine() == null)
                     Thread.Sleep(Timeout.Infinite);
             }
             return 0;
+        }
+
+        // "IP[:PORT]"; no port: 0.
+        static IPEndPoint EndPoint(string text)
+        {
+            var parts = text.Split(':');
+            return new IPEndPoint(IPAddress.Parse(parts[0]), parts.Length > 1 ? int.Parse(parts[1]) : 0);
         }
     }
 }

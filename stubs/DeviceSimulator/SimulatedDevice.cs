@@ -14,7 +14,8 @@ namespace Ixbelio.DeviceSimulator
 {
     /// <summary>
     /// A simulated device: identity, the state common to all kinds, and a TCP and a UDP command port that share
-    /// one command handler. Each kind answers its own commands in <see cref="KindCommand"/>.
+    /// one command handler. Each kind answers its own commands in <see cref="KindCommand"/> and lays out the
+    /// packets it streams (UDP, from its command port to <see cref="Host"/>) in <see cref="StreamPacket"/>.
     /// </summary>
     public abstract class SimulatedDevice : IDisposable
     {
@@ -22,6 +23,8 @@ namespace Ixbelio.DeviceSimulator
         protected const string NoReply = "\0";
         protected static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
         const string UpdateCode = "XXT2WOFSMOYH";
+        /// <summary>Start of the time streamed samples carry.</summary>
+        protected static readonly DateTime Epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
         static int _count;
 
         readonly object _sync = new object();
@@ -32,6 +35,10 @@ namespace Ixbelio.DeviceSimulator
         TcpListener _listener;
         UdpClient _udp;
         volatile bool _reset, _stopped;
+        Timer _timer;
+        double _rate;
+        int _perPacket;
+        long _start, _sent, _end;
 
         protected SimulatedDevice(string typeCode, string bootCode, string partNumber, int channels)
         {
@@ -87,10 +94,8 @@ namespace Ixbelio.DeviceSimulator
         public string Mode { get; set; } = "Normal";
         public string DefaultMode { get; set; } = "Normal";
         public List<SimulatedChannel> Channels { get; }
-        /// <summary>Seconds of streaming asked by the last ST n (0: stopped).</summary>
-        public int StreamSeconds { get; private set; }
-        /// <summary>Single samples asked by ST SA since the last stop.</summary>
-        public int StreamSamples { get; private set; }
+        /// <summary>Host end point the device streams to (ST IP, ST PO).</summary>
+        public IPEndPoint Host { get; } = new IPEndPoint(IPAddress.Loopback, 0);
         /// <summary>Boot loader: FL entered update mode; UP started the update.</summary>
         public bool UpdateMode { get; private set; }
         public bool Updating { get; private set; }
@@ -141,9 +146,12 @@ namespace Ixbelio.DeviceSimulator
             ModbusStarted = false;
         }
 
+        // Stops streaming.
         void Clear()
         {
-            StreamSeconds = StreamSamples = 0;
+            _end = 0;
+            _timer?.Dispose();
+            _timer = null;
         }
 
         string CommonCommand(string[] a, string cmd)
@@ -208,12 +216,18 @@ namespace Ixbelio.DeviceSimulator
                         channel.Offset -= channel.Reading;
                     return "OK";
                 case "TE":
-                    return p == "OP" ? (TemperatureUnit == "C" ? Temperature : Temperature * 9 / 5 + 32).ToString("0.0#", Inv) : null;
+                    return p == "OP" ? UnitTemperature.ToString("0.0#", Inv) : null;
                 case "ST":
-                    if (p == "SA") StreamSamples++;
-                    else if (int.TryParse(p, NumberStyles.None, Inv, out i)) StreamSeconds = i;
-                    else return null;
-                    return NoReply;
+                    if (p == "PO" && n == 3 && ushort.TryParse(a[2], NumberStyles.None, Inv, out w)) Host.Port = w;
+                    else if (p == "IP" && n == 3 && IPAddress.TryParse(a[2], out var ip)) Host.Address = ip;
+                    else
+                    {
+                        long samples = n == 1 ? long.MaxValue : p == "SA" ? PacketSamples : int.TryParse(p, NumberStyles.None, Inv, out i) ? (long)(i * StreamRate) : -1;
+                        if (n > 2 || samples < 0) return null;
+                        Stream(samples);
+                        return NoReply;
+                    }
+                    return a[2];
                 case "MD":
                     if (n == 1) return Mode;
                     if (p == "DE") return n == 3 ? DefaultMode = a[2] : n == 2 ? DefaultMode : null;
@@ -251,6 +265,73 @@ namespace Ixbelio.DeviceSimulator
         }
         #endregion
 
+        #region Streaming
+        /// <summary>Operating temperature in the temperature unit.</summary>
+        protected double UnitTemperature => TemperatureUnit == "C" ? Temperature : Temperature * 9 / 5 + 32;
+
+        /// <summary>Samples per second streamed, at the rate set.</summary>
+        protected abstract double StreamRate { get; }
+
+        /// <summary>Samples in one streamed packet (about 10 ms of them, or as the device says).</summary>
+        protected abstract int PacketSamples { get; }
+
+        /// <summary>Sends (<see cref="Send"/>) the packet of samples first..first + count - 1; sample k is taken at <see cref="SampleTime"/>(k).</summary>
+        protected abstract void StreamPacket(long first, int count);
+
+        /// <summary>Time of streamed sample k, ns since 1970 (UTC).</summary>
+        protected long SampleTime(long k) => _start + (long)(k * 1e9 / _rate);
+
+        protected static void Put(List<byte> packet, int value) => packet.AddRange(BitConverter.GetBytes(IPAddress.HostToNetworkOrder(value)));
+
+        /// <summary>Puts a big-endian float32.</summary>
+        protected static void Put(List<byte> packet, double value) => Put(packet, BitConverter.ToInt32(BitConverter.GetBytes((float)value), 0));
+
+        /// <summary>Puts a time (ns since 1970) as int32 seconds and int32 nanoseconds.</summary>
+        protected static void PutTime(List<byte> packet, long ns)
+        {
+            Put(packet, (int)(ns / 1000000000));
+            Put(packet, (int)(ns % 1000000000));
+        }
+
+        protected void Send(List<byte> packet)
+        {
+            try
+            {
+                _udp.Send(packet.ToArray(), packet.Count, Host);
+            }
+            catch (Exception)
+            {
+                // no host port set yet, or closed
+            }
+        }
+
+        static long Now() => (DateTime.UtcNow - Epoch).Ticks * 100;
+
+        // Streams this many samples from now on (long.MaxValue: until stopped), whole packets as their last sample is taken.
+        void Stream(long samples)
+        {
+            Clear();
+            _rate = StreamRate;
+            _perPacket = PacketSamples;
+            _start = Now();
+            _sent = 0;
+            _end = samples;
+            _timer = new Timer(_ => Tick(), null, 0, 10);
+        }
+
+        void Tick()
+        {
+            lock (_sync)
+            {
+                long due = Math.Min(_end, (long)((Now() - _start) * 1e-9 * _rate) + 1);
+                for (; _sent + _perPacket <= due; _sent += _perPacket)
+                    StreamPacket(_sent, _perPacket);
+                if (_sent + _perPacket > _end)
+                    Clear();
+            }
+        }
+        #endregion
+
         #region Network
         /// <summary>Opens the TCP and UDP command ports on <see cref="IP"/>.</summary>
         public void Start()
@@ -268,9 +349,20 @@ namespace Ixbelio.DeviceSimulator
         public void Dispose()
         {
             _stopped = true;
+            lock (_sync)
+                Clear();
             _listener?.Stop();
             _udp?.Close();
             CloseClients();
+        }
+
+        /// <summary>Answers a discovery request from the UDP command port: "AA-BB-CC-DD-EE-FF type appType partNum serialNum".</summary>
+        public void Announce(IPEndPoint requester)
+        {
+            var reply = Encoding.ASCII.GetBytes(string.Format("{0} {1} {2} {3} {4}\r", string.Join("-", Mac.GetAddressBytes().Select(b => b.ToString("X2"))),
+                Boot ? BootCode : TypeCode, TypeCode, PartNumber, SerialNumber));
+            if (_udp != null && !_stopped)
+                _udp.Send(reply, reply.Length, requester);
         }
 
         public override string ToString()

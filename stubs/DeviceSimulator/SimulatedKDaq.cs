@@ -1,4 +1,5 @@
 // Stand-in: part of the device simulator that plays the devices for tests and runs.
+using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using static Ixbelio.DeviceSimulator.SimulatedSensor;
@@ -48,6 +49,37 @@ namespace Ixbelio.DeviceSimulator
             return null;
         }
 
+        protected override double StreamRate => SamplingRates_kHz[SamplingRateIndex] * 1000;
+
+        protected override int PacketSamples => SamplesPerPacket;
+
+        // Rows of every channel's output after a time base of whole seconds; with temperatures (FO) a row of them follows.
+        protected override void StreamPacket(long first, int count)
+        {
+            bool temperatures = _format == Formats[1];
+            long s = SampleTime(first) / 1000000000;
+            var packet = new List<byte>();
+            Put(packet, count);
+            Put(packet, temperatures ? 1 : 0);
+            Put(packet, (int)s);
+            for (int i = 0; i < count + (temperatures ? 1 : 0); i++)
+            {
+                Put(packet, (int)(SampleTime(first + i % count) - s * 1000000000));
+                for (int c = 0; c < Sensors.Length; c++)
+                    Put(packet, i < count ? Output(c) : UnitTemperature);
+            }
+            Send(packet);
+        }
+
+        // What CH c OU answers: NaN for an empty slot.
+        double Output(int c)
+        {
+            var s = Sensors[c];
+            double reading = Channels[c].Reading;
+            return s == null ? double.NaN : s.Class == "Temperature" && TemperatureUnit == "F" ? reading * 9 / 5 + 32
+                : reading / (s.Class == "Pressure" ? PsiPer(PressureUnit) : 1);
+        }
+
         static bool Index(string s, int count, out int i)
         {
             return int.TryParse(s, NumberStyles.None, Inv, out i) && i < count;
@@ -68,7 +100,7 @@ namespace Ixbelio.DeviceSimulator
                 case "SE": return s.SerialNumber;
                 case "PA": return s.PartNumber;
                 case "TY": return pressure ? s.Class + " " + s.PressureType : s.Class;
-                case "OU": return Num(s.Class == "Temperature" && TemperatureUnit == "F" ? ch.Reading * 9 / 5 + 32 : ch.Reading / per);
+                case "OU": return Num(Output(c));
                 case "OF": return Value(a, 3, () => ch.Offset / per, v => ch.Offset = v * per);
                 case "SL": return Value(a, 3, () => ch.Slope, v => ch.Slope = v);
                 case "DA": return s.Date(a, 3);

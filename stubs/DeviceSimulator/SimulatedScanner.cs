@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Net;
 
 namespace Ixbelio.DeviceSimulator
 {
@@ -142,7 +143,7 @@ namespace Ixbelio.DeviceSimulator
                 case "TE":
                     return n == 2 && (w1 == "RE" || w1 == "TA") ? Temp(Temperature) : null;
                 case "SR":
-                    var rates = _choices["SR HI"] == "OFF" ? RatesLo : _choices["TE SA"] == "Oneshot" ? RatesHi : RatesHiEvery;
+                    var rates = Rates;
                     if (n == 1) return (Since("2.2") ? rates[_rate] : _rate).ToString(Inv);
                     if (n != 3 || w1 != "IN" && (w1 != "LI" || !Since("2.2"))) return null;
                     i = Index(a, 2, rates.Length + (w1 == "LI" ? 1 : 0));
@@ -211,6 +212,45 @@ namespace Ixbelio.DeviceSimulator
         }
         #endregion
 
+        #region Streaming
+        // A sample holds one slot of the channel list (CH) from every A2D; each channel is sampled at the rate set.
+        int Slots => StreamedChannels(_channels).Count / (Modules.Count * A2DsPerModule);
+
+        protected override double StreamRate => Rates[_rate] * Slots;
+
+        // Whole scans of the channel list, about 10 ms of them.
+        protected override int PacketSamples => Slots * Math.Max(1, Rates[_rate] / 100);
+
+        // Pressure packets with the stamps set (SP AD, SP TI); with temperatures (FO), a scan of temperatures (channel bit 7 set)
+        // follows once a second.
+        protected override void StreamPacket(long first, int count)
+        {
+            Send(Scan(first, count, false));
+            if (_choices["FO"] == "BinaryWithTemperatures" && first % Math.Max((long)StreamRate, count) < count)
+                Send(Scan(first, Slots, true));
+        }
+
+        List<byte> Scan(long first, int count, bool temperatures)
+        {
+            var list = StreamedChannels(_channels);
+            int a2ds = Modules.Count * A2DsPerModule, slots = list.Count / a2ds;
+            var packet = new List<byte>();
+            for (long k = first; k < first + count; k++)
+            {
+                if (_choices["SP AD"] == "ON") packet.AddRange(new byte[] { 0, Address });
+                var time = Epoch.AddTicks(SampleTime(k) / 100); // IENA: 6 bytes of microseconds since the year began
+                if (_choices["SP TI"] == "Iena") packet.AddRange(BitConverter.GetBytes(IPAddress.HostToNetworkOrder((time - new DateTime(time.Year, 1, 1)).Ticks / 10)).Skip(2));
+                else if (_choices["SP TI"] != "UdpStreaming") PutTime(packet, SampleTime(k));
+                foreach (int ch in list.Skip((int)(k % slots) * a2ds).Take(a2ds))
+                {
+                    packet.Add((byte)(temperatures ? ch | 0x80 : ch));
+                    Put(packet, temperatures ? UnitTemperature : Modules[ch / ChannelsPerModule].Present ? Channels[ch].Reading * Factor : double.NaN);
+                }
+            }
+            return packet;
+        }
+        #endregion
+
         #region Helpers
         // Device pressure unit per psi.
         double Factor => PressureUnit == "bar" ? 1 / PsiPerBar : 1;
@@ -220,6 +260,9 @@ namespace Ixbelio.DeviceSimulator
         string P(double psi) => F(psi * Factor);
 
         string Temp(double c) => F(TemperatureUnit == "F" ? c * 9 / 5 + 32 : c);
+
+        // Sampling rates (Hz per channel) of the speed and temperature sampling set.
+        int[] Rates => _choices["SR HI"] == "OFF" ? RatesLo : _choices["TE SA"] == "Oneshot" ? RatesHi : RatesHiEvery;
 
         string Pressure(double psi, string type) => P(psi) + " " + PressureUnit + " " + type;
 

@@ -1,4 +1,6 @@
 // Stand-in: part of the device simulator that plays the devices for tests and runs.
+using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using static Ixbelio.DeviceSimulator.SimulatedSensor;
@@ -46,6 +48,26 @@ namespace Ixbelio.DeviceSimulator
                 case "FO": return Choose(a, Formats, ref _format);
             }
             return null;
+        }
+
+        protected override double StreamRate => SamplingRate_kHz * 1000;
+
+        // About 10 ms of samples.
+        protected override int PacketSamples => Math.Max(1, (int)(SamplingRate_kHz * 10));
+
+        // Samples (time, pressure); with temperature (FO) the temperature follows.
+        protected override void StreamPacket(long first, int count)
+        {
+            var packet = new List<byte>();
+            Put(packet, count);
+            for (long k = first; k < first + count; k++)
+            {
+                PutTime(packet, SampleTime(k));
+                Put(packet, Channels[0].Reading / PsiPer(PressureUnit));
+            }
+            if (_format == Formats[1])
+                Put(packet, UnitTemperature);
+            Send(packet);
         }
     }
 }
