@@ -11,7 +11,10 @@ namespace Ixbelio.DeviceSimulator
         const string Usage = "DeviceSimulator.exe [--discovery IP[:PORT]] [--scanner|--kdaq|--kips|--transducer IP[:PORT] [TYPE] [boot]]...\n" +
             "  PORT is both the TCP and the UDP command port (0 or none: any free port); TYPE is the VE type code\n" +
             "  (e.g. S7); boot runs the boot loader. No devices: one of each kind on 127.0.0.1. --discovery: where\n" +
-            "  discovery requests are answered (default 127.0.0.1, any free port).";
+            "  discovery requests are answered (default 127.0.0.1:18010, the program's default).";
+
+        /// <summary>The program's default discoveryPort setting.</summary>
+        const int DiscoveryPort = 18010;
 
         static readonly Dictionary<string, Func<SimulatedDevice>> Kinds = new Dictionary<string, Func<SimulatedDevice>>
         {
@@ -23,7 +26,7 @@ namespace Ixbelio.DeviceSimulator
 
         static int Main(string[] args)
         {
-            using (var sim = new Simulator())
+            using (var sim = new Simulator { Discovery = new IPEndPoint(IPAddress.Loopback, DiscoveryPort) })
             {
                 try
                 {
@@ -31,11 +34,11 @@ namespace Ixbelio.DeviceSimulator
                     {
                         if (args[i] == "--discovery")
                         {
-                            sim.Discovery = EndPoint(args[++i]);
+                            sim.Discovery = EndPoint(args[++i], DiscoveryPort);
                             continue;
                         }
                         var device = sim.Add(Kinds[args[i]]());
-                        var endPoint = EndPoint(args[++i]);
+                        var endPoint = EndPoint(args[++i], 0);
                         device.IP = endPoint.Address;
                         device.TcpPort = device.UdpPort = endPoint.Port;
                         for (; i + 1 < args.Length && !args[i + 1].StartsWith("--"); i++)
@@ -64,11 +67,11 @@ namespace Ixbelio.DeviceSimulator
             return 0;
         }
 
-        // "IP[:PORT]"; no port: 0.
-        static IPEndPoint EndPoint(string text)
+        // "IP[:PORT]"; no port: port.
+        static IPEndPoint EndPoint(string text, int port)
         {
             var parts = text.Split(':');
-            return new IPEndPoint(IPAddress.Parse(parts[0]), parts.Length > 1 ? int.Parse(parts[1]) : 0);
+            return new IPEndPoint(IPAddress.Parse(parts[0]), parts.Length > 1 ? int.Parse(parts[1]) : port);
         }
     }
 }

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
+using System.Windows.Input;
 using System.Windows.Media.Imaging;
 
 namespace Ixbelio.Daq
@@ -23,6 +24,7 @@ namespace Ixbelio.Daq
         private static MeasurementCollectionViewModel _transducersMeasurementCollection;
         private static ChartCollectionViewModel _transducersPressureChartCollection;
         private static ChartCollectionViewModel _transducersTemperatureChartCollection;
+        private RelayCommand _optionsCommand, _aboutCommand;
 
         #endregion
 
@@ -33,8 +35,17 @@ namespace Ixbelio.Daq
             Name = "Ixbelio DAQ";
             Ungrouped = new DeviceGroupViewModel("Ungrouped");
             Groups = new ObservableCollection<DeviceGroupViewModel> { Ungrouped };
+            Devices = new DevicesViewModel();
             Singleton = this;
         }
+
+        #endregion
+
+        #region Commands
+
+        public ICommand OptionsCommand => _optionsCommand ?? (_optionsCommand = new RelayCommand(x => WindowController.Show(new OptionsViewModel())));
+
+        public ICommand AboutCommand => _aboutCommand ?? (_aboutCommand = new RelayCommand(x => WindowController.Show(new AboutViewModel())));
 
         #endregion
 
@@ -51,6 +62,11 @@ namespace Ixbelio.Daq
         /// Gets the group of the devices that are in no other group
         /// </summary>
         public DeviceGroupViewModel Ungrouped { get; private set; }
+
+        /// <summary>
+        /// Gets the device list, which searches for the devices of the groups
+        /// </summary>
+        public DevicesViewModel Devices { get; private set; }
 
         /// <summary>
         /// Creates a group named "Group n" and adds it to Groups

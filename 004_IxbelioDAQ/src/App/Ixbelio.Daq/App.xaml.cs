@@ -20,6 +20,8 @@ namespace Ixbelio.Daq
 
             WindowController.AddView(typeof(MessageViewModel), typeof(MessageView));
             WindowController.AddView(typeof(MainViewModel), typeof(MainWindow));
+            WindowController.AddView(typeof(OptionsViewModel), typeof(OptionsView));
+            WindowController.AddView(typeof(AboutViewModel), typeof(AboutView));
 
             WindowController.Show(main, false);
         }

@@ -93,5 +93,29 @@ namespace Ixbelio.Daq.Properties {
                 this["chartScollTime"] = value;
             }
         }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("127.0.0.1")]
+        public string discoveryAddress {
+            get {
+                return ((string)(this["discoveryAddress"]));
+            }
+            set {
+                this["discoveryAddress"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("18010")]
+        public int discoveryPort {
+            get {
+                return ((int)(this["discoveryPort"]));
+            }
+            set {
+                this["discoveryPort"] = value;
+            }
+        }
     }
 }

@@ -3,6 +3,7 @@ namespace Ixbelio.Daq
     using System;
     using System.Windows.Input;
     using System.IO;
+    using System.Net;
 
     using Ixbelio.Framework;
 
@@ -72,6 +73,21 @@ namespace Ixbelio.Daq
                 UserOptions.FileUserString = value;
                 NotifyPropertyChanged("UserString");
             }
+        }
+
+        /// <summary>
+        /// Address that device searches send the discovery request to (the network's broadcast address)
+        /// </summary>
+        public IPAddress DiscoveryAddress
+        {
+            get { return IPAddress.Parse(Ixbelio.Daq.Properties.Settings.Default.discoveryAddress); }
+            set { Ixbelio.Daq.Properties.Settings.Default.discoveryAddress = value.ToString(); }
+        }
+
+        public int DiscoveryPort
+        {
+            get { return Ixbelio.Daq.Properties.Settings.Default.discoveryPort; }
+            set { Ixbelio.Daq.Properties.Settings.Default.discoveryPort = value; }
         }
 
         public ICommand LoadSettingsCommand
