@@ -18,6 +18,7 @@ namespace Ixbelio.DeviceSimulator
         volatile bool _stopped;
 
         public List<SimulatedDevice> Devices { get; } = new List<SimulatedDevice>();
+        public List<SimulatedPressureController> Controllers { get; } = new List<SimulatedPressureController>();
 
         /// <summary>Discovery end point; port 0 before <see cref="Start"/> takes any free port.</summary>
         public IPEndPoint Discovery { get; set; } = new IPEndPoint(IPAddress.Loopback, 0);
@@ -33,6 +34,8 @@ namespace Ixbelio.DeviceSimulator
         {
             foreach (var device in Devices)
                 device.Start();
+            foreach (var controller in Controllers)
+                controller.Start();
             _discovery = new UdpClient(Discovery);
             Discovery = (IPEndPoint)_discovery.Client.LocalEndPoint;
             _ = Discover();
@@ -45,6 +48,8 @@ namespace Ixbelio.DeviceSimulator
             _discovery?.Close();
             foreach (var device in Devices)
                 device.Dispose();
+            foreach (var controller in Controllers)
+                controller.Dispose();
         }
 
         async Task Discover()

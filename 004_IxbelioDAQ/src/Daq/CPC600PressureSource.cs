@@ -91,7 +91,7 @@ namespace Ixbelio.Daq
         {
             _localUnit = pressure.PressureUnit;
             var src = pressure.ConvertPressure(_sourceUnit);
-            await _stream.SendLineAsync(string.Format("SETPT {0}", src.Value.ToString()));
+            await _stream.SendLineAsync(string.Format("SETPT {0}", src.Value.ToString(CultureInfo.InvariantCulture)));
             await _stream.SendLineAsync("MODE CONTROL");
         }
 

@@ -3,7 +3,6 @@ using System;
 using System.Globalization;
 using System.Threading;
 using System.Threading.Tasks;
-using Utilities;
 
 namespace Ixbelio.Daq
 {
@@ -109,7 +108,7 @@ namespace Ixbelio.Daq
         }
         public override async Task<PressureType> ReadPressureType()
         {
-            var val = double.Parse(await SendCommandGetResponse("u00201"));
+            var val = double.Parse(await SendCommandGetResponse("u00201"), CultureInfo.InvariantCulture);
             if (val == 0.0)
                 return PressureType.Absolute;
             else if (val == 1.0)
@@ -135,7 +134,7 @@ namespace Ixbelio.Daq
         public override async Task SetPressure(Pressure pressure)
         {
             var p = pressure.ConvertPressure(_sourceUnit);
-            await SendCommandNoResponse($"p001 {p.Value}");
+            await SendCommandNoResponse($"p001 {p.Value.ToString(CultureInfo.InvariantCulture)}");
         }
         public override async Task<System.Collections.Generic.List<Pressure>> ReadPressureRange()
         {
@@ -180,12 +179,12 @@ namespace Ixbelio.Daq
         }
         public override async Task<PressureUnit> ReadUnit()
         {
-            var idx = Double.Parse(await SendCommandGetResponse("u00202"));
+            var idx = Double.Parse(await SendCommandGetResponse("u00202"), CultureInfo.InvariantCulture);
             if (idx == 1.0)
                 return PressureUnit.Psi;
             else
             {
-                var val = Double.Parse(await SendCommandGetResponse("u00308"));
+                var val = Double.Parse(await SendCommandGetResponse("u00308"), CultureInfo.InvariantCulture);
                 return new PressureUnit("user", 1.0 / val);
             }
         }

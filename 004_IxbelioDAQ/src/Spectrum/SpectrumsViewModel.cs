@@ -1,4 +1,6 @@
 using Ixbelio.Framework;
+using System;
+using System.Linq;
 
 namespace Ixbelio.Daq
 {
@@ -12,6 +14,17 @@ namespace Ixbelio.Daq
             : base(closeOnEmpty, new SpectrumCollectionViewModel(closeOnEmpty))
         {
             Name = "Spectrums - Ixbelio DAQ";
+        }
+
+        /// <summary>
+        /// Closes the window; its spectrums give their devices back (DeviceViewModel.FftPlotRemoved), so these can be shown again.
+        /// </summary>
+        public override void CloseViewModel(object sender, EventArgs e)
+        {
+            var spectrums = Collection.Collection.ToList();
+            base.CloseViewModel(sender, e);
+            foreach (var spectrum in spectrums)
+                spectrum.Clear();
         }
     }
 }

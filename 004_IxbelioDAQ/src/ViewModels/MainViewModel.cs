@@ -24,7 +24,7 @@ namespace Ixbelio.Daq
         private static MeasurementCollectionViewModel _transducersMeasurementCollection;
         private static ChartCollectionViewModel _transducersPressureChartCollection;
         private static ChartCollectionViewModel _transducersTemperatureChartCollection;
-        private RelayCommand _optionsCommand, _aboutCommand;
+        private RelayCommand _optionsCommand, _aboutCommand, _openCommand, _hardwareCommand, _pressureSourcesCommand, _calOptionsCommand;
 
         #endregion
 
@@ -46,6 +46,32 @@ namespace Ixbelio.Daq
         public ICommand OptionsCommand => _optionsCommand ?? (_optionsCommand = new RelayCommand(x => WindowController.Show(new OptionsViewModel())));
 
         public ICommand AboutCommand => _aboutCommand ?? (_aboutCommand = new RelayCommand(x => WindowController.Show(new AboutViewModel())));
+
+        public ICommand PressureSourcesCommand => _pressureSourcesCommand ?? (_pressureSourcesCommand = new RelayCommand(x => WindowController.Show(new PressureSourcesSetupViewModel())));
+
+        public ICommand CalOptionsCommand => _calOptionsCommand ?? (_calOptionsCommand = new RelayCommand(x => WindowController.Show(new CalOptionsViewModel())));
+
+        /// <summary>
+        /// Opens the hardware control of the listed devices
+        /// </summary>
+        public ICommand HardwareCommand => _hardwareCommand ?? (_hardwareCommand = new RelayCommand(async x =>
+        {
+            var hw = new DevicesHWViewModel(true);
+            foreach (var device in Groups.SelectMany(g => g.Collection))
+                await hw.DevicesHW.AddDevice(device);
+            WindowController.Show(hw, false);
+        }));
+
+        /// <summary>
+        /// Opens a found device (the parameter) in the Measurements window: Activating, then Active, or Error if it did not answer
+        /// </summary>
+        public ICommand OpenCommand => _openCommand ?? (_openCommand = new RelayCommand(x => NotifyTaskCompletion.Create(OpenAsync((DeviceViewModel)x))));
+
+        private static async Task OpenAsync(DeviceViewModel device)
+        {
+            device.Status = DeviceStatus.Activating;
+            device.Status = await AddMeasurement(device) ? DeviceStatus.Active : DeviceStatus.Error;
+        }
 
         #endregion
 
@@ -145,9 +171,9 @@ namespace Ixbelio.Daq
         }
 
         /// <summary>
-        /// Shows the device in the last opened measurements window (a new one if none is open)
+        /// Shows the device, in the units of the collection, in the last opened measurements window (a new one if none is open)
         /// </summary>
-        public static Task<bool> AddMeasurement(DeviceViewModel deviceUT, PressureUnit pUnit, TemperatureUnit tUnit)
+        public static Task<bool> AddMeasurement(DeviceViewModel deviceUT)
         {
             if (_measurementCollections.Count == 0)
                 WindowController.Show(new MeasurementsViewModel(true), false);
@@ -158,7 +184,7 @@ namespace Ixbelio.Daq
                 TransducersMeasurement.Closed += (s, e) => TransducersMeasurement = null;
             }
             var collection = deviceUT is TransducerViewModel ? _transducersMeasurementCollection : _measurementCollections.Last();
-            return collection.AddDevice(deviceUT, pUnit, tUnit);
+            return collection.AddDevice(deviceUT, collection.PressureUnit, collection.TemperatureUnit);
         }
 
         #endregion

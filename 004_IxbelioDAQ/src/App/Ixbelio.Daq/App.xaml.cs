@@ -22,6 +22,12 @@ namespace Ixbelio.Daq
             WindowController.AddView(typeof(MainViewModel), typeof(MainWindow));
             WindowController.AddView(typeof(OptionsViewModel), typeof(OptionsView));
             WindowController.AddView(typeof(AboutViewModel), typeof(AboutView));
+            WindowController.AddView(typeof(MeasurementsViewModel), typeof(MeasurementsView));
+            WindowController.AddView(typeof(ChartsViewModel), typeof(ChartsView));
+            WindowController.AddView(typeof(SpectrumsViewModel), typeof(SpectrumsView));
+            WindowController.AddView(typeof(UnlockModbusScannerViewModel), typeof(UnlockModbusScannerView));
+            HardwareViews.Register();
+            PressureSourceViews.Register();
 
             WindowController.Show(main, false);
         }

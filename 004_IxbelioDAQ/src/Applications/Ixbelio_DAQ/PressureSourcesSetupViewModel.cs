@@ -60,7 +60,7 @@ namespace Ixbelio.Daq
 
         protected override void Continue()
         {
-            UserOptions.Save(Daq.Properties.Settings.Default.settingsFile);
+            UserOptions.Save(Properties.Settings.Default.settingsFile);
 
             CloseViewCommand.Execute(null);
         }

@@ -46,6 +46,36 @@ namespace Ixbelio.Daq
       }
     }
 
+    private PressureUnit _pressureUnit = PressureUnit.Psi;
+    /// <summary>
+    /// Gets or sets the pressure unit of the devices; a device added is set to it.
+    /// </summary>
+    public PressureUnit PressureUnit
+    {
+      get { return _pressureUnit; }
+      set
+      {
+        _pressureUnit = value;
+        this.NotifyPropertyChanged("PressureUnit");
+        NotifyTaskCompletion.Create(SetPressureUnit(value));
+      }
+    }
+
+    private TemperatureUnit _temperatureUnit = TemperatureUnit.F;
+    /// <summary>
+    /// Gets or sets the temperature unit of the devices; a device added is set to it.
+    /// </summary>
+    public TemperatureUnit TemperatureUnit
+    {
+      get { return _temperatureUnit; }
+      set
+      {
+        _temperatureUnit = value;
+        this.NotifyPropertyChanged("TemperatureUnit");
+        NotifyTaskCompletion.Create(SetTemperatureUnit(value));
+      }
+    }
+
     #endregion
 
     #region Methods

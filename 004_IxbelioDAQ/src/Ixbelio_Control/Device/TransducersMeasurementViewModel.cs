@@ -11,6 +11,7 @@ namespace Ixbelio.Daq
     {
         private float? _sampleRate_kHz;
         private bool _isSampleRateNull = true;
+        private Framework.RelayCommand _setSampleRateCommand;
 
 	    public TransducersMeasurementViewModel(bool closeOnEmpty) : base(closeOnEmpty, new System.Collections.ObjectModel.ObservableCollection<DeviceViewModel>())
 	    {
@@ -38,6 +39,12 @@ namespace Ixbelio.Daq
                 CommandManager.InvalidateRequerySuggested();
             }
         }
+
+        /// <summary>
+        /// Sets SampleRate_kHz on all transducers.
+        /// </summary>
+        public ICommand SetSampleRateCommand => _setSampleRateCommand ?? (_setSampleRateCommand = new Framework.RelayCommand(x => SetSampleRateAllTransducers(), x => IsValidSampleRate()));
+
         public override async Task MeasureAsync()
         {
             foreach (TransducerViewModel transducerVM in DevicesUT)

@@ -14,8 +14,8 @@ namespace Ixbelio.Daq {
       
       public PressureSource(PressureSourceInfo info, string sendEol, string receiveEol) {
          Info = info;
-         if (Info.Interface == InterfaceType.SerialPort) {
-            _stream = new SerialLineStream(info.SerialPort, info.BaudRate, info.Parity, info.DataBits, info.StopBits, info.Handshake, sendEol, true);
+         if (Info.Interface == InterfaceType.Serial) {
+            _stream = new SerialLineStream(info.SerialPort, info.BaudRate, info.Parity, info.DataBits, info.StopBits, info.Handshake, sendEol, true) { ReceiveNewLine = receiveEol };
 
          } else if (Info.Interface == InterfaceType.Ethernet) {
             _stream = new TcpLineStream(info.IPAddress, info.Port, sendEol, receiveEol);
@@ -60,7 +60,7 @@ namespace Ixbelio.Daq {
       public abstract Task<PressureType> ReadPressureType();
 
       public virtual Task<bool?> CheckStable() {
-         return null;
+         return Task.FromResult<bool?>(null);
       }
 
       public void Dispose() {

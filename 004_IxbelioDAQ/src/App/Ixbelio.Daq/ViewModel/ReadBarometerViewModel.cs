@@ -108,7 +108,7 @@ namespace Ixbelio.Daq.ViewModel
                 {
                     _readCommand = new RelayCommand(
                         async x => await ReadBarometer(),
-                        x => Source != null && Source.Interface != PressureSourceInterface.None);
+                        x => Source != null && Source.Interface != CommAsync.InterfaceType.Manual);
                 }
                 return _readCommand;
             }

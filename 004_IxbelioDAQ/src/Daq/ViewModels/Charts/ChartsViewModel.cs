@@ -1,4 +1,6 @@
 using Ixbelio.Framework;
+using System;
+using System.Linq;
 
 namespace Ixbelio.Daq
 {
@@ -12,6 +14,17 @@ namespace Ixbelio.Daq
             : base(closeOnEmpty, new SciChartCollectionViewModel(closeOnEmpty))
         {
             Name = "Charts - Ixbelio DAQ";
+        }
+
+        /// <summary>
+        /// Closes the window; its charts give their devices back (DeviceViewModel.PlotRemoved), so these can be shown again.
+        /// </summary>
+        public override void CloseViewModel(object sender, EventArgs e)
+        {
+            var charts = Collection.Collection.ToList();
+            base.CloseViewModel(sender, e);
+            foreach (var chart in charts)
+                chart.Clear();
         }
     }
 }

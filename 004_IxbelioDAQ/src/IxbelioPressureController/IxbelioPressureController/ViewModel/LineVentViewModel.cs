@@ -112,6 +112,7 @@ namespace Ixbelio.Daq
         protected override void Close()
         {
             Cancelled = true;
+            _timer.Stop();
             base.Close();
         }
 

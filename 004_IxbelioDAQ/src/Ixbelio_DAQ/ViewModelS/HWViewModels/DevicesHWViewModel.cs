@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics.Contracts;
 using System.Linq;
 using System.Windows.Input;
+using System.Windows.Threading;
 
 using NLog;
 
@@ -28,6 +29,10 @@ namespace Ixbelio.Daq
             Name = "Hardware Control";
             Collection.ItemAdded    += Collection_ItemAddedOrRemoved;
             Collection.ItemRemoved  += Collection_ItemAddedOrRemoved;
+            _timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+            _timer.Tick += Timer_Tick;
+            _timer.Start();
+            Closed += (s, e) => _timer.Stop();
             }
         #endregion
 
@@ -86,6 +91,27 @@ namespace Ixbelio.Daq
             {
             NotifyPropertyChanged("NoDevices");
             }
+
+        /// <summary>
+        /// Polls the hardware of each device whose last poll is done.
+        /// </summary>
+        private async void Timer_Tick( object sender, EventArgs e)
+            {
+            foreach (DeviceHWViewModel device in DevicesHW.Collection.Where(d => !d.Updating).ToList())
+                {
+                device.Updating = true;
+                try
+                    {
+                    await device.Update();
+                    }
+                catch
+                    {
+                    }
+                device.Updating = false;
+                }
+            }
+
+        private DispatcherTimer _timer;
 
         #region Commands
         private RelayCommand _okCommand;

@@ -54,7 +54,7 @@ namespace Ixbelio.Daq
             {
                 return _externalCalInput;
             }
-            private set
+            set
             {
                 if (_externalCalInput == value)
                     return;
@@ -71,7 +71,7 @@ namespace Ixbelio.Daq
             {
                 return _enclosureVent;
             }
-            private set
+            set
             {
                 if (_enclosureVent == value)
                     return;

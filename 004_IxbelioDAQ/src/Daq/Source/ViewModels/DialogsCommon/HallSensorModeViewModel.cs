@@ -66,7 +66,7 @@ namespace Ixbelio.Daq
 
         protected override void Continue()
         {
-            CloseCommand.Execute(null);
+            CloseViewCommand.Execute(null);
         }
 
         #endregion METHODS Overriden

@@ -125,7 +125,7 @@ namespace Ixbelio.Daq
 
         protected override void Continue()
         {
-            CloseCommand.Execute(null);
+            CloseViewCommand.Execute(null);
         }
 
         #endregion METHODS Overriden
