@@ -37,7 +37,10 @@ namespace Ixbelio.Daq
         private RelayCommand _searchCommand;
         private bool _searching;
 
-        public ICommand SearchCommand => _searchCommand ?? (_searchCommand = new RelayCommand(async x => await SearchAsync(), x => !_searching));
+        public ICommand SearchCommand => _searchCommand ?? (_searchCommand = new RelayCommand(async x => await SearchAsync(), x => !_searching && !IsAnyActive));
+
+        // a search closes the connections of the listed devices: not while one is open in a Measurements window
+        private static bool IsAnyActive => MainViewModel.Singleton.Groups.SelectMany(g => g.Collection).Any(d => d.Status == DeviceStatus.Active);
 
         /// <summary>
         /// Searches with the discovery settings; listed devices are Searching meanwhile, then replaced by their new find or Missing
