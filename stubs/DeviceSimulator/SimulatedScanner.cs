@@ -218,8 +218,8 @@ namespace Ixbelio.DeviceSimulator
 
         protected override double StreamRate => Rates[_rate] * Slots;
 
-        // Whole scans of the channel list, about 10 ms of them.
-        protected override int PacketSamples => Slots * Math.Max(1, Rates[_rate] / 100);
+        // One scan of the channel list per packet: the host writes a packet as one row of all slots.
+        protected override int PacketSamples => Slots;
 
         // Pressure packets with the stamps set (SP AD, SP TI); with temperatures (FO), a scan of temperatures (channel bit 7 set)
         // follows once a second.

@@ -429,7 +429,7 @@ namespace Ixbelio.Daq
                 sensorUT.UpdateDates();
         }
 
-        public override BitmapImage Thumbnail
+        public override object Thumbnail
         {
             get { return (this.Daq is KDaq) ? MainViewModel.KDaqThumbnail : MainViewModel.KipsThumbnail; }
         }

@@ -53,7 +53,7 @@ namespace Ixbelio.Daq
 	  /// <summary>
 	  /// Returns the thumbnail of the device
 	  /// </summary>
-	  public abstract BitmapImage Thumbnail { get; }
+	  public abstract object Thumbnail { get; }
 
     private bool _modbusLockStatus;
     private DeviceStatus _status;

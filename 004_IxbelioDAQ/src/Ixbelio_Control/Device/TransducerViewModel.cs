@@ -178,7 +178,7 @@ namespace Ixbelio.Daq
 			NotifyPropertyChanged("CalExpired");
 	    }
 
-	    public override BitmapImage Thumbnail { get { return MainViewModel.TransducerThumbnail; } }
+	    public override object Thumbnail { get { return MainViewModel.TransducerThumbnail; } }
 
         public TransducerDataViewModel PlotDeviceData(int timeRange, Unit unit)
         {

@@ -271,7 +271,7 @@ namespace Ixbelio.Daq
             }
         }
 
-        public override BitmapImage Thumbnail
+        public override object Thumbnail
         {
             get { return MainViewModel.ScannerThumbnail; }
         }

@@ -127,17 +127,17 @@ namespace Ixbelio.Daq
 
             if (UserOptions.StreamSysTime)
             {
-                writer.WriteLine($"{UserOptions.StreamCommentSymbol}System Date{CsvSeparator} System Time{CsvSeparator} System Time[ns]{CsvSeparator}");
+                writer.Write($"{UserOptions.StreamCommentSymbol}System Date{CsvSeparator} System Time{CsvSeparator} System Time[ns]{CsvSeparator}");
                 first = false;
             }
             if (UserOptions.StreamRunningTime)
             {
-                writer.WriteLine($"Running Time[ns]{CsvSeparator}");
-                if (first) { writer.WriteLine($"{UserOptions.StreamCommentSymbol}"); first = false; }
+                if (first) { writer.Write($"{UserOptions.StreamCommentSymbol}"); first = false; }
+                writer.Write($"Running Time[s]{CsvSeparator}");
             }
-            if (first) { writer.WriteLine($"{UserOptions.StreamCommentSymbol}"); first = false; }
+            if (first) { writer.Write($"{UserOptions.StreamCommentSymbol}"); first = false; }
 
-            writer.WriteLine($"{UserOptions.StreamCommentSymbol}Time[s]{CsvSeparator}Time[ns]{CsvSeparator}{measurement}");
+            writer.WriteLine($"Time[s]{CsvSeparator}Time[ns]{CsvSeparator}{measurement}");
         }
     }
 }
