@@ -54,7 +54,7 @@ namespace Ixbelio.Daq
 				{
 					foreach (DaqSensor sensor in (device as Daq).Sensors)
 					{
-						if (sensor.IsEnabled && sensor.Class == DevicesAsync.SensorClass.Scanning)
+						if (sensor.IsEnabled && (sensor.Class == DevicesAsync.SensorClass.Pressure || sensor.Class == DevicesAsync.SensorClass.Voltage))
 						{
 							Ixbelio.Measurement.Measurement key = sensor.Range.Max;
 
@@ -370,7 +370,7 @@ namespace Ixbelio.Daq
 			bool? result = WindowController.ShowFolderDialog(saveFileDialog);
 			if (result.HasValue && result.Value)
 			{
-            if (UserOptions.ScannerCalReportBy == ScannerReportBy.ModuleFile)
+            if (UserOptions.ScannerCalReportBy == ScannerReportBy.ModuleBook)
             {
                foreach (var modGroup in CalSetups.SelectMany(cs => cs.Devices).Where(dev => dev.T == typeof(Scanner)).SelectMany(dev => dev.Children).Cast<ScannerCalTreeViewModel>().SelectMany(sc => sc.Children).Cast<ModuleCalTreeViewModel>().GroupBy(mc => mc.Module))
 						{
@@ -414,7 +414,7 @@ namespace Ixbelio.Daq
                }
             }
 
-				if (UserOptions.DaqCalReportBy == DaqReportBy.ChannelSheet)
+				if (UserOptions.DaqCalReportBy == DaqReportBy.SensorBook)
 				{
 					foreach (var daqGroup in CalSetups.SelectMany(cs => cs.Devices).Where(dev => dev.T == typeof(Daq)).SelectMany(dev => dev.Children).Cast<DaqCalTreeViewModel>().SelectMany(k => k.Children).Cast<DaqSensorCalTreeViewModel>().GroupBy(sc => sc.Sensor))
 					{

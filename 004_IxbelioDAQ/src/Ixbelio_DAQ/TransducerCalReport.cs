@@ -75,7 +75,7 @@ namespace Ixbelio.Daq
             DateTime? priorCalDate = transducer.PriorCalDate;
             DateTime? dueCalDate = transducer.CalDueDate;
 
-            bool asLeftDataAvail = calData.ValuesAfter.First() != null;
+            bool asLeftDataAvail = (calData.ValuesAfter.FirstOrDefault() ?? calData.OffsetAfter).Value != null;
 
             CalType calType;
             if (pressures.Count() > 1)
@@ -110,16 +110,16 @@ namespace Ixbelio.Daq
             }
             colAdj2End = colAdj2 + 1;
 
-            sheet.Cells[SerialNumRow, HeadersCol].Value = transducer.SerialNumber;
+            sheet.Cells[SerialNumRow, HeadersCol].Value = transducer.Transducer.SerialNumber;
 
-            if (String.IsNullOrWhiteSpace(transducer.UserString))
+            if (String.IsNullOrWhiteSpace(transducer.Transducer.UserString))
             {
                 sheet.Cells[UserStringRow, 1].Value = string.Empty;
                 sheet.Cells[UserStringRow, 4].Value = string.Empty;
             }
             else
             {
-                sheet.Cells[UserStringRow, 4].Value = transducer.UserString;
+                sheet.Cells[UserStringRow, 4].Value = transducer.Transducer.UserString;
             }
 
             if (calType == CalType.Full)

@@ -24,7 +24,7 @@ namespace Ixbelio.Daq
         private static MeasurementCollectionViewModel _transducersMeasurementCollection;
         private static ChartCollectionViewModel _transducersPressureChartCollection;
         private static ChartCollectionViewModel _transducersTemperatureChartCollection;
-        private RelayCommand _optionsCommand, _aboutCommand, _openCommand, _hardwareCommand, _pressureSourcesCommand, _calOptionsCommand;
+        private RelayCommand _optionsCommand, _aboutCommand, _openCommand, _hardwareCommand, _pressureSourcesCommand, _calOptionsCommand, _calibrateCommand, _showCalibrationCommand;
 
         #endregion
 
@@ -50,6 +50,23 @@ namespace Ixbelio.Daq
         public ICommand PressureSourcesCommand => _pressureSourcesCommand ?? (_pressureSourcesCommand = new RelayCommand(x => WindowController.Show(new PressureSourcesSetupViewModel())));
 
         public ICommand CalOptionsCommand => _calOptionsCommand ?? (_calOptionsCommand = new RelayCommand(x => WindowController.Show(new CalOptionsViewModel())));
+
+        /// <summary>
+        /// Sets up a calibration of the listed devices
+        /// </summary>
+        public ICommand CalibrateCommand => _calibrateCommand ?? (_calibrateCommand = new RelayCommand(x => WindowController.Show(new MultiCalibrationSetupViewModel(ListedDevices()), false)));
+
+        /// <summary>
+        /// Shows the calibration coefficients of the listed devices
+        /// </summary>
+        public ICommand ShowCalibrationCommand => _showCalibrationCommand ?? (_showCalibrationCommand = new RelayCommand(async x =>
+        {
+            var vm = new ViewModel.MultiShowCalibrationViewModel();
+            await vm.InitializeAsync(ListedDevices());
+            WindowController.Show(vm, false);
+        }));
+
+        private List<CommDevice> ListedDevices() => Groups.SelectMany(g => g.Collection).Select(d => d.Device).ToList();
 
         /// <summary>
         /// Opens the hardware control of the listed devices

@@ -28,6 +28,7 @@ namespace Ixbelio.Daq
             WindowController.AddView(typeof(UnlockModbusScannerViewModel), typeof(UnlockModbusScannerView));
             HardwareViews.Register();
             PressureSourceViews.Register();
+            CalibrationViews.Register();
 
             WindowController.Show(main, false);
         }

@@ -139,7 +139,7 @@ namespace Ixbelio.Daq
             NotifyPropertyChanged("IsChecked");
         }
 
-        public virtual void RecursiveExpand(int numLevels, bool checkedOnly)
+        public virtual void RecursiveExpand(int numLevels = -1, bool checkedOnly = false)
         {
             IsExpanded = true;
             if (IsLeaf)

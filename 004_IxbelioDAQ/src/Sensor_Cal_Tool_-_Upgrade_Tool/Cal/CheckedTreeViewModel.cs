@@ -19,7 +19,7 @@ namespace Ixbelio.Daq
 
         public IList<CheckedTreeViewItemViewModel> Items { get { return _items; } }
 
-        public void RecursiveExpand(int numLevels, bool checkedOnly)
+        public void RecursiveExpand(int numLevels, bool checkedOnly = false)
         {
             if (Items == null)
             {

@@ -41,11 +41,11 @@ namespace Ixbelio.Daq.ViewModel
                     await transducer.Comm.RepeatAsync(() => transducer.Comm.SetProgramMode());
 
                     //create the transducer calibration
-                    var trans_cal = new TransducerCalTreeViewModel(transducer);
+                    var trans_cal = new TransducerCalTreeViewModel(transducer, null);
                     trans_cals.Add(trans_cal);
                 }
 
-                DeviceCalibrationViewModel devCal = await DeviceCalibrationViewModel.Create(typeof(Transducer), trans_cals, new List<Pressure>());
+                DeviceCalibrationViewModel devCal = await DeviceCalibrationViewModel.Create(typeof(Transducer), trans_cals, new List<Pressure>(), null, true);
                 devCal.ShowAfter = true;
                 devCal.ShowGain = true;
 
@@ -55,7 +55,7 @@ namespace Ixbelio.Daq.ViewModel
             foreach(Scanner scanner in devices.OfType<Scanner>())
             {
                 var scanner_cal = new ScannerCalTreeViewModel(scanner,
-                    scanner.Modules.Where(m => m.IsPresent).ToList());
+                    scanner.Modules.Where(m => m.IsPresent).ToList(), null);
 
                 IEnumerable<ScannerSensorCalTreeViewModel> sensor_cals = scanner_cal.Children.Cast<ModuleCalTreeViewModel>().
                     SelectMany(x => x.Children).Cast<ScannerSensorCalTreeViewModel>();
@@ -64,7 +64,7 @@ namespace Ixbelio.Daq.ViewModel
                 await scanner.Comm.RepeatAsync(() => scanner.Comm.SetProgramMode());
 
 
-                DeviceCalibrationViewModel devCal = await DeviceCalibrationViewModel.Create(typeof(Scanner), sensor_cals, new List<Pressure>());
+                DeviceCalibrationViewModel devCal = await DeviceCalibrationViewModel.Create(typeof(Scanner), sensor_cals, new List<Pressure>(), null, true);
                 devCal.ShowAfter = true;
                 devCal.ShowGain = true;
 
@@ -73,14 +73,14 @@ namespace Ixbelio.Daq.ViewModel
 
             foreach (Daq daq in devices.OfType<Daq>())
             {
-                var daq_cal = new DaqCalTreeViewModel(daq, daq.Sensors.Where(s => s.IsEnabled && s.Class == SensorClass.Pressure).ToList());
+                var daq_cal = new DaqCalTreeViewModel(daq, daq.Sensors.Where(s => s.IsEnabled && s.Class == DevicesAsync.SensorClass.Pressure).ToList(), null);
                 IEnumerable<DaqSensorCalTreeViewModel> sensor_cals = daq_cal.Children.Cast<DaqSensorCalTreeViewModel>();
 
                 //make sure we are in program mode for calibration
                 await daq.Comm.RepeatAsync(() => daq.Comm.SetProgramMode());
 
 
-                DeviceCalibrationViewModel devCal = await DeviceCalibrationViewModel.Create(typeof(Daq), sensor_cals, new List<Pressure>());
+                DeviceCalibrationViewModel devCal = await DeviceCalibrationViewModel.Create(typeof(Daq), sensor_cals, new List<Pressure>(), null, true);
                 devCal.ShowAfter = true;
                 devCal.ShowGain = true;
 

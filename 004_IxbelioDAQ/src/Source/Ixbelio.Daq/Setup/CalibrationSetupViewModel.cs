@@ -49,7 +49,7 @@ namespace Ixbelio.Daq
 
             }
 
-            var transducers = devices.OfType<Transducer>();
+            var transducers = devices.OfType<TransducerSensor>().Select(s => s.Transducer);
 
             if (transducers.Count() > 0)
             {

@@ -1,7 +1,6 @@
 namespace Ixbelio.Daq
 {
     using Ixbelio.Framework;
-    using System.ComponentModel.DataAnnotations;
 
     public class DaqSensorCalTreeViewModel : CalTreeViewModel
     {

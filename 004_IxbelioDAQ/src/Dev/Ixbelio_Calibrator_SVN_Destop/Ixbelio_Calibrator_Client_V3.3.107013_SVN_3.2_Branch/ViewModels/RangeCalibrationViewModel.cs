@@ -319,7 +319,7 @@ namespace Ixbelio.Daq
         {
             PressureControlViewModel controlVM;
 
-            if (_source.Info.Interface == InterfaceType.Serial)
+            if (_source.Info.Interface == InterfaceType.Manual)
             {
                 controlVM = new ManualPressureControlViewModel(pressure);
                 try
@@ -389,14 +389,14 @@ namespace Ixbelio.Daq
             try
             {
                 // return programmable transducers to normal mode
-                var transducers = _deviceCals.OfType<Transducer>();
+                var transducers = _deviceCals.OfType<TransducerCalTreeViewModel>().Select(t => t.Transducer);
                 foreach (var transducer in transducers)
                 {
                     await transducer.TransducerComm.RepeatAsync(() => transducer.TransducerComm.SetNormalMode());
                 }
 
                 // return scanners to normal mode
-                var scanners = _deviceCals.OfType<ScannerSensor>().GroupBy(s => s.ScannerModule.Scanner);
+                var scanners = _deviceCals.OfType<ScannerSensorCalTreeViewModel>().GroupBy(s => s.ScannerModule.Scanner);
                 foreach (var scannerGroup in scanners)
                 {
                     await scannerGroup.Key.ScannerComm.RepeatAsync(() => scannerGroup.Key.ScannerComm.SetNormalMode());
