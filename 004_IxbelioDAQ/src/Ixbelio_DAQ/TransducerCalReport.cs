@@ -91,7 +91,7 @@ namespace Ixbelio.Daq
                 calType = CalType.None;
             }
 
-            const int FirstRowDate = 8;
+            int FirstRowDate = calType == CalType.Full ? 8 : FirstDateRow;
             int colData1, colError1, colAdj1, colAdj1End, colData2, colError2, colAdj2, colAdj2End;
             colData1 = 1;
             colError1 = colData1 + pressures.Count();

@@ -46,7 +46,7 @@ namespace Ixbelio.Tests.Calibration
         /// Starts the devices and a gauge CPC6000 driving them on 127.0.0.1, and runs the test on their initialised models
         /// and the controller's PressureSource.
         /// </summary>
-        async Task Run(Func<Transducer, Scanner, KDaq, PressureSource, Task> test)
+        internal async Task Run(Func<Transducer, Scanner, KDaq, PressureSource, Task> test)
         {
             var cpc = new SimulatedCpc6000 { Gauge = true };
             using (var sim = new Simulator())
@@ -81,6 +81,32 @@ namespace Ixbelio.Tests.Calibration
                 await Task.Delay(20);
         }
 
+        // PreCal and Cal as RangeCalibrationViewModel runs them, setting the controller itself (its windows do not run here)
+        internal static async Task PreCal(RangeCalibrationViewModel range, PressureSource source)
+        {
+            for (int i = 0; i < range.Pressures.Count; i++)
+            {
+                await SetPressure(source, range.Pressures[i]);
+                foreach (var devCal in range.DeviceCals)
+                    await devCal.ReadPressureBeforeAsync(range.Pressures[i], i);
+            }
+        }
+
+        internal static async Task Cal(RangeCalibrationViewModel range, PressureSource source)
+        {
+            foreach (var devCal in range.DeviceCals)
+                await devCal.CalibrateSlopeAsync();
+            await SetPressure(source, range.Pressures[0]);
+            foreach (var devCal in range.DeviceCals)
+                await devCal.CalibrateOffsetAsync();
+            for (int i = 0; i < range.Pressures.Count; i++)
+            {
+                await SetPressure(source, range.Pressures[i]);
+                foreach (var devCal in range.DeviceCals)
+                    await devCal.ReadPressureAfterAsync(range.Pressures[i], i);
+            }
+        }
+
         IEnumerable<SimulatedChannel> CalibratedChannels => _scanner.Channels.Concat(_transducer.Channels);
 
         [Fact]
@@ -97,29 +123,13 @@ namespace Ixbelio.Tests.Calibration
                 var datas = range.DeviceCals.SelectMany(d => d.Datas).ToList();
                 var channels = datas.Select(d => d.Device is ScannerSensor s ? _scanner.Channels[s.ChannelNumber] : _transducer.Channels[0]).ToList();
 
-                // PreCal and Cal as RangeCalibrationViewModel runs them, setting the controller itself (its windows do not run here)
-                for (int i = 0; i < _pressures.Count; i++)
-                {
-                    await SetPressure(source, _pressures[i]);
-                    foreach (var devCal in range.DeviceCals)
-                        await devCal.ReadPressureBeforeAsync(_pressures[i], i);
-                }
+                await PreCal(range, source);
                 for (int j = 0; j < datas.Count; j++)
                     Assert.Equal(_pressures.Select(p => p.Value * channels[j].Slope + channels[j].Offset), datas[j].ValuesBefore.Select(v => v.Value.Value), new Tolerance(1e-6));
                 Assert.Equal(0.025, datas[0].ValuesBefore[2].Error.Value, 6);
                 Assert.False(range.DeviceCals[0].Pass);
 
-                foreach (var devCal in range.DeviceCals)
-                    await devCal.CalibrateSlopeAsync();
-                await SetPressure(source, _pressures[0]);
-                foreach (var devCal in range.DeviceCals)
-                    await devCal.CalibrateOffsetAsync();
-                for (int i = 0; i < _pressures.Count; i++)
-                {
-                    await SetPressure(source, _pressures[i]);
-                    foreach (var devCal in range.DeviceCals)
-                        await devCal.ReadPressureAfterAsync(_pressures[i], i);
-                }
+                await Cal(range, source);
                 Assert.All(CalibratedChannels, c => Assert.Equal((1.0, 0.0), (Math.Round(c.Slope, 6), Math.Round(c.Offset, 6))));
                 Assert.All(datas, d => Assert.Equal(_pressures.Select(p => p.Value), d.ValuesAfter.Select(v => v.Value.Value), new Tolerance(1e-6)));
                 Assert.DoesNotContain(datas, d => d.ValuesAfter.Any(v => v.Fail) || d.GainAfter.Fail || d.OffsetAfter.Fail);

@@ -20,11 +20,11 @@ namespace Ixbelio.Daq
         }
 
         /// <summary>
-        /// Copies the template (shipped in the program's folder) to the file, replacing it
+        /// Copies the template (shipped in the program's Templates folder) to the file, replacing it
         /// </summary>
         public static void CreateFileFromTemplate(string template, string fileName)
         {
-            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, template), fileName, true);
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Templates", template), fileName, true);
         }
 
         public static void SetTitleStyle(ExcelRange range)
