@@ -24,7 +24,7 @@ namespace Ixbelio.Daq
         private static MeasurementCollectionViewModel _transducersMeasurementCollection;
         private static ChartCollectionViewModel _transducersPressureChartCollection;
         private static ChartCollectionViewModel _transducersTemperatureChartCollection;
-        private RelayCommand _optionsCommand, _aboutCommand, _openCommand, _hardwareCommand, _pressureSourcesCommand, _calOptionsCommand, _calibrateCommand, _showCalibrationCommand;
+        private RelayCommand _optionsCommand, _aboutCommand, _openCommand, _hardwareCommand, _pressureSourcesCommand, _calOptionsCommand, _calibrateCommand, _showCalibrationCommand, _leakTestCommand, _trappedPressureCommand, _rezeroCommand, _autoZeroCommand;
 
         #endregion
 
@@ -67,6 +67,31 @@ namespace Ixbelio.Daq
         }));
 
         private List<CommDevice> ListedDevices() => Groups.SelectMany(g => g.Collection).Select(d => d.Device).ToList();
+
+        /// <summary>
+        /// Leak tests of the listed scanners
+        /// </summary>
+        public ICommand LeakTestCommand => _leakTestCommand ?? (_leakTestCommand = new RelayCommand(x => WindowController.Show(new MultiLeakTestViewModel(ListedDevices().OfType<Scanner>().ToList()), false), x => ListedDevices().OfType<Scanner>().Any()));
+
+        /// <summary>
+        /// Trapped-pressure tests of the listed scanners with solenoids, a window each
+        /// </summary>
+        public ICommand TrappedPressureCommand => _trappedPressureCommand ?? (_trappedPressureCommand = new RelayCommand(x =>
+        {
+            foreach (var scanner in ListedDevices().OfType<Scanner>().Where(s => s.HasSolenoidPurge))
+                new TrappedPressureView(new TrappedPressureViewModel(scanner)).Show();
+        }));
+
+        /// <summary>
+        /// Rezeroes the present modules, transducers and enabled DAQ channels of the listed devices
+        /// </summary>
+        public ICommand RezeroCommand => _rezeroCommand ?? (_rezeroCommand = new RelayCommand(x => WindowController.Show(new ViewModel.RezeroViewModel(ListedDevices().SelectMany(d => d is Scanner s ? s.Modules.Where(m => m.IsPresent).Cast<CalDevice>()
+            : d is Transducer t ? new CalDevice[] { t.Sensor } : ((Daq)d).Sensors?.Where(n => n.IsEnabled).Cast<CalDevice>() ?? new CalDevice[0]).ToList(), PressureUnit.Psi))));
+
+        /// <summary>
+        /// Auto-zeroes the listed differential devices
+        /// </summary>
+        public ICommand AutoZeroCommand => _autoZeroCommand ?? (_autoZeroCommand = new RelayCommand(x => WindowController.Show(new AutoZeroViewModel(ListedDevices()))));
 
         /// <summary>
         /// Opens the hardware control of the listed devices

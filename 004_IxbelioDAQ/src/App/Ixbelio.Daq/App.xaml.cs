@@ -29,6 +29,7 @@ namespace Ixbelio.Daq
             HardwareViews.Register();
             PressureSourceViews.Register();
             CalibrationViews.Register();
+            LeakTestViews.Register();
 
             WindowController.Show(main, false);
         }

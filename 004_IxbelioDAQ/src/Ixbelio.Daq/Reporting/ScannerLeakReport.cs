@@ -92,7 +92,7 @@ namespace Ixbelio.Daq
                     var sheet = workbook.Worksheets.First();
 
                     //  Create the scanner report
-                    CreateScannerReport(workbook.Worksheets.Copy(sheet.Name, serial), modules, testDate, prefix);
+                    if (modules.Any()) CreateScannerReport(workbook.Worksheets.Copy(sheet.Name, serial), modules, testDate, prefix);
 
                     //
                     //  Create and copy worksheet for each kind of line

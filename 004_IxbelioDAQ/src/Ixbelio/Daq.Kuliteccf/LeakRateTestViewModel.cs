@@ -18,7 +18,7 @@ namespace Ixbelio.Daq
 
         public LeakRateTestViewModel(Pressure pressure, IList<ScannerModule> modules)
         {
-            Sources = PressureSourcesInfo.GetPressureSourcesInfo(calibration: true, remote: true);
+            Sources = PressureSourcesInfo.GetPressureSourcesInfo(true, true);
             Pressure = pressure;
             Name = Pressure.ToString();
             var scanners = from ScannerModule m in modules
@@ -36,7 +36,7 @@ namespace Ixbelio.Daq
 
         public LeakRateTestViewModel(LeakTestLine line, IList<Scanner> scanners)
         {
-            Sources = PressureSourcesInfo.GetPressureSourcesInfo(calibration: true, remote: true);
+            Sources = PressureSourcesInfo.GetPressureSourcesInfo(true, true);
             Pressure = null;
             Name = string.Format(EnumHelper.GetEnumDescription(line));
             _topItems = new CheckedTreeViewModel();
@@ -45,7 +45,7 @@ namespace Ixbelio.Daq
             }
             else {
                 foreach (Scanner scanner in scanners) {
-                    _topItems.Items.Add(new ScannerLineLeakTreeViewModel(scanner, line));
+                    _topItems.Items.Add(new ScannerLineLeakTreeViewModel(scanner, line, null));
                 }
             }
             TestPressureValue = null;
@@ -101,7 +101,7 @@ namespace Ixbelio.Daq
                 }
             }
             foreach (var kvp in scannerByFS) {
-                _topItems.Items.Add(new CalLinesTreeViewModel(kvp.Key, kvp.Value));
+                _topItems.Items.Add(new CalLinesTreeViewModel(kvp.Key, kvp.Value, null));
             }
             // Expand scanners so level is shown, but don't expand modules.
             _topItems.RecursiveExpand(1);
@@ -249,7 +249,7 @@ namespace Ixbelio.Daq
             }
             catch (SocketException se) {
                 if (se.SocketErrorCode == SocketError.ConnectionRefused && Source.Language == PressureSourceLanguage.MS903x) {
-                    Reconnect903xViewModel reConn = new Daq.Reconnect903xViewModel(Source);
+                    Reconnect903xViewModel reConn = new Reconnect903xViewModel(Source);
                     WindowController.Show(reConn, true);
                     if (reConn.Source == null) {
                         Running = false;
@@ -289,6 +289,7 @@ namespace Ixbelio.Daq
                 }
                 var testPressure = new Pressure(TestPressureValue.Value, Unit, Index2Type(PressureTypeInd));
                 leak.Pressure = testPressure;
+                leak.Fail = false;
                 if (testPressure.Type == PressureType.Absolute) {
                     if (pSource.CanAbsolute) {
                         await pSource.SetPressureType(PressureType.Absolute);
@@ -318,7 +319,9 @@ namespace Ixbelio.Daq
                 else {
                     ScannerLineLeakTreeViewModel ln = leak as ScannerLineLeakTreeViewModel;
                     scanner = ln.Scanner;
+                    ln.PSource = Source;
                 }
+                var svm = (ScannerViewModel)MainViewModel.Singleton.Groups.SelectMany(g => g.Collection).First(d => d.Device == scanner);
                 // Put Scanner in correct operation mode
                 Ixbelio.DevicesAsync.OperationMode om = Ixbelio.DevicesAsync.OperationMode.Normal;
                 if (scanner.HasSolenoidPurge) {
@@ -329,7 +332,7 @@ namespace Ixbelio.Daq
                     // make sure we're off solenoid purge/cal
                     if (scanner.HasSolenoidPurge) {
                         if (om == Ixbelio.DevicesAsync.OperationMode.SolenoidCal || om == Ixbelio.DevicesAsync.OperationMode.SolenoidPurge) {
-                            WindowController.Show(new Daq.ToOperationModeViewModel(new ScannerViewModel(scanner), Ixbelio.DevicesAsync.OperationMode.Normal));
+                            WindowController.Show(new ToOperationModeViewModel(svm, Ixbelio.DevicesAsync.OperationMode.Normal));
                         }
                     }
                     scname = String.Format("{0}  -  Channel {1}", scanner.SerialNumber, (leak as ScannerSensorLeakTreeViewModel).Sensor.ChannelNumber);
@@ -341,17 +344,17 @@ namespace Ixbelio.Daq
                     if (scanner.HasSolenoidPurge) {
                         if (tln == LeakTestLine.CalA) {
                             if (om != Ixbelio.DevicesAsync.OperationMode.SolenoidCal) {
-                                WindowController.Show(new Daq.ToOperationModeViewModel(new ScannerViewModel(scanner), Ixbelio.DevicesAsync.OperationMode.SolenoidCal));
+                                WindowController.Show(new ToOperationModeViewModel(svm, Ixbelio.DevicesAsync.OperationMode.SolenoidCal));
                             }
                         }
                         else if (tln == LeakTestLine.Reference) {
                             if (om == Ixbelio.DevicesAsync.OperationMode.SolenoidCal || om == Ixbelio.DevicesAsync.OperationMode.SolenoidPurge) {
-                                WindowController.Show(new Daq.ToOperationModeViewModel(new ScannerViewModel(scanner), Ixbelio.DevicesAsync.OperationMode.Normal));
+                                WindowController.Show(new ToOperationModeViewModel(svm, Ixbelio.DevicesAsync.OperationMode.Normal));
                             }
                         }
                         else {
                             if (om != Ixbelio.DevicesAsync.OperationMode.SolenoidPurge) {
-                                WindowController.Show(new Daq.ToOperationModeViewModel(new ScannerViewModel(scanner), Ixbelio.DevicesAsync.OperationMode.SolenoidPurge));
+                                WindowController.Show(new ToOperationModeViewModel(svm, Ixbelio.DevicesAsync.OperationMode.SolenoidPurge));
                             }
                         }
                     }
@@ -378,7 +381,7 @@ namespace Ixbelio.Daq
                     }
                 }
                 // Live connection side ports need to be vented.
-                if (pSource.Info.Interface != Ixbelio.CommAsync.InterfaceType.None) {
+                if (pSource.Info.Interface != Ixbelio.CommAsync.InterfaceType.Manual) {
                     try {
                         await pSource.Vent();
                     }
@@ -403,7 +406,7 @@ namespace Ixbelio.Daq
         {
             PressureSourcesSetupViewModel f = new PressureSourcesSetupViewModel();
             WindowController.Show(f, true);
-            Sources = PressureSourcesInfo.GetPressureSourcesInfo(calibration: true, remote: false);
+            Sources = PressureSourcesInfo.GetPressureSourcesInfo(true, false);
             NotifyPropertyChanged("Sources");
         }
 
@@ -414,7 +417,7 @@ namespace Ixbelio.Daq
         private int _pressureTypeInd;
         private bool _stopped = false;
 
-        private Ixbelio.Framework.CheckedTreeViewModel _topItems;
+        private CheckedTreeViewModel _topItems;
 
         // commands
         private RelayCommand _sourcesCommand;

@@ -69,7 +69,7 @@ namespace Ixbelio.Daq.ViewModel
 
             // Transducers
 
-            var transducers = devices.OfType<Transducer>();
+            var transducers = devices.OfType<TransducerSensor>().Select(s => s.Transducer);
 
 
             var absTransducers = transducers.Where(t => !IsDifferential(t));
@@ -392,7 +392,7 @@ namespace Ixbelio.Daq.ViewModel
 
             foreach (var dc in DeviceCals)
             {
-                await dc.ReadPressureBeforeAsync(_zeroPressure);
+                await dc.ReadPressureBeforeAsync(_zeroPressure, 0);
             }
 
             CalActive = false;
@@ -421,7 +421,7 @@ namespace Ixbelio.Daq.ViewModel
 
             foreach (var cal in cals)
             {
-                await cal.ReadPressureAfterAsync(_zeroPressure);
+                await cal.ReadPressureAfterAsync(_zeroPressure, 0);
             }
 
             CalActive = false;

@@ -75,7 +75,7 @@ namespace Ixbelio.Daq
             }
         }
 
-        public PressureSourceInfo Source { get; private set; }
+        public PressureSourceInfo Source { get; set; }
 
         public IEnumerable<PressureSourceInfo> Sources { get; private set; }
 
@@ -237,7 +237,7 @@ namespace Ixbelio.Daq
 
         public void CreateReport()
         {
-            if (UserOptions.LeakReportBy == ScannerReportBy.ScannerModule)
+            if (UserOptions.LeakReportBy == ScannerReportBy.ModuleBook)
             {
                 foreach (IGrouping<ScannerModule, TrappedPressureData> groupping in this.Datas.GroupBy(d => d.Sensor.ScannerModule))
                     this.CreateLeakReportByModule((IEnumerable<TrappedPressureData>)groupping);
@@ -275,7 +275,7 @@ namespace Ixbelio.Daq
                 data.Pressure = testPressure;
             }
 
-            SolenoidModeViewModel solenoidVM = new SolenoidModeViewModel(this.Scanner, OperationMode.Test);
+            SolenoidModeViewModel solenoidVM = new SolenoidModeViewModel(this.Scanner, OperationMode.SolenoidCal);
             WindowController.Show(solenoidVM, true);
             if (!solenoidVM.IsDone)
             {
@@ -304,6 +304,7 @@ namespace Ixbelio.Daq
                     this._pSource.Dispose();
 
                 this.Running = false;
+                return;
             }
 
             this.Counter = new int?(this.TestTime);
@@ -319,7 +320,7 @@ namespace Ixbelio.Daq
             this.Counter = new int?();
 
             await Task.Delay(100);
-            solenoidVM = new SolenoidModeViewModel(this.Scanner, OperationMode.Test);
+            solenoidVM = new SolenoidModeViewModel(this.Scanner, OperationMode.SolenoidCal);
             WindowController.Show(solenoidVM, true);
             if (!solenoidVM.IsDone)
             {

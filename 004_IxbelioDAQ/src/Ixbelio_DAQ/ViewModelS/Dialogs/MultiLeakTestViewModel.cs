@@ -100,6 +100,7 @@ namespace Ixbelio.Daq
             {
             foreach ( var t in Tests)
             {
+                t.ClearTest();
                 }
             }
 
@@ -159,7 +160,6 @@ namespace Ixbelio.Daq
 
             }
             this.CloseViewCommand.Execute( null);
-            this.CloseViewCommand.Execute( null); // Close both this and the setup dialog
             }
         // Create differential and line reports
         private async Task CreateReport()
@@ -171,11 +171,11 @@ namespace Ixbelio.Daq
                 lineLeakData.AddRange(Tests.SelectMany(t => t.CalLines).SelectMany(c => c.Children.Cast<ScannerLineLeakTreeViewModel>()).Where(l=>l.HasData));
                 switch(UserOptions.LeakReportBy)
                     {
-                    case ScannerReportBy.ModuleFile:                        
+                    case ScannerReportBy.ModuleBook:                        
                         CreateLeakReportsByModule(channelLeakData, lineLeakData);
                         break;
                     case ScannerReportBy.ModuleSheet:
-                    case ScannerReportBy.ScannerFile:
+                    case ScannerReportBy.ScannerSheet:
                     default:
                         CreateLeakReportsByScanner(channelLeakData, lineLeakData);
                         break;

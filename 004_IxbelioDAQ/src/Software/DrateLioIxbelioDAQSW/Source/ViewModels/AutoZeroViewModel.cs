@@ -44,7 +44,7 @@ namespace Ixbelio.Daq
                 {
                     _devices.Add(new CheckedItem<CommDevice>(dev, true));
                 }
-                else if (dev is DevicesAsync.Daq && IsDifferential((DevicesAsync.Daq)dev))
+                else if (dev is Daq && IsDifferential((Daq)dev))
                 {
                     _devices.Add(new CheckedItem<CommDevice>(dev, true));
                 }
@@ -166,7 +166,7 @@ namespace Ixbelio.Daq
         /// </summary>
         /// <param name="daq">A Daq object.</param>
         /// <returns>True if quasi-differential or differential; otherwise false.</returns>
-        private bool IsDifferential(DevicesAsync.Daq daq)
+        private bool IsDifferential(Daq daq)
         {
             foreach (var sensor in daq.Sensors)
             {
