@@ -1,3 +1,5 @@
+using Ixbelio.Daq.View;
+using Ixbelio.Daq.ViewModel;
 using Ixbelio.Framework;
 using Ixbelio.WpfControls;
 using System.Windows;
@@ -26,10 +28,26 @@ namespace Ixbelio.Daq
             WindowController.AddView(typeof(ChartsViewModel), typeof(ChartsView));
             WindowController.AddView(typeof(SpectrumsViewModel), typeof(SpectrumsView));
             WindowController.AddView(typeof(UnlockModbusScannerViewModel), typeof(UnlockModbusScannerView));
-            HardwareViews.Register();
-            PressureSourceViews.Register();
-            CalibrationViews.Register();
-            LeakTestViews.Register();
+            WindowController.AddView(typeof(DevicesHWViewModel), typeof(DevicesHWView));
+            WindowController.AddView(typeof(SolenoidModeViewModel), typeof(SolenoidModeView));
+            WindowController.AddView(typeof(HallSensorModeViewModel), typeof(HallSensorModeView));
+            WindowController.AddView(typeof(MotorPurgeModeViewModel), typeof(MotorPurgeModeView));
+            WindowController.AddView(typeof(LineVentViewModel), typeof(LineVentView));
+            WindowController.AddView(typeof(PressureSourcesSetupViewModel), typeof(PressureSourcesSetupView));
+            WindowController.AddView(typeof(ReadBarometerViewModel), typeof(ReadBarometerView));
+            WindowController.AddView(typeof(AutoPressureControlViewModel), typeof(AutoPressureControlView));
+            WindowController.AddView(typeof(ManualPressureControlViewModel), typeof(ManualPressureControlView));
+            WindowController.AddView(typeof(Reconnect903xViewModel), typeof(Reconnect903xView));
+            WindowController.AddView(typeof(CalOptionsViewModel), typeof(CalOptionsView));
+            WindowController.AddView(typeof(MultiCalibrationSetupViewModel), typeof(MultiCalibrationSetupView));
+            WindowController.AddView(typeof(CalibrationViewModel), typeof(CalibrationView));
+            WindowController.AddView(typeof(DeviceCalDateViewModel), typeof(DeviceCalDateView));
+            WindowController.AddView(typeof(MultiShowCalibrationViewModel), typeof(MultiShowCalibrationView));
+            WindowController.AddView(typeof(MultiLeakTestViewModel), typeof(MultiLeakTestView));
+            WindowController.AddView(typeof(TestLeakChannelViewModel), typeof(TestLeakChannelView));
+            WindowController.AddView(typeof(ToOperationModeViewModel), typeof(SolenoidModeView));
+            WindowController.AddView(typeof(RezeroViewModel), typeof(RezeroView));
+            WindowController.AddView(typeof(AutoZeroViewModel), typeof(AutoZeroView));
 
             WindowController.Show(main, false);
         }
