@@ -28,11 +28,10 @@ namespace Ixbelio.DeviceSimulator
         static int _count;
 
         readonly object _sync = new object();
-        readonly List<TcpClient> _clients = new List<TcpClient>();
         readonly Dictionary<int, string> _userStrings = new Dictionary<int, string>();
         readonly Dictionary<ushort, ushort> _eeprom = new Dictionary<ushort, ushort>();
         readonly Dictionary<string, ushort> _iena = new Dictionary<string, ushort> { ["KE"] = 0, ["EN"] = 0, ["ST"] = 0 };
-        TcpListener _listener;
+        TcpHost _tcp;
         UdpClient _udp;
         volatile bool _reset, _stopped;
         Timer _timer;
@@ -336,12 +335,14 @@ namespace Ixbelio.DeviceSimulator
         /// <summary>Opens the TCP and UDP command ports on <see cref="IP"/>.</summary>
         public void Start()
         {
-            _listener = new TcpListener(IP, TcpPort);
-            _listener.Start();
-            TcpPort = ((IPEndPoint)_listener.LocalEndpoint).Port;
+            _tcp = new TcpHost(IP, TcpPort, () =>
+            {
+                string pending = "";
+                return text => Run(ref pending, text);
+            }, AfterReplies);
+            TcpPort = _tcp.Port;
             _udp = new UdpClient(new IPEndPoint(IP, UdpPort));
             UdpPort = ((IPEndPoint)_udp.Client.LocalEndPoint).Port;
-            _ = AcceptLoop();
             _ = UdpLoop();
         }
 
@@ -351,9 +352,8 @@ namespace Ixbelio.DeviceSimulator
             _stopped = true;
             lock (_sync)
                 Clear();
-            _listener?.Stop();
+            _tcp?.Dispose();
             _udp?.Close();
-            CloseClients();
         }
 
         /// <summary>Answers a discovery request from the UDP command port: "AA-BB-CC-DD-EE-FF type appType partNum serialNum".</summary>
@@ -378,52 +378,6 @@ namespace Ixbelio.DeviceSimulator
             var lines = (pending + text).Split('\r');
             pending = lines[lines.Length - 1];
             return string.Concat(lines.Take(lines.Length - 1).Select(Execute).Where(r => r != null).Select(r => r + "\r"));
-        }
-
-        async Task AcceptLoop()
-        {
-            while (!_stopped)
-            {
-                TcpClient client;
-                try
-                {
-                    client = await _listener.AcceptTcpClientAsync();
-                }
-                catch (Exception)
-                {
-                    return;
-                }
-                lock (_clients)
-                    _clients.Add(client);
-                _ = Serve(client);
-            }
-        }
-
-        async Task Serve(TcpClient client)
-        {
-            var buffer = new byte[4096];
-            string pending = "";
-            try
-            {
-                var stream = client.GetStream();
-                int count;
-                while ((count = await stream.ReadAsync(buffer, 0, buffer.Length)) > 0)
-                {
-                    var reply = Encoding.ASCII.GetBytes(Run(ref pending, Encoding.ASCII.GetString(buffer, 0, count)));
-                    await stream.WriteAsync(reply, 0, reply.Length);
-                    AfterReplies();
-                }
-            }
-            catch (Exception)
-            {
-                // closed by the peer, a reset or Dispose
-            }
-            finally
-            {
-                lock (_clients)
-                    _clients.Remove(client);
-                client.Close();
-            }
         }
 
         async Task UdpLoop()
@@ -455,17 +409,7 @@ namespace Ixbelio.DeviceSimulator
             if (_reset)
             {
                 _reset = false;
-                CloseClients();
-            }
-        }
-
-        void CloseClients()
-        {
-            lock (_clients)
-            {
-                foreach (var client in _clients)
-                    client.Close();
-                _clients.Clear();
+                _tcp.CloseClients();
             }
         }
         #endregion

@@ -3,10 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using System.Threading;
-using System.Threading.Tasks;
 
 namespace Ixbelio.DeviceSimulator
 {
@@ -24,11 +21,9 @@ namespace Ixbelio.DeviceSimulator
         static int _count;
 
         readonly object _sync = new object();
-        readonly List<TcpClient> _clients = new List<TcpClient>();
-        TcpListener _listener;
+        TcpHost _tcp;
         Timer _timer;
         DateTime _last = DateTime.UtcNow;
-        volatile bool _stopped;
 
         protected SimulatedPressureController()
         {
@@ -52,6 +47,8 @@ namespace Ixbelio.DeviceSimulator
         public string Mode { get; set; } = "VENT";
         /// <summary>Speed of the output, psi/s.</summary>
         public double Rate { get; set; } = 200;
+        /// <summary>Fall of the output in MEASURE (a leaking line), psi/s.</summary>
+        public double Leak { get; set; }
         /// <summary>Output, psi absolute.</summary>
         public double Output { get; private set; } = 14.5;
         /// <summary>Sensor channels the output is applied to.</summary>
@@ -75,9 +72,9 @@ namespace Ixbelio.DeviceSimulator
             lock (_sync)
             {
                 var now = DateTime.UtcNow;
-                double step = Rate * (now - _last).TotalSeconds, diff = Target - Output;
+                double dt = (now - _last).TotalSeconds, step = Rate * dt, diff = Target - Output;
                 _last = now;
-                Output = Math.Abs(diff) <= step ? Target : Output + Math.Sign(diff) * step;
+                Output = (Math.Abs(diff) <= step ? Target : Output + Math.Sign(diff) * step) - (Mode == "MEASURE" ? Leak * dt : 0);
                 foreach (var channel in Channels)
                     channel.Applied = Pressure;
             }
@@ -86,78 +83,32 @@ namespace Ixbelio.DeviceSimulator
         /// <summary>Opens the TCP port on <see cref="IP"/>.</summary>
         public void Start()
         {
-            _listener = new TcpListener(IP, TcpPort);
-            _listener.Start();
-            TcpPort = ((IPEndPoint)_listener.LocalEndpoint).Port;
+            _tcp = new TcpHost(IP, TcpPort, () =>
+            {
+                var session = Session();
+                return text =>
+                {
+                    lock (_sync)
+                    {
+                        Step();
+                        return session(text);
+                    }
+                };
+            });
+            TcpPort = _tcp.Port;
             _timer = new Timer(_ => Step(), null, 0, 20);
-            _ = AcceptLoop();
         }
 
         /// <summary>Closes the port and every connection.</summary>
         public void Dispose()
         {
-            _stopped = true;
             _timer?.Dispose();
-            _listener?.Stop();
-            lock (_clients)
-                foreach (var client in _clients)
-                    client.Close();
+            _tcp?.Dispose();
         }
 
         public override string ToString()
         {
             return string.Format("{0} SN {1} on {2} TCP {3}, {4} channels linked", GetType().Name.Substring("Simulated".Length), SerialNumber, IP, TcpPort, Channels.Count);
-        }
-
-        async Task AcceptLoop()
-        {
-            while (!_stopped)
-            {
-                TcpClient client;
-                try
-                {
-                    client = await _listener.AcceptTcpClientAsync();
-                }
-                catch (Exception)
-                {
-                    return;
-                }
-                lock (_clients)
-                    _clients.Add(client);
-                _ = Serve(client);
-            }
-        }
-
-        async Task Serve(TcpClient client)
-        {
-            var buffer = new byte[4096];
-            var session = Session();
-            try
-            {
-                var stream = client.GetStream();
-                int count;
-                while ((count = await stream.ReadAsync(buffer, 0, buffer.Length)) > 0)
-                {
-                    string reply;
-                    lock (_sync)
-                    {
-                        Step();
-                        reply = session(Encoding.ASCII.GetString(buffer, 0, count));
-                    }
-                    var bytes = Encoding.ASCII.GetBytes(reply ?? "");
-                    await stream.WriteAsync(bytes, 0, bytes.Length);
-                }
-            }
-            catch (Exception)
-            {
-                // closed by the peer or Dispose
-            }
-            finally
-            {
-                lock (_clients)
-                    _clients.Remove(client);
-                client.Close();
-            }
         }
     }
 }
