@@ -117,10 +117,8 @@ namespace Ixbelio.Measurement
             {
                 if (Unit.Dimension != other.Unit.Dimension)
                     throw new ArgumentException("Measurements of different dimensions can not be compared", "other");
-                if (Unit is ConvertibleUnit && other.Unit is ConvertibleUnit)
-                    value = value * ((ConvertibleUnit)other.Unit).Factor / ((ConvertibleUnit)Unit).Factor;
-                else
-                    value = TemperatureUnit.Convert(new Temperature(value, (TemperatureUnit)other.Unit), (TemperatureUnit)Unit).Value;
+                value = Unit is ConvertibleUnit ? ConvertibleUnit.Convert(other, (ConvertibleUnit)Unit).Value
+                    : TemperatureUnit.Convert(new Temperature(value, (TemperatureUnit)other.Unit), (TemperatureUnit)Unit).Value;
             }
             return Value.CompareTo(value);
         }
