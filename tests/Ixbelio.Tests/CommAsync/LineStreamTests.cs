@@ -78,6 +78,52 @@ namespace Ixbelio.Tests.CommAsync
         }
 
         [Fact]
+        public async Task ALineNobodyAskedForIsDiscardedBeforeTheNextExchange()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var peer = Task.Run(async () =>
+            {
+                using (var client = await listener.AcceptTcpClientAsync())
+                using (var reader = new StreamReader(client.GetStream()))
+                using (var writer = new StreamWriter(client.GetStream()) { NewLine = "\r", AutoFlush = true })
+                {
+                    string line;
+                    for (bool first = true; (line = await reader.ReadLineAsync()) != null; first = false)
+                    {
+                        await writer.WriteLineAsync(line.ToUpper());
+                        await Task.Delay(100);
+                        if (first)
+                            await writer.WriteLineAsync("UNASKED");
+                    }
+                }
+            });
+            using (var stream = new TcpLineStream(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port, "\r\n", "\r"))
+            {
+                await stream.ConnectAsync();
+                Assert.Equal("X", await stream.SendAndGetLineAsync("x"));
+                await Task.Delay(300);
+                Assert.Equal("Y", await stream.SendAndGetLineAsync("y"));
+            }
+            listener.Stop();
+
+            using (var client = new UdpMultiClient(IPAddress.Loopback, 0))
+            using (var udpPeer = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            {
+                var stream = new UdpMultiClientLineStream(client, IPAddress.Loopback, IPAddress.Loopback, ((IPEndPoint)udpPeer.Client.LocalEndPoint).Port, "\r");
+                var answer = AnswerOnce(udpPeer, "X");
+                Assert.Equal("X", await stream.SendAndGetLineAsync("x"));
+                await answer;
+                var unasked = Encoding.ASCII.GetBytes("UNASKED\r");
+                await udpPeer.SendAsync(unasked, unasked.Length, new IPEndPoint(IPAddress.Loopback, client.LocalPort));
+                await Task.Delay(300);
+                answer = AnswerOnce(udpPeer, "Y");
+                Assert.Equal("Y", await stream.SendAndGetLineAsync("y"));
+                await answer;
+            }
+        }
+
+        [Fact]
         public async Task RepeatAsyncRetriesAndThrowsTheLastFailure()
         {
             using (var peer = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))

@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Sockets;
 using System.Net.NetworkInformation;
 
 namespace Ixbelio.CommAsync
@@ -36,5 +37,20 @@ namespace Ixbelio.CommAsync
         public abstract IPAddress LocalIP { get; }
 
         public abstract int LocalPort { get; }
+
+        /// <summary>
+        /// Drops input that was received and not read, including what the socket or the shared UDP client still holds.
+        /// </summary>
+        protected override void Discard()
+        {
+            base.Discard();
+            var network = _stream as NetworkStream;
+            var buffer = new byte[4096];
+            while (network != null && network.DataAvailable)
+                network.Read(buffer, 0, buffer.Length);
+            var shared = _stream as UdpMultiClientStream;
+            if (shared != null)
+                shared.Client.Discard(RemoteIP);
+        }
     }
 }

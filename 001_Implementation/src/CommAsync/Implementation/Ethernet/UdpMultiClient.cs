@@ -59,6 +59,17 @@ namespace Ixbelio.CommAsync
             return datagram;
         }
 
+        /// <summary>
+        /// Drops the datagrams that came from an address and were not taken.
+        /// </summary>
+        public void Discard(IPAddress remote)
+        {
+            byte[] datagram;
+            while (Queue(remote).TryTake(out datagram))
+            {
+            }
+        }
+
         public void Send(byte[] datagram, int bytes, IPEndPoint endPoint)
         {
             _client.Send(datagram, bytes, endPoint);
