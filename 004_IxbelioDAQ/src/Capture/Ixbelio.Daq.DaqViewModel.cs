@@ -97,6 +97,7 @@ namespace Ixbelio.Daq
                         SensorsUT.Add(sensorUT);
                         channelArray[i] = sensor.ChannelNumber;
                     }
+                    _numChecked = SensorsUT.Count(s => s.IsChecked);
 
                     if(  this.SensorsUT.Count() < Daq.MaxChannels)
                     {

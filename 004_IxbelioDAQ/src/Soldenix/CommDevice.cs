@@ -254,6 +254,7 @@ namespace Ixbelio.Daq
         /// </summary>
         public async Task UnlockModbus()
         {
+            await Comm.RepeatAsync(() => Comm.SetModbusLock(false));
             await Comm.RepeatAsync(() => Comm.ModbusUnlock());
         }
 

@@ -48,6 +48,21 @@ namespace Ixbelio.Tests.Daq
         }
 
         [Fact]
+        public Task CheckingEveryChannelOfAModuleChecksTheModule()
+        {
+            return Run(new SimulatedScanner(1), async (dev, stream) =>
+            {
+                var scanner = new Scanner(new EthernetScannerComm(stream, 1));
+                await scanner.InitalizeAsync();
+                var module = await ScannerModuleViewModel.Create(scanner.Modules[0]);
+
+                foreach (var sensor in module.SensorsUT)
+                    sensor.IsChecked = true;
+                Assert.True(module.IsChecked);
+            });
+        }
+
+        [Fact]
         public Task KDaqReadsItsSensorsAndTheirRanges()
         {
             var sim = new SimulatedKDaq(4);
@@ -99,6 +114,37 @@ namespace Ixbelio.Tests.Daq
                 Assert.Equal(dev.SerialNumber, transducer.SerialNumber);
                 Assert.Equal(5, transducer.SampleRate_kHz);
                 Assert.Equal(new Pressure(250, PressureUnit.Psi, PressureType.Absolute), transducer.Sensor.FullScale);
+            });
+        }
+
+        [Fact]
+        public Task TheTransducerHoldsTheSampleRateTheModelShows()
+        {
+            return Run(new SimulatedTransducer(), async (dev, stream) =>
+            {
+                var transducer = new Transducer(new EthernetTransducerComm(stream, 1));
+                await transducer.InitalizeAsync();
+                transducer.SampleRate_kHz = 1.26f;
+                for (int i = 0; i < 50 && dev.SamplingRate_kHz == 1; i++)
+                    await Task.Delay(100);
+
+                Assert.Equal(1.3f, transducer.SampleRate_kHz);
+                Assert.Equal(transducer.SampleRate_kHz, dev.SamplingRate_kHz, 5);
+            });
+        }
+
+        [Fact]
+        public Task UnlockingModbusTurnsTheScannersLockOff()
+        {
+            return Run(new SimulatedScanner { ModbusLocked = true }, async (dev, stream) =>
+            {
+                var scanner = new Scanner(new EthernetScannerComm(stream, 1));
+                await scanner.InitalizeAsync();
+                Assert.True(scanner.IsModbusLocked);
+
+                await scanner.UnlockModbus();
+                Assert.False(await scanner.Comm.ReadModbusLock());
+                Assert.True(dev.ModbusStarted);
             });
         }
 

@@ -30,10 +30,10 @@ namespace Ixbelio.Tests.Daq
 
         /// <summary>
         /// Streams the simulated device (user string "Wing 1") for 2 s through its view model (StreamAsync, StreamListener,
-        /// ParsePacket) into the output, with the stream options given; returns the time the stream was asked for.
+        /// ParsePacket) into a new output for each of the runs, with the stream options given; returns the time the stream was asked for.
         /// </summary>
         static async Task<DateTime> Stream<T>(SimulatedDevice device, Func<IPLineStream, CommDevice> model, Func<T, Task> init, Func<StreamOutput> output,
-            bool temperature, bool sysTime, bool runningTime, uint maxSamples, bool underscore, bool userString) where T : DeviceViewModel
+            bool temperature, bool sysTime, bool runningTime, uint maxSamples, bool underscore, bool userString, int runs = 1) where T : DeviceViewModel
         {
             UserOptions.StreamTemperature = temperature;
             UserOptions.StreamSysTime = sysTime;
@@ -60,13 +60,17 @@ namespace Ixbelio.Tests.Daq
                     typeof(DeviceViewModel).GetProperty("Device").SetValue(vm, dev);
                     typeof(T).GetField("_hostIP", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(vm, IPAddress.Loopback);
                     await init(vm);
-                    var timedOut = new TaskCompletionSource<bool>();
-                    listener.TimedOut += (s, e) => timedOut.TrySetResult(true);
                     var start = DateTime.Now;
-                    using (var o = output())
+                    for (int run = 0; run < runs; run++)
                     {
-                        await vm.StreamAsync(o, false, temperature, listener, TimeSpan.FromSeconds(2), TemperatureUnit.C, PressureUnit.Psi);
-                        Assert.Same(timedOut.Task, await Task.WhenAny(timedOut.Task, Task.Delay(10000)));
+                        var timedOut = new TaskCompletionSource<bool>();
+                        listener.TimedOut += (s, e) => timedOut.TrySetResult(true);
+                        using (var o = output())
+                        {
+                            await vm.StreamAsync(o, false, temperature, listener, TimeSpan.FromSeconds(2), TemperatureUnit.C, PressureUnit.Psi);
+                            Assert.Same(timedOut.Task, await Task.WhenAny(timedOut.Task, Task.Delay(10000)));
+                        }
+                        await vm.StopStreamAsync();
                     }
                     return start;
                 }
@@ -150,6 +154,20 @@ namespace Ixbelio.Tests.Daq
                 AssertScans(tables[0], "", new string[0], null, "psi", Pressures, 199);
                 AssertScans(tables[1], "", new string[0], null, "C", Temperatures, 1);
             }
+        }
+
+        [Fact]
+        public async Task ASecondCsvStreamsRunningTimeStartsAgain()
+        {
+            var start = await Stream<TransducerViewModel>(new SimulatedTransducer(), s => new Transducer(new EthernetTransducerComm(s, 0)), vm =>
+            {
+                vm.IsChecked = true;
+                return Task.CompletedTask;
+            }, () => new CsvDirectoryOutput(false, _dir), false, false, true, uint.MaxValue, false, false, 2);
+
+            var files = Files(start, 9, "yyyy-MM-dd HH-mm-ss");
+            Assert.Equal(2, files.Length);
+            Assert.All(files, f => Assert.InRange(double.Parse(File.ReadLines(Path.Combine(_dir, f)).ElementAt(1).Split(',')[0]), 0, 1));
         }
 
         [Fact]

@@ -63,7 +63,7 @@ namespace Ixbelio.Daq
                 var prev = CornerFrequencyInd;
                 NotifyPropertyChanged("CornerFrequencies_Hz");
                 if(prev > 0) CornerFrequencyInd = prev;
-                NotifyTaskCompletion.Create(SetSampleRate(value));
+                NotifyTaskCompletion.Create(SetSampleRate(_samplingRate_kHz));
             }
         }
 

@@ -68,7 +68,7 @@ namespace Ixbelio.Daq
 
                 scannerSensorViewModel.CheckedChanged += SensorCheckedChanged;
 
-                _numChecked++;
+                if (scannerSensorViewModel.IsChecked) _numChecked++;
             }
 
             _isChecked = ScannerModule.IsPresent;

@@ -40,6 +40,7 @@ namespace Ixbelio.Daq
 			if (_disposed)
 				throw new ObjectDisposedException(ToString());
 
+			deviceUT.StartTimeSet = false;
 			CsvWriter writer = null;
 			if (deviceUT is ScannerViewModel)
 				writer = new ScannerCsvWriter((ScannerViewModel)deviceUT, _directory, _temperature, channels);
