@@ -66,7 +66,10 @@ namespace Ixbelio.Daq
             WindowController.Show(vm, false);
         }));
 
-        private List<CommDevice> ListedDevices() => Groups.SelectMany(g => g.Collection).Select(d => d.Device).ToList();
+        /// <summary>
+        /// The listed devices; a DAQ only once its sensors are loaded, by opening it in Measurements
+        /// </summary>
+        private List<CommDevice> ListedDevices() => Groups.SelectMany(g => g.Collection).Select(d => d.Device).Where(d => !(d is Daq daq) || daq.Sensors != null).ToList();
 
         /// <summary>
         /// Leak tests of the listed scanners

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Reflection;
+using System.Runtime.Serialization;
 using System.Threading.Tasks;
 using Ixbelio.CommAsync;
 using Ixbelio.Daq;
@@ -200,6 +202,28 @@ namespace Ixbelio.Tests.Calibration
                 var expected = new[] { (0.5, 1.02) }.Concat(_scanner.Channels.Select(c => (c.Offset, c.Slope))).Concat(new[] { (0.2, 1.01) });
                 Assert.Equal(expected.Select(e => (Math.Round(e.Item1, 6), Math.Round(e.Item2, 6))),
                     datas.Select(d => (Math.Round(d.OffsetBefore.Value.Value, 6), Math.Round(d.GainBefore.Value.Value, 6))));
+            });
+        }
+
+        [Fact]
+        public Task ShowCalibrationOfTheListedDevicesLeavesOutADaqThatWasNotOpened()
+        {
+            return Run(async (transducer, scanner, daq, source) =>
+            {
+                var unopened = new KDaq(new EthernetKDaqComm(new TcpLineStream(IPAddress.Loopback, _daq.TcpPort, "\r"), 1));
+                var main = new MainViewModel();
+                // DeviceViewModel's ctor builds WPF menus, absent in Mono: the listed view models carry only their device.
+                foreach (var device in new CommDevice[] { transducer, scanner, unopened })
+                {
+                    var listed = (DeviceViewModel)FormatterServices.GetUninitializedObject(typeof(TransducerViewModel));
+                    typeof(DeviceViewModel).GetProperty("Device").SetValue(listed, device);
+                    main.Ungrouped.Add(listed);
+                }
+                var vm = new MultiShowCalibrationViewModel();
+                await vm.InitializeAsync((List<CommDevice>)typeof(MainViewModel).GetMethod("ListedDevices", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(main, null));
+
+                var datas = vm.DeviceCals.SelectMany(d => d.Datas).ToList();
+                Assert.Equal(new[] { 0.5 }.Concat(_scanner.Channels.Select(c => c.Offset)).Select(o => Math.Round(o, 6)), datas.Select(d => Math.Round(d.OffsetBefore.Value.Value, 6)));
             });
         }
 

@@ -205,6 +205,13 @@ namespace Ixbelio.Tests.LeakTests
                 Assert.Equal(17, datas.Count);
                 Assert.All(datas, d => Assert.Equal((0.302, 0.0), (Math.Round(d.ValuesBefore[0].Value.Value, 6), Math.Round(d.ValuesAfter[0].Value.Value, 6))));
                 Assert.All(channels, c => Assert.Equal((-0.202, 0.0), (Math.Round(c.Offset, 6), Math.Round(c.Reading, 6))));
+
+                // Cancel puts the offsets back
+                var closed = new TaskCompletionSource<bool>();
+                vm.CloseView = () => closed.SetResult(true);
+                vm.CancelCommand.Execute(null);
+                await closed.Task;
+                Assert.All(channels, c => Assert.Equal(0.1, c.Offset, 6));
             }, transducer, scanner);
         }
 

@@ -611,5 +611,11 @@ namespace Ixbelio.Daq.ViewModel
             if (_coefsChanged)
                 await RevertAsync();
         }
+
+        protected override async void Close()
+        {
+            await Cancel();
+            base.Close();
+        }
     }
 }
