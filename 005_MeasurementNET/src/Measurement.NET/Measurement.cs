@@ -123,24 +123,25 @@ namespace Ixbelio.Measurement
             return Value.CompareTo(value);
         }
 
+        // as with nullable values, a comparison with a missing (null) measurement is false
         public static bool operator <(Measurement m1, Measurement m2)
         {
-            return m1.CompareTo(m2) < 0;
+            return m1 != null && m2 != null && m1.CompareTo(m2) < 0;
         }
 
         public static bool operator >(Measurement m1, Measurement m2)
         {
-            return m1.CompareTo(m2) > 0;
+            return m1 != null && m2 != null && m1.CompareTo(m2) > 0;
         }
 
         public static bool operator <=(Measurement m1, Measurement m2)
         {
-            return m1.CompareTo(m2) <= 0;
+            return m1 != null && m2 != null && m1.CompareTo(m2) <= 0;
         }
 
         public static bool operator >=(Measurement m1, Measurement m2)
         {
-            return m1.CompareTo(m2) >= 0;
+            return m1 != null && m2 != null && m1.CompareTo(m2) >= 0;
         }
     }
 }

@@ -128,7 +128,8 @@ namespace Ixbelio.Tests.LeakTests
                 var module = vm.Tests[0].Scanners.First().Children.Cast<ModuleLeakTreeViewModel>().Single();
                 module.PSource = new PressureSourceInfo { SerialNumber = "PC1" };
                 var channels = module.Children.Cast<LeakTreeViewModel>().ToList();
-                foreach (var leak in channels.Take(2).Concat(vm.Tests[2].Lines))
+                var calLine = vm.Tests[1].CalLines.Single().Children.Cast<ScannerLineLeakTreeViewModel>().Single(l => l.Scanner == devices[1]);
+                foreach (var leak in channels.Take(2).Concat(vm.Tests[2].Lines).Concat(new[] { calLine }))
                 {
                     leak.Pressure = P15;
                     leak.LeakRate = leak == channels[1] ? 0.5 : 0.01;
@@ -144,7 +145,11 @@ namespace Ixbelio.Tests.LeakTests
                 AssertRows(sheets[1], new[] { "0", "1" }, new[] { "0.0100", "0.5000" }, new[] { false, true });
                 AssertRows(sheets[2], new[] { "Purge Line" }, new[] { "0.0100" }, new[] { false });
                 // lines only: no channel sheet
-                Assert.Equal(new[] { "Purge" }, Open("Leak", devices[1]).Select(s => s.Name));
+                Assert.Equal(new[] { "Cal", "Purge" }, Open("Leak", devices[1]).Select(s => s.Name));
+                // the report clears every result, lines included, for the next test
+                for (int i = 0; i < 100 && calLine.HasData; i++)
+                    await Task.Delay(20);
+                Assert.DoesNotContain(channels.Concat(vm.Tests[2].Lines).Concat(new[] { calLine }), l => l.LeakRate.HasValue);
             }, GaugeScanner(), GaugeScanner());
         }
 
@@ -152,10 +157,14 @@ namespace Ixbelio.Tests.LeakTests
         public Task TrappedPressureRatesTheFallOfEachChannelFromItsFirstReading()
         {
             var simulated = GaugeScanner();
+            simulated.TypeCode = "SB"; // with a line pressure sensor
             simulated.Channels.ForEach(c => c.Applied = 15);
             return Run(async devices =>
             {
                 var scanner = (Scanner)devices[0];
+                // as the test traps the pressure: the solenoids move with no line pressure limit read yet
+                Assert.True(await new SolenoidModer(scanner.ScannerComm, new Progress<SolenoidStatus>()).SetSolenoids(SolenoidPurgePosition.IntensifierB));
+                Assert.Equal("IntensifierB", simulated.Solenoid);
                 var vm = new TrappedPressureViewModel(scanner);
                 vm.Datas.ForEach(d => d.Pressure = P15);
                 // readings as the test takes them: the first, then 4 s on with channel 3 fallen by 1 psi

@@ -211,6 +211,9 @@ namespace Ixbelio.Daq
                     slm.LeakRate = null;
                 }
             }
+            foreach (ScannerLineLeakTreeViewModel slm in Lines.Concat(CalLines.SelectMany(c => c.Children.OfType<ScannerLineLeakTreeViewModel>()))) {
+                slm.LeakRate = null;
+            }
         }
         public ICommand StopCommand
         {
@@ -370,7 +373,7 @@ namespace Ixbelio.Daq
                     if (leak is ScannerSensorLeakTreeViewModel) {
                         tol = UserOptions.LeakChanFailTolerance;
                     }
-                    else if ((leak as ScannerLineLeakTreeViewModel).Line == LeakTestLine.CalA) {
+                    else if ((leak as ScannerLineLeakTreeViewModel).Line == LeakTestLine.Purge) {
                         tol = UserOptions.LeakPurgeFailTolerance;
                     }
                     else {

@@ -312,8 +312,8 @@ namespace Ixbelio.Daq
             while (Counter > 0)
             {
                 await Task.Delay(1000);
-                await GetCurrentPressure();
                 this.Counter = this.Counter.GetValueOrDefault() - 1;
+                await GetCurrentPressure();
             }
 
             await GetCurrentPressure();
