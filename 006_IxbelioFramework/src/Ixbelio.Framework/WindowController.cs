@@ -152,6 +152,7 @@ namespace Ixbelio.Framework
                 window.Close();
             });
             window.Closed += viewModel.CloseViewModel;
+            window.Closed += (s, e) => _windows.Remove(viewModel);
             window.Activated += Window_Activated;
             return window;
         }
