@@ -53,6 +53,7 @@ namespace Ixbelio.Framework
                 window.Top = p.Value.Y + -50;
             }
 
+            _windows.Add(viewModel, window);
             window.Show();
             window.DragMove();
         }
