@@ -134,7 +134,7 @@ namespace Ixbelio.Framework
 
         public static WindowViewModel ActiveViewModel
         {
-            get { return _activeWindow.DataContext as WindowViewModel; }
+            get { return _activeWindow?.DataContext as WindowViewModel; }
         }
 
         private static Window CreateWindow(WindowViewModel viewModel)
