@@ -78,6 +78,26 @@ namespace Ixbelio.Tests.CommAsync
         }
 
         [Fact]
+        public async Task ReconnectOfOneStreamKeepsTheSharedClientForTheOthers()
+        {
+            using (var client = new UdpMultiClient(IPAddress.Loopback, 0))
+            using (var peer = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            {
+                var port = ((IPEndPoint)peer.Client.LocalEndPoint).Port;
+                var stream1 = new UdpMultiClientLineStream(client, IPAddress.Loopback, IPAddress.Loopback, port, "\r");
+                var stream2 = new UdpMultiClientLineStream(client, IPAddress.Loopback, IPAddress.Loopback, port, "\r");
+
+                await stream1.ReconnectAsync();
+                var answer = AnswerOnce(peer, "from peer");
+                Assert.Equal("from peer", await stream2.SendAndGetLineAsync("to peer"));
+                await answer;
+                answer = AnswerOnce(peer, "again");
+                Assert.Equal("again", await stream1.SendAndGetLineAsync("to peer"));
+                await answer;
+            }
+        }
+
+        [Fact]
         public async Task ALineNobodyAskedForIsDiscardedBeforeTheNextExchange()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);

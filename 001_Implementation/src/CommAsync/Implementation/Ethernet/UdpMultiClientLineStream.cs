@@ -69,7 +69,7 @@ namespace Ixbelio.CommAsync
             var ip = client.LocalIP;
             var po = client.LocalPort;
 
-            client.Dispose();
+            // the client is shared with the streams of other devices: only this stream is renewed
             _stream.Dispose();
             int attempt = 0;
 
@@ -78,7 +78,6 @@ namespace Ixbelio.CommAsync
                 try
                 {
                     await Task.Delay(100);
-                    client = new UdpMultiClient(localIP, port);
                     _stream = new UdpMultiClientStream(client, RemoteEndPoint, SendEndPoint);
                     await Task.Delay(100);
                     break;
