@@ -98,6 +98,37 @@ namespace Ixbelio.Tests.CommAsync
         }
 
         [Fact]
+        public async Task TcpLineStreamConnectsAgainAfterADisconnectOrAFailedConnect()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            using (var stream = new TcpLineStream(IPAddress.Loopback, port, "\r\n", "\r"))
+            {
+                await Assert.ThrowsAsync<SocketException>(() => stream.ConnectAsync());
+                listener = new TcpListener(IPAddress.Loopback, port);
+                listener.Start();
+                var peer = Task.Run(async () =>
+                {
+                    for (int i = 0; i < 2; i++)
+                        using (var client = await listener.AcceptTcpClientAsync())
+                        using (var reader = new StreamReader(client.GetStream()))
+                        using (var writer = new StreamWriter(client.GetStream()) { NewLine = "\r", AutoFlush = true })
+                            await writer.WriteLineAsync("echo:" + await reader.ReadLineAsync());
+                });
+
+                await stream.ConnectAsync();
+                Assert.Equal("echo: VE", await stream.SendAndGetLineAsync(" VE"));
+                await stream.DisconnectAsync();
+                await stream.ConnectAsync();
+                Assert.Equal("echo: SN", await stream.SendAndGetLineAsync(" SN"));
+                await peer;
+            }
+            listener.Stop();
+        }
+
+        [Fact]
         public async Task ALineNobodyAskedForIsDiscardedBeforeTheNextExchange()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);

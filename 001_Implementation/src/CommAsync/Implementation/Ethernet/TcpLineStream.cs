@@ -75,6 +75,7 @@ namespace Ixbelio.CommAsync
                     {
                     }
                     _tcpClient.Close();
+                    _tcpClient = new TcpClient();
                 }
                 throw;
             }
@@ -94,6 +95,7 @@ namespace Ixbelio.CommAsync
         public override Task DisconnectAsync()
         {
             _tcpClient.Close();
+            _tcpClient = new TcpClient();
             return Task.FromResult(0);
         }
 
@@ -102,7 +104,7 @@ namespace Ixbelio.CommAsync
         /// </summary>
         public override async Task ReconnectAsync()
         {
-            if (_tcpClient.Connected)
+            if (_tcpClient != null)
             {
                 _tcpClient.Close();
             }
