@@ -20,7 +20,7 @@ namespace Ixbelio.Utilities
             // with the enumeration constant.
             DescriptionAttribute[] attrs =
                 (DescriptionAttribute[])value.GetType().GetField(value.ToString())
-                .GetCustomAttributes(typeof(DescriptionAttribute), false);
+                ?.GetCustomAttributes(typeof(DescriptionAttribute), false);
 
             // Return the description if found, otherwise, return the enumeration constant name.
             if ((attrs != null) && (attrs.Length > 0))
@@ -38,7 +38,7 @@ namespace Ixbelio.Utilities
         {
             // Using reflection, get the ValueAttribute object that is associated
             // with the enumeration constant
-            ValueAttribute[] attrs = (ValueAttribute[])v.GetType().GetField(v.ToString()).GetCustomAttributes(typeof(ValueAttribute), false);
+            ValueAttribute[] attrs = (ValueAttribute[])v.GetType().GetField(v.ToString())?.GetCustomAttributes(typeof(ValueAttribute), false);
             // Return value if found, otherwise -1
             if (attrs != null && attrs.Length > 0)
             {
