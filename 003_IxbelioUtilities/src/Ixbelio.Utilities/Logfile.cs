@@ -55,6 +55,8 @@ namespace Ixbelio.Utilities
             {
                 // If there is an issue initializing the logfile (an exception),
                 // don't barf. Just keep going, the log can be a null instance.
+                // A writer already opened is closed first, so the file is not held open.
+                try { _writer?.Close(); } catch (Exception) { }
                 _writer = null;
             }
         }
