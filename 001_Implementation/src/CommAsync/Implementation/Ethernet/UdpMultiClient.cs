@@ -92,7 +92,16 @@ namespace Ixbelio.CommAsync
             {
                 while (!_disposed)
                 {
-                    UdpReceiveResult received = await _client.ReceiveAsync();
+                    UdpReceiveResult received;
+                    try
+                    {
+                        received = await _client.ReceiveAsync();
+                    }
+                    catch (SocketException ex) when (ex.SocketErrorCode == SocketError.ConnectionReset)
+                    {
+                        // a datagram sent earlier reached a device that is offline: keep receiving
+                        continue;
+                    }
                     Queue(received.RemoteEndPoint.Address).Add(received.Buffer);
                 }
             }

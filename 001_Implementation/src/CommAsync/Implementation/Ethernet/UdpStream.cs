@@ -30,7 +30,7 @@ namespace Ixbelio.CommAsync
 
         public UdpStream(AddressFamily family, IPEndPoint remoteEP)
         {
-            _client = new UdpClient(family);
+            _client = new UdpClient(0, family);
 
             InitStream(remoteEP);
         }
@@ -175,7 +175,16 @@ namespace Ixbelio.CommAsync
             {
                 while (true)
                 {
-                    UdpReceiveResult received = await _client.ReceiveAsync();
+                    UdpReceiveResult received;
+                    try
+                    {
+                        received = await _client.ReceiveAsync();
+                    }
+                    catch (SocketException ex) when (ex.SocketErrorCode == SocketError.ConnectionReset)
+                    {
+                        // a datagram sent earlier found no listener: keep receiving
+                        continue;
+                    }
                     foreach (var b in received.Buffer)
                     {
                         _inBuffer.Add(b);
