@@ -120,6 +120,7 @@ namespace Ixbelio.CommAsync
         public void SetRemotePort(int port)
         {
             (_stream as UdpStream).SetRemotePort(port);
+            RemoteEndPoint = new IPEndPoint(this.RemoteIP, port);
         }
 
         public override string ToString()
