@@ -69,6 +69,14 @@ namespace Ixbelio.Tests.DevicesAsync
         }
 
         [Fact]
+        public void AVersionWithoutAppTypeParsesBackAndHasNoDeviceType()
+        {
+            var version = FirmwareVersion.FromString(new FirmwareVersion(4, 0, 0).ToString());
+            Assert.Equal(new FirmwareVersion(4, 0, 0), version);
+            Assert.Null(version.DeviceType);
+        }
+
+        [Fact]
         public Task UnitsUserStringsAndEepromWordsAreSetAndReadBack()
         {
             return Run(async (dev, comm) =>

@@ -94,7 +94,7 @@ namespace Ixbelio.DevicesAsync
         public static FirmwareVersion FromString(string s)
         {
             var versionSplit = s.Split('x');
-            var appType = versionSplit[1];
+            var appType = versionSplit.Length > 1 ? versionSplit[1] : null;
             var versionTypeIndex = versionSplit[0].IndexOf('(');
             char? versionType;
             string versionToParse;
@@ -136,7 +136,7 @@ namespace Ixbelio.DevicesAsync
         /// </summary>
         public DeviceType? DeviceType
         {
-            get { return DeviceTypeFromString(AppType); }
+            get { return AppType == null ? (Ixbelio.DevicesAsync.DeviceType?)null : DeviceTypeFromString(AppType); }
         }
 
         /// <summary>
