@@ -11,6 +11,7 @@ namespace Ixbelio.Measurement
             {
                 case "f":
                 case "farenheit":
+                case "fahrenheit":
                     return TemperatureUnit.F;
                 case "c":
                 case "celsius":
