@@ -49,8 +49,8 @@ namespace Ixbelio.Measurement
 
         public override int GetHashCode()
         {
-            return (((unchecked (17 * 23) + Slope.GetHashCode()) * 23 +
-                   Offset.GetHashCode()) * 23 + Dimension.GetHashCode()) * 23 + Name.GetHashCode();
+            return ((unchecked (17 * 23) + Slope.GetHashCode()) * 23 +
+                   Offset.GetHashCode()) * 23 + Dimension.GetHashCode();
         }
 
         public static Temperature Convert(Temperature m, TemperatureUnit unit)
