@@ -68,7 +68,7 @@ namespace Ixbelio.Measurement
 
         public override string ToString()
         {
-            return string.Format("{0} V", Value);
+            return string.Format("{0} {1}", Value, Unit);
         }
 
         public override string ToString(int decimals = 0)
@@ -77,7 +77,7 @@ namespace Ixbelio.Measurement
                 throw new ArgumentException("The number of decimal places must be grater than or equal to zero.", "decimals");
 
             var val = Value.ToString(string.Format("F{0}", decimals));
-            return string.Format("{0} V", val);
+            return string.Format("{0} {1}", val, Unit);
         }
     }
 }
