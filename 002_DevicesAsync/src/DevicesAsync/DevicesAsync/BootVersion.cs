@@ -60,7 +60,7 @@ namespace Ixbelio.DevicesAsync
 
         public override string ToString()
         {
-            return string.Format("{0}.{1} x{2}{3}", Version.ToString(), SubVersion.ToString(), BootType, Location.ToString());
+            return string.Format("{0}.{1} x{2}{3}", Version.ToString(), SubVersion.ToString(), BootType, Location == BootLoaderLocation.Bootloader ? "B" : "A");
         }
 
         #region IComparable methods
