@@ -19,8 +19,15 @@ namespace Ixbelio.DevicesAsync
             //Probably LV controlling stepper motor...can take a while
             if (origTimeout > 0)
                 Stream.Timeout = 600000;
-            string str = await Stream.SendAndGetLineAsync(CommandPrefix + " LI " + (position == LineMotorPosition.Cal ? "CA" : "PU"));
-            Stream.Timeout = origTimeout;
+            string str;
+            try
+            {
+                str = await Stream.SendAndGetLineAsync(CommandPrefix + " LI " + (position == LineMotorPosition.Cal ? "CA" : "PU"));
+            }
+            finally
+            {
+                Stream.Timeout = origTimeout;
+            }
 
             if (str.ToLowerInvariant().Contains("cal"))
                 return LineMotorPosition.Cal;
@@ -54,8 +61,15 @@ namespace Ixbelio.DevicesAsync
             //Probably LV controlling stepper motor...can take a while
             if (origTimeout > 0)
                 Stream.Timeout = 600000;
-            string str = await Stream.SendAndGetLineAsync(CommandPrefix + " PI " + (position == PistonMotorPosition.Measure ? "ME" : "PU"));
-            Stream.Timeout = origTimeout;
+            string str;
+            try
+            {
+                str = await Stream.SendAndGetLineAsync(CommandPrefix + " PI " + (position == PistonMotorPosition.Measure ? "ME" : "PU"));
+            }
+            finally
+            {
+                Stream.Timeout = origTimeout;
+            }
 
             if (str.ToLowerInvariant().Contains("meas"))
                 return PistonMotorPosition.Measure;

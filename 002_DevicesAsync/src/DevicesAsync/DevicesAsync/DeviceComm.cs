@@ -194,8 +194,11 @@ namespace Ixbelio.DevicesAsync
             {
                 // Timeout is expected while GP reinitialized
             }
+            finally
+            {
+                Stream.Timeout = origTimeout;
+            }
             await Stream.ReconnectAsync();
-            Stream.Timeout = origTimeout;
         }
 
         public async Task CommReset(Int32 resetTimeout = 4000)
