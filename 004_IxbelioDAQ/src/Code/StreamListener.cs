@@ -16,6 +16,7 @@ namespace Ixbelio.Daq
     private Dictionary<IPEndPoint, IStreamParser> _ethernetParsers;
     private int _numListeners;
     private bool _ethernetListening;
+    private Task<UdpReceiveResult> _pendingReceive;
     int _foo;
     object _locker = new object();
 
@@ -41,6 +42,7 @@ namespace Ixbelio.Daq
       lock (_ethernetParsers)
         _ethernetParsers.Add(endPoint, parser);
 
+      lock (_ethernetParsers)
       if (!_ethernetListening)
       {
         _ethernetListening = true;
@@ -71,9 +73,15 @@ namespace Ixbelio.Daq
 
       while (true)
       {
-        var findTask = _client.ReceiveAsync();
+        var findTask = _pendingReceive ?? _client.ReceiveAsync();
+        _pendingReceive = null;
 
         if (await Task.WhenAny(findTask, Task.Delay(Timeout)) != findTask)
+        {
+          _pendingReceive = findTask; // the next loop takes the datagram it receives
+          break;
+        }
+        if (findTask.IsFaulted)
         {
           break;
         }
@@ -95,7 +103,8 @@ namespace Ixbelio.Daq
         }
       }
 
-      _ethernetListening = false;
+      lock (_ethernetParsers)
+        _ethernetListening = false;
 
       lock (_locker)
       {
@@ -117,35 +126,41 @@ namespace Ixbelio.Daq
       var samplePacket = new byte[packetSize];
       var dummyEP = new IPEndPoint(IPAddress.Any, 0);
       comm.Stream.Timeout = 5000;
-      var syncTask = comm.FindBinarySyncStamp();
-      if (await Task.WhenAny(syncTask, Task.Delay(20000)) == syncTask)
+      try
       {
-        while (true)
+        var syncTask = comm.FindBinarySyncStamp();
+        if (await Task.WhenAny(syncTask, Task.Delay(20000)) == syncTask)
         {
-            _foo++;
-          var findTask = comm.FindBinarySyncStamp();
-          if (await Task.WhenAny(findTask, Task.Delay(Timeout)) != findTask)
+          while (true)
           {
-            break;
-          }
+              _foo++;
+            var findTask = comm.FindBinarySyncStamp();
+            if (await Task.WhenAny(findTask, Task.Delay(Timeout)) != findTask || findTask.IsFaulted)
+            {
+              break;
+            }
 
-          var readTask = comm.Stream.ReadBytesAsync(samplePacket, 0, packetSize);
-          if (await Task.WhenAny(readTask, Task.Delay(Timeout)) != readTask)
-          {
-            break;
-          }
+            var readTask = comm.Stream.ReadBytesAsync(samplePacket, 0, packetSize);
+            if (await Task.WhenAny(readTask, Task.Delay(Timeout)) != readTask || readTask.IsFaulted)
+            {
+              break;
+            }
 
-          parser.ParsePacket(new UdpReceiveResult(samplePacket, dummyEP));
+            parser.ParsePacket(new UdpReceiveResult(samplePacket, dummyEP));
+          }
         }
       }
-      comm.Stream.Timeout = 1000;
-
-      lock (_locker)
+      finally
       {
-        _numListeners--;
-        if (_numListeners == 0)
+        comm.Stream.Timeout = 1000;
+
+        lock (_locker)
         {
-          OnTimedOut();
+          _numListeners--;
+          if (_numListeners == 0)
+          {
+            OnTimedOut();
+          }
         }
       }
     }
