@@ -126,7 +126,7 @@ namespace Ixbelio.Daq
 
                             this.IsReady = isReady;
                         }
-                        catch { await Task.Delay(500); }
+                        catch(Exception ex) when (count < 9 || !(ex is TimeoutException)) { await Task.Delay(500); }
                     }
                     if(!meas)
                         return;
@@ -257,12 +257,12 @@ namespace Ixbelio.Daq
 
             if(_updatePending)
             {
-                SetOutputValue(daqPacket.Values[0]);
-
                 lock(_updateLock)
                 {
                     _updatePending = false;
                 }
+
+                SetOutputValue(daqPacket.Values[0]);
             }
         }
 
@@ -372,7 +372,7 @@ namespace Ixbelio.Daq
             if(plot)
                 InitCharts(withTemperatures, 1, tUnit, pUnit);
 
-            await EthernetCommands.StreamPressures(this.Daq.DaqComm as IEthernetDeviceComm);
+            await this.Daq.DaqComm.Stream.SendLineAsync(string.Format("{0} ST", this.Daq.DaqComm.CommandPrefix));
         }
 
         public override async Task StreamAsync(StreamOutput streamOutput, bool plot, bool withTemperatures, StreamListener listener, TimeSpan time, TemperatureUnit tUnit, PressureUnit pUnit)
@@ -393,11 +393,10 @@ namespace Ixbelio.Daq
         public override async Task StopStreamAsync()
         {
             var ethernetComm = this.Daq.DaqComm as IEthernetDeviceComm;        
+            try { await this.Daq.DaqComm.StreamPressures(0); }
+            catch(ObjectDisposedException) { }         
             if(ethernetComm != null)
             {
-                try { await this.Daq.DaqComm.StreamPressures(0); }
-                catch(ObjectDisposedException) { }         
-
                 if(_listener != null)
                     _listener.RemoveListener(ethernetComm.EndPoint);
             }

@@ -126,6 +126,10 @@ namespace Ixbelio.Daq
             }
             if (_updatePending && !scannerPacket.TemperaturePacket)
             {
+                lock (_updateLock)
+                {
+                    _updatePending = false;
+                }
                 var pressures = new double[Scanner.MaxChannels];
                 foreach (var scannerSample in scannerPacket.Samples)
                 {
@@ -135,10 +139,6 @@ namespace Ixbelio.Daq
                     }
                 }
                 SetPressureValue(pressures);
-                lock (_updateLock)
-                {
-                    _updatePending = false;
-                }
             }
         }
 
