@@ -56,5 +56,30 @@ namespace Ixbelio.Tests.Daq
                 }
             }
         }
+
+        [Fact]
+        public async Task ARawCommandToADisconnectedDeviceShowsTheErrorAndSendingStaysOpen()
+        {
+            var dev = new SimulatedTransducer();
+            using (var sim = new Simulator())
+            {
+                sim.Add(dev);
+                sim.Start();
+                using (var stream = new TcpLineStream(IPAddress.Loopback, dev.TcpPort, "\r"))
+                {
+                    await stream.ConnectAsync();
+                    await stream.DisconnectAsync();
+                    var vm = new SendCommandViewModel(new Transducer(new EthernetTransducerComm(stream, 1)));
+                    var done = new TaskCompletionSource<bool>();
+                    vm.PropertyChanged += (s, e) => { if (e.PropertyName == "Enabled" && vm.Enabled) done.TrySetResult(true); };
+                    vm.Command = "SE";
+                    vm.SendCommand.Execute(null);
+
+                    Assert.Same(done.Task, await Task.WhenAny(done.Task, Task.Delay(5000)));
+                    Assert.True(vm.HasResponse);
+                    Assert.NotEqual("Command timed-out", vm.Response);
+                }
+            }
+        }
     }
 }

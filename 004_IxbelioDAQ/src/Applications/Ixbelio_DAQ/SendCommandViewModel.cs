@@ -36,7 +36,7 @@ namespace Ixbelio.Daq
                 _command = value;
                 NotifyPropertyChanged("Command");
                 NotifyPropertyChanged("CanSend");
-                _response = null;
+                Response = null;
                 NotifyPropertyChanged("HasResponse");
             }
         }
@@ -98,7 +98,17 @@ namespace Ixbelio.Daq
             StringBuilder sb = new StringBuilder();
 
             // send command
-            await _device.Comm.Stream.SendLineAsync(Command);
+            try
+            {
+                await _device.Comm.Stream.SendLineAsync(Command);
+            }
+            catch (Exception ex)
+            {
+                Response = ex.Message;
+                _busy = false;
+                NotifyPropertyChanged("Enabled");
+                return;
+            }
             while (true)
             {
                 try
@@ -136,7 +146,12 @@ namespace Ixbelio.Daq
                 }
             }
 
-            if (_startedString) await _device.Comm.Stream.ReconnectAsync();
+            if (_startedString)
+            {
+                // as above: a failed reconnect does not undo the response received
+                try { await _device.Comm.Stream.ReconnectAsync(); }
+                catch (Exception) { }
+            }
 
             // remove the last seperator to keep things clean.
             var seperatorLength = Environment.NewLine.Length;
