@@ -1,6 +1,7 @@
 using Ixbelio.CommAsync;
 using Ixbelio.DevicesAsync;
 using Ixbelio.Framework;
+using Ixbelio.WpfControls;
 using System;
 using System.Collections.Generic;
 using System.IO.Ports;
@@ -51,28 +52,38 @@ namespace Ixbelio.Daq
             var settings = Properties.Settings.Default;
             var listed = main.Groups.SelectMany(g => g.Collection).ToList();
             _searching = true;
-            foreach (var vm in listed)
+            try
             {
-                vm.Status = DeviceStatus.Searching;
-                vm.Device.Comm.Stream.Dispose(); // frees a serial port for the search
-                (vm.Device.Comm.Stream as UdpMultiClientLineStream)?.MultiClient.Dispose();
-            }
-            foreach (var found in await FindDevicesAsync(SerialPort.GetPortNames(), settings.discoveryAddress, settings.discoveryPort))
-            {
-                var old = listed.FirstOrDefault(d => d.Device.CommDisplayName == found.Device.CommDisplayName);
-                var group = old?.Group ?? main.GroupOf(found.Device);
-                if (old != null)
+                foreach (var vm in listed)
                 {
-                    listed.Remove(old);
-                    group.Remove(old);
+                    vm.Status = DeviceStatus.Searching;
+                    vm.Device.Comm.Stream.Dispose(); // frees a serial port for the search
+                    (vm.Device.Comm.Stream as UdpMultiClientLineStream)?.MultiClient.Dispose();
                 }
-                var device = CreateViewModel(found.Device, group);
-                device.Status = found.Initialized ? DeviceStatus.Found : DeviceStatus.Error;
-                group.Add(device);
+                foreach (var found in await FindDevicesAsync(SerialPort.GetPortNames(), settings.discoveryAddress, settings.discoveryPort))
+                {
+                    var old = listed.FirstOrDefault(d => d.Device.CommDisplayName == found.Device.CommDisplayName);
+                    var group = old?.Group ?? main.GroupOf(found.Device);
+                    if (old != null)
+                    {
+                        listed.Remove(old);
+                        group.Remove(old);
+                    }
+                    var device = CreateViewModel(found.Device, group);
+                    device.Status = found.Initialized ? DeviceStatus.Found : DeviceStatus.Error;
+                    group.Add(device);
+                }
             }
-            foreach (var vm in listed)
-                vm.Status = DeviceStatus.Missing;
-            _searching = false;
+            catch (Exception ex)
+            {
+                WindowController.Show(new MessageViewModel(ex.Message, "Error", MessageButtons.OK, MessageIcon.Error));
+            }
+            finally
+            {
+                foreach (var vm in listed)
+                    vm.Status = DeviceStatus.Missing;
+                _searching = false;
+            }
         }
 
         /// <summary>
