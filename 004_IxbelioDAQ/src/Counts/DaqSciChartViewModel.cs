@@ -35,7 +35,7 @@ namespace Ixbelio.Daq
 				StringBuilder title = new StringBuilder();
 				if (DaqData == null)
 				{
-					if (_daqUT.Daq is Kips)
+					if (_daqUT?.Daq is Kips)
 					{
 						title.Append("KIPS");
 					}

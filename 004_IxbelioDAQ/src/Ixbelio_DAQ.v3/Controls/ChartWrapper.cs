@@ -169,6 +169,11 @@ namespace Ixbelio.Daq {
          _chartArea.BackColor = highlight ? Color.LightBlue : Color.White;
       }
 
+      // the palette colour of a series' Tag; past the palette a random one, as AddSeries gives
+      private Color ChannelColor(int color) {
+         return color < _channelColors.Length ? _channelColors[color] : Color.FromArgb(_random.Next(255), _random.Next(255), _random.Next(255));
+      }
+
 
       #region Event Handlers
 
@@ -177,7 +182,7 @@ namespace Ixbelio.Daq {
 
          if (hit.ChartElementType == ChartElementType.LegendTitle) {
             if (_chart.Series[0].Color == Color.Transparent) {
-               for (int i = 0; i < (_chart.Series.Count - 1); ++i) _chart.Series[i].Color = _channelColors[(int)_chart.Series[i].Tag];
+               for (int i = 0; i < (_chart.Series.Count - 1); ++i) _chart.Series[i].Color = ChannelColor((int)_chart.Series[i].Tag);
             } else {
                for (int i = 0; i < (_chart.Series.Count - 1); ++i) _chart.Series[i].Color = Color.Transparent;
             }
@@ -190,7 +195,7 @@ namespace Ixbelio.Daq {
 
          if (channel < 0) {
             if (_chart.Series[0].Color == Color.Transparent) {
-               for (int i = 0; i < (_chart.Series.Count - 1); ++i) _chart.Series[i].Color = _channelColors[(int) _chart.Series[i].Tag];
+               for (int i = 0; i < (_chart.Series.Count - 1); ++i) _chart.Series[i].Color = ChannelColor((int) _chart.Series[i].Tag);
             } else {
                for (int i = 0; i < (_chart.Series.Count - 1); ++i) _chart.Series[i].Color = Color.Transparent;
             }
@@ -199,7 +204,7 @@ namespace Ixbelio.Daq {
             if (_chart.Series[name].Color != Color.Transparent) {
                _chart.Series[name].Color = Color.Transparent;
             } else {
-               _chart.Series[name].Color = _channelColors[channel];
+               _chart.Series[name].Color = ChannelColor(channel);
             }
          }
       }

@@ -197,7 +197,7 @@ namespace Ixbelio.Daq
                 await writer.WriteLineAsync();
 
                 //write data
-                int maxPoints = _seriesViewModels.Select(kvp => kvp.Value).Select(s => s.DataSeries.Count).Max();
+                int maxPoints = _seriesViewModels.Select(kvp => kvp.Value).Select(s => s.DataSeries.Count).DefaultIfEmpty().Max();
                 for (int i = 0; i < maxPoints; i++)
                 {
                     foreach (var kvp in _seriesViewModels)
@@ -205,7 +205,7 @@ namespace Ixbelio.Daq
                         var dataSeries = kvp.Value.DataSeries;
                         if (i < dataSeries.Count)
                         {
-                            await writer.WriteAsync($"{dataSeries.XValues[i]},{dataSeries.YValues[i]},");
+                            await writer.WriteAsync(FormattableString.Invariant($"{dataSeries.XValues[i]},{dataSeries.YValues[i]},"));
                         }
                         else
                         {
@@ -520,7 +520,7 @@ namespace Ixbelio.Daq
                 dlg.CheckFileExists = false;
 
                 var today = this.AcqTime.ToString("yyyy-MM-dd");
-                var now = this.AcqTime.ToString("hh-mm-ss");
+                var now = this.AcqTime.ToString("HH-mm-ss");
                 dlg.FileName = $"{this.Name}{UserOptions.FileWordSeparator}{today}{UserOptions.FileWordSeparator}{now}";
 
                 dlg.Title = "Save Data As";
