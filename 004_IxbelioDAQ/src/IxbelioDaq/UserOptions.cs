@@ -604,21 +604,21 @@ namespace Ixbelio.Daq
 
             try
             {
-                CalPrefix = (string)parameters.Element(CalPrefixName);
+                CalPrefix = (string)parameters.Element(CalPrefixName) ?? CalPrefix;
             }
             catch (Exception e)
             {
             }
             try
             {
-                ZeroPrefix = (string)parameters.Element(ZeroPrefixName);
+                ZeroPrefix = (string)parameters.Element(ZeroPrefixName) ?? ZeroPrefix;
             }
             catch (Exception e)
             {
             }
             try
             {
-                CoefsPrefix = (string)parameters.Element(CoefsPrefixName);
+                CoefsPrefix = (string)parameters.Element(CoefsPrefixName) ?? CoefsPrefix;
             }
             catch (Exception e) 
             {
@@ -782,7 +782,7 @@ namespace Ixbelio.Daq
             }
             try
             {
-                LeakPrefix = (string)parameters.Element(LeakPrefixName);
+                LeakPrefix = (string)parameters.Element(LeakPrefixName) ?? LeakPrefix;
             }
             catch (Exception e)
             {
@@ -797,7 +797,7 @@ namespace Ixbelio.Daq
             }
             try
             {
-                LeakChanPrefix = (string)parameters.Element(LeakChanPrefixName);
+                LeakChanPrefix = (string)parameters.Element(LeakChanPrefixName) ?? LeakChanPrefix;
             }
             catch (Exception e)
             {
@@ -812,7 +812,7 @@ namespace Ixbelio.Daq
             }
             try
             {
-                LeakCalPrefix = (string)parameters.Element(LeakCalPrefixName);
+                LeakCalPrefix = (string)parameters.Element(LeakCalPrefixName) ?? LeakCalPrefix;
             }
             catch (Exception e)
             {
@@ -827,7 +827,7 @@ namespace Ixbelio.Daq
             }
             try
             {
-                LeakRefPrefix = (string)parameters.Element(LeakRefPrefixName);
+                LeakRefPrefix = (string)parameters.Element(LeakRefPrefixName) ?? LeakRefPrefix;
             }
             catch (Exception e)
             {
@@ -842,7 +842,7 @@ namespace Ixbelio.Daq
             }
             try
             {
-                LeakPurgePrefix = (string)parameters.Element(LeakPurgePrefixName);
+                LeakPurgePrefix = (string)parameters.Element(LeakPurgePrefixName) ?? LeakPurgePrefix;
             }
             catch (Exception e)
             {
@@ -857,7 +857,7 @@ namespace Ixbelio.Daq
             }
             try
             {
-                LeakTrappedPrefix = (string)parameters.Element(LeakTrappedPrefixName);
+                LeakTrappedPrefix = (string)parameters.Element(LeakTrappedPrefixName) ?? LeakTrappedPrefix;
             }
             catch (Exception e)
             {

@@ -51,7 +51,7 @@ namespace Ixbelio.Daq
             get
             {
                 int? numChannels = NumChannels;
-                return numChannels != 1 || !numChannels.HasValue;
+                return numChannels != 1 && numChannels.HasValue;
             }
         }
 

@@ -63,8 +63,14 @@ namespace Ixbelio.Daq
             if (_disposed) return;
 
             base.Dispose(disposing);
-            _package.Save();
-            _package.Dispose();
+            try
+            {
+                _package.Save();
+            }
+            finally
+            {
+                _package.Dispose();
+            }
         }
     }
 }

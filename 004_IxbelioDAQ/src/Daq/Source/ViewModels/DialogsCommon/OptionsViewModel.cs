@@ -133,7 +133,7 @@ namespace Ixbelio.Daq
             // file dialog
             var dlg = WindowController.CreateFileDialog(FileDialogType.Open);
             dlg.Title = "Settings file";
-            dlg.InitialDirectory = System.IO.Path.GetDirectoryName(SettingsFile);
+            if (!string.IsNullOrEmpty(SettingsFile)) dlg.InitialDirectory = System.IO.Path.GetDirectoryName(SettingsFile);
             dlg.DefaultExt = "xml";
             dlg.FilterIndex = 1;
             dlg.Filter = "XML file|*.xml|All files|*.*";
@@ -146,7 +146,7 @@ namespace Ixbelio.Daq
                 try
                 {
                     UserOptions.Load(dlg.FileName);
-                    Ixbelio.Daq.Properties.Settings.Default.settingsFile = dlg.FileName;
+                    SettingsFile = dlg.FileName;
                 }
                 catch (Exception ex)
                 {
@@ -159,7 +159,7 @@ namespace Ixbelio.Daq
         {
             var dlg = WindowController.CreateFileDialog(FileDialogType.Save);
             dlg.Title = "Settings file";
-            dlg.InitialDirectory = Path.GetDirectoryName(Ixbelio.Daq.Properties.Settings.Default.settingsFile);
+            if (!string.IsNullOrEmpty(Ixbelio.Daq.Properties.Settings.Default.settingsFile)) dlg.InitialDirectory = Path.GetDirectoryName(Ixbelio.Daq.Properties.Settings.Default.settingsFile);
             dlg.DefaultExt = "xml";
             dlg.FilterIndex = 1;
             dlg.Filter = "XML file|*.xml|All files|*.*";
