@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Reflection;
+using System.Runtime.Serialization;
 using System.Threading.Tasks;
 using Ixbelio.CommAsync;
 using Ixbelio.Daq;
@@ -114,6 +115,35 @@ namespace Ixbelio.Tests.LeakTests
                     Assert.InRange(test.LeakRate.Value, 0.23, 0.27);
                 }
             }
+        }
+
+        [Fact]
+        public Task LeakTestThatLosesTheScannerEndsAndLetsGo()
+        {
+            var cpc = new SimulatedCpc6000 { Gauge = true };
+            return Run(async devices =>
+            {
+                var scanner = (Scanner)devices[0];
+                // the scanner as listed in the main window (DeviceViewModel's ctor builds WPF menus, absent in Mono)
+                var main = new MainViewModel();
+                var listed = (DeviceViewModel)FormatterServices.GetUninitializedObject(typeof(ScannerViewModel));
+                typeof(DeviceViewModel).GetProperty("Device").SetValue(listed, scanner);
+                main.Ungrouped.Add(listed);
+                using (var sim = new Simulator())
+                {
+                    sim.Controllers.Add(cpc);
+                    sim.Start();
+                    var vm = new LeakRateTestViewModel(P15, scanner.Modules.Where(m => m.IsPresent).ToList())
+                    {
+                        Source = new PressureSourceInfo { Interface = InterfaceType.Ethernet, Language = PressureSourceLanguage.CPC6000, Channel = 'A', IPAddress = IPAddress.Loopback, Port = cpc.TcpPort }
+                    };
+                    // the scanner's connection is lost: reading its solenoid mode fails in the first test of the run
+                    scanner.ScannerComm.Stream.Dispose();
+                    var run = (Task)typeof(LeakRateTestViewModel).GetMethod("RunLeakTest", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(vm, null);
+                    await Assert.ThrowsAnyAsync<Exception>(() => run); // its error message window cannot be shown here
+                    Assert.False(vm.Running);
+                }
+            }, GaugeScanner());
         }
 
         [Fact]

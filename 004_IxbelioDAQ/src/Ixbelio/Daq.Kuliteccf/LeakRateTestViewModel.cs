@@ -284,123 +284,133 @@ namespace Ixbelio.Daq
             }
 
 
-            foreach (LeakTreeViewModel leak in checkedTests) {
-                if (_stopped) {
-                    Running = false;
-                    if (pSource != null) pSource.Dispose();
-                    return;
-                }
-                var testPressure = new Pressure(TestPressureValue.Value, Unit, Index2Type(PressureTypeInd));
-                leak.Pressure = testPressure;
-                leak.Fail = false;
-                if (testPressure.Type == PressureType.Absolute) {
-                    if (pSource.CanAbsolute) {
-                        await pSource.SetPressureType(PressureType.Absolute);
-                    }
-                    else {
-                        WindowController.Show(new MessageViewModel("This pressure source does not support absolute pressure values", "Error", icon: MessageIcon.Error));
+            try {
+                foreach (LeakTreeViewModel leak in checkedTests) {
+                    if (_stopped) {
                         Running = false;
                         if (pSource != null) pSource.Dispose();
                         return;
                     }
-                }
-                else {
-                    if (pSource.CanGauge) {
-                        await pSource.SetPressureType(PressureType.SealedGauge);
+                    var testPressure = new Pressure(TestPressureValue.Value, Unit, Index2Type(PressureTypeInd));
+                    leak.Pressure = testPressure;
+                    leak.Fail = false;
+                    if (testPressure.Type == PressureType.Absolute) {
+                        if (pSource.CanAbsolute) {
+                            await pSource.SetPressureType(PressureType.Absolute);
+                        }
+                        else {
+                            WindowController.Show(new MessageViewModel("This pressure source does not support absolute pressure values", "Error", icon: MessageIcon.Error));
+                            Running = false;
+                            if (pSource != null) pSource.Dispose();
+                            return;
+                        }
                     }
                     else {
-                        WindowController.Show(new MessageViewModel("This pressure source does not support gauge pressure values", "Error", icon: MessageIcon.Error));
-                        Running = false;
-                        if (pSource != null) pSource.Dispose();
-                        return;
-                    }
-                }
-                Scanner scanner;
-                if (leak is ScannerSensorLeakTreeViewModel) {
-                    scanner = (leak.Parent.Parent as ScannerLeakTreeViewModel).Scanner;
-                }
-                else {
-                    ScannerLineLeakTreeViewModel ln = leak as ScannerLineLeakTreeViewModel;
-                    scanner = ln.Scanner;
-                    ln.PSource = Source;
-                }
-                var svm = (ScannerViewModel)MainViewModel.Singleton.Groups.SelectMany(g => g.Collection).First(d => d.Device == scanner);
-                // Put Scanner in correct operation mode
-                Ixbelio.DevicesAsync.OperationMode om = Ixbelio.DevicesAsync.OperationMode.Normal;
-                if (scanner.HasSolenoidPurge) {
-                    om = await SolenoidModer.ReadSolenoidMode(scanner.ScannerComm);
-                }
-                string scname;
-                if (leak is ScannerSensorLeakTreeViewModel) {
-                    // make sure we're off solenoid purge/cal
-                    if (scanner.HasSolenoidPurge) {
-                        if (om == Ixbelio.DevicesAsync.OperationMode.SolenoidCal || om == Ixbelio.DevicesAsync.OperationMode.SolenoidPurge) {
-                            WindowController.Show(new ToOperationModeViewModel(svm, Ixbelio.DevicesAsync.OperationMode.Normal));
+                        if (pSource.CanGauge) {
+                            await pSource.SetPressureType(PressureType.SealedGauge);
+                        }
+                        else {
+                            WindowController.Show(new MessageViewModel("This pressure source does not support gauge pressure values", "Error", icon: MessageIcon.Error));
+                            Running = false;
+                            if (pSource != null) pSource.Dispose();
+                            return;
                         }
                     }
-                    scname = String.Format("{0}  -  Channel {1}", scanner.SerialNumber, (leak as ScannerSensorLeakTreeViewModel).Sensor.ChannelNumber);
-                }
-                else {
-                    scname = leak.Name;
-                    // On a cal line, make sure we're in the correct solenoid position.
-                    LeakTestLine tln = (leak as ScannerLineLeakTreeViewModel).Line;
+                    Scanner scanner;
+                    if (leak is ScannerSensorLeakTreeViewModel) {
+                        scanner = (leak.Parent.Parent as ScannerLeakTreeViewModel).Scanner;
+                    }
+                    else {
+                        ScannerLineLeakTreeViewModel ln = leak as ScannerLineLeakTreeViewModel;
+                        scanner = ln.Scanner;
+                        ln.PSource = Source;
+                    }
+                    var svm = (ScannerViewModel)MainViewModel.Singleton.Groups.SelectMany(g => g.Collection).First(d => d.Device == scanner);
+                    // Put Scanner in correct operation mode
+                    Ixbelio.DevicesAsync.OperationMode om = Ixbelio.DevicesAsync.OperationMode.Normal;
                     if (scanner.HasSolenoidPurge) {
-                        if (tln == LeakTestLine.CalA) {
-                            if (om != Ixbelio.DevicesAsync.OperationMode.SolenoidCal) {
-                                WindowController.Show(new ToOperationModeViewModel(svm, Ixbelio.DevicesAsync.OperationMode.SolenoidCal));
-                            }
-                        }
-                        else if (tln == LeakTestLine.Reference) {
+                        om = await SolenoidModer.ReadSolenoidMode(scanner.ScannerComm);
+                    }
+                    string scname;
+                    if (leak is ScannerSensorLeakTreeViewModel) {
+                        // make sure we're off solenoid purge/cal
+                        if (scanner.HasSolenoidPurge) {
                             if (om == Ixbelio.DevicesAsync.OperationMode.SolenoidCal || om == Ixbelio.DevicesAsync.OperationMode.SolenoidPurge) {
                                 WindowController.Show(new ToOperationModeViewModel(svm, Ixbelio.DevicesAsync.OperationMode.Normal));
                             }
                         }
-                        else {
-                            if (om != Ixbelio.DevicesAsync.OperationMode.SolenoidPurge) {
-                                WindowController.Show(new ToOperationModeViewModel(svm, Ixbelio.DevicesAsync.OperationMode.SolenoidPurge));
+                        scname = String.Format("{0}  -  Channel {1}", scanner.SerialNumber, (leak as ScannerSensorLeakTreeViewModel).Sensor.ChannelNumber);
+                    }
+                    else {
+                        scname = leak.Name;
+                        // On a cal line, make sure we're in the correct solenoid position.
+                        LeakTestLine tln = (leak as ScannerLineLeakTreeViewModel).Line;
+                        if (scanner.HasSolenoidPurge) {
+                            if (tln == LeakTestLine.CalA) {
+                                if (om != Ixbelio.DevicesAsync.OperationMode.SolenoidCal) {
+                                    WindowController.Show(new ToOperationModeViewModel(svm, Ixbelio.DevicesAsync.OperationMode.SolenoidCal));
+                                }
+                            }
+                            else if (tln == LeakTestLine.Reference) {
+                                if (om == Ixbelio.DevicesAsync.OperationMode.SolenoidCal || om == Ixbelio.DevicesAsync.OperationMode.SolenoidPurge) {
+                                    WindowController.Show(new ToOperationModeViewModel(svm, Ixbelio.DevicesAsync.OperationMode.Normal));
+                                }
+                            }
+                            else {
+                                if (om != Ixbelio.DevicesAsync.OperationMode.SolenoidPurge) {
+                                    WindowController.Show(new ToOperationModeViewModel(svm, Ixbelio.DevicesAsync.OperationMode.SolenoidPurge));
+                                }
                             }
                         }
                     }
-                }
-                _testChannel = new TestLeakChannelViewModel(scname, pSource, testPressure, TestTime);
-                WindowController.Show(_testChannel, false);
-                while (!_testChannel.Done) {
-                    await Task.Delay(100);
-                }
-                leak.LeakRate = _testChannel.LeakRate;
-                if (UserOptions.LeakFlagFailed) {
-                    double tol;
-                    if (leak is ScannerSensorLeakTreeViewModel) {
-                        tol = UserOptions.LeakChanFailTolerance;
+                    _testChannel = new TestLeakChannelViewModel(scname, pSource, testPressure, TestTime);
+                    WindowController.Show(_testChannel, false);
+                    while (!_testChannel.Done) {
+                        await Task.Delay(100);
                     }
-                    else if ((leak as ScannerLineLeakTreeViewModel).Line == LeakTestLine.Purge) {
-                        tol = UserOptions.LeakPurgeFailTolerance;
+                    leak.LeakRate = _testChannel.LeakRate;
+                    if (UserOptions.LeakFlagFailed) {
+                        double tol;
+                        if (leak is ScannerSensorLeakTreeViewModel) {
+                            tol = UserOptions.LeakChanFailTolerance;
+                        }
+                        else if ((leak as ScannerLineLeakTreeViewModel).Line == LeakTestLine.Purge) {
+                            tol = UserOptions.LeakPurgeFailTolerance;
+                        }
+                        else {
+                            tol = UserOptions.LeakCalFailTolerance;
+                        }
+                        if (leak.LeakRate > (tol * testPressure.Value)) {
+                            leak.Fail = true;
+                        }
                     }
-                    else {
-                        tol = UserOptions.LeakCalFailTolerance;
-                    }
-                    if (leak.LeakRate > (tol * testPressure.Value)) {
-                        leak.Fail = true;
-                    }
-                }
-                // Live connection side ports need to be vented.
-                if (pSource.Info.Interface != Ixbelio.CommAsync.InterfaceType.Manual) {
-                    try {
-                        await pSource.Vent();
-                    }
-                    catch (ArgumentException) { }
+                    // Live connection side ports need to be vented.
+                    if (pSource.Info.Interface != Ixbelio.CommAsync.InterfaceType.Manual) {
+                        try {
+                            await pSource.Vent();
+                        }
+                        catch (ArgumentException) { }
 
 
+                    }
                 }
             }
-            if (pSource != null) pSource.Dispose();
-            Running = false;
+            catch (Exception e) {
+                MessageViewModel msg = new MessageViewModel(String.Format("Error communicating with the devices:" + Environment.NewLine + Environment.NewLine + "\t{0}", e.Message), "Error", icon: MessageIcon.Error);
+                WindowController.Show(msg);
+            }
+            finally {
+                if (pSource != null) pSource.Dispose();
+                Running = false;
+            }
         }
 
         protected async Task StopAsync()
         {
             _stopped = true;
             if (_testChannel != null) await _testChannel.Stop();
+            // the run ends itself once it sees the stop: Go again only after that
+            while (Running) await Task.Delay(100);
             WindowController.RefreshCommandStatus();
             Running = false;   
         }
