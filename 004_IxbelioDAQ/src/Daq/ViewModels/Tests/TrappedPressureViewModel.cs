@@ -286,61 +286,69 @@ namespace Ixbelio.Daq
                 return;
             }
 
-            await this.SetPressureAsync(testPressure);
-
-            var progress = new Progress<SolenoidStatus>();
-            progress.ProgressChanged += this.Progress_ProgressChanged;
-            var solenoidMod = new SolenoidModer(this.Scanner.ScannerComm, progress);
-            await solenoidMod.SetSolenoids(SolenoidPurgePosition.IntensifierB);
-
-            await this.VentPressureAsync();
-
-            solenoidVM = new SolenoidModeViewModel(this.Scanner, BlockPosition.Vacuum);
-            WindowController.Show(solenoidVM, true);
-
-            if (!solenoidVM.IsDone)
+            try
             {
-                if (this._pSource != null)
-                    this._pSource.Dispose();
+                await this.SetPressureAsync(testPressure);
 
-                this.Running = false;
-                return;
-            }
+                var progress = new Progress<SolenoidStatus>();
+                progress.ProgressChanged += this.Progress_ProgressChanged;
+                var solenoidMod = new SolenoidModer(this.Scanner.ScannerComm, progress);
+                await solenoidMod.SetSolenoids(SolenoidPurgePosition.IntensifierB);
 
-            this.Counter = new int?(this.TestTime);
-            await GetCurrentPressure();
-            while (Counter > 0)
-            {
-                await Task.Delay(1000);
-                this.Counter = this.Counter.GetValueOrDefault() - 1;
+                await this.VentPressureAsync();
+
+                solenoidVM = new SolenoidModeViewModel(this.Scanner, BlockPosition.Vacuum);
+                WindowController.Show(solenoidVM, true);
+
+                if (!solenoidVM.IsDone)
+                {
+                    if (this._pSource != null)
+                        this._pSource.Dispose();
+
+                    this.Running = false;
+                    return;
+                }
+
+                this.Counter = new int?(this.TestTime);
                 await GetCurrentPressure();
+                while (Counter > 0)
+                {
+                    await Task.Delay(1000);
+                    this.Counter = this.Counter.GetValueOrDefault() - 1;
+                    await GetCurrentPressure();
+                }
+
+                await GetCurrentPressure();
+                this.Counter = new int?();
+
+                await Task.Delay(100);
+                solenoidVM = new SolenoidModeViewModel(this.Scanner, OperationMode.SolenoidCal);
+                WindowController.Show(solenoidVM, true);
+                if (!solenoidVM.IsDone)
+                {
+                    if (this._pSource != null)
+                        this._pSource.Dispose();
+
+                    this.Running = false;
+                }
+
+                solenoidVM = new SolenoidModeViewModel(this.Scanner, OperationMode.SolenoidCal);
+                WindowController.Show(solenoidVM, true);
+                if (!solenoidVM.IsDone)
+                {
+                    if (this._pSource != null)
+                        this._pSource.Dispose();
+
+                    this.Running = false;
+                }
+
+                this.HasData = true;
             }
-
-            await GetCurrentPressure();
-            this.Counter = new int?();
-
-            await Task.Delay(100);
-            solenoidVM = new SolenoidModeViewModel(this.Scanner, OperationMode.SolenoidCal);
-            WindowController.Show(solenoidVM, true);
-            if (!solenoidVM.IsDone)
+            catch (Exception ex)
             {
-                if (this._pSource != null)
-                    this._pSource.Dispose();
-
-                this.Running = false;
+                WindowController.Show(new MessageViewModel(
+                    string.Format("Error communicating with the devices:{0}{0}\t{1}", (object)Environment.NewLine, (object)ex.Message), "Error", MessageButtons.OK, MessageIcon.Error, false), true);
             }
-
-            solenoidVM = new SolenoidModeViewModel(this.Scanner, OperationMode.SolenoidCal);
-            WindowController.Show(solenoidVM, true);
-            if (!solenoidVM.IsDone)
-            {
-                if (this._pSource != null)
-                    this._pSource.Dispose();
-
-                this.Running = false;
-            }
-
-            this.HasData = true;
 
             if (this._pSource != null)
                 this._pSource.Dispose();
