@@ -92,21 +92,31 @@ namespace Ixbelio.Daq
 
             Status = "Moving block";
 
-            BlockPosition blockPos;
-            if (TargetBlockPos == BlockPosition.Pressure)
-                blockPos = await _scanner.ScannerComm.OpenMotorPurge();
-            else if (TargetBlockPos == BlockPosition.Vacuum)
-                blockPos = await _scanner.ScannerComm.CloseMotorPurge();
-            else
-                throw new System.InvalidOperationException("Cannot move the block to intermediate position");
-            
+            try
+            {
+                BlockPosition blockPos;
+                if (TargetBlockPos == BlockPosition.Pressure)
+                    blockPos = await _scanner.ScannerComm.OpenMotorPurge();
+                else if (TargetBlockPos == BlockPosition.Vacuum)
+                    blockPos = await _scanner.ScannerComm.CloseMotorPurge();
+                else
+                    throw new System.InvalidOperationException("Cannot move the block to intermediate position");
 
-            Status = string.Format("Block - {0}", blockPos.GetEnumDescription());
-            BlockFailed = blockPos != TargetBlockPos;
-            Success = !BlockFailed;
 
-            _moving = false;
-            WindowController.RefreshCommandStatus();
+                Status = string.Format("Block - {0}", blockPos.GetEnumDescription());
+                BlockFailed = blockPos != TargetBlockPos;
+                Success = !BlockFailed;
+            }
+            catch (System.Exception ex)
+            {
+                Status = string.Format("Block not moved - {0}", ex.Message);
+                BlockFailed = true;
+            }
+            finally
+            {
+                _moving = false;
+                WindowController.RefreshCommandStatus();
+            }
         }
 
         #endregion PROPERTIES
