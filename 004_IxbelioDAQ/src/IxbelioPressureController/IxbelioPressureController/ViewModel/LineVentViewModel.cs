@@ -141,13 +141,23 @@ namespace Ixbelio.Daq
         {
             _timer.Stop();
 
-            await ReadLinePressure();
-            WindowController.Dispatch(WindowController.RefreshCommandStatus);
-
-            if (_venting && _aboveIntermediateP && LinePressure < InterPressure)
+            try
             {
-                await _interCallback();
-                _aboveIntermediateP = false;
+                await ReadLinePressure();
+                WindowController.Dispatch(WindowController.RefreshCommandStatus);
+
+                if (_venting && _aboveIntermediateP && LinePressure < InterPressure)
+                {
+                    await _interCallback();
+                    _aboveIntermediateP = false;
+                }
+            }
+            catch (Exception)
+            {
+                // The scanner did not answer: try again on the next tick
+                if (IsOpen)
+                    _timer.Start();
+                return;
             }
 
             if (_atPressure)
@@ -189,7 +199,9 @@ namespace Ixbelio.Daq
                     Wait = _delay;
                 }
             }
-            _timer.Start();
+            // Closed (OK, Cancel or the window) while reading: poll no more
+            if (IsOpen)
+                _timer.Start();
         }
         #endregion
         #region Methods
