@@ -99,6 +99,8 @@ namespace Ixbelio.Daq
             {
             foreach (DeviceHWViewModel device in DevicesHW.Collection.Where(d => !d.Updating).ToList())
                 {
+                if (device.Updating)    // a later tick took it while this one waited on an earlier device
+                    continue;
                 device.Updating = true;
                 try
                     {
