@@ -148,7 +148,8 @@ namespace Ixbelio.Daq
                 {
                     case 0:    // Yes 
                         await this.CreateReport();
-                        this.CloseViewCommand.Execute(null);
+                        if (!this.Dirty)
+                            this.CloseViewCommand.Execute(null);
                         break;
                     case 1: // no 
                         this.CloseViewCommand.Execute(null);
@@ -181,7 +182,8 @@ namespace Ixbelio.Daq
                         break;
                     }
                 await Task.Delay(500); // Just so user may think we are doing something
-                ClearTest();
+                if (!this.Dirty)    // a cancelled report location leaves the unreported results
+                    ClearTest();
             }
         #region Methods: Excel Reports
 
