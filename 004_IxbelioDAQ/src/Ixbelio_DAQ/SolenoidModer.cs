@@ -139,6 +139,7 @@ namespace Ixbelio.Daq
 					try {
 						await _scanner.RepeatAsync(() => _scanner.SetSolenoidPurgePosition(SolenoidPurgePosition.EnclosurePurge));
 					} catch (DeviceResultException) {
+						if (!(_linePressure > _maxLinePressureEnclosure)) return false;	// not the line pressure: retrying will not help
 						continue;
 					}
 					break;
@@ -148,9 +149,9 @@ namespace Ixbelio.Daq
 				return true;
 			}
 							
-			value = await _scanner.RepeatAsync(_scanner.ReadLinePressure);
-			_linePressure = new Pressure(value, _unit, PressureType.Unknown);
 			while (true) {
+				value = await _scanner.RepeatAsync(_scanner.ReadLinePressure);
+				_linePressure = new Pressure(value, _unit, PressureType.Unknown);
 				if (_linePressure > _maxLinePressure) {
 					LineVentViewModel vent;
 					if (_useEnclosurePurge) {
@@ -165,6 +166,7 @@ namespace Ixbelio.Daq
 				try {
 					await _scanner.RepeatAsync(() => _scanner.SetSolenoidPurgePosition(position));
 				} catch (DeviceResultException) {
+					if (!(_linePressure > _maxLinePressure)) return false;	// not the line pressure: retrying will not help
 					continue;
 				}
 				break;
