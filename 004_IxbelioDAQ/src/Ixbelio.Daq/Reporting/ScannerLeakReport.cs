@@ -417,7 +417,8 @@ namespace Ixbelio.Daq
             //  Figure out the file name
             string serial = UserOptions.FileUserString && !String.IsNullOrWhiteSpace(scanner.UserString) ?
                 scanner.UserString : scanner.SerialNumber;
-            string worksheetName = String.Format("{0}{4}{1}{4}{2}{4}{3}", prefix, serial, DateTime.Now.ToString("yyyy-MM-dd"), DateTime.Now.ToString("HH-mm-ss"), UserOptions.FileWordSeparator);
+            var now = DateTime.Now;
+            string worksheetName = String.Format("{0}{4}{1}{4}{2}{4}{3}", prefix, serial, now.ToString("yyyy-MM-dd"), now.ToString("HH-mm-ss"), UserOptions.FileWordSeparator);
             string file = Path.ChangeExtension(Path.Combine(directory, CalReport.CleanFileName(worksheetName)), Extension);
 
             //
@@ -501,7 +502,8 @@ namespace Ixbelio.Daq
             //  Figure out the file name
             string serial = UserOptions.FileUserString && !String.IsNullOrWhiteSpace(scanner.UserString) ?
                 scanner.UserString : scanner.SerialNumber;
-            string worksheetName = String.Format("{0}{4}{1}{4}{2}{4}{3}", prefix, serial, DateTime.Now.ToString("yyyy-MM-dd"), DateTime.Now.ToString("HH-mm-ss"), UserOptions.FileWordSeparator);
+            var now = DateTime.Now;
+            string worksheetName = String.Format("{0}{4}{1}{4}{2}{4}{3}", prefix, serial, now.ToString("yyyy-MM-dd"), now.ToString("HH-mm-ss"), UserOptions.FileWordSeparator);
             string file = Path.ChangeExtension(Path.Combine(directory, CalReport.CleanFileName(worksheetName)), Extension);
 
             //

@@ -103,7 +103,7 @@ namespace Ixbelio.Daq
                         TrappedPressureData modulePoint = module.Where(d => d.LeakRate != null).FirstOrDefault();
                         if (modulePoint != null)
                         {
-                            CreateModuleReport(workbook.Worksheets.Copy(sheetTemplate.Name, module.Key.SerialNumber), module, testDate, UserOptions.LeakTrappedPrefix);
+                            CreateModuleReport(workbook.Worksheets.Copy(sheetTemplate.Name, module.Key.SerialNumber), module, testDate, prefix);
                         }
                     }
 
