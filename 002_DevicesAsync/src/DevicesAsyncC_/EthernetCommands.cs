@@ -14,10 +14,9 @@ namespace Ixbelio.DevicesAsync
         /// <summary>Sets the host address the device streams to: "ST IP a.b.c.d", echoes the address.</summary>
         public static Task SetStreamAddress(this IEthernetDeviceComm comm, IPAddress ip) => ((DeviceComm)comm).Write("{0} ST IP {1}", ip);
 
-        /// <summary>Starts streaming until stopped ("ST 0" or a blank line): "ST", no reply.</summary>
-        public static Task StreamPressures(this IEthernetDeviceComm comm)
+        /// <summary>Starts streaming until stopped ("ST 0" or a blank line): "ST", no reply. Serial lines stream the same way.</summary>
+        public static Task StreamPressures(this DeviceComm device)
         {
-            var device = (DeviceComm)comm;
             return device.Stream.SendLineAsync(string.Format("{0} ST", device.CommandPrefix));
         }
     }

@@ -372,7 +372,7 @@ namespace Ixbelio.Daq
             if(plot)
                 InitCharts(withTemperatures, 1, tUnit, pUnit);
 
-            await this.Daq.DaqComm.Stream.SendLineAsync(string.Format("{0} ST", this.Daq.DaqComm.CommandPrefix));
+            await EthernetCommands.StreamPressures(this.Daq.DaqComm);
         }
 
         public override async Task StreamAsync(StreamOutput streamOutput, bool plot, bool withTemperatures, StreamListener listener, TimeSpan time, TemperatureUnit tUnit, PressureUnit pUnit)
