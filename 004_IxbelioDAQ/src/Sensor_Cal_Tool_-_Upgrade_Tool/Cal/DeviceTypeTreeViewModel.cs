@@ -98,6 +98,11 @@ namespace Ixbelio.Daq
             {
                 scannerVM.ClearDirty();
             }
+
+            foreach (DaqCalTreeViewModel daqVM in Children.OfType<DaqCalTreeViewModel>())
+            {
+                daqVM.ClearDirty();
+            }
         }
 
         private List<CheckedTreeViewItemViewModel> GenerateChildren(IEnumerable<Device> devices)
