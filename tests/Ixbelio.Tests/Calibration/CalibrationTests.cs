@@ -150,6 +150,30 @@ namespace Ixbelio.Tests.Calibration
         }
 
         [Fact]
+        public Task ADaqCalibrationClearsItsDirtyReadingsAndReturnsTheDaqToNormalModeOnClose()
+        {
+            return Run(async (transducer, scanner, daq, source) =>
+            {
+                PressureSourcesInfo.LoadInfos(Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xml"));
+                var setup = new MultiCalibrationSetupViewModel(new CommDevice[] { daq }).CalSetups[0];
+                var pressures = new[] { 0.0, 7.5, 15 }.Select(p => new Pressure(p, PressureUnit.Psi, PressureType.Absolute)).ToList();
+                await source.SetPressureType(PressureType.Absolute);
+                var range = await RangeCalibrationViewModel.Create(pressures[2], setup.GetCheckedDeviceCals(), source, pressures);
+                Assert.Equal("Program", _daq.Mode);
+
+                await PreCal(range, source);
+                Assert.True(setup.Dirty);
+                setup.Devices.Single().ClearDirty();
+                Assert.False(setup.Dirty);
+
+                range.CloseCommand.Execute(null);
+                for (int i = 0; i < 100 && _daq.Mode != "Normal"; i++)
+                    await Task.Delay(50);
+                Assert.Equal("Normal", _daq.Mode);
+            });
+        }
+
+        [Fact]
         public void ValuesFailOutsideTheirLimitsInclusiveAndAClearedValueDoesNotFail()
         {
             var data = new CalibrationData(null, null, DateTime.Now, 2);

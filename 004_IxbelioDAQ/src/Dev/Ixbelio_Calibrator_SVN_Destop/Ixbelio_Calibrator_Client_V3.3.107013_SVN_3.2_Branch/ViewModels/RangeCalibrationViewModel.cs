@@ -2,6 +2,7 @@ using Ixbelio.CommAsync;
 using Ixbelio.DevicesAsync;
 using Ixbelio.Framework;
 using Ixbelio.Measurement;
+using Ixbelio.WpfControls;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -225,6 +226,7 @@ namespace Ixbelio.Daq
             // Calibrate Channel Coeffiecients by Device
             foreach (var devCal in cals)
             {
+                if (_stop) return;
                 _coefsChanged = true;
                 await devCal.CalibrateSlopeAsync();
 
@@ -386,26 +388,55 @@ namespace Ixbelio.Daq
 
         protected override async void OnClosed()
         {
+            Exception error = null;
             try
             {
                 // return programmable transducers to normal mode
                 var transducers = _deviceCals.OfType<TransducerCalTreeViewModel>().Select(t => t.Transducer);
                 foreach (var transducer in transducers)
                 {
-                    await transducer.TransducerComm.RepeatAsync(() => transducer.TransducerComm.SetNormalMode());
+                    try
+                    {
+                        await transducer.TransducerComm.RepeatAsync(() => transducer.TransducerComm.SetNormalMode());
+                    }
+                    catch (Exception e) { error = e; }
                 }
 
                 // return scanners to normal mode
                 var scanners = _deviceCals.OfType<ScannerSensorCalTreeViewModel>().GroupBy(s => s.ScannerModule.Scanner);
                 foreach (var scannerGroup in scanners)
                 {
-                    await scannerGroup.Key.ScannerComm.RepeatAsync(() => scannerGroup.Key.ScannerComm.SetNormalMode());
+                    try
+                    {
+                        await scannerGroup.Key.ScannerComm.RepeatAsync(() => scannerGroup.Key.ScannerComm.SetNormalMode());
+                    }
+                    catch (Exception e) { error = e; }
+                }
+
+                // return DAQs to normal mode
+                var daqs = _deviceCals.OfType<DaqSensorCalTreeViewModel>().GroupBy(s => s.Daq);
+                foreach (var daqGroup in daqs)
+                {
+                    try
+                    {
+                        await daqGroup.Key.Comm.RepeatAsync(() => daqGroup.Key.Comm.SetNormalMode());
+                    }
+                    catch (Exception e) { error = e; }
                 }
 
                 if (_source != null)
                     await _source.Vent();
+                // a calibration still running goes on using the source
+                if (_source != null && !this.CalActive)
+                {
+                    _source.Dispose();
+                    _source = null;
+                }
             }
-            catch { }
+            catch (Exception e) { error = e; }
+
+            if (error != null)
+                WindowController.Show(new MessageViewModel(error.Message, "Error", MessageButtons.OK, MessageIcon.Error));
 
             base.OnClosed();
         }
