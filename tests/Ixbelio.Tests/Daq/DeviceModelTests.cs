@@ -63,6 +63,26 @@ namespace Ixbelio.Tests.Daq
         }
 
         [Fact]
+        public Task AModuleRangeChosenAfterAFailedFullScaleRefreshReachesTheScanner()
+        {
+            var sim = new SimulatedScanner(1);
+            sim.Modules[0].Ranges.Add((30, -20, 60));
+            return Run(sim, async (dev, stream) =>
+            {
+                var scanner = new Scanner(new EthernetScannerComm(stream, 1));
+                await scanner.InitalizeAsync();
+                dev.Modules[0].Present = false; // the module stops answering during the refresh
+                await Assert.ThrowsAnyAsync<Exception>(() => scanner.SetPressureUnitAsync(PressureUnit.Psi));
+                dev.Modules[0].Present = true;
+
+                scanner.Modules[0].RangeNum = 1;
+                for (int i = 0; i < 50 && dev.Modules[0].Range != 1; i++)
+                    await Task.Delay(100);
+                Assert.Equal(1, dev.Modules[0].Range);
+            });
+        }
+
+        [Fact]
         public Task KDaqReadsItsSensorsAndTheirRanges()
         {
             var sim = new SimulatedKDaq(4);

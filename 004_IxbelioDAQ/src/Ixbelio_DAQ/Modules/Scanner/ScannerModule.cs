@@ -149,53 +149,58 @@ namespace Ixbelio.Daq
             if (IsPresent)
             {
                 _settingFS = true;
-                Ranges.Clear();
-
-                if (Scanner.FirmwareVersion >= ScannerComm.MinDualRangeVersion)
+                try
                 {
-                    List<Pressure> ranges = await Comm.RepeatAsync<List<Pressure>>(() => 
-                        Scanner.ScannerComm.ReadAllRanges(ModuleNumber));
-                    Tuple<int, Pressure> activeRange = await Comm.RepeatAsync<Tuple<int, Pressure>>(() =>
-                        Scanner.ScannerComm.ReadCurrentRange(ModuleNumber));
+                    Ranges.Clear();
 
-                    if(ranges.Count > 1)
+                    if (Scanner.FirmwareVersion >= ScannerComm.MinDualRangeVersion)
                     {
-                        Scanner.IsMultiRange = true;
-                    }
+                        List<Pressure> ranges = await Comm.RepeatAsync<List<Pressure>>(() => 
+                            Scanner.ScannerComm.ReadAllRanges(ModuleNumber));
+                        Tuple<int, Pressure> activeRange = await Comm.RepeatAsync<Tuple<int, Pressure>>(() =>
+                            Scanner.ScannerComm.ReadCurrentRange(ModuleNumber));
 
-                    if(ranges.Count > 1 && ranges[0].Equals(ranges[1]))
-                    {
-                        var compRanges = await Comm.RepeatAsync(() => 
-                            Scanner.ScannerComm.ReadAllCompenstationTemperatures(ModuleNumber));
-                        TemperatureUnit tu = await Comm.RepeatAsync(() =>
-                            Scanner.ScannerComm.ReadTemperatureUnit());
+                        if(ranges.Count > 1)
+                        {
+                            Scanner.IsMultiRange = true;
+                        }
 
-                        Ranges.Add(String.Format("{0}: {1}→{2} °{3}", ranges[0],
-                            compRanges[0].Item1, compRanges[0].Item2, tu));
-                        Ranges.Add(String.Format("{0}: {1}→{2} °{3}", ranges[1],
-                            compRanges[1].Item1, compRanges[1].Item2, tu));
+                        if(ranges.Count > 1 && ranges[0].Equals(ranges[1]))
+                        {
+                            var compRanges = await Comm.RepeatAsync(() => 
+                                Scanner.ScannerComm.ReadAllCompenstationTemperatures(ModuleNumber));
+                            TemperatureUnit tu = await Comm.RepeatAsync(() =>
+                                Scanner.ScannerComm.ReadTemperatureUnit());
+
+                            Ranges.Add(String.Format("{0}: {1}→{2} °{3}", ranges[0],
+                                compRanges[0].Item1, compRanges[0].Item2, tu));
+                            Ranges.Add(String.Format("{0}: {1}→{2} °{3}", ranges[1],
+                                compRanges[1].Item1, compRanges[1].Item2, tu));
+                        }
+                        else
+                        {
+                            foreach (Pressure pressure in ranges)
+                            {
+                                Ranges.Add(pressure.ToString());
+                            }
+                        }
+
+                        RangeNum = activeRange.Item1;
                     }
                     else
                     {
-                        foreach (Pressure pressure in ranges)
-                        {
-                            Ranges.Add(pressure.ToString());
-                        }
+                        Pressure pressure = await Comm.RepeatAsync<Pressure>(() =>
+                            Scanner.ScannerComm.ReadFS(ModuleNumber * 16));
+                        Ranges.Add(pressure.ToString());
+                        RangeNum = 0;
                     }
 
-                    RangeNum = activeRange.Item1;
+                    FullScale = Range;
                 }
-                else
+                finally
                 {
-                    Pressure pressure = await Comm.RepeatAsync<Pressure>(() =>
-                        Scanner.ScannerComm.ReadFS(ModuleNumber * 16));
-                    Ranges.Add(pressure.ToString());
-                    RangeNum = 0;
+                    _settingFS = false;
                 }
-
-                FullScale = Range;
-
-                _settingFS = false;
             }
             else
             {
@@ -315,11 +320,16 @@ namespace Ixbelio.Daq
             await Comm.RepeatAsync(() =>
                 Scanner.ScannerComm.SetProgramMode());
 
-            await Comm.RepeatAsync(() =>
-                Scanner.ScannerComm.SetCurrentRange(ModuleNumber, rangeNum));
-
-            await Comm.RepeatAsync(() =>
-                Scanner.ScannerComm.SetNormalMode());
+            try
+            {
+                await Comm.RepeatAsync(() =>
+                    Scanner.ScannerComm.SetCurrentRange(ModuleNumber, rangeNum));
+            }
+            finally
+            {
+                await Comm.RepeatAsync(() =>
+                    Scanner.ScannerComm.SetNormalMode());
+            }
         }
     }
 }
