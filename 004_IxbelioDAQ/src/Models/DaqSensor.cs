@@ -230,6 +230,7 @@ namespace Ixbelio.Daq
                 catch
                 {
                     SupportsMultiRange = false;
+                    Ranges.Clear();
                     var fs = await Comm.RepeatAsync(() => DaqComm.ReadFS(ChannelNumber));
                     var minFS = new Voltage(-fs, VoltageUnit.Volt);
                     var maxFS = new Voltage(fs, VoltageUnit.Volt);
@@ -262,6 +263,7 @@ namespace Ixbelio.Daq
                 catch
                 {
                     SupportsMultiRange = false;
+                    Ranges.Clear();
                     var fs = await Comm.RepeatAsync(() => DaqComm.ReadFS(ChannelNumber));
                     var minFS = new Pressure(0, Daq.PressureUnit, PressureType);
                     var maxFS = new Pressure(fs, Daq.PressureUnit, PressureType);
@@ -303,15 +305,21 @@ namespace Ixbelio.Daq
         private async Task SetRange(int rangeNum)
         {
             await Comm.RepeatAsync(() => DaqComm.SetProgramMode());
-            if (Class == SensorClass.Voltage)
+            try
             {
-                await Comm.RepeatAsync(() => DaqComm.SetChanActiveVRange(ChannelNumber, rangeNum));
+                if (Class == SensorClass.Voltage)
+                {
+                    await Comm.RepeatAsync(() => DaqComm.SetChanActiveVRange(ChannelNumber, rangeNum));
+                }
+                else
+                {
+                    await Comm.RepeatAsync(() => DaqComm.SetSensorActivePRange(ChannelNumber, rangeNum));
+                }
             }
-            else
+            finally
             {
-                await Comm.RepeatAsync(() => DaqComm.SetSensorActivePRange(ChannelNumber, rangeNum));
+                await Comm.RepeatAsync(() => DaqComm.SetNormalMode());
             }
-            await Comm.RepeatAsync(() => DaqComm.SetNormalMode());
         }
     }
 }
