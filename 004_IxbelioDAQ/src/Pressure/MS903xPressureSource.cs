@@ -65,7 +65,7 @@ namespace Ixbelio.Daq
                 await _stream.SendLineAsync("A", false);                    // send final prompt
                 await Task.Delay(150);             // delay
                 respStr = await _stream.GetLineAsync();               // read garbage chars plus the actual response to the command
-                if (numGarbageChars > 0)
+                if (numGarbageChars > 0 && respStr.Length >= numGarbageChars)
                 {
                     respStr = respStr.Substring(0, respStr.Length - numGarbageChars); // trim garbage from end
                     if (respStr.Length >= numGarbageChars)
