@@ -163,7 +163,9 @@ namespace Ixbelio.Daq
 					//yes
 					case 0:
 						await CreateReports();
-						CloseViewCommand.Execute(null);
+						// reports not written (the location was not chosen): the data stays and so does the window
+						if (!Dirty)
+							CloseViewCommand.Execute(null);
 						break;
 
 					//no
