@@ -1,4 +1,6 @@
+using Ixbelio.Framework;
 using Ixbelio.Measurement;
+using Ixbelio.WpfControls;
 using System;
 using System.IO;
 using System.Text;
@@ -26,6 +28,7 @@ namespace Ixbelio.Daq
 
         private DateTime? _atPressureTime = new DateTime();
         private Pressure _currentPressure;
+        private bool _ticking;
 
         #endregion
 
@@ -49,7 +52,15 @@ namespace Ixbelio.Daq
             try
             {
                 // send command to controller
-                await _controller.SetPressure(SetPressure);
+                try
+                {
+                    await _controller.SetPressure(SetPressure);
+                }
+                catch (Exception e)
+                {
+                    WindowController.Show(new MessageViewModel(string.Format("Error communicating with the pressure controller:{0}{0}\t{1}", Environment.NewLine, e.Message), "Error", MessageButtons.OK, MessageIcon.Error), true);
+                    throw;
+                }
 
                 // get our first pressure reading
                 CurrentPressure = await _controller.ReadPressure();
@@ -112,6 +123,10 @@ namespace Ixbelio.Daq
 
         private async void Timer_Tick(object sender, EventArgs e)
         {
+            // a tick that comes while the last one still waits on the controller is skipped
+            if (_ticking)
+                return;
+            _ticking = true;
             try
             {
                 var currentTime = DateTime.Now;
@@ -199,8 +214,13 @@ namespace Ixbelio.Daq
             {
 
             }
+            catch (Exception)
+            {
+                // any other failure, e.g. a timeout, is tried again on the next tick
+            }
             finally
             {
+                _ticking = false;
                 if (_aborting)
                 {
                     _timer.Stop();
