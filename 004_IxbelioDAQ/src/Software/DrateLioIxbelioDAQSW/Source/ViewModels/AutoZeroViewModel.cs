@@ -98,8 +98,18 @@ namespace Ixbelio.Daq
                 DeviceComm comm = dev.Comm;
 
                 await comm.RepeatAsync(() => comm.SetProgramMode());
-                await comm.RepeatAsync(() => comm.AutoZero());
-                await comm.RepeatAsync(() => comm.SetNormalMode());
+                try
+                {
+                    await comm.RepeatAsync(() => comm.AutoZero());
+                }
+                catch (Exception e)
+                {
+                    WindowController.Show(new MessageViewModel(string.Format("Auto-zero of {0} failed:{1}{2}", dev.SerialNumber, Environment.NewLine, e.Message), "Auto-zero", MessageButtons.OK, MessageIcon.Error));
+                }
+                finally
+                {
+                    await comm.RepeatAsync(() => comm.SetNormalMode());
+                }
 
             }
 
