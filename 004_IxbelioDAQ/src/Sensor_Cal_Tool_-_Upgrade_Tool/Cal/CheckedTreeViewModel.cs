@@ -37,7 +37,7 @@ namespace Ixbelio.Daq
                             continue;
                         }
 
-                        item.RecursiveExpand(numLevels - 1, false);
+                        item.RecursiveExpand(numLevels - 1, checkedOnly);
                     }
                     else if (numLevels < 0)
                     {
@@ -46,7 +46,7 @@ namespace Ixbelio.Daq
                             continue;
                         }
 
-                        item.RecursiveExpand(numLevels, false);
+                        item.RecursiveExpand(numLevels, checkedOnly);
                     }
                 }
             }

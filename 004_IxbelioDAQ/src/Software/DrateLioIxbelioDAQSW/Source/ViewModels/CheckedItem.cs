@@ -44,7 +44,7 @@ namespace Ixbelio.Daq
             get { return _item; }
             set 
             { 
-                if(_item.Equals(value))
+                if(Equals(_item, value))
                     return;
 
                 _item = value;
