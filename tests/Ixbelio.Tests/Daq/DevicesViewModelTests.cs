@@ -37,7 +37,7 @@ namespace Ixbelio.Tests.Daq
         }
 
         [Fact]
-        public async Task ARawCommandGetsTheDevicesReplyLines()
+        public async Task ARawCommandGetsTheDevicesReplyLinesOrTheErrorAndSendingStaysOpen()
         {
             var dev = new SimulatedTransducer();
             using (var sim = new Simulator())
@@ -47,34 +47,19 @@ namespace Ixbelio.Tests.Daq
                 using (var stream = new TcpLineStream(IPAddress.Loopback, dev.TcpPort, "\r"))
                 {
                     await stream.ConnectAsync();
-                    var vm = new SendCommandViewModel(new Transducer(new EthernetTransducerComm(stream, 1)));
-                    var response = new TaskCompletionSource<string>();
-                    vm.PropertyChanged += (s, e) => { if (e.PropertyName == "Response") response.TrySetResult(vm.Response); };
-                    vm.Command = "SE\rPA";
-                    vm.SendCommand.Execute(null);
-                    Assert.Equal(dev.SerialNumber + Environment.NewLine + dev.PartNumber, await response.Task);
-                }
-            }
-        }
-
-        [Fact]
-        public async Task ARawCommandToADisconnectedDeviceShowsTheErrorAndSendingStaysOpen()
-        {
-            var dev = new SimulatedTransducer();
-            using (var sim = new Simulator())
-            {
-                sim.Add(dev);
-                sim.Start();
-                using (var stream = new TcpLineStream(IPAddress.Loopback, dev.TcpPort, "\r"))
-                {
-                    await stream.ConnectAsync();
-                    await stream.DisconnectAsync();
                     var vm = new SendCommandViewModel(new Transducer(new EthernetTransducerComm(stream, 1)));
                     var done = new TaskCompletionSource<bool>();
                     vm.PropertyChanged += (s, e) => { if (e.PropertyName == "Enabled" && vm.Enabled) done.TrySetResult(true); };
+                    vm.Command = "SE\rPA";
+                    vm.SendCommand.Execute(null);
+                    await done.Task;
+                    Assert.Equal(dev.SerialNumber + Environment.NewLine + dev.PartNumber, vm.Response);
+
+                    // a device no longer connected: the error is the response and sending stays open
+                    await stream.DisconnectAsync();
+                    done = new TaskCompletionSource<bool>();
                     vm.Command = "SE";
                     vm.SendCommand.Execute(null);
-
                     Assert.Same(done.Task, await Task.WhenAny(done.Task, Task.Delay(5000)));
                     Assert.True(vm.HasResponse);
                     Assert.NotEqual("Command timed-out", vm.Response);
