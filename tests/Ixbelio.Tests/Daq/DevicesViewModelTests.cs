@@ -65,6 +65,27 @@ namespace Ixbelio.Tests.Daq
                     Assert.NotEqual("Command timed-out", vm.Response);
                 }
             }
+
+            // a scanner found by discovery on the shared UDP client: the reconnect that ends a reply
+            // leaves the device's next reply to its device model
+            var scanner = new SimulatedScanner();
+            using (var sim = new Simulator())
+            {
+                sim.Add(scanner);
+                sim.Start();
+                var device = (await DevicesViewModel.FindDevicesAsync(new string[0], "127.0.0.1", sim.Discovery.Port)).Single().Device;
+                using (((UdpMultiClientLineStream)device.Comm.Stream).MultiClient)
+                {
+                    var vm = new SendCommandViewModel(device);
+                    var done = new TaskCompletionSource<bool>();
+                    vm.PropertyChanged += (s, e) => { if (e.PropertyName == "Enabled" && vm.Enabled) done.TrySetResult(true); };
+                    vm.Command = "EE ST 0 Wing 7";
+                    vm.SendCommand.Execute(null);
+                    await done.Task;
+                    Assert.Equal("Wing 7", vm.Response);
+                    Assert.Equal("Wing 7", await device.Comm.ReadUserString(0));
+                }
+            }
         }
     }
 }

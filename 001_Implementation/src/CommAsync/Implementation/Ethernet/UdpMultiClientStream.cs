@@ -18,6 +18,7 @@ namespace Ixbelio.CommAsync
         private IPEndPoint _remoteEP;
         private IPEndPoint _sendEP;
         private BlockingCollection<byte> _inBuffer = new BlockingCollection<byte>();
+        private bool _disposed;
         #endregion
 
         public UdpMultiClientStream(UdpMultiClient client, IPEndPoint remoteEP, IPEndPoint sendEP)
@@ -78,6 +79,9 @@ namespace Ixbelio.CommAsync
                     byte[] bytes = null;
                     while (bytes == null)
                     {
+                        // a disposed stream takes no more datagrams: they belong to the stream that replaced it
+                        if (_disposed)
+                            throw new ObjectDisposedException(GetType().Name);
                         bytes = Client.Receive(_remoteEP.Address);
                     }
 
@@ -123,6 +127,7 @@ namespace Ixbelio.CommAsync
         {
             if (disposing)
             {
+                _disposed = true;
                 if (_inBuffer != null)
                 {
                     _inBuffer.Dispose();
