@@ -59,15 +59,7 @@ namespace Ixbelio.CommAsync
 
         public override async Task ReconnectAsync()
         {
-            int port = LocalPort;
-            IPAddress localIP = LocalIP;
-            IPEndPoint endPoint = RemoteEndPoint;
-            IPEndPoint sendEndPoint = SendEndPoint;
-
             UdpMultiClient client = (_stream as UdpMultiClientStream).Client;
-
-            var ip = client.LocalIP;
-            var po = client.LocalPort;
 
             // the client is shared with the streams of other devices: only this stream is renewed
             _stream.Dispose();
