@@ -35,7 +35,7 @@ namespace Ixbelio.DevicesAsync
         public async Task EnterUpdateMode()
         {
             string command = string.Format("{0} FL {1}", CommandPrefix, UpdateCommands.UpdateModeCode);
-            string result = await Stream.SendAndGetLineAsync(command);
+            await Stream.SendAndGetLineAsync(command);
         }
 
         public async Task<BootVersion> ReadBootVersion()

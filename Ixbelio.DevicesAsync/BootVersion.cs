@@ -28,16 +28,16 @@ namespace Ixbelio.DevicesAsync
             // or really the older format "15x0B"
             // new revised format : "1.11 xDAQB"
 
-            var split1 = versionString.Split(new char[] { 'x' });
+            var versionSplit = versionString.Split(new char[] { 'x' });
             // pull out bootloader location
-            string versionPortion = split1[1];
-            BootLoaderLocation location = split1[1][split1[1].Length - 1] == 'B' ? BootLoaderLocation.Bootloader : BootLoaderLocation.Application;
+            string versionPortion = versionSplit[1];
+            BootLoaderLocation location = versionSplit[1][versionSplit[1].Length - 1] == 'B' ? BootLoaderLocation.Bootloader : BootLoaderLocation.Application;
             versionPortion = versionPortion.Substring(0, versionPortion.Length - 1);
             int ver = 0;
             int subVer = 0;
-            if (split1[0].Contains('.'))
+            if (versionSplit[0].Contains('.'))
             {
-                var s = split1[0].Split(new char[] { '.' });
+                var s = versionSplit[0].Split(new char[] { '.' });
                 if (int.TryParse(s[0], out ver))
                 {
                     if (!int.TryParse(s[1], out subVer))
@@ -51,7 +51,7 @@ namespace Ixbelio.DevicesAsync
             else
             {
                 subVer = 0;
-                if (!int.TryParse(split1[0], out ver))
+                if (!int.TryParse(versionSplit[0], out ver))
                     ver = 0;
             }
 
@@ -66,7 +66,7 @@ namespace Ixbelio.DevicesAsync
         #region IComparable methods
         public int CompareTo(BootVersion other)
         {
-            return ((IComparable)this).CompareTo((object)other);
+            return ((IComparable)this).CompareTo(other);
         }
         public int CompareTo(object other)
         {
@@ -76,11 +76,11 @@ namespace Ixbelio.DevicesAsync
             if (!(other is BootVersion))
                 throw new ArgumentException("Argument is not a BootVersion instance", "other");
 
-            BootVersion obj2 = (BootVersion)other;
+            BootVersion otherVersion = (BootVersion)other;
 
-            if (this.Version == obj2.Version)
-                return this.SubVersion.CompareTo(obj2.SubVersion);
-            return this.Version.CompareTo(obj2.Version);
+            if (this.Version == otherVersion.Version)
+                return this.SubVersion.CompareTo(otherVersion.SubVersion);
+            return this.Version.CompareTo(otherVersion.Version);
         }
         #endregion
 

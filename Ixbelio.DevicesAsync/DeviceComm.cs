@@ -262,9 +262,9 @@ namespace Ixbelio.DevicesAsync
             return val;
         }
 
-        public async Task SetIenaStatus(UInt16 end)
+        public async Task SetIenaStatus(UInt16 status)
         {
-            string command = string.Format("{0} IE ST {1:X4}", CommandPrefix, end);
+            string command = string.Format("{0} IE ST {1:X4}", CommandPrefix, status);
             await Stream.SendAndGetLineAsync(command);
         }
 

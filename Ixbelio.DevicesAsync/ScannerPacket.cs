@@ -318,7 +318,7 @@ namespace Ixbelio.DevicesAsync
 				index += 4;
 
 				sample.Channels[i] = channel;
-				sample.Readings[i] = (double) reading;
+				sample.Readings[i] = reading;
 			}
 
 			packet.Samples.Add(sample);
@@ -358,7 +358,7 @@ namespace Ixbelio.DevicesAsync
 					index += 4;
 
 					sample.Channels[i] = channel;
-					sample.Readings[i] = (double)reading;
+					sample.Readings[i] = reading;
 				}
 
 				packet.Samples.Add(sample);
