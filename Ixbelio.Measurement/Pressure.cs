@@ -47,7 +47,7 @@ namespace Ixbelio.Measurement
     public class PressureUnit : ConvertibleUnit
     {
         public static readonly PressureUnit Psi = new PressureUnit("psi", 1.0);
-        public static readonly PressureUnit Bar = new PressureUnit("bar", 14.50377738);
+        public static readonly PressureUnit Bar = new PressureUnit("bar", Bar2Psi);
 
         //1 bar = 14.50377738 psi
         public const double Bar2Psi = 14.50377738;
