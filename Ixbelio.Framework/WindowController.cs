@@ -11,7 +11,7 @@ namespace Ixbelio.Framework
 {
     public static class WindowController
     {
-        private static Dictionary<Type, Type> _viewToViewModel = new Dictionary<Type, Type>();
+        private static Dictionary<Type, Type> _viewModelToView = new Dictionary<Type, Type>();
         private static Dispatcher _dispatcher = null;
         private static Dictionary<WindowViewModel, Window> _windows = new Dictionary<WindowViewModel, Window>();
         private static Window _activeWindow = null;
@@ -23,7 +23,7 @@ namespace Ixbelio.Framework
             if (!viewModel.IsSubclassOf(typeof(WindowViewModel)))
                 throw new ArgumentException("viewModel must inherit from BaseViewModel", "viewModel");
 
-            _viewToViewModel.Add(viewModel, view);
+            _viewModelToView.Add(viewModel, view);
         }
 
         public static void Show(WindowViewModel viewModel, bool modal = true, bool ownerWindow = false)
@@ -49,8 +49,8 @@ namespace Ixbelio.Framework
 
             if (p != null)
             {
-                window.Left = p.Value.X + -50;
-                window.Top = p.Value.Y + -50;
+                window.Left = p.Value.X - 50;
+                window.Top = p.Value.Y - 50;
             }
 
             _windows.Add(viewModel, window);
@@ -139,13 +139,13 @@ namespace Ixbelio.Framework
 
         private static Window CreateWindow(WindowViewModel viewModel)
         {
-            if (!_viewToViewModel.ContainsKey(viewModel.GetType()))
+            if (!_viewModelToView.ContainsKey(viewModel.GetType()))
                 throw new ArgumentException("Unrecognized viewmodel type", "viewModel");
 
             if (_dispatcher == null)
                 _dispatcher = Dispatcher.CurrentDispatcher;
 
-            var viewType = _viewToViewModel[viewModel.GetType()];
+            var viewType = _viewModelToView[viewModel.GetType()];
             var window = (viewType.GetConstructor(Type.EmptyTypes) == null ? Activator.CreateInstance(viewType, viewModel) : Activator.CreateInstance(viewType)) as Window;
             window.DataContext = viewModel;
             viewModel.CloseView = new Action(() =>
