@@ -1,55 +1,20 @@
-using DSPLib;
+using Ixbelio.DevicesAsync;
 using Ixbelio.Framework;
+using Ixbelio.Utilities;
 using System;
-using System.Collections.Generic;
-using System.Linq;
+using System.Windows;
 
 namespace Ixbelio.Daq
 {
-	public class DaqFftViewModel : DeviceFftViewModel
-	{
-		public DaqFftViewModel(DaqViewModel daqUT, DevicesSpectrumViewModel daqSpectrum)
-		{
-			DaqUT = daqUT;
-			DaqUT.Closed += new EventHandler(DeviceUTClosed);
+    public abstract class DeviceFftViewModel : ClosableViewModel
+    {
+        public abstract DeviceViewModel DeviceUT { get; }
+        public DevicesSpectrumViewModel DevicesSpectrum { get; protected set; }
+        public abstract void AddData(DevicePacket packet);
 
-			DevicesSpectrum = daqSpectrum;
-		}
-
-		public DaqViewModel DaqUT { get; private set; }
-
-		public override DeviceViewModel DeviceUT
-		{
-			get { return DaqUT; }
-		}
-
-		public override void AddData(DevicesAsync.DevicePacket packet)
-		{
-			DevicesAsync.DaqPacket daqPacket = packet as DevicesAsync.DaqPacket;
-			if (daqPacket == null || !this.DevicesSpectrum.Initialized)
-				return;
-
-			List<DataPoint> points = new List<DataPoint>(DaqUT.SensorsUT.Count);
-			for (int i = 0; i < daqPacket.NumberSamples; i++)
-			{
-				foreach (DaqSensorViewModel sensorUT in DaqUT.SensorsUT)
-				{
-					if (sensorUT.IsChecked)
-					{
-						int channel_num = sensorUT.Channel.ChannelNumber;
-						points.Add(new DataPoint(DaqSciChartViewModel.GetChannelName(sensorUT), 0, daqPacket.Values[i][channel_num]));
-					}
-				}
-			}
-
-			try
-			{
-				DevicesSpectrum.AddPoints(points);
-			}
-			catch
-			{
-				System.Threading.Thread.Sleep(0);
-			}
-		}
-	}
+        protected void DeviceUTClosed(object sender, EventArgs e)
+        {
+            this.CloseCommand.Execute(null);
+        }
+    }
 }
