@@ -59,10 +59,10 @@ namespace Ixbelio.Daq
 
         public override async Task<PressureType> ReadPressureType()
         {
-            string tmp = await _stream.RepeatAsync(() => _stream.SendAndGetLineAsync("PTYPE?"));
-            tmp = tmp.Substring(1);
-            return tmp.ToUpperInvariant().Contains("ABS") ? PressureType.Absolute :
-                   tmp.ToUpperInvariant().Contains("GA") ? PressureType.Gauge : PressureType.Unknown;
+            string reply = await _stream.RepeatAsync(() => _stream.SendAndGetLineAsync("PTYPE?"));
+            reply = reply.Substring(1);
+            return reply.ToUpperInvariant().Contains("ABS") ? PressureType.Absolute :
+                   reply.ToUpperInvariant().Contains("GA") ? PressureType.Gauge : PressureType.Unknown;
         }
 
         /// <summary>

@@ -37,8 +37,8 @@ namespace Ixbelio.Daq
         {
             get
             {
-                foreach (ScannerLineLeakTreeViewModel dag in this.Children)
-                    if (dag.Dirty)
+                foreach (ScannerLineLeakTreeViewModel line in this.Children)
+                    if (line.Dirty)
                         return true;
 
                 return false;

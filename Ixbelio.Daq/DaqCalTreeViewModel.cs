@@ -39,8 +39,8 @@ namespace Ixbelio.Daq
         {
             get
             {
-                foreach(DaqSensorCalTreeViewModel dag in this.Children)
-                    if (dag.Dirty)
+                foreach(DaqSensorCalTreeViewModel sensor in this.Children)
+                    if (sensor.Dirty)
                         return true;
 
                 return false;
@@ -53,8 +53,8 @@ namespace Ixbelio.Daq
 
         public void ClearDirty()
         {
-            foreach(DaqSensorCalTreeViewModel dag in this.Children)
-                dag.ClearDirty();
+            foreach(DaqSensorCalTreeViewModel sensor in this.Children)
+                sensor.ClearDirty();
         }
 
         private List<CheckedTreeViewItemViewModel> GenerateChildren(List<DaqSensor> sensors)

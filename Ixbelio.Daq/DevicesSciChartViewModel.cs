@@ -113,8 +113,8 @@ namespace Ixbelio.Daq
 
         public override void ClearPoints(string seriesName)
         {
-            var series = _seriesViewModels[seriesName] as IChartSeriesViewModel;
-            (series.DataSeries as IDataSeries).Clear();
+            var series = _seriesViewModels[seriesName];
+            series.DataSeries.Clear();
         }
 
         public override void ClearPoints()

@@ -252,14 +252,12 @@ namespace Ixbelio.Daq
 
     public void SetTabFocus(DeviceViewModel deviceVM)
     {
-      var count = 0;
       foreach (var deviceMeasurement in this.DevicesMeasurement)
       {
         if (deviceMeasurement.DevicesUT.Contains(deviceVM))
         {
           this.SelectedDevicesMeasurement = deviceMeasurement;
         }
-        count++;
       }
     }
 

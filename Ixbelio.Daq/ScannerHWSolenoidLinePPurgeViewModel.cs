@@ -34,13 +34,13 @@ namespace Ixbelio.Daq
         {
             await base.InitializeAsync();
 
-            _linePressure = await (Scanner.ScannerComm as DeviceComm).RepeatAsync(() => Scanner.ScannerComm.ReadLinePressure());
-            _maxLinePressure = await (Scanner.ScannerComm as DeviceComm).RepeatAsync(() => Scanner.ScannerComm.ReadMaxLinePressure());
-            _maxLinePressureEnclosure = await (Scanner.ScannerComm as DeviceComm).RepeatAsync(() => Scanner.ScannerComm.ReadMaxLinePressureEnclosure());
-            _minSlidePressure = await (Scanner.ScannerComm as DeviceComm).RepeatAsync(() => Scanner.ScannerComm.ReadSolenoidSlidePressure());
+            _linePressure = await Scanner.ScannerComm.RepeatAsync(() => Scanner.ScannerComm.ReadLinePressure());
+            _maxLinePressure = await Scanner.ScannerComm.RepeatAsync(() => Scanner.ScannerComm.ReadMaxLinePressure());
+            _maxLinePressureEnclosure = await Scanner.ScannerComm.RepeatAsync(() => Scanner.ScannerComm.ReadMaxLinePressureEnclosure());
+            _minSlidePressure = await Scanner.ScannerComm.RepeatAsync(() => Scanner.ScannerComm.ReadSolenoidSlidePressure());
 
-            _externalCalInput = await (Scanner.ScannerComm as DeviceComm).RepeatAsync(() => Scanner.ScannerComm.ReadCalInput());
-            _enclosureVent = await (Scanner.ScannerComm as DeviceComm).RepeatAsync(() => Scanner.ScannerComm.ReadEnclosureVent());
+            _externalCalInput = await Scanner.ScannerComm.RepeatAsync(() => Scanner.ScannerComm.ReadCalInput());
+            _enclosureVent = await Scanner.ScannerComm.RepeatAsync(() => Scanner.ScannerComm.ReadEnclosureVent());
             LinePressureUnit = $"{PressureUnit}sg";
 
             IsMaxLinePressureSet = true;
@@ -291,16 +291,16 @@ namespace Ixbelio.Daq
 
         public async Task SetCalInput(bool external)
         {
-            await (Scanner.ScannerComm as DeviceComm).RepeatAsync(() => (Scanner.ScannerComm as DeviceComm).SetProgramMode());
-            await (Scanner.ScannerComm as DeviceComm).RepeatAsync(() => Scanner.ScannerComm.WriteCalInput(external));
-            await (Scanner.ScannerComm as DeviceComm).RepeatAsync(() => (Scanner.ScannerComm as DeviceComm).SetNormalMode());
+            await Scanner.ScannerComm.RepeatAsync(() => Scanner.ScannerComm.SetProgramMode());
+            await Scanner.ScannerComm.RepeatAsync(() => Scanner.ScannerComm.WriteCalInput(external));
+            await Scanner.ScannerComm.RepeatAsync(() => Scanner.ScannerComm.SetNormalMode());
         }
 
         public async Task SetEnclosureVent(bool useEnclosurePurge)
         {
-            await (Scanner.ScannerComm as DeviceComm).RepeatAsync(() => (Scanner.ScannerComm as DeviceComm).SetProgramMode());
-            await (Scanner.ScannerComm as DeviceComm).RepeatAsync(() => Scanner.ScannerComm.WriteEnclosureVent(useEnclosurePurge));
-            await (Scanner.ScannerComm as DeviceComm).RepeatAsync(() => (Scanner.ScannerComm as DeviceComm).SetNormalMode());
+            await Scanner.ScannerComm.RepeatAsync(() => Scanner.ScannerComm.SetProgramMode());
+            await Scanner.ScannerComm.RepeatAsync(() => Scanner.ScannerComm.WriteEnclosureVent(useEnclosurePurge));
+            await Scanner.ScannerComm.RepeatAsync(() => Scanner.ScannerComm.SetNormalMode());
         }
 
         public override async Task SetPressureUnitAsync(PressureUnit pressureUnit)
@@ -328,34 +328,34 @@ namespace Ixbelio.Daq
         {
             await base.Update();
 
-            LinePressure = await (Scanner.ScannerComm as DeviceComm).RepeatAsync(() => Scanner.ScannerComm.ReadLinePressure());
+            LinePressure = await Scanner.ScannerComm.RepeatAsync(() => Scanner.ScannerComm.ReadLinePressure());
             NotifyPropertyChanged(nameof(Mode));
             NotifyPropertyChanged(nameof(ModeName));
         }
 
         private async Task SetMaxLinePressure(float value)
         {
-            await (Scanner.ScannerComm as DeviceComm).RepeatAsync(() => (Scanner.ScannerComm as DeviceComm).SetProgramMode());
-            await (Scanner.ScannerComm as DeviceComm).RepeatAsync(() => Scanner.ScannerComm.WriteMaxLinePressure(value));
-            await (Scanner.ScannerComm as DeviceComm).RepeatAsync(() => (Scanner.ScannerComm as DeviceComm).SetNormalMode());
+            await Scanner.ScannerComm.RepeatAsync(() => Scanner.ScannerComm.SetProgramMode());
+            await Scanner.ScannerComm.RepeatAsync(() => Scanner.ScannerComm.WriteMaxLinePressure(value));
+            await Scanner.ScannerComm.RepeatAsync(() => Scanner.ScannerComm.SetNormalMode());
             IsMaxLinePressureSet = true;
             NotifyPropertyChanged(nameof(IsMaxLinePressureSet));
         }
 
         private async Task SetMaxLinePressureEnclosure(float value)
         {
-            await (Scanner.ScannerComm as DeviceComm).RepeatAsync(() => (Scanner.ScannerComm as DeviceComm).SetProgramMode());
-            await (Scanner.ScannerComm as DeviceComm).RepeatAsync(() => Scanner.ScannerComm.WriteMaxLinePressureEnclosure(value));
-            await (Scanner.ScannerComm as DeviceComm).RepeatAsync(() => (Scanner.ScannerComm as DeviceComm).SetNormalMode());
+            await Scanner.ScannerComm.RepeatAsync(() => Scanner.ScannerComm.SetProgramMode());
+            await Scanner.ScannerComm.RepeatAsync(() => Scanner.ScannerComm.WriteMaxLinePressureEnclosure(value));
+            await Scanner.ScannerComm.RepeatAsync(() => Scanner.ScannerComm.SetNormalMode());
             IsMaxLinePressureEnclosureSet = true;
             NotifyPropertyChanged(nameof(IsMaxLinePressureEnclosureSet));
         }
 
         private async Task SetMinSlidePressure(float value)
         {
-            await (Scanner.ScannerComm as DeviceComm).RepeatAsync(() => (Scanner.ScannerComm as DeviceComm).SetProgramMode());
-            await (Scanner.ScannerComm as DeviceComm).RepeatAsync(() => Scanner.ScannerComm.WriteSolenoidSlidePressure(value));
-            await (Scanner.ScannerComm as DeviceComm).RepeatAsync(() => (Scanner.ScannerComm as DeviceComm).SetNormalMode());
+            await Scanner.ScannerComm.RepeatAsync(() => Scanner.ScannerComm.SetProgramMode());
+            await Scanner.ScannerComm.RepeatAsync(() => Scanner.ScannerComm.WriteSolenoidSlidePressure(value));
+            await Scanner.ScannerComm.RepeatAsync(() => Scanner.ScannerComm.SetNormalMode());
             IsMinSlidePressureSet = true;
             NotifyPropertyChanged(nameof(IsMinSlidePressureSet));
         }
@@ -370,7 +370,7 @@ namespace Ixbelio.Daq
 
         private async Task Tare()
         {
-            LinePressure = await (Scanner.ScannerComm as DeviceComm).RepeatAsync(() => Scanner.ScannerComm.TareLinePressure());
+            LinePressure = await Scanner.ScannerComm.RepeatAsync(() => Scanner.ScannerComm.TareLinePressure());
         }
 
         public bool CalInputSet { get; set; }

@@ -21,9 +21,9 @@ namespace Ixbelio.Daq
 
         public override async Task InitializeAsync()
         {
-            _blockPosition = await (Scanner.ScannerComm as DeviceComm).RepeatAsync(() => Scanner.ScannerComm.GetHallBlockPosition());
-            _solenoidPosition = await (Scanner.ScannerComm as DeviceComm).RepeatAsync(() => Scanner.ScannerComm.GetSolenoidPurgePosition());
-            PressureUnit = await (Scanner.ScannerComm as DeviceComm).RepeatAsync(() => (Scanner.ScannerComm as DeviceComm).ReadPressureUnit());
+            _blockPosition = await Scanner.ScannerComm.RepeatAsync(() => Scanner.ScannerComm.GetHallBlockPosition());
+            _solenoidPosition = await Scanner.ScannerComm.RepeatAsync(() => Scanner.ScannerComm.GetSolenoidPurgePosition());
+            PressureUnit = await Scanner.ScannerComm.RepeatAsync(() => Scanner.ScannerComm.ReadPressureUnit());
         }
 
         public Scanner Scanner { get; private set; }
@@ -76,15 +76,15 @@ namespace Ixbelio.Daq
 
         public override async Task Update()
         {
-            BlockPosition = await (Scanner.ScannerComm as DeviceComm).RepeatAsync(() => Scanner.ScannerComm.GetHallBlockPosition());
-            SolenoidPosition = await (Scanner.ScannerComm as DeviceComm).RepeatAsync(() => Scanner.ScannerComm.GetSolenoidPurgePosition());
+            BlockPosition = await Scanner.ScannerComm.RepeatAsync(() => Scanner.ScannerComm.GetHallBlockPosition());
+            SolenoidPosition = await Scanner.ScannerComm.RepeatAsync(() => Scanner.ScannerComm.GetSolenoidPurgePosition());
         }
 
         protected async Task SetSolenoidPosition(SolenoidPurgePosition pos)
         {
             try
             {
-                if ((await (Scanner.ScannerComm as DeviceComm).RepeatAsync(() => Scanner.ScannerComm.SetSolenoidPurgePosition(pos))) == false)
+                if ((await Scanner.ScannerComm.RepeatAsync(() => Scanner.ScannerComm.SetSolenoidPurgePosition(pos))) == false)
                 {
                     WindowController.Show(new MessageViewModel("Cannot change soleniods because the line pressure is too high", "Error", MessageButtons.OK, MessageIcon.Error, false), true);
                 }

@@ -1,6 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using System.Net;
+using Ixbelio.CommAsync;
 using Ixbelio.DevicesAsync;
  using System.Net.Sockets;
 using System.Collections.Generic;
@@ -17,7 +18,6 @@ namespace Ixbelio.Daq
     private int _numListeners;
     private bool _ethernetListening;
     private Task<UdpReceiveResult> _pendingReceive;
-    int _foo;
     object _locker = new object();
 
     public int ListenPort
@@ -73,20 +73,20 @@ namespace Ixbelio.Daq
 
       while (true)
       {
-        var findTask = _pendingReceive ?? _client.ReceiveAsync();
+        var receiveTask = _pendingReceive ?? _client.ReceiveAsync();
         _pendingReceive = null;
 
-        if (await Task.WhenAny(findTask, Task.Delay(Timeout)) != findTask)
+        if (await Task.WhenAny(receiveTask, Task.Delay(Timeout)) != receiveTask)
         {
-          _pendingReceive = findTask; // the next loop takes the datagram it receives
+          _pendingReceive = receiveTask; // the next loop takes the datagram it receives
           break;
         }
-        if (findTask.IsFaulted)
+        if (receiveTask.IsFaulted)
         {
           break;
         }
 
-        var data = findTask.Result;
+        var data = receiveTask.Result;
         IStreamParser parser;
         lock (_ethernetParsers)
           _ethernetParsers.TryGetValue(data.RemoteEndPoint, out parser);
@@ -133,7 +133,6 @@ namespace Ixbelio.Daq
         {
           while (true)
           {
-              _foo++;
             var findTask = comm.FindBinarySyncStamp();
             if (await Task.WhenAny(findTask, Task.Delay(Timeout)) != findTask || findTask.IsFaulted)
             {
@@ -152,7 +151,7 @@ namespace Ixbelio.Daq
       }
       finally
       {
-        comm.Stream.Timeout = 1000;
+        comm.Stream.Timeout = SerialLineStream.DefaultSerialTimeout;
 
         lock (_locker)
         {

@@ -35,7 +35,7 @@ namespace Ixbelio.Daq
             this.Datas = new List<TrappedPressureData>();
             this.Sources = PressureSourcesInfo.GetPressureSourcesInfo(true, true);
             Pressure fullscale = this.Scanner.Modules.First(m => m.IsPresent).Sensors[0].FullScale;
-            this.TestPressureValue = new double?(fullscale.Value);
+            this.TestPressureValue = fullscale.Value;
 
             if (fullscale.Unit.Equals(PressureUnit.Bar))
             {
@@ -82,7 +82,7 @@ namespace Ixbelio.Daq
         private void SetupSources()
         {
             WindowController.Show(new PressureSourcesSetupViewModel(), true);
-            this.Sources = (IEnumerable<PressureSourceInfo>)PressureSourcesInfo.GetPressureSourcesInfo(true, true);
+            this.Sources = PressureSourcesInfo.GetPressureSourcesInfo(true, true);
             this.NotifyPropertyChanged("Sources");
         }
 
@@ -203,7 +203,7 @@ namespace Ixbelio.Daq
 
                         double? pressureValue = this.TestPressureValue;
 
-                        if (!pressureValue.HasValue || !(pressureValue.GetValueOrDefault() > 0.0) || !pressureValue.HasValue || this.TestTime <= 0)
+                        if (!pressureValue.HasValue || !(pressureValue.GetValueOrDefault() > 0.0) || this.TestTime <= 0)
                             return false;
 
                         return true;
@@ -239,11 +239,11 @@ namespace Ixbelio.Daq
         {
             if (UserOptions.LeakReportBy == ScannerReportBy.ModuleBook)
             {
-                foreach (IGrouping<ScannerModule, TrappedPressureData> groupping in this.Datas.GroupBy(d => d.Sensor.ScannerModule))
-                    this.CreateLeakReportByModule((IEnumerable<TrappedPressureData>)groupping);
+                foreach (IGrouping<ScannerModule, TrappedPressureData> moduleGroup in this.Datas.GroupBy(d => d.Sensor.ScannerModule))
+                    this.CreateLeakReportByModule(moduleGroup);
             }
             else
-                this.CreateLeakReportByScanner((IEnumerable<TrappedPressureData>)this.Datas);
+                this.CreateLeakReportByScanner(this.Datas);
 
             foreach (TrappedPressureData data in this.Datas)
                 data.Dirty = false;
@@ -264,9 +264,8 @@ namespace Ixbelio.Daq
                 }
             }
 
-            double? testPressureValue = TestPressureValue;
             PressureType type = Index2Type(this.PressureTypeInd);
-            var testPressure = new Pressure(testPressureValue.Value, Unit, type);
+            var testPressure = new Pressure(TestPressureValue.Value, Unit, type);
             foreach (TrappedPressureData data in this.Datas)
             {
                 if (this.Source.Interface != InterfaceType.Manual)
@@ -309,7 +308,7 @@ namespace Ixbelio.Daq
                     return;
                 }
 
-                this.Counter = new int?(this.TestTime);
+                this.Counter = this.TestTime;
                 await GetCurrentPressure();
                 while (Counter > 0)
                 {
@@ -319,7 +318,7 @@ namespace Ixbelio.Daq
                 }
 
                 await GetCurrentPressure();
-                this.Counter = new int?();
+                this.Counter = null;
 
                 await Task.Delay(100);
                 solenoidVM = new SolenoidModeViewModel(this.Scanner, OperationMode.SolenoidCal);
@@ -347,7 +346,7 @@ namespace Ixbelio.Daq
             catch (Exception ex)
             {
                 WindowController.Show(new MessageViewModel(
-                    string.Format("Error communicating with the devices:{0}{0}\t{1}", (object)Environment.NewLine, (object)ex.Message), "Error", MessageButtons.OK, MessageIcon.Error, false), true);
+                    string.Format("Error communicating with the devices:{0}{0}\t{1}", Environment.NewLine, ex.Message), "Error", MessageButtons.OK, MessageIcon.Error, false), true);
             }
 
             if (this._pSource != null)
@@ -363,10 +362,10 @@ namespace Ixbelio.Daq
 
         private async Task GetCurrentPressure()
         {
-            double[] numArray = await this.Scanner.ScannerComm.ReadPressureAllChannels(this.Scanner.NumChannels.Value);
+            double[] readings = await this.Scanner.ScannerComm.ReadPressureAllChannels(this.Scanner.NumChannels.Value);
             foreach (TrappedPressureData data in this.Datas)
             {
-                double actualValue = numArray[data.Channel];
+                double actualValue = readings[data.Channel];
                 double failTolerance = double.PositiveInfinity;
 
                 if (UserOptions.LeakFlagFailed)
@@ -399,7 +398,7 @@ namespace Ixbelio.Daq
                 using (var controlVM = await AutoPressureControlViewModel.Create(this._pSource, pressure, this._tolerance, _holdTime))
                 {
                     WindowController.Show(controlVM, false);
-                    (controlVM as AutoPressureControlViewModel).Start();
+                    controlVM.Start();
                     while (!controlVM.AtPressure && !_stop)
                     {
                         await Task.Delay(50);
@@ -425,7 +424,7 @@ namespace Ixbelio.Daq
 
         public async Task<PressureSource> GetPressureSource()
         {
-            PressureSource pSource = (PressureSource)null;
+            PressureSource pSource = null;
             PressureSource pressureSource;
             try
             {
@@ -437,32 +436,32 @@ namespace Ixbelio.Daq
             {
                 if (ex.SocketErrorCode == SocketError.ConnectionRefused && this.Source.Language == PressureSourceLanguage.MS903x)
                 {
-                    var finesingVM = new Reconnect903xViewModel(this.Source);
-                    WindowController.Show(finesingVM, true);
-                    return finesingVM.Source;
+                    var reconnectVM = new Reconnect903xViewModel(this.Source);
+                    WindowController.Show(reconnectVM, true);
+                    return reconnectVM.Source;
                 }
 
                 WindowController.Show(new MessageViewModel(
-                    string.Format("Error communicating with the pressure controller:{0}{0}\t{1}", (object)Environment.NewLine, (object)ex.Message), "Error", MessageButtons.OK, MessageIcon.Error, false), true);
+                    string.Format("Error communicating with the pressure controller:{0}{0}\t{1}", Environment.NewLine, ex.Message), "Error", MessageButtons.OK, MessageIcon.Error, false), true);
                 if (pSource != null)
                     pSource.Dispose();
-                pressureSource = (PressureSource)null;
+                pressureSource = null;
             }
             catch (TimeoutException)
             {
                 WindowController.Show(new MessageViewModel(
-                    string.Format("Error communicating with the pressure controller:{0}{0}\tNo response from controller.", (object)Environment.NewLine), "Error", MessageButtons.OK, MessageIcon.Error, false), true);
+                    string.Format("Error communicating with the pressure controller:{0}{0}\tNo response from controller.", Environment.NewLine), "Error", MessageButtons.OK, MessageIcon.Error, false), true);
                 if (pSource != null)
                     pSource.Dispose();
-                pressureSource = (PressureSource)null;
+                pressureSource = null;
             }
             catch (Exception ex)
             {
                 WindowController.Show(new MessageViewModel(
-                    string.Format("Error communicating with the pressure controller:{0}{0}\t{1}", (object)Environment.NewLine, (object)ex.Message), "Error", MessageButtons.OK, MessageIcon.Error, false), true);
+                    string.Format("Error communicating with the pressure controller:{0}{0}\t{1}", Environment.NewLine, ex.Message), "Error", MessageButtons.OK, MessageIcon.Error, false), true);
                 if (pSource != null)
                     pSource.Dispose();
-                pressureSource = (PressureSource)null;
+                pressureSource = null;
             }
 
             return pressureSource;
