@@ -9,14 +9,12 @@ namespace Ixbelio.Daq
     {
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            bool val = true;
             bool? b = (bool?)value;
             if (b.HasValue)
             {
                 if (b.Value == true)
                 {
-                    if (b.Value == val)
-                        return AutoRange.Always;
+                    return AutoRange.Always;
                 }
                 else
                     return AutoRange.Never;

@@ -172,8 +172,8 @@ namespace Ixbelio.Daq
 				Daq daq = daqGroup.Key;
 				DaqComm comm = daq.DaqComm;
 
-				double[] Slopes = await comm.RepeatAsync(() => comm.ReadSensorOffsetAll(daq.MaxChannels.Value));
-				double[] Offsets = await comm.RepeatAsync(() => comm.ReadSensorSlopeAll(daq.MaxChannels.Value));
+				double[] offsets = await comm.RepeatAsync(() => comm.ReadSensorOffsetAll(daq.MaxChannels.Value));
+				double[] slopes = await comm.RepeatAsync(() => comm.ReadSensorSlopeAll(daq.MaxChannels.Value));
 
 				foreach (DaqSensorCalTreeViewModel sensorCal in daqGroup) {
 					DaqSensor sensor = sensorCal.Sensor;
@@ -187,8 +187,8 @@ namespace Ixbelio.Daq
 					}
 
 					CalibrationData cd = new CalibrationData(this, sensor, DateTime.Now, Pressures.Count());
-					cd.OffsetBefore.SetValue(Slopes[sensor.ChannelNumber]);
-					cd.GainBefore.SetValue(Offsets[sensor.ChannelNumber]);
+					cd.OffsetBefore.SetValue(offsets[sensor.ChannelNumber]);
+					cd.GainBefore.SetValue(slopes[sensor.ChannelNumber]);
 					Datas.Add(cd);
 					cd.CheckChanged += Data_CheckChanged;
 					cd.ShowGain = calGain;

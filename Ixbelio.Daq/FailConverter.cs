@@ -10,9 +10,8 @@ namespace Ixbelio.Daq
         public object Convert(object value, Type targetType,
         object parameter, System.Globalization.CultureInfo culture)
         {
-            var val = true;
             bool b = (bool)value;
-            if (b == val)
+            if (b)
             {
                 return Brushes.Red;
             }

@@ -52,9 +52,9 @@ namespace Ixbelio.Daq
             Tests = new List<LeakRateTestViewModel>();
             foreach (KeyValuePair<Meas.Pressure, List<ScannerModule>> kvp in dict)
             {
-                LeakRateTestViewModel calTest = new LeakRateTestViewModel(kvp.Key,
+                LeakRateTestViewModel channelTest = new LeakRateTestViewModel(kvp.Key,
                                                                           kvp.Value);
-                Tests.Add(  calTest);
+                Tests.Add(  channelTest);
             }
             LeakRateTestViewModel testview = new LeakRateTestViewModel( LeakTestLine.Cal, scanners);
             Tests.Add( testview);

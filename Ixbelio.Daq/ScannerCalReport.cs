@@ -112,7 +112,7 @@ namespace Ixbelio.Daq
                             ExcelWorksheet sheet = workbook.Worksheets.Copy(templateSheet.Name, worksheetName);
                            
                             if (calDatas.Count() > 0)
-                                CreateScannerReport(sheet, scannerCal.Scanner, kvp.Key, calDatas);
+                                CreateScannerReport(sheet, scannerCal.Scanner, calRun, calDatas);
                         }
                     }
 
@@ -253,7 +253,7 @@ namespace Ixbelio.Daq
 
                         sheet.Name = moduleString;
 
-                        CreateModuleReport(sheet, moduleCal.Module, kvp.Key, calDatas);
+                        CreateModuleReport(sheet, moduleCal.Module, calRun, calDatas);
 
                         excelPackage.Save();
                     }
@@ -527,43 +527,43 @@ namespace Ixbelio.Daq
             if (UserOptions.CalFlagFailed && calType != CalType.None)
             {
                 // PASS / FAIL
-                CalReport.SetMultiCellStyle(sheet.Cells[rowNum, 1, rowNum, 5], true, ExcelHorizontalAlignment.CenterContinuous);
-                sheet.Cells[rowNum, 1].Value = "Pass/Fail Criteria";
+                CalReport.SetMultiCellStyle(sheet.Cells[rowNum, ToleranceHeaderCol, rowNum, ToleranceUnitCol], true, ExcelHorizontalAlignment.CenterContinuous);
+                sheet.Cells[rowNum, ToleranceHeaderCol].Value = "Pass/Fail Criteria";
 
                 rowNum++;
-                CalReport.SetMultiCellStyle(sheet.Cells[rowNum, 1, rowNum, 3], false, ExcelHorizontalAlignment.CenterContinuous);
-                sheet.Cells[rowNum, 1].Value = "Output Tolerance:";
-                sheet.Cells[rowNum, 4].Value = UserOptions.CalFailTolerance * 100; // Report is in percent
-                sheet.Cells[rowNum, 5].Value = "%FS";
+                CalReport.SetMultiCellStyle(sheet.Cells[rowNum, ToleranceHeaderCol, rowNum, ToleranceValueCol - 1], false, ExcelHorizontalAlignment.CenterContinuous);
+                sheet.Cells[rowNum, ToleranceHeaderCol].Value = "Output Tolerance:";
+                sheet.Cells[rowNum, ToleranceValueCol].Value = UserOptions.CalFailTolerance * 100; // Report is in percent
+                sheet.Cells[rowNum, ToleranceUnitCol].Value = "%FS";
 
                 rowNum++;
-                CalReport.SetMultiCellStyle(sheet.Cells[rowNum, 1, rowNum, 3], false, ExcelHorizontalAlignment.CenterContinuous);
-                sheet.Cells[rowNum, 1].Value = "Offset Tolerance:";
-                sheet.Cells[rowNum, 4].Value = UserOptions.CalOffsetFailTolerance * 100; // Report is in percent
-                sheet.Cells[rowNum, 5].Value = "%FS";
+                CalReport.SetMultiCellStyle(sheet.Cells[rowNum, ToleranceHeaderCol, rowNum, ToleranceValueCol - 1], false, ExcelHorizontalAlignment.CenterContinuous);
+                sheet.Cells[rowNum, ToleranceHeaderCol].Value = "Offset Tolerance:";
+                sheet.Cells[rowNum, ToleranceValueCol].Value = UserOptions.CalOffsetFailTolerance * 100; // Report is in percent
+                sheet.Cells[rowNum, ToleranceUnitCol].Value = "%FS";
 
                 rowNum++;
-                CalReport.SetMultiCellStyle(sheet.Cells[rowNum, 1, rowNum, 3], false, ExcelHorizontalAlignment.CenterContinuous);
-                sheet.Cells[rowNum, 1].Value = "Gain Tolerance:";
-                sheet.Cells[rowNum, 4].Value = UserOptions.CalGainFailTolerance * 100; // Report is in percent
-                sheet.Cells[rowNum, 5].Value = "%";
+                CalReport.SetMultiCellStyle(sheet.Cells[rowNum, ToleranceHeaderCol, rowNum, ToleranceValueCol - 1], false, ExcelHorizontalAlignment.CenterContinuous);
+                sheet.Cells[rowNum, ToleranceHeaderCol].Value = "Gain Tolerance:";
+                sheet.Cells[rowNum, ToleranceValueCol].Value = UserOptions.CalGainFailTolerance * 100; // Report is in percent
+                sheet.Cells[rowNum, ToleranceUnitCol].Value = "%";
 
                 rowNum++;
                 // Result
-                CalReport.SetMultiCellStyle(sheet.Cells[rowNum, 1, rowNum, 3], true, ExcelHorizontalAlignment.CenterContinuous);
-                sheet.Cells[rowNum, 1].Value = "Test Result:";
+                CalReport.SetMultiCellStyle(sheet.Cells[rowNum, ToleranceHeaderCol, rowNum, ToleranceValueCol - 1], true, ExcelHorizontalAlignment.CenterContinuous);
+                sheet.Cells[rowNum, ToleranceHeaderCol].Value = "Test Result:";
 
                 // Set Pass/Fail value in color coded cell
-                CalReport.SetMultiCellStyle(sheet.Cells[rowNum, 4, rowNum, 5], true, ExcelHorizontalAlignment.CenterContinuous);
+                CalReport.SetMultiCellStyle(sheet.Cells[rowNum, ToleranceValueCol, rowNum, ToleranceUnitCol], true, ExcelHorizontalAlignment.CenterContinuous);
                 if (pass)
                 {
-                    sheet.Cells[rowNum, 4].Value = "PASS";
+                    sheet.Cells[rowNum, ToleranceValueCol].Value = "PASS";
                 }
                 else
                 {
-                    sheet.Cells[rowNum, 4].Value = "FAIL";
-                    sheet.Cells[rowNum, 4, rowNum, 5].Style.Fill.PatternType = ExcelFillStyle.Solid;
-                    sheet.Cells[rowNum, 4, rowNum, 5].Style.Fill.BackgroundColor.SetColor(Color.Red);
+                    sheet.Cells[rowNum, ToleranceValueCol].Value = "FAIL";
+                    sheet.Cells[rowNum, ToleranceValueCol, rowNum, ToleranceUnitCol].Style.Fill.PatternType = ExcelFillStyle.Solid;
+                    sheet.Cells[rowNum, ToleranceValueCol, rowNum, ToleranceUnitCol].Style.Fill.BackgroundColor.SetColor(Color.Red);
                 }
 
                 rowNum++;
@@ -874,43 +874,43 @@ namespace Ixbelio.Daq
             if (UserOptions.CalFlagFailed && calType != CalType.None)
             {
                 // PASS / FAIL
-                CalReport.SetMultiCellStyle(sheet.Cells[rowNum, 1, rowNum, 5], true, ExcelHorizontalAlignment.CenterContinuous);
-                sheet.Cells[rowNum, 1].Value = "Pass/Fail Criteria";
+                CalReport.SetMultiCellStyle(sheet.Cells[rowNum, ToleranceHeaderCol, rowNum, ToleranceUnitCol], true, ExcelHorizontalAlignment.CenterContinuous);
+                sheet.Cells[rowNum, ToleranceHeaderCol].Value = "Pass/Fail Criteria";
 
                 rowNum++;
-                CalReport.SetMultiCellStyle(sheet.Cells[rowNum, 1, rowNum, 3], false, ExcelHorizontalAlignment.CenterContinuous);
-                sheet.Cells[rowNum, 1].Value = "Output Tolerance:";
-                sheet.Cells[rowNum, 4].Value = UserOptions.CalFailTolerance * 100; // Report is in percent
-                sheet.Cells[rowNum, 5].Value = "%FS";
+                CalReport.SetMultiCellStyle(sheet.Cells[rowNum, ToleranceHeaderCol, rowNum, ToleranceValueCol - 1], false, ExcelHorizontalAlignment.CenterContinuous);
+                sheet.Cells[rowNum, ToleranceHeaderCol].Value = "Output Tolerance:";
+                sheet.Cells[rowNum, ToleranceValueCol].Value = UserOptions.CalFailTolerance * 100; // Report is in percent
+                sheet.Cells[rowNum, ToleranceUnitCol].Value = "%FS";
 
                 rowNum++;
-                CalReport.SetMultiCellStyle(sheet.Cells[rowNum, 1, rowNum, 3], false, ExcelHorizontalAlignment.CenterContinuous);
-                sheet.Cells[rowNum, 1].Value = "Offset Tolerance:";
-                sheet.Cells[rowNum, 4].Value = UserOptions.CalOffsetFailTolerance * 100; // Report is in percent
-                sheet.Cells[rowNum, 5].Value = "%FS";
+                CalReport.SetMultiCellStyle(sheet.Cells[rowNum, ToleranceHeaderCol, rowNum, ToleranceValueCol - 1], false, ExcelHorizontalAlignment.CenterContinuous);
+                sheet.Cells[rowNum, ToleranceHeaderCol].Value = "Offset Tolerance:";
+                sheet.Cells[rowNum, ToleranceValueCol].Value = UserOptions.CalOffsetFailTolerance * 100; // Report is in percent
+                sheet.Cells[rowNum, ToleranceUnitCol].Value = "%FS";
 
                 rowNum++;
-                CalReport.SetMultiCellStyle(sheet.Cells[rowNum, 1, rowNum, 3], false, ExcelHorizontalAlignment.CenterContinuous);
-                sheet.Cells[rowNum, 1].Value = "Gain Tolerance:";
-                sheet.Cells[rowNum, 4].Value = UserOptions.CalGainFailTolerance * 100; // Report is in percent
-                sheet.Cells[rowNum, 5].Value = "%";
+                CalReport.SetMultiCellStyle(sheet.Cells[rowNum, ToleranceHeaderCol, rowNum, ToleranceValueCol - 1], false, ExcelHorizontalAlignment.CenterContinuous);
+                sheet.Cells[rowNum, ToleranceHeaderCol].Value = "Gain Tolerance:";
+                sheet.Cells[rowNum, ToleranceValueCol].Value = UserOptions.CalGainFailTolerance * 100; // Report is in percent
+                sheet.Cells[rowNum, ToleranceUnitCol].Value = "%";
 
                 rowNum++;
                 // Result
-                CalReport.SetMultiCellStyle(sheet.Cells[rowNum, 1, rowNum, 3], true, ExcelHorizontalAlignment.CenterContinuous);
-                sheet.Cells[rowNum, 1].Value = "Test Result:";
+                CalReport.SetMultiCellStyle(sheet.Cells[rowNum, ToleranceHeaderCol, rowNum, ToleranceValueCol - 1], true, ExcelHorizontalAlignment.CenterContinuous);
+                sheet.Cells[rowNum, ToleranceHeaderCol].Value = "Test Result:";
 
                 // Set Pass/Fail value in color coded cell
-                CalReport.SetMultiCellStyle(sheet.Cells[rowNum, 4, rowNum, 5], true, ExcelHorizontalAlignment.CenterContinuous);
+                CalReport.SetMultiCellStyle(sheet.Cells[rowNum, ToleranceValueCol, rowNum, ToleranceUnitCol], true, ExcelHorizontalAlignment.CenterContinuous);
                 if (pass)
                 {
-                    sheet.Cells[rowNum, 4].Value = "PASS";
+                    sheet.Cells[rowNum, ToleranceValueCol].Value = "PASS";
                 }
                 else
                 {
-                    sheet.Cells[rowNum, 4].Value = "FAIL";
-                    sheet.Cells[rowNum, 4, rowNum, 5].Style.Fill.PatternType = ExcelFillStyle.Solid;
-                    sheet.Cells[rowNum, 4, rowNum, 5].Style.Fill.BackgroundColor.SetColor(Color.Red);
+                    sheet.Cells[rowNum, ToleranceValueCol].Value = "FAIL";
+                    sheet.Cells[rowNum, ToleranceValueCol, rowNum, ToleranceUnitCol].Style.Fill.PatternType = ExcelFillStyle.Solid;
+                    sheet.Cells[rowNum, ToleranceValueCol, rowNum, ToleranceUnitCol].Style.Fill.BackgroundColor.SetColor(Color.Red);
                 }
 
                 rowNum++;

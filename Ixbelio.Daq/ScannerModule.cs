@@ -286,9 +286,7 @@ namespace Ixbelio.Daq
 
         public override async Task<DateTime> ReadManufactureDate()
         {
-            DateTime dt = await Scanner.ScannerComm.ReadManufactureDate(ModuleNumber);
-            
-            return dt;
+            return await Scanner.ScannerComm.ReadManufactureDate(ModuleNumber);
         }
 
         public override async Task WriteCalibrationDate(DateTime date)
@@ -298,9 +296,7 @@ namespace Ixbelio.Daq
 
         public override async Task<DateTime> ReadCalibrationDate()
         {
-            DateTime dt = await Scanner.ScannerComm.ReadCalibrationDate(ModuleNumber);
-
-            return dt;
+            return await Scanner.ScannerComm.ReadCalibrationDate(ModuleNumber);
         }
 
         public override async Task WriteCalibrationDueDate(DateTime date)
@@ -310,9 +306,7 @@ namespace Ixbelio.Daq
 
         public override async Task<DateTime> ReadCalibrationDueDate()
         {
-            DateTime dt = await Scanner.ScannerComm.ReadCalibrationDueDate(ModuleNumber);
-
-            return dt;
+            return await Scanner.ScannerComm.ReadCalibrationDueDate(ModuleNumber);
         }
 
         private async Task SetRange(int rangeNum)

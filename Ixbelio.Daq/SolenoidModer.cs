@@ -155,7 +155,7 @@ namespace Ixbelio.Daq
 				if (_linePressure > _maxLinePressure) {
 					LineVentViewModel vent;
 					if (_useEnclosurePurge) {
-						vent = new LineVentViewModel(_scanner, _maxLinePressure, _maxLinePressureEnclosure, VoteThroughEnclosure, UserOptions.HWVentDelay);
+						vent = new LineVentViewModel(_scanner, _maxLinePressure, _maxLinePressureEnclosure, VentThroughEnclosure, UserOptions.HWVentDelay);
 					} else {
 						vent = new LineVentViewModel(_scanner, _maxLinePressure, null, null, UserOptions.HWVentDelay);
 					}
@@ -308,7 +308,7 @@ namespace Ixbelio.Daq
 			await Task.Delay(0);
 		}
 		
-		private async Task VoteThroughEnclosure() {
+		private async Task VentThroughEnclosure() {
 			await _scanner.RepeatAsync(() => _scanner.SetSolenoidPurgePosition(SolenoidPurgePosition.EnclosurePurge));
 		}
 		

@@ -39,9 +39,9 @@ namespace Ixbelio.Daq
 
             foreach (var calData in transCal.Datas)
             {
-                string seqNum = (UserOptions.FileUserString && (!string.IsNullOrWhiteSpace(transCal.Transducer.UserString))) ? transCal.Transducer.UserString : transCal.Transducer.SerialNumber;
+                string transducerString = (UserOptions.FileUserString && (!string.IsNullOrWhiteSpace(transCal.Transducer.UserString))) ? transCal.Transducer.UserString : transCal.Transducer.SerialNumber;
                 DateTime date = calData.TestDate;
-                string fileName = $"{prefix}{UserOptions.FileWordSeparator}{seqNum}{UserOptions.FileWordSeparator}{date.ToString("yyyy-MM-dd")}{UserOptions.FileWordSeparator}{date.ToString("HH-mm-ss")}";
+                string fileName = $"{prefix}{UserOptions.FileWordSeparator}{transducerString}{UserOptions.FileWordSeparator}{date.ToString("yyyy-MM-dd")}{UserOptions.FileWordSeparator}{date.ToString("HH-mm-ss")}";
                 string filePath = Path.ChangeExtension(Path.Combine(directory, CalReport.CleanFileName(fileName)), Extension);
 
                 try
@@ -51,7 +51,7 @@ namespace Ixbelio.Daq
                     using (var package = new ExcelPackage(new FileInfo(filePath)))
                     {
                         var sheet = package.Workbook.Worksheets.First();
-                        sheet.Name = seqNum;
+                        sheet.Name = transducerString;
                         CreateReport(sheet, transCal.Transducer.Sensor, calData);
 
                         package.Save();
@@ -91,9 +91,9 @@ namespace Ixbelio.Daq
                 calType = CalType.None;
             }
 
-            int FirstRowDate = calType == CalType.Full ? 8 : FirstDateRow;
+            int calTestDateRow = calType == CalType.Full ? 8 : FirstDateRow;
             int colData1, colError1, colAdj1, colAdj1End, colData2, colError2, colAdj2, colAdj2End;
-            colData1 = 1;
+            colData1 = FirstDataCol;
             colError1 = colData1 + pressures.Count();
             colAdj1 = colData1 + pressures.Count();
             if (UserOptions.CalShowError)
@@ -115,11 +115,11 @@ namespace Ixbelio.Daq
             if (String.IsNullOrWhiteSpace(transducer.Transducer.UserString))
             {
                 sheet.Cells[UserStringRow, 1].Value = string.Empty;
-                sheet.Cells[UserStringRow, 4].Value = string.Empty;
+                sheet.Cells[UserStringRow, HeadersCol].Value = string.Empty;
             }
             else
             {
-                sheet.Cells[UserStringRow, 4].Value = transducer.Transducer.UserString;
+                sheet.Cells[UserStringRow, HeadersCol].Value = transducer.Transducer.UserString;
             }
 
             if (calType == CalType.Full)
@@ -127,28 +127,28 @@ namespace Ixbelio.Daq
                 // Full
                 if (transducer.CalDateChanged)
                 {
-                    sheet.Cells[FirstRowDate, 4].Value = calDate.Value.ToShortDateString();
-                    sheet.Cells[FirstRowDate, 1].Value = "Cal Date:";
-                    sheet.Cells[NextDateRow, 4].Value = dueCalDate.HasValue ? dueCalDate.Value.ToShortDateString() : string.Empty;
+                    sheet.Cells[calTestDateRow, HeadersCol].Value = calDate.Value.ToShortDateString();
+                    sheet.Cells[calTestDateRow, 1].Value = "Cal Date:";
+                    sheet.Cells[NextDateRow, HeadersCol].Value = dueCalDate.HasValue ? dueCalDate.Value.ToShortDateString() : string.Empty;
                 }
                 else
                 {
-                    sheet.Cells[FirstRowDate, 4].Value = testDate.ToShortDateString();
-                    sheet.Cells[FirstRowDate, 1].Value = "Test Date:";
-                    sheet.Cells[NextDateRow, 4].Value = string.Empty;
+                    sheet.Cells[calTestDateRow, HeadersCol].Value = testDate.ToShortDateString();
+                    sheet.Cells[calTestDateRow, 1].Value = "Test Date:";
+                    sheet.Cells[NextDateRow, HeadersCol].Value = string.Empty;
                     sheet.Cells[NextDateRow, 1].Value = string.Empty;
                 }
-                sheet.Cells[PriorDateRow, 4].Value = priorCalDate.HasValue ? priorCalDate.Value.ToShortDateString() : string.Empty;
+                sheet.Cells[PriorDateRow, HeadersCol].Value = priorCalDate.HasValue ? priorCalDate.Value.ToShortDateString() : string.Empty;
             }
             else
             {
-                sheet.Cells[FirstRowDate, 1].Value = "Test Date:";
-                sheet.Cells[FirstRowDate, 4].Value = testDate.ToShortDateString();
+                sheet.Cells[calTestDateRow, 1].Value = "Test Date:";
+                sheet.Cells[calTestDateRow, HeadersCol].Value = testDate.ToShortDateString();
 
-                sheet.Cells[FirstRowDate + 1, 1].Value = string.Empty;
-                sheet.Cells[FirstRowDate + 2, 1].Value = string.Empty;
-                sheet.Cells[FirstRowDate + 1, 4].Value = string.Empty;
-                sheet.Cells[FirstRowDate + 2, 4].Value = string.Empty;
+                sheet.Cells[calTestDateRow + 1, 1].Value = string.Empty;
+                sheet.Cells[calTestDateRow + 2, 1].Value = string.Empty;
+                sheet.Cells[calTestDateRow + 1, HeadersCol].Value = string.Empty;
+                sheet.Cells[calTestDateRow + 2, HeadersCol].Value = string.Empty;
             }
 
             CalReport.SetMultiTitleCellStyle(sheet.Cells[FirstDataRow - 3, colData1, FirstDataRow - 3, colAdj1End], false);
@@ -288,7 +288,7 @@ namespace Ixbelio.Daq
             if (UserOptions.CalFlagFailed && (calType != CalType.None))
             {
                 CalReport.SetMultiCellStyle(sheet.Cells[insertRow, ToleranceHeaderCol, insertRow, ToleranceValueCol + 2], true, ExcelHorizontalAlignment.CenterContinuous);
-                sheet.Cells[insertRow, 1].Value = "Pass/Fail Criteria";
+                sheet.Cells[insertRow, ToleranceHeaderCol].Value = "Pass/Fail Criteria";
                 insertRow++;
 
                 CalReport.SetMultiCellStyle(sheet.Cells[insertRow, ToleranceHeaderCol, insertRow, ToleranceValueCol - 1], false, ExcelHorizontalAlignment.CenterContinuous);
@@ -334,7 +334,7 @@ namespace Ixbelio.Daq
                 if (!string.IsNullOrWhiteSpace(controller.SerialNumber) || !string.IsNullOrWhiteSpace(controller.TrackingNumber) || controller.CalDue.HasValue)
                 {
                     CalReport.SetMultiCellStyle(sheet.Cells[insertRow, ControllerHeaderCol, insertRow, ControllerValColEnd], true, ExcelHorizontalAlignment.CenterContinuous);
-                    sheet.Cells[insertRow, 1].Value = "Pressure Controller";
+                    sheet.Cells[insertRow, ControllerHeaderCol].Value = "Pressure Controller";
                     insertRow++;
                 }
 

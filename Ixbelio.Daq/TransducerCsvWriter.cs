@@ -15,15 +15,15 @@ namespace Ixbelio.Daq
 
         public override void CreateWriters()
         {
-            var transUT = _deviceUT.Device as Transducer;
+            var transducer = _deviceUT.Device as Transducer;
 
             _pWriter = new StreamWriter(GetFileName(""));
-            WriteHeader(_pWriter, $"Pressure [{transUT.PressureUnit.ToString()}]");
+            WriteHeader(_pWriter, $"Pressure [{transducer.PressureUnit.ToString()}]");
 
             if (_temperature)
             {
                 _tWriter = new StreamWriter(GetFileName("Temp"));
-                WriteHeader(_tWriter, $"Temperature [{transUT.TemperatureUnit.ToString()}]");
+                WriteHeader(_tWriter, $"Temperature [{transducer.TemperatureUnit.ToString()}]");
             }
         }
 
@@ -43,7 +43,7 @@ namespace Ixbelio.Daq
                         if (!transVM.StartTimeSet)
                         {
                             var now = DateTime.Now;
-                            transVM.HostSystemTime = new DateTime((now.Ticks + 5000000L) / 10000000L * 10000000L);
+                            transVM.HostSystemTime = new DateTime((now.Ticks + TimeSpan.TicksPerSecond / 2) / TimeSpan.TicksPerSecond * TimeSpan.TicksPerSecond);
                             transVM.StartTime_s = transPack.Seconds[i];
                             transVM.StartTimeSet = true;
                         }
@@ -58,7 +58,7 @@ namespace Ixbelio.Daq
                         if (!transVM.StartTimeSet)
                         {
                             var now = DateTime.Now;
-                            transVM.HostSystemTime = new DateTime((now.Ticks + 5000000L) / 10000000L * 10000000L);
+                            transVM.HostSystemTime = new DateTime((now.Ticks + TimeSpan.TicksPerSecond / 2) / TimeSpan.TicksPerSecond * TimeSpan.TicksPerSecond);
                             transVM.StartTime_s = transPack.Seconds[i];
                             transVM.StartTimeSet = true;
                         }
@@ -94,7 +94,7 @@ namespace Ixbelio.Daq
                         if (!transVM.StartTimeSet)
                         {
                             var now = DateTime.Now;
-                            transVM.HostSystemTime = new DateTime((now.Ticks + 5000000L) / 10000000L * 10000000L);
+                            transVM.HostSystemTime = new DateTime((now.Ticks + TimeSpan.TicksPerSecond / 2) / TimeSpan.TicksPerSecond * TimeSpan.TicksPerSecond);
                             transVM.StartTime_s = transPack.Seconds[0];
                             transVM.StartTimeSet = true;
                         }
