@@ -272,7 +272,7 @@ namespace Ixbelio.Daq
                 {
                     _goCommand = new RelayCommand(x =>
                         {
-                            OnCalStated();
+                            OnCalStarted();
                         },
                     x =>
                         {
@@ -382,7 +382,7 @@ namespace Ixbelio.Daq
         }
 
         public event EventHandler CalStarted;
-        private void OnCalStated()
+        private void OnCalStarted()
         {
             if (CalStarted != null)
             {

@@ -94,9 +94,9 @@ namespace Ixbelio.Daq
                             var datas = entry.Value.OrderBy(d => ((d.Device) as DaqSensor).ChannelNumber);
 
                             var sheetName = serialNum;
-                            int infcnt = 1;
+                            int sheetNumber = 1;
                             while (wbook.Worksheets[sheetName] != null)
-                                sheetName = string.Format("{0} ({1})", serialNum, ++infcnt);
+                                sheetName = string.Format("{0} ({1})", serialNum, ++sheetNumber);
 
                             ExcelWorksheet reportSheet = wbook.Worksheets.Copy(templateSheet.Name, sheetName);
 
@@ -150,13 +150,13 @@ namespace Ixbelio.Daq
 
 
             int beforeResultStartCol = FirstDataCol;
-            int beforeGainStartCol = beforeResultStartCol + pressures.Count();
+            int beforeErrorStartCol = beforeResultStartCol + pressures.Count();
             int beforeOffsetCol = beforeResultStartCol + pressures.Count();
             if (UserOptions.CalShowError) beforeOffsetCol += pressures.Count();
             int beforeGainCol = beforeOffsetCol + 1;
 
             int afterResultStartCol = beforeGainCol + 1;
-            int afterGainStartCol = afterResultStartCol + pressures.Count();
+            int afterErrorStartCol = afterResultStartCol + pressures.Count();
             int afterOffsetCol = afterResultStartCol + pressures.Count();
             if (UserOptions.CalShowError) afterOffsetCol += pressures.Count();
             int afterGainCol = afterOffsetCol + 1;
@@ -166,39 +166,39 @@ namespace Ixbelio.Daq
             if (string.IsNullOrWhiteSpace(daq.UserString))
             {
                 sheet.Cells[DaqUserStringRow, 1].Value = "";
-                sheet.Cells[DaqUserStringRow, 4].Value = "";
+                sheet.Cells[DaqUserStringRow, HeadersCol].Value = "";
             }
             else
             {
-                sheet.Cells[DaqUserStringRow, 4].Value = daq.UserString;
+                sheet.Cells[DaqUserStringRow, HeadersCol].Value = daq.UserString;
             }
 
             if (calType == CalType.Full)
             {
                 if (sensor.CalDateChanged)
                 {
-                    sheet.Cells[calRow, 4].Value = calDate.HasValue ? calDate.Value.ToShortDateString() : "";
+                    sheet.Cells[calRow, HeadersCol].Value = calDate.HasValue ? calDate.Value.ToShortDateString() : "";
                     sheet.Cells[calRow, 1].Value = "Cal Date:";
-                    sheet.Cells[NextDateRow, 4].Value = nextCalDate.HasValue ? nextCalDate.Value.ToShortDateString() : "";
+                    sheet.Cells[NextDateRow, HeadersCol].Value = nextCalDate.HasValue ? nextCalDate.Value.ToShortDateString() : "";
                 }
                 else
                 {
-                    sheet.Cells[calRow, 4].Value = testDate.ToShortDateString();
+                    sheet.Cells[calRow, HeadersCol].Value = testDate.ToShortDateString();
                     sheet.Cells[calRow, 1].Value = "Test Date:";
-                    sheet.Cells[NextDateRow, 4].Value = "";
+                    sheet.Cells[NextDateRow, HeadersCol].Value = "";
                     sheet.Cells[NextDateRow, 1].Value = "";
                 }
-                sheet.Cells[PriorDateRow, 4].Value = priorCalDate.HasValue ? priorCalDate.Value.ToShortDateString() : "";
+                sheet.Cells[PriorDateRow, HeadersCol].Value = priorCalDate.HasValue ? priorCalDate.Value.ToShortDateString() : "";
             }
             else
             {
                 sheet.Cells[calRow, 1].Value = "Test Date:";
-                sheet.Cells[calRow, 4].Value = testDate.ToShortDateString();
+                sheet.Cells[calRow, HeadersCol].Value = testDate.ToShortDateString();
 
                 sheet.Cells[calRow + 1, 1].Value = "";
                 sheet.Cells[calRow + 2, 1].Value = "";
-                sheet.Cells[calRow + 1, 4].Value = "";
-                sheet.Cells[calRow + 2, 4].Value = "";
+                sheet.Cells[calRow + 1, HeadersCol].Value = "";
+                sheet.Cells[calRow + 2, HeadersCol].Value = "";
 
             }
 
@@ -213,23 +213,23 @@ namespace Ixbelio.Daq
             if (calType != CalType.None)
             {
 
-                CalReport.SetMultiTitleCellStyle(sheet.Cells[FirstDateRow + 5, beforeResultStartCol, FirstDateRow + 5, beforeGainStartCol - 1], true);
+                CalReport.SetMultiTitleCellStyle(sheet.Cells[FirstDateRow + 5, beforeResultStartCol, FirstDateRow + 5, beforeErrorStartCol - 1], true);
                 sheet.Cells[FirstDateRow + 5, beforeResultStartCol].Value = "Result";
                 if (UserOptions.CalShowError)
                 {
-                    CalReport.SetMultiTitleCellStyle(sheet.Cells[FirstDateRow + 5, beforeGainStartCol, FirstDateRow + 5, beforeOffsetCol - 1], true);
-                    sheet.Cells[FirstDateRow + 5, beforeGainStartCol].Value = "% Error";
+                    CalReport.SetMultiTitleCellStyle(sheet.Cells[FirstDateRow + 5, beforeErrorStartCol, FirstDateRow + 5, beforeOffsetCol - 1], true);
+                    sheet.Cells[FirstDateRow + 5, beforeErrorStartCol].Value = "% Error";
                 }
                 if (!noUpdate)
                 {
 
 
-                    CalReport.SetMultiTitleCellStyle(sheet.Cells[FirstDateRow + 5, afterResultStartCol, FirstDateRow + 5, afterGainStartCol - 1], true);
+                    CalReport.SetMultiTitleCellStyle(sheet.Cells[FirstDateRow + 5, afterResultStartCol, FirstDateRow + 5, afterErrorStartCol - 1], true);
                     sheet.Cells[FirstDateRow + 5, afterResultStartCol].Value = "Result";
                     if (UserOptions.CalShowError)
                     {
-                        CalReport.SetMultiTitleCellStyle(sheet.Cells[FirstDateRow + 5, afterGainStartCol, FirstDateRow + 5, afterOffsetCol - 1], true);
-                        sheet.Cells[FirstDateRow + 5, afterGainStartCol].Value = "% Error";
+                        CalReport.SetMultiTitleCellStyle(sheet.Cells[FirstDateRow + 5, afterErrorStartCol, FirstDateRow + 5, afterOffsetCol - 1], true);
+                        sheet.Cells[FirstDateRow + 5, afterErrorStartCol].Value = "% Error";
                     }
                 }
 
@@ -239,8 +239,8 @@ namespace Ixbelio.Daq
                     sheet.Cells[HeadersRow, beforeResultStartCol + ci].Value = pressures[ci].ToString();
                     if (UserOptions.CalShowError)
                     {
-                        CalReport.SetTitleStyle(sheet.Cells[HeadersRow, beforeGainStartCol + ci]);
-                        sheet.Cells[HeadersRow, beforeGainStartCol + ci].Value = string.Format("{0}", pressures[ci].ToString());
+                        CalReport.SetTitleStyle(sheet.Cells[HeadersRow, beforeErrorStartCol + ci]);
+                        sheet.Cells[HeadersRow, beforeErrorStartCol + ci].Value = string.Format("{0}", pressures[ci].ToString());
                     }
                     if (!noUpdate)
                     {
@@ -248,8 +248,8 @@ namespace Ixbelio.Daq
                         sheet.Cells[HeadersRow, afterResultStartCol + ci].Value = pressures[ci].ToString();
                         if (UserOptions.CalShowError)
                         {
-                            CalReport.SetTitleStyle(sheet.Cells[HeadersRow, afterGainStartCol + ci]);
-                            sheet.Cells[HeadersRow, afterGainStartCol + ci].Value = string.Format("{0}", pressures[ci].ToString());
+                            CalReport.SetTitleStyle(sheet.Cells[HeadersRow, afterErrorStartCol + ci]);
+                            sheet.Cells[HeadersRow, afterErrorStartCol + ci].Value = string.Format("{0}", pressures[ci].ToString());
                         }
                     }
                 }
@@ -296,8 +296,8 @@ namespace Ixbelio.Daq
                         CalReport.SetNumberCellStyle(sheet.Cells[dataRow, beforeResultStartCol + ci], row.ValuesBefore[ci].Fail);
                         if (UserOptions.CalShowError)
                         {
-                            sheet.Cells[dataRow, beforeGainStartCol + ci].Value = row.ValuesBefore[ci].Error * 100;
-                            CalReport.SetNumberCellStyle(sheet.Cells[dataRow, beforeGainStartCol + ci], row.ValuesBefore[ci].Fail);
+                            sheet.Cells[dataRow, beforeErrorStartCol + ci].Value = row.ValuesBefore[ci].Error * 100;
+                            CalReport.SetNumberCellStyle(sheet.Cells[dataRow, beforeErrorStartCol + ci], row.ValuesBefore[ci].Fail);
                         }
                         if (noUpdate && row.ValuesBefore[ci].Fail)
                             pass = false;
@@ -307,8 +307,8 @@ namespace Ixbelio.Daq
                             CalReport.SetNumberCellStyle(sheet.Cells[dataRow, afterResultStartCol + ci], row.ValuesAfter[ci].Fail);
                             if (UserOptions.CalShowError)
                             {
-                                sheet.Cells[dataRow, afterGainStartCol + ci].Value = row.ValuesAfter[ci].Error * 100;
-                                CalReport.SetNumberCellStyle(sheet.Cells[dataRow, afterGainStartCol + ci], row.ValuesAfter[ci].Fail);
+                                sheet.Cells[dataRow, afterErrorStartCol + ci].Value = row.ValuesAfter[ci].Error * 100;
+                                CalReport.SetNumberCellStyle(sheet.Cells[dataRow, afterErrorStartCol + ci], row.ValuesAfter[ci].Fail);
                             }
                             if (row.ValuesAfter[ci].Fail)
                                 pass = false;
@@ -346,7 +346,7 @@ namespace Ixbelio.Daq
             sheet.Cells[HeadersRow, SensorSerialCol, bottomRow, SensorSerialCol].Style.Border.Right.Style = ExcelBorderStyle.Thick;
             if (UserOptions.CalShowError)
             {
-                sheet.Cells[HeadersRow, beforeGainStartCol, bottomRow, beforeGainStartCol].Style.Border.Left.Style = ExcelBorderStyle.Thin;
+                sheet.Cells[HeadersRow, beforeErrorStartCol, bottomRow, beforeErrorStartCol].Style.Border.Left.Style = ExcelBorderStyle.Thin;
             }
             if (!noUpdate)
             {
@@ -355,45 +355,45 @@ namespace Ixbelio.Daq
                 sheet.Cells[HeadersRow, afterGainCol, bottomRow, afterGainCol].Style.Border.Right.Style = ExcelBorderStyle.Thick;
                 if (UserOptions.CalShowError)
                 {
-                    sheet.Cells[HeadersRow, afterGainStartCol, bottomRow, afterGainStartCol].Style.Border.Left.Style = ExcelBorderStyle.Thin;
+                    sheet.Cells[HeadersRow, afterErrorStartCol, bottomRow, afterErrorStartCol].Style.Border.Left.Style = ExcelBorderStyle.Thin;
                 }
             }
             dataRow++;
 
             if (UserOptions.CalFlagFailed && calType != CalType.None)
             {
-                CalReport.SetMultiCellStyle(sheet.Cells[dataRow, 1, dataRow, 5], true, ExcelHorizontalAlignment.CenterContinuous);
-                sheet.Cells[dataRow, 1].Value = "Pass/Fail Criteria";
+                CalReport.SetMultiCellStyle(sheet.Cells[dataRow, ToleranceHeaderCol, dataRow, ToleranceUnitCol], true, ExcelHorizontalAlignment.CenterContinuous);
+                sheet.Cells[dataRow, ToleranceHeaderCol].Value = "Pass/Fail Criteria";
                 dataRow++;
 
-                CalReport.SetMultiCellStyle(sheet.Cells[dataRow, 1, dataRow, 3], false, ExcelHorizontalAlignment.CenterContinuous);
-                sheet.Cells[dataRow, 1].Value = "Output Tolerance:";
-                sheet.Cells[dataRow, 4].Value = UserOptions.CalFailTolerance * 100;
-                sheet.Cells[dataRow, 5].Value = "%FS";
+                CalReport.SetMultiCellStyle(sheet.Cells[dataRow, ToleranceHeaderCol, dataRow, 3], false, ExcelHorizontalAlignment.CenterContinuous);
+                sheet.Cells[dataRow, ToleranceHeaderCol].Value = "Output Tolerance:";
+                sheet.Cells[dataRow, ToleranceValueCol].Value = UserOptions.CalFailTolerance * 100;
+                sheet.Cells[dataRow, ToleranceUnitCol].Value = "%FS";
                 dataRow++;
-                CalReport.SetMultiCellStyle(sheet.Cells[dataRow, 1, dataRow, 3], false, ExcelHorizontalAlignment.CenterContinuous);
-                sheet.Cells[dataRow, 1].Value = "Offset Tolerance:";
-                sheet.Cells[dataRow, 4].Value = UserOptions.CalOffsetFailTolerance * 100;
-                sheet.Cells[dataRow, 5].Value = "%FS";
+                CalReport.SetMultiCellStyle(sheet.Cells[dataRow, ToleranceHeaderCol, dataRow, 3], false, ExcelHorizontalAlignment.CenterContinuous);
+                sheet.Cells[dataRow, ToleranceHeaderCol].Value = "Offset Tolerance:";
+                sheet.Cells[dataRow, ToleranceValueCol].Value = UserOptions.CalOffsetFailTolerance * 100;
+                sheet.Cells[dataRow, ToleranceUnitCol].Value = "%FS";
                 dataRow++;
-                CalReport.SetMultiCellStyle(sheet.Cells[dataRow, 1, dataRow, 3], false, ExcelHorizontalAlignment.CenterContinuous);
-                sheet.Cells[dataRow, 1].Value = "Gain Tolerance:";
-                sheet.Cells[dataRow, 4].Value = UserOptions.CalGainFailTolerance * 100;
-                sheet.Cells[dataRow, 5].Value = "%";
+                CalReport.SetMultiCellStyle(sheet.Cells[dataRow, ToleranceHeaderCol, dataRow, 3], false, ExcelHorizontalAlignment.CenterContinuous);
+                sheet.Cells[dataRow, ToleranceHeaderCol].Value = "Gain Tolerance:";
+                sheet.Cells[dataRow, ToleranceValueCol].Value = UserOptions.CalGainFailTolerance * 100;
+                sheet.Cells[dataRow, ToleranceUnitCol].Value = "%";
                 dataRow++;
 
-                CalReport.SetMultiCellStyle(sheet.Cells[dataRow, 1, dataRow, 3], true, ExcelHorizontalAlignment.CenterContinuous);
-                sheet.Cells[dataRow, 1].Value = "Test Result:";
-                CalReport.SetMultiCellStyle(sheet.Cells[dataRow, 4, dataRow, 5], true, ExcelHorizontalAlignment.CenterContinuous);
+                CalReport.SetMultiCellStyle(sheet.Cells[dataRow, ToleranceHeaderCol, dataRow, 3], true, ExcelHorizontalAlignment.CenterContinuous);
+                sheet.Cells[dataRow, ToleranceHeaderCol].Value = "Test Result:";
+                CalReport.SetMultiCellStyle(sheet.Cells[dataRow, ToleranceValueCol, dataRow, ToleranceUnitCol], true, ExcelHorizontalAlignment.CenterContinuous);
                 if (pass)
                 {
-                    sheet.Cells[dataRow, 4].Value = "PASS";
+                    sheet.Cells[dataRow, ToleranceValueCol].Value = "PASS";
                 }
                 else
                 {
-                    sheet.Cells[dataRow, 4].Value = "FAIL";
-                    sheet.Cells[dataRow, 4, dataRow, 5].Style.Fill.PatternType = ExcelFillStyle.Solid;
-                    sheet.Cells[dataRow, 4, dataRow, 5].Style.Fill.BackgroundColor.SetColor(Color.Red);
+                    sheet.Cells[dataRow, ToleranceValueCol].Value = "FAIL";
+                    sheet.Cells[dataRow, ToleranceValueCol, dataRow, ToleranceUnitCol].Style.Fill.PatternType = ExcelFillStyle.Solid;
+                    sheet.Cells[dataRow, ToleranceValueCol, dataRow, ToleranceUnitCol].Style.Fill.BackgroundColor.SetColor(Color.Red);
                 }
                 dataRow++;
             }
@@ -403,32 +403,32 @@ namespace Ixbelio.Daq
                 dataRow++;
                 if (!string.IsNullOrWhiteSpace(controller.SerialNumber) || !string.IsNullOrWhiteSpace(controller.TrackingNumber) || controller.CalDue.HasValue)
                 {
-                    CalReport.SetMultiCellStyle(sheet.Cells[dataRow, 1, dataRow, 5], true, ExcelHorizontalAlignment.CenterContinuous);
-                    sheet.Cells[dataRow, 1].Value = "Pressure Controller";
+                    CalReport.SetMultiCellStyle(sheet.Cells[dataRow, ControllerHeaderCol, dataRow, ControllerValColEnd], true, ExcelHorizontalAlignment.CenterContinuous);
+                    sheet.Cells[dataRow, ControllerHeaderCol].Value = "Pressure Controller";
                     dataRow++;
                 }
                 if (!string.IsNullOrWhiteSpace(controller.SerialNumber))
                 {
-                    CalReport.SetMultiCellStyle(sheet.Cells[dataRow, 1, dataRow, 3], false, ExcelHorizontalAlignment.CenterContinuous);
-                    sheet.Cells[dataRow, 1].Value = "Serial Number:";
-                    CalReport.SetMultiCellStyle(sheet.Cells[dataRow, 4, dataRow, 5], false, ExcelHorizontalAlignment.CenterContinuous);
-                    sheet.Cells[dataRow, 4].Value = controller.SerialNumber;
+                    CalReport.SetMultiCellStyle(sheet.Cells[dataRow, ControllerHeaderCol, dataRow, 3], false, ExcelHorizontalAlignment.CenterContinuous);
+                    sheet.Cells[dataRow, ControllerHeaderCol].Value = "Serial Number:";
+                    CalReport.SetMultiCellStyle(sheet.Cells[dataRow, ControllerValCol, dataRow, ControllerValColEnd], false, ExcelHorizontalAlignment.CenterContinuous);
+                    sheet.Cells[dataRow, ControllerValCol].Value = controller.SerialNumber;
                     dataRow++;
                 }
                 if (!string.IsNullOrWhiteSpace(controller.TrackingNumber))
                 {
-                    CalReport.SetMultiCellStyle(sheet.Cells[dataRow, 1, dataRow, 3], false, ExcelHorizontalAlignment.CenterContinuous);
-                    sheet.Cells[dataRow, 1].Value = "Tracking Number:";
-                    CalReport.SetMultiCellStyle(sheet.Cells[dataRow, 4, dataRow, 5], false, ExcelHorizontalAlignment.CenterContinuous);
-                    sheet.Cells[dataRow, 4].Value = controller.TrackingNumber;
+                    CalReport.SetMultiCellStyle(sheet.Cells[dataRow, ControllerHeaderCol, dataRow, 3], false, ExcelHorizontalAlignment.CenterContinuous);
+                    sheet.Cells[dataRow, ControllerHeaderCol].Value = "Tracking Number:";
+                    CalReport.SetMultiCellStyle(sheet.Cells[dataRow, ControllerValCol, dataRow, ControllerValColEnd], false, ExcelHorizontalAlignment.CenterContinuous);
+                    sheet.Cells[dataRow, ControllerValCol].Value = controller.TrackingNumber;
                     dataRow++;
                 }
                 if (controller.CalDue.HasValue)
                 {
-                    CalReport.SetMultiCellStyle(sheet.Cells[dataRow, 1, dataRow, 3], false, ExcelHorizontalAlignment.CenterContinuous);
-                    sheet.Cells[dataRow, 1].Value = "Calibration Due:";
-                    CalReport.SetMultiCellStyle(sheet.Cells[dataRow, 4, dataRow, 5], false, ExcelHorizontalAlignment.CenterContinuous);
-                    sheet.Cells[dataRow, 4].Value = controller.CalDue.Value.ToShortDateString();
+                    CalReport.SetMultiCellStyle(sheet.Cells[dataRow, ControllerHeaderCol, dataRow, 3], false, ExcelHorizontalAlignment.CenterContinuous);
+                    sheet.Cells[dataRow, ControllerHeaderCol].Value = "Calibration Due:";
+                    CalReport.SetMultiCellStyle(sheet.Cells[dataRow, ControllerValCol, dataRow, ControllerValColEnd], false, ExcelHorizontalAlignment.CenterContinuous);
+                    sheet.Cells[dataRow, ControllerValCol].Value = controller.CalDue.Value.ToShortDateString();
                     dataRow++;
                 }
             }

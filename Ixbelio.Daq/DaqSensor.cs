@@ -60,8 +60,7 @@ namespace Ixbelio.Daq
 
             try
             {
-                var manufactDate = await Comm.RepeatAsync(() => DaqComm.ReadManufactureDate(ChannelNumber));
-                ManufactureDate = manufactDate;
+                ManufactureDate = await Comm.RepeatAsync(() => DaqComm.ReadManufactureDate(ChannelNumber));
             }
             catch (Ixbelio.DevicesAsync.DeviceResultException)
             {
@@ -69,8 +68,7 @@ namespace Ixbelio.Daq
             }
             try
             {
-                var calDate = await Comm.RepeatAsync(() => DaqComm.ReadCalibrationDate(ChannelNumber));
-                CalDate = calDate;
+                CalDate = await Comm.RepeatAsync(() => DaqComm.ReadCalibrationDate(ChannelNumber));
             }
             catch (Ixbelio.DevicesAsync.DeviceResultException)
             {
@@ -79,8 +77,7 @@ namespace Ixbelio.Daq
 
             try
             {
-                var calDue = await Comm.RepeatAsync(() => DaqComm.ReadCalibrationDueDate(ChannelNumber));
-                CalDueDate = calDue;
+                CalDueDate = await Comm.RepeatAsync(() => DaqComm.ReadCalibrationDueDate(ChannelNumber));
             }
             catch
             {
@@ -125,12 +122,11 @@ namespace Ixbelio.Daq
         {
             get
             {
-                var s = PressureType == PressureType.SealedGauge
+                return PressureType == PressureType.SealedGauge
                             ? "Sealed Gauge"
                             : PressureType != PressureType.Unknown
                                 ? PressureType.ToString()
                                 : Class.ToString();
-                return s;
             }
         }
 

@@ -153,16 +153,16 @@ namespace Ixbelio.Daq
 
             // Calculate columns
             // Before Test Data, offset before/gain before, after test data, offset after/gain after
-            int befcol = 1;
-            int aftcol = befcol + pressures.Count();
-            int cobef = befcol + pressures.Count();
-            if (UserOptions.CalShowError) cobef += pressures.Count();    // Add the error column too
-            int gbef = cobef + 1;
-            int blcol = gbef + 1;
-            int coaft = blcol + pressures.Count();
-            int goaft = blcol + pressures.Count();
-            if (UserOptions.CalShowError) goaft += pressures.Count();    // Add the error column too
-            int aflcol = goaft + 1;
+            int beforeResultStartCol = FirstDataCol;
+            int beforeErrorStartCol = beforeResultStartCol + pressures.Count();
+            int beforeOffsetCol = beforeResultStartCol + pressures.Count();
+            if (UserOptions.CalShowError) beforeOffsetCol += pressures.Count();    // Add the error column too
+            int beforeGainCol = beforeOffsetCol + 1;
+            int afterResultStartCol = beforeGainCol + 1;
+            int afterErrorStartCol = afterResultStartCol + pressures.Count();
+            int afterOffsetCol = afterResultStartCol + pressures.Count();
+            if (UserOptions.CalShowError) afterOffsetCol += pressures.Count();    // Add the error column too
+            int afterGainCol = afterOffsetCol + 1;
 
             // Calibration Data
             sheet.Cells[DaqSerialNumRow, HeadersCol].Value = daqSensor.Daq.SerialNumber;
@@ -215,152 +215,151 @@ namespace Ixbelio.Daq
             }
 
             // Create merged cells, title cells, and input data cells
-            CalReport.SetMultiTitleCellStyle(sheet.Cells[13, befcol, 13, gbef], false); // As found
-            sheet.Cells[13, befcol].Value = "As Found";
+            CalReport.SetMultiTitleCellStyle(sheet.Cells[13, beforeResultStartCol, 13, beforeGainCol], false); // As found
+            sheet.Cells[13, beforeResultStartCol].Value = "As Found";
             if (doAfter)
             {
-                CalReport.SetMultiTitleCellStyle(sheet.Cells[13, blcol, 13, aflcol], false); // As left
-                sheet.Cells[13, blcol].Value = "As Left";
+                CalReport.SetMultiTitleCellStyle(sheet.Cells[13, afterResultStartCol, 13, afterGainCol], false); // As left
+                sheet.Cells[13, afterResultStartCol].Value = "As Left";
             }
 
             if (caltype != CalType.None)
             {
-                CalReport.SetMultiTitleCellStyle(sheet.Cells[14, befcol, 14, aftcol - 1], true);
-                sheet.Cells[14, befcol].Value = "Result";
+                CalReport.SetMultiTitleCellStyle(sheet.Cells[14, beforeResultStartCol, 14, beforeErrorStartCol - 1], true);
+                sheet.Cells[14, beforeResultStartCol].Value = "Result";
                 if (UserOptions.CalShowError)
                 {
-                    CalReport.SetMultiTitleCellStyle(sheet.Cells[14, aftcol, 14, cobef - 1], true);
-                    sheet.Cells[14, aftcol].Value = "% Error";
+                    CalReport.SetMultiTitleCellStyle(sheet.Cells[14, beforeErrorStartCol, 14, beforeOffsetCol - 1], true);
+                    sheet.Cells[14, beforeErrorStartCol].Value = "% Error";
                 }
                 if (doAfter)
                 {
-                    CalReport.SetMultiTitleCellStyle(sheet.Cells[14, blcol, 14, coaft - 1], true);
-                    sheet.Cells[14, blcol].Value = "Result";
+                    CalReport.SetMultiTitleCellStyle(sheet.Cells[14, afterResultStartCol, 14, afterErrorStartCol - 1], true);
+                    sheet.Cells[14, afterResultStartCol].Value = "Result";
                     if (UserOptions.CalShowError)
                     {
-                        CalReport.SetMultiTitleCellStyle(sheet.Cells[14, coaft, 14, goaft - 1], true);
-                        sheet.Cells[14, coaft].Value = "% Error";
+                        CalReport.SetMultiTitleCellStyle(sheet.Cells[14, afterErrorStartCol, 14, afterOffsetCol - 1], true);
+                        sheet.Cells[14, afterErrorStartCol].Value = "% Error";
                     }
                 }
 
                 for (int i = 0; i < pressures.Count(); i++)
                 {
-                    CalReport.SetTitleStyle(sheet.Cells[HeadersRow, befcol + i]);
-                    sheet.Cells[HeadersRow, befcol + i].Value = pressures[i].ToString();
+                    CalReport.SetTitleStyle(sheet.Cells[HeadersRow, beforeResultStartCol + i]);
+                    sheet.Cells[HeadersRow, beforeResultStartCol + i].Value = pressures[i].ToString();
 
                     if (UserOptions.CalShowError)
                     {
-                        CalReport.SetTitleStyle(sheet.Cells[HeadersRow, aftcol + i]);
-                        sheet.Cells[HeadersRow, aftcol + i].Value = string.Format("{0}", pressures[i].ToString());
+                        CalReport.SetTitleStyle(sheet.Cells[HeadersRow, beforeErrorStartCol + i]);
+                        sheet.Cells[HeadersRow, beforeErrorStartCol + i].Value = string.Format("{0}", pressures[i].ToString());
                     }
 
                     if (doAfter)
                     {
-                        CalReport.SetTitleStyle(sheet.Cells[HeadersRow, blcol + i]);
-                        sheet.Cells[HeadersRow, blcol + i].Value = pressures[i].ToString();
+                        CalReport.SetTitleStyle(sheet.Cells[HeadersRow, afterResultStartCol + i]);
+                        sheet.Cells[HeadersRow, afterResultStartCol + i].Value = pressures[i].ToString();
 
                         if (UserOptions.CalShowError)
                         {
-                            CalReport.SetTitleStyle(sheet.Cells[HeadersRow, coaft + i]);
-                            sheet.Cells[HeadersRow, coaft + i].Value = string.Format("{0}", pressures[i].ToString());
+                            CalReport.SetTitleStyle(sheet.Cells[HeadersRow, afterErrorStartCol + i]);
+                            sheet.Cells[HeadersRow, afterErrorStartCol + i].Value = string.Format("{0}", pressures[i].ToString());
                         }
                     }
                 }
             }
 
-            CalReport.SetTitleStyle(sheet.Cells[HeadersRow, cobef]);
-            CalReport.SetTitleStyle(sheet.Cells[HeadersRow, gbef]);
-            sheet.Cells[HeadersRow, cobef].Value = "Offset";
-            sheet.Cells[HeadersRow, gbef].Value = "Gain";
-            CalReport.SetMultiTitleCellStyle(sheet.Cells[14, cobef, 14, gbef], false);
-            sheet.Cells[14, cobef].Value = "Coef";
+            CalReport.SetTitleStyle(sheet.Cells[HeadersRow, beforeOffsetCol]);
+            CalReport.SetTitleStyle(sheet.Cells[HeadersRow, beforeGainCol]);
+            sheet.Cells[HeadersRow, beforeOffsetCol].Value = "Offset";
+            sheet.Cells[HeadersRow, beforeGainCol].Value = "Gain";
+            CalReport.SetMultiTitleCellStyle(sheet.Cells[14, beforeOffsetCol, 14, beforeGainCol], false);
+            sheet.Cells[14, beforeOffsetCol].Value = "Coef";
             if (doAfter)
             {
-                CalReport.SetTitleStyle(sheet.Cells[HeadersRow, goaft]);
-                CalReport.SetTitleStyle(sheet.Cells[HeadersRow, aflcol]);
-                sheet.Cells[HeadersRow, goaft].Value = "Offset";
-                sheet.Cells[HeadersRow, aflcol].Value = "Gain";
-                CalReport.SetMultiTitleCellStyle(sheet.Cells[14, goaft, 14, aflcol], false);
-                sheet.Cells[14, goaft].Value = "Coef";
+                CalReport.SetTitleStyle(sheet.Cells[HeadersRow, afterOffsetCol]);
+                CalReport.SetTitleStyle(sheet.Cells[HeadersRow, afterGainCol]);
+                sheet.Cells[HeadersRow, afterOffsetCol].Value = "Offset";
+                sheet.Cells[HeadersRow, afterGainCol].Value = "Gain";
+                CalReport.SetMultiTitleCellStyle(sheet.Cells[14, afterOffsetCol, 14, afterGainCol], false);
+                sheet.Cells[14, afterOffsetCol].Value = "Coef";
             }
 
             int rw = FirstDataRow;
-            var device = calData.Device;
 
             // Now write the data
             if (caltype != CalType.None)
                 for (int i = 0; i < pressures.Count(); i++)
                 {
-                    sheet.Cells[rw, befcol + i].Value = calData.ValuesBefore[i].Value;
-                    CalReport.SetNumberCellStyle(sheet.Cells[rw, befcol + i], calData.ValuesBefore[i].Fail);
+                    sheet.Cells[rw, beforeResultStartCol + i].Value = calData.ValuesBefore[i].Value;
+                    CalReport.SetNumberCellStyle(sheet.Cells[rw, beforeResultStartCol + i], calData.ValuesBefore[i].Fail);
                     if (UserOptions.CalShowError)
                     {
-                        sheet.Cells[rw, aftcol + i].Value = calData.ValuesBefore[i].Error != null ? calData.ValuesBefore[i].Error * 100 : null;
-                        CalReport.SetNumberCellStyle(sheet.Cells[rw, aftcol + i], calData.ValuesBefore[i].Fail);
+                        sheet.Cells[rw, beforeErrorStartCol + i].Value = calData.ValuesBefore[i].Error != null ? calData.ValuesBefore[i].Error * 100 : null;
+                        CalReport.SetNumberCellStyle(sheet.Cells[rw, beforeErrorStartCol + i], calData.ValuesBefore[i].Fail);
                     }
                     if (!doAfter && calData.ValuesBefore[i].Fail) passed = false;
 
                     if (doAfter)
                     {
-                        sheet.Cells[rw, blcol + i].Value = calData.ValuesAfter[i].Value;
-                        CalReport.SetNumberCellStyle(sheet.Cells[rw, blcol + i], calData.ValuesAfter[i].Fail);
+                        sheet.Cells[rw, afterResultStartCol + i].Value = calData.ValuesAfter[i].Value;
+                        CalReport.SetNumberCellStyle(sheet.Cells[rw, afterResultStartCol + i], calData.ValuesAfter[i].Fail);
                         if (UserOptions.CalShowError)
                         {
-                            sheet.Cells[rw, coaft + i].Value = calData.ValuesAfter[i].Error != null ? calData.ValuesAfter[i].Error * 100 : null;
-                            CalReport.SetNumberCellStyle(sheet.Cells[rw, coaft + i], calData.ValuesAfter[i].Fail);
+                            sheet.Cells[rw, afterErrorStartCol + i].Value = calData.ValuesAfter[i].Error != null ? calData.ValuesAfter[i].Error * 100 : null;
+                            CalReport.SetNumberCellStyle(sheet.Cells[rw, afterErrorStartCol + i], calData.ValuesAfter[i].Fail);
                         }
                         if (calData.ValuesAfter[i].Fail) passed = false;
                     }
                 }
 
-            sheet.Cells[rw, cobef].Value = calData.OffsetBefore.Value;
-            sheet.Cells[rw, gbef].Value = calData.GainBefore.Value;
-            CalReport.SetNumberCellStyle(sheet.Cells[rw, cobef], false);
-            CalReport.SetNumberCellStyle(sheet.Cells[rw, gbef], false);
+            sheet.Cells[rw, beforeOffsetCol].Value = calData.OffsetBefore.Value;
+            sheet.Cells[rw, beforeGainCol].Value = calData.GainBefore.Value;
+            CalReport.SetNumberCellStyle(sheet.Cells[rw, beforeOffsetCol], false);
+            CalReport.SetNumberCellStyle(sheet.Cells[rw, beforeGainCol], false);
             if (doAfter)
             {
-                sheet.Cells[rw, goaft].Value = calData.OffsetAfter.Value;
-                sheet.Cells[rw, aflcol].Value = calData.GainAfter.Value;
-                CalReport.SetNumberCellStyle(sheet.Cells[rw, aflcol], calData.GainAfter.Fail);
+                sheet.Cells[rw, afterOffsetCol].Value = calData.OffsetAfter.Value;
+                sheet.Cells[rw, afterGainCol].Value = calData.GainAfter.Value;
+                CalReport.SetNumberCellStyle(sheet.Cells[rw, afterGainCol], calData.GainAfter.Fail);
                 if (calData.GainAfter.Fail) passed = false;
-                CalReport.SetNumberCellStyle(sheet.Cells[rw, goaft], calData.OffsetAfter.Fail);
+                CalReport.SetNumberCellStyle(sheet.Cells[rw, afterOffsetCol], calData.OffsetAfter.Fail);
                 if (calData.OffsetAfter.Fail) passed = false;
             }
             rw++;
 
             // Make the borders look good
             int botrow = FirstDataRow;
-            sheet.Cells[HeadersRow, cobef, botrow, cobef].Style.Border.Left.Style = OfficeOpenXml.Style.ExcelBorderStyle.Thin;
-            sheet.Cells[HeadersRow, gbef, botrow, gbef].Style.Border.Right.Style = OfficeOpenXml.Style.ExcelBorderStyle.Thick;
-            if (UserOptions.CalShowError) sheet.Cells[HeadersRow, aftcol, botrow, aftcol].Style.Border.Left.Style = OfficeOpenXml.Style.ExcelBorderStyle.Thin;
+            sheet.Cells[HeadersRow, beforeOffsetCol, botrow, beforeOffsetCol].Style.Border.Left.Style = OfficeOpenXml.Style.ExcelBorderStyle.Thin;
+            sheet.Cells[HeadersRow, beforeGainCol, botrow, beforeGainCol].Style.Border.Right.Style = OfficeOpenXml.Style.ExcelBorderStyle.Thick;
+            if (UserOptions.CalShowError) sheet.Cells[HeadersRow, beforeErrorStartCol, botrow, beforeErrorStartCol].Style.Border.Left.Style = OfficeOpenXml.Style.ExcelBorderStyle.Thin;
             if (doAfter)
             {
-                sheet.Cells[HeadersRow, befcol, botrow, befcol].Style.Border.Left.Style = OfficeOpenXml.Style.ExcelBorderStyle.Thick;
-                sheet.Cells[HeadersRow, goaft, botrow, goaft].Style.Border.Left.Style = OfficeOpenXml.Style.ExcelBorderStyle.Thin;
-                sheet.Cells[HeadersRow, aflcol, botrow, aflcol].Style.Border.Right.Style = OfficeOpenXml.Style.ExcelBorderStyle.Thick;
-                if (UserOptions.CalShowError) sheet.Cells[HeadersRow, coaft, botrow, coaft].Style.Border.Left.Style = OfficeOpenXml.Style.ExcelBorderStyle.Thin;
+                sheet.Cells[HeadersRow, beforeResultStartCol, botrow, beforeResultStartCol].Style.Border.Left.Style = OfficeOpenXml.Style.ExcelBorderStyle.Thick;
+                sheet.Cells[HeadersRow, afterOffsetCol, botrow, afterOffsetCol].Style.Border.Left.Style = OfficeOpenXml.Style.ExcelBorderStyle.Thin;
+                sheet.Cells[HeadersRow, afterGainCol, botrow, afterGainCol].Style.Border.Right.Style = OfficeOpenXml.Style.ExcelBorderStyle.Thick;
+                if (UserOptions.CalShowError) sheet.Cells[HeadersRow, afterErrorStartCol, botrow, afterErrorStartCol].Style.Border.Left.Style = OfficeOpenXml.Style.ExcelBorderStyle.Thin;
             }
 
             // Set the test result
             rw++;
             if (UserOptions.CalFlagFailed && caltype != CalType.None)
             {
-                CalReport.SetMultiCellStyle(sheet.Cells[rw, 1, rw, 5], true, OfficeOpenXml.Style.ExcelHorizontalAlignment.CenterContinuous);
-                sheet.Cells[rw++, 1].Value = "Pass/Fail Criteria";
-                CalReport.SetMultiCellStyle(sheet.Cells[rw, 1, rw, 3], false, OfficeOpenXml.Style.ExcelHorizontalAlignment.CenterContinuous);
-                sheet.Cells[rw, 1].Value = "Output Tolerance:";
+                CalReport.SetMultiCellStyle(sheet.Cells[rw, ToleranceHeaderCol, rw, ToleranceUnitCol], true, OfficeOpenXml.Style.ExcelHorizontalAlignment.CenterContinuous);
+                sheet.Cells[rw++, ToleranceHeaderCol].Value = "Pass/Fail Criteria";
+                CalReport.SetMultiCellStyle(sheet.Cells[rw, ToleranceHeaderCol, rw, 3], false, OfficeOpenXml.Style.ExcelHorizontalAlignment.CenterContinuous);
+                sheet.Cells[rw, ToleranceHeaderCol].Value = "Output Tolerance:";
                 sheet.Cells[rw, ToleranceValueCol].Value = UserOptions.CalFailTolerance * 100;
                 sheet.Cells[rw++, ToleranceUnitCol].Value = "%FS";
-                CalReport.SetMultiCellStyle(sheet.Cells[rw, 1, rw, 3], false, OfficeOpenXml.Style.ExcelHorizontalAlignment.CenterContinuous);
-                sheet.Cells[rw, 1].Value = "Offset Tolerance:";
+                CalReport.SetMultiCellStyle(sheet.Cells[rw, ToleranceHeaderCol, rw, 3], false, OfficeOpenXml.Style.ExcelHorizontalAlignment.CenterContinuous);
+                sheet.Cells[rw, ToleranceHeaderCol].Value = "Offset Tolerance:";
                 sheet.Cells[rw, ToleranceValueCol].Value = UserOptions.CalOffsetFailTolerance * 100;
                 sheet.Cells[rw++, ToleranceUnitCol].Value = "%FS";
-                CalReport.SetMultiCellStyle(sheet.Cells[rw, 1, rw, 3], false, OfficeOpenXml.Style.ExcelHorizontalAlignment.CenterContinuous);
-                sheet.Cells[rw, 1].Value = "Gain Tolerance:";
+                CalReport.SetMultiCellStyle(sheet.Cells[rw, ToleranceHeaderCol, rw, 3], false, OfficeOpenXml.Style.ExcelHorizontalAlignment.CenterContinuous);
+                sheet.Cells[rw, ToleranceHeaderCol].Value = "Gain Tolerance:";
                 sheet.Cells[rw, ToleranceValueCol].Value = UserOptions.CalGainFailTolerance * 100;
                 sheet.Cells[rw++, ToleranceUnitCol].Value = "%";
-                CalReport.SetMultiCellStyle(sheet.Cells[rw, 1, rw, 3], true, OfficeOpenXml.Style.ExcelHorizontalAlignment.CenterContinuous);
-                sheet.Cells[rw, 1].Value = "Test Result:";
+                CalReport.SetMultiCellStyle(sheet.Cells[rw, ToleranceHeaderCol, rw, 3], true, OfficeOpenXml.Style.ExcelHorizontalAlignment.CenterContinuous);
+                sheet.Cells[rw, ToleranceHeaderCol].Value = "Test Result:";
                 CalReport.SetMultiCellStyle(sheet.Cells[rw, ToleranceValueCol, rw, ToleranceUnitCol], true, OfficeOpenXml.Style.ExcelHorizontalAlignment.CenterContinuous);
                 if (passed)
                 {
@@ -383,27 +382,27 @@ namespace Ixbelio.Daq
                 bool printSource = !string.IsNullOrWhiteSpace(psource.SerialNumber) || !string.IsNullOrWhiteSpace(psource.TrackingNumber) || psource.CalDue.HasValue;
                 if (printSource)
                 {
-                    CalReport.SetMultiCellStyle(sheet.Cells[rw, 1, rw, 5], true, OfficeOpenXml.Style.ExcelHorizontalAlignment.CenterContinuous);
-                    sheet.Cells[rw++, 1].Value = "Pressure Controller";
+                    CalReport.SetMultiCellStyle(sheet.Cells[rw, ControllerHeaderCol, rw, ControllerValColEnd], true, OfficeOpenXml.Style.ExcelHorizontalAlignment.CenterContinuous);
+                    sheet.Cells[rw++, ControllerHeaderCol].Value = "Pressure Controller";
                 }
                 if (!string.IsNullOrWhiteSpace(psource.SerialNumber))
                 {
-                    CalReport.SetMultiCellStyle(sheet.Cells[rw, 1, rw, 3], false, OfficeOpenXml.Style.ExcelHorizontalAlignment.CenterContinuous);
-                    sheet.Cells[rw, 1].Value = "Serial Number:";
+                    CalReport.SetMultiCellStyle(sheet.Cells[rw, ControllerHeaderCol, rw, 3], false, OfficeOpenXml.Style.ExcelHorizontalAlignment.CenterContinuous);
+                    sheet.Cells[rw, ControllerHeaderCol].Value = "Serial Number:";
                     CalReport.SetMultiCellStyle(sheet.Cells[rw, ControllerValCol, rw, ControllerValColEnd], false, OfficeOpenXml.Style.ExcelHorizontalAlignment.CenterContinuous);
                     sheet.Cells[rw++, ControllerValCol].Value = psource.SerialNumber;
                 }
                 if (!string.IsNullOrWhiteSpace(psource.TrackingNumber))
                 {
-                    CalReport.SetMultiCellStyle(sheet.Cells[rw, 1, rw, 3], false, OfficeOpenXml.Style.ExcelHorizontalAlignment.CenterContinuous);
-                    sheet.Cells[rw, 1].Value = "Tracking Number:";
+                    CalReport.SetMultiCellStyle(sheet.Cells[rw, ControllerHeaderCol, rw, 3], false, OfficeOpenXml.Style.ExcelHorizontalAlignment.CenterContinuous);
+                    sheet.Cells[rw, ControllerHeaderCol].Value = "Tracking Number:";
                     CalReport.SetMultiCellStyle(sheet.Cells[rw, ControllerValCol, rw, ControllerValColEnd], false, OfficeOpenXml.Style.ExcelHorizontalAlignment.CenterContinuous);
                     sheet.Cells[rw++, ControllerValCol].Value = psource.TrackingNumber;
                 }
                 if (psource.CalDue.HasValue)
                 {
-                    CalReport.SetMultiCellStyle(sheet.Cells[rw, 1, rw, 3], false, OfficeOpenXml.Style.ExcelHorizontalAlignment.CenterContinuous);
-                    sheet.Cells[rw, 1].Value = "Calibration Due:";
+                    CalReport.SetMultiCellStyle(sheet.Cells[rw, ControllerHeaderCol, rw, 3], false, OfficeOpenXml.Style.ExcelHorizontalAlignment.CenterContinuous);
+                    sheet.Cells[rw, ControllerHeaderCol].Value = "Calibration Due:";
                     CalReport.SetMultiCellStyle(sheet.Cells[rw, ControllerValCol, rw, ControllerValColEnd], false, OfficeOpenXml.Style.ExcelHorizontalAlignment.CenterContinuous);
                     sheet.Cells[rw++, ControllerValCol].Value = psource.CalDue.Value.ToShortDateString();
                 }

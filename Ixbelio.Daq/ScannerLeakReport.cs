@@ -16,7 +16,7 @@ namespace Ixbelio.Daq
     {
         //
         //  The Excel template for the data
-        const string CalTemplateFile = "Module Leak Template.xlsx";
+        const string LeakTemplateFile = "Module Leak Template.xlsx";
 
         const string Extension = ".xlsx";
 
@@ -75,15 +75,15 @@ namespace Ixbelio.Daq
             string serial = UserOptions.FileUserString && !String.IsNullOrWhiteSpace(scanner.UserString) ?
                 scanner.UserString : scanner.SerialNumber;
             var now = DateTime.Now;
-            string worksheetName = String.Format("{0}{4}{1}{4}{2}{4}{3}", prefix, serial, now.ToString("yyyy-MM-dd"), now.ToString("HH-mm-ss"), UserOptions.FileWordSeparator);
-            string file = Path.ChangeExtension(Path.Combine(directory, CalReport.CleanFileName(worksheetName)), Extension);
+            string fileName = String.Format("{0}{4}{1}{4}{2}{4}{3}", prefix, serial, now.ToString("yyyy-MM-dd"), now.ToString("HH-mm-ss"), UserOptions.FileWordSeparator);
+            string file = Path.ChangeExtension(Path.Combine(directory, CalReport.CleanFileName(fileName)), Extension);
 
             //
             //  Write data and close
             try
             {
                 //  First create the file from the template
-                CalReport.CreateFileFromTemplate(CalTemplateFile, file);
+                CalReport.CreateFileFromTemplate(LeakTemplateFile, file);
 
                 //  Setup the package
                 using (var package = new ExcelPackage(new FileInfo(file)))
@@ -170,15 +170,15 @@ namespace Ixbelio.Daq
             string serial = UserOptions.FileUserString && !String.IsNullOrWhiteSpace(scanner.UserString) ?
                 scanner.UserString : scanner.SerialNumber;
             var now = DateTime.Now;
-            string worksheetName = String.Format("{0}{4}{1}{4}{2}{4}{3}", prefix, serial, now.ToString("yyyy-MM-dd"), now.ToString("HH-mm-ss"), UserOptions.FileWordSeparator);
-            string file = Path.ChangeExtension(Path.Combine(directory, CalReport.CleanFileName(worksheetName)), Extension);
+            string fileName = String.Format("{0}{4}{1}{4}{2}{4}{3}", prefix, serial, now.ToString("yyyy-MM-dd"), now.ToString("HH-mm-ss"), UserOptions.FileWordSeparator);
+            string file = Path.ChangeExtension(Path.Combine(directory, CalReport.CleanFileName(fileName)), Extension);
 
             //
             //  Write data and close
             try
             {
                 //  First create the file from the template
-                CalReport.CreateFileFromTemplate(CalTemplateFile, file);
+                CalReport.CreateFileFromTemplate(LeakTemplateFile, file);
 
                 //  Setup the package
                 using (var package = new ExcelPackage(new FileInfo(file)))
@@ -262,15 +262,15 @@ namespace Ixbelio.Daq
             string serial = UserOptions.FileUserString && !String.IsNullOrWhiteSpace(scanner.UserString) ?
                 scanner.UserString : scanner.SerialNumber;
             var now = DateTime.Now;
-            string worksheetName = String.Format("{0}{4}{1}{4}{2}{4}{3}", prefix, serial, now.ToString("yyyy-MM-dd"), now.ToString("HH-mm-ss"), UserOptions.FileWordSeparator);
-            string file = Path.ChangeExtension(Path.Combine(directory, CalReport.CleanFileName(worksheetName)), Extension);
+            string fileName = String.Format("{0}{4}{1}{4}{2}{4}{3}", prefix, serial, now.ToString("yyyy-MM-dd"), now.ToString("HH-mm-ss"), UserOptions.FileWordSeparator);
+            string file = Path.ChangeExtension(Path.Combine(directory, CalReport.CleanFileName(fileName)), Extension);
 
             //
             //  Write data and close
             try
             {
                 //  First create the file from the template
-                CalReport.CreateFileFromTemplate(CalTemplateFile, file);
+                CalReport.CreateFileFromTemplate(LeakTemplateFile, file);
 
                 //  Setup the package
                 using (var package = new ExcelPackage(new FileInfo(file)))
@@ -316,15 +316,15 @@ namespace Ixbelio.Daq
             string serial = UserOptions.FileUserString && !String.IsNullOrWhiteSpace(scanner.UserString) ?
                 scanner.UserString : scanner.SerialNumber;
             var now = DateTime.Now;
-            string worksheetName = String.Format("{0}{4}{1}{4}{2}{4}{3}", prefix, serial, now.ToString("yyyy-MM-dd"), now.ToString("HH-mm-ss"), UserOptions.FileWordSeparator);
-            string file = Path.ChangeExtension(Path.Combine(directory, CalReport.CleanFileName(worksheetName)), Extension);
+            string fileName = String.Format("{0}{4}{1}{4}{2}{4}{3}", prefix, serial, now.ToString("yyyy-MM-dd"), now.ToString("HH-mm-ss"), UserOptions.FileWordSeparator);
+            string file = Path.ChangeExtension(Path.Combine(directory, CalReport.CleanFileName(fileName)), Extension);
 
             //
             //  Write data and close
             try
             {
                 //  First create the file from the template
-                CalReport.CreateFileFromTemplate(CalTemplateFile, file);
+                CalReport.CreateFileFromTemplate(LeakTemplateFile, file);
 
                 //  Setup the package
                 using (var package = new ExcelPackage(new FileInfo(file)))
@@ -367,15 +367,15 @@ namespace Ixbelio.Daq
             string serial = UserOptions.FileUserString && !String.IsNullOrWhiteSpace(module.Module.UserString) ?
                 module.Module.UserString : module.Module.SerialNumber;
             var now = DateTime.Now;
-            string worksheetName = String.Format("{0}{4}{1}{4}{2}{4}{3}", prefix, serial, now.ToString("yyyy-MM-dd"), now.ToString("HH-mm-ss"), UserOptions.FileWordSeparator);
-            string file = Path.ChangeExtension(Path.Combine(directory, CalReport.CleanFileName(worksheetName)), Extension);
+            string fileName = String.Format("{0}{4}{1}{4}{2}{4}{3}", prefix, serial, now.ToString("yyyy-MM-dd"), now.ToString("HH-mm-ss"), UserOptions.FileWordSeparator);
+            string file = Path.ChangeExtension(Path.Combine(directory, CalReport.CleanFileName(fileName)), Extension);
 
             //
             //  Write data and close
             try
             {
                 //  First create the file from the template
-                CalReport.CreateFileFromTemplate(CalTemplateFile, file);
+                CalReport.CreateFileFromTemplate(LeakTemplateFile, file);
 
                 //  Setup the package
                 using (var package = new ExcelPackage(new FileInfo(file)))
@@ -418,15 +418,15 @@ namespace Ixbelio.Daq
             string serial = UserOptions.FileUserString && !String.IsNullOrWhiteSpace(scanner.UserString) ?
                 scanner.UserString : scanner.SerialNumber;
             var now = DateTime.Now;
-            string worksheetName = String.Format("{0}{4}{1}{4}{2}{4}{3}", prefix, serial, now.ToString("yyyy-MM-dd"), now.ToString("HH-mm-ss"), UserOptions.FileWordSeparator);
-            string file = Path.ChangeExtension(Path.Combine(directory, CalReport.CleanFileName(worksheetName)), Extension);
+            string fileName = String.Format("{0}{4}{1}{4}{2}{4}{3}", prefix, serial, now.ToString("yyyy-MM-dd"), now.ToString("HH-mm-ss"), UserOptions.FileWordSeparator);
+            string file = Path.ChangeExtension(Path.Combine(directory, CalReport.CleanFileName(fileName)), Extension);
 
             //
             //  Write data and close
             try
             {
                 //  First create the file from the template
-                CalReport.CreateFileFromTemplate(CalTemplateFile, file);
+                CalReport.CreateFileFromTemplate(LeakTemplateFile, file);
 
                 //  Setup the package
                 using (var package = new ExcelPackage(new FileInfo(file)))
@@ -503,15 +503,15 @@ namespace Ixbelio.Daq
             string serial = UserOptions.FileUserString && !String.IsNullOrWhiteSpace(scanner.UserString) ?
                 scanner.UserString : scanner.SerialNumber;
             var now = DateTime.Now;
-            string worksheetName = String.Format("{0}{4}{1}{4}{2}{4}{3}", prefix, serial, now.ToString("yyyy-MM-dd"), now.ToString("HH-mm-ss"), UserOptions.FileWordSeparator);
-            string file = Path.ChangeExtension(Path.Combine(directory, CalReport.CleanFileName(worksheetName)), Extension);
+            string fileName = String.Format("{0}{4}{1}{4}{2}{4}{3}", prefix, serial, now.ToString("yyyy-MM-dd"), now.ToString("HH-mm-ss"), UserOptions.FileWordSeparator);
+            string file = Path.ChangeExtension(Path.Combine(directory, CalReport.CleanFileName(fileName)), Extension);
 
             //
             //  Write data and close
             try
             {
                 //  First create the file from the template
-                CalReport.CreateFileFromTemplate(CalTemplateFile, file);
+                CalReport.CreateFileFromTemplate(LeakTemplateFile, file);
 
                 //  Setup the package
                 using (var package = new ExcelPackage(new FileInfo(file)))
@@ -668,7 +668,7 @@ namespace Ixbelio.Daq
                 row++;
 
                 //  Absolute tolerance
-                sheet.Cells[row, ControllerValCol].Value = UserOptions.LeakChanFailTolerance * ((Ixbelio.Measurement.Measurement)sensors.First().Pressure).Value;
+                sheet.Cells[row, ControllerValCol].Value = UserOptions.LeakChanFailTolerance * sensors.First().Pressure.Value;
                 sheet.Cells[row, ControllerValColEnd].Value = sensors.First().LeakRateUnit;
                 row++;
 
@@ -826,7 +826,7 @@ namespace Ixbelio.Daq
                 row++;
 
                 //  Absolute tolerance
-                sheet.Cells[row, ControllerValCol].Value = UserOptions.LeakChanFailTolerance * ((Ixbelio.Measurement.Measurement)sensors.First().Pressure).Value;
+                sheet.Cells[row, ControllerValCol].Value = UserOptions.LeakChanFailTolerance * sensors.First().Pressure.Value;
                 sheet.Cells[row, ControllerValColEnd].Value = sensors.First().LeakRateUnit;
                 row++;
 
@@ -852,9 +852,9 @@ namespace Ixbelio.Daq
         {
             bool pass = true;
 
-            var ch = lines.OrderBy(l => l.ShortName).Where(s => s.LeakRate != null);
+            var sortedLines = lines.OrderBy(l => l.ShortName).Where(s => s.LeakRate != null);
 
-            var scanner = ch.First().Scanner;
+            var scanner = sortedLines.First().Scanner;
 
             //  Title
             sheet.Cells[TitleRow, TitleCol].Value = String.Format("Ixbelio®  DAQ {0} Test Report", prefix);
@@ -885,14 +885,14 @@ namespace Ixbelio.Daq
             sheet.Cells[DateRow, HeadersCol].Value = testDate.ToShortDateString();
 
             //  Test pressure
-            sheet.Cells[PressureRow, HeadersCol].Value = ch.First().Pressure.ToString();
+            sheet.Cells[PressureRow, HeadersCol].Value = sortedLines.First().Pressure.ToString();
 
             //  Add header
-            sheet.Cells[HeadersRow, FirstDataCol].Value = String.Format("[{0}]", ch.First().LeakRateUnit);
+            sheet.Cells[HeadersRow, FirstDataCol].Value = String.Format("[{0}]", sortedLines.First().LeakRateUnit);
 
             //  Add data
             int row = FirstDataRow;
-            foreach (var line in ch)
+            foreach (var line in sortedLines)
             {
                 //
                 //  Insert the data
@@ -914,7 +914,7 @@ namespace Ixbelio.Daq
 
             //
             //  Controller data
-            var controller = ch.First().PSource;
+            var controller = sortedLines.First().PSource;
             if (controller != null)
             {
                 //  Add blank line
@@ -981,8 +981,8 @@ namespace Ixbelio.Daq
                 row++;
 
                 //  Absolute tolerance
-                sheet.Cells[row, ControllerValCol].Value = UserOptions.LeakCalFailTolerance * ((Ixbelio.Measurement.Measurement)ch.First().Pressure).Value;
-                sheet.Cells[row, ControllerValColEnd].Value = ch.First().LeakRateUnit;
+                sheet.Cells[row, ControllerValCol].Value = UserOptions.LeakCalFailTolerance * sortedLines.First().Pressure.Value;
+                sheet.Cells[row, ControllerValColEnd].Value = sortedLines.First().LeakRateUnit;
                 row++;
 
                 //  Channel row tolerance
@@ -993,8 +993,8 @@ namespace Ixbelio.Daq
                 row++;
 
                 //  Absolute tolerance
-                sheet.Cells[row, ControllerValCol].Value = UserOptions.LeakPurgeFailTolerance * ((Ixbelio.Measurement.Measurement)ch.First().Pressure).Value;
-                sheet.Cells[row, ControllerValColEnd].Value = ch.First().LeakRateUnit;
+                sheet.Cells[row, ControllerValCol].Value = UserOptions.LeakPurgeFailTolerance * sortedLines.First().Pressure.Value;
+                sheet.Cells[row, ControllerValColEnd].Value = sortedLines.First().LeakRateUnit;
                 row++;
 
                 //  Actual result

@@ -13,7 +13,7 @@ namespace Ixbelio.Daq
 {
     public static class ScannerTrappedPressureReport
     {
-        private const string CalTemplateFile = "Module Leak Template.xlsx";
+        private const string LeakTemplateFile = "Module Leak Template.xlsx";
         private const string Extension = ".xlsx";
 
         private const int TitleRow = 1;
@@ -23,7 +23,7 @@ namespace Ixbelio.Daq
         private const int ModuleSerialNumRow = 6;
         private const int ModuleUserStringRow = 7;
         private const int FirstDateRow = 8;
-        private const int DateRow = 8;
+        private const int DateRow = FirstDateRow;
         private const int PressureRow = 9;
 
         private const int HeadersCol = 4;
@@ -57,7 +57,7 @@ namespace Ixbelio.Daq
 
             try
             {
-                CalReport.CreateFileFromTemplate(CalTemplateFile, path);
+                CalReport.CreateFileFromTemplate(LeakTemplateFile, path);
 
                 using (ExcelPackage excel = new ExcelPackage(new FileInfo(path)))
                 {
@@ -92,7 +92,7 @@ namespace Ixbelio.Daq
 
             try
             {
-                CalReport.CreateFileFromTemplate(CalTemplateFile, path);
+                CalReport.CreateFileFromTemplate(LeakTemplateFile, path);
 
                 using (ExcelPackage excel = new ExcelPackage(new FileInfo(path)))
                 {
@@ -133,7 +133,7 @@ namespace Ixbelio.Daq
 
             try
             {
-                CalReport.CreateFileFromTemplate(CalTemplateFile, path);
+                CalReport.CreateFileFromTemplate(LeakTemplateFile, path);
 
                 using (ExcelPackage excel = new ExcelPackage(new FileInfo(path)))
                 {
@@ -163,7 +163,7 @@ namespace Ixbelio.Daq
             sheet.Cells[ScannerSerialNumRow, HeadersCol].Value = scanner.SerialNumber;
             if (String.IsNullOrWhiteSpace(scanner.UserString))
             {
-                sheet.Cells[ScannerUserStringRow, 1].Value = "";
+                sheet.Cells[ScannerUserStringRow, ChannelCol].Value = "";
                 sheet.Cells[ScannerUserStringRow, HeadersCol].Value = "";
             }
             else
@@ -203,35 +203,35 @@ namespace Ixbelio.Daq
 
                 if (!String.IsNullOrWhiteSpace(pSource.SerialNumber) || !String.IsNullOrWhiteSpace(pSource.TrackingNumber) || pSource.CalDue != null)
                 {
-                    CalReport.SetMultiCellStyle(sheet.Cells[row, 1, row, 5], true, ExcelHorizontalAlignment.CenterContinuous);
-                    sheet.Cells[row, 1].Value = "Pressure Controller";
+                    CalReport.SetMultiCellStyle(sheet.Cells[row, ControllerHeaderCol, row, ControllerValColEnd], true, ExcelHorizontalAlignment.CenterContinuous);
+                    sheet.Cells[row, ControllerHeaderCol].Value = "Pressure Controller";
                     row++;
                 }
 
                 if (!String.IsNullOrWhiteSpace(pSource.SerialNumber))
                 {
-                    CalReport.SetMultiCellStyle(sheet.Cells[row, 1, row, 3], false, ExcelHorizontalAlignment.CenterContinuous);
-                    sheet.Cells[row, 1].Value = "Serial Number:";
-                    CalReport.SetMultiCellStyle(sheet.Cells[row, 4, row, 5], false, ExcelHorizontalAlignment.CenterContinuous);
-                    sheet.Cells[row, 4].Value = pSource.SerialNumber;
+                    CalReport.SetMultiCellStyle(sheet.Cells[row, ControllerHeaderCol, row, 3], false, ExcelHorizontalAlignment.CenterContinuous);
+                    sheet.Cells[row, ControllerHeaderCol].Value = "Serial Number:";
+                    CalReport.SetMultiCellStyle(sheet.Cells[row, ControllerValCol, row, ControllerValColEnd], false, ExcelHorizontalAlignment.CenterContinuous);
+                    sheet.Cells[row, ControllerValCol].Value = pSource.SerialNumber;
                     row++;
                 }
 
                 if (!String.IsNullOrWhiteSpace(pSource.TrackingNumber))
                 {
-                    CalReport.SetMultiCellStyle(sheet.Cells[row, 1, row, 3], false, ExcelHorizontalAlignment.CenterContinuous);
-                    sheet.Cells[row, 1].Value = "Tracking Number:";
-                    CalReport.SetMultiCellStyle(sheet.Cells[row, 4, row, 5], false, ExcelHorizontalAlignment.CenterContinuous);
-                    sheet.Cells[row, 4].Value = pSource.TrackingNumber;
+                    CalReport.SetMultiCellStyle(sheet.Cells[row, ControllerHeaderCol, row, 3], false, ExcelHorizontalAlignment.CenterContinuous);
+                    sheet.Cells[row, ControllerHeaderCol].Value = "Tracking Number:";
+                    CalReport.SetMultiCellStyle(sheet.Cells[row, ControllerValCol, row, ControllerValColEnd], false, ExcelHorizontalAlignment.CenterContinuous);
+                    sheet.Cells[row, ControllerValCol].Value = pSource.TrackingNumber;
                     row++;
                 }
 
                 if (pSource.CalDue != null)
                 {
-                    CalReport.SetMultiCellStyle(sheet.Cells[row, 1, row, 3], false, ExcelHorizontalAlignment.CenterContinuous);
-                    sheet.Cells[row, 1].Value = "Calibration Due:";
-                    CalReport.SetMultiCellStyle(sheet.Cells[row, 4, row, 5], false, ExcelHorizontalAlignment.CenterContinuous);
-                    sheet.Cells[row, 4].Value = pSource.CalDue.Value.ToShortDateString();
+                    CalReport.SetMultiCellStyle(sheet.Cells[row, ControllerHeaderCol, row, 3], false, ExcelHorizontalAlignment.CenterContinuous);
+                    sheet.Cells[row, ControllerHeaderCol].Value = "Calibration Due:";
+                    CalReport.SetMultiCellStyle(sheet.Cells[row, ControllerValCol, row, ControllerValColEnd], false, ExcelHorizontalAlignment.CenterContinuous);
+                    sheet.Cells[row, ControllerValCol].Value = pSource.CalDue.Value.ToShortDateString();
                     row++;
                 }
             }
@@ -240,31 +240,31 @@ namespace Ixbelio.Daq
             {
                 row++;
 
-                CalReport.SetMultiCellStyle(sheet.Cells[row, 1, row, 5], true, ExcelHorizontalAlignment.CenterContinuous);
-                sheet.Cells[row, 1].Value = "Pass/Fail Criteria";
+                CalReport.SetMultiCellStyle(sheet.Cells[row, ToleranceHeaderCol, row, ToleranceUnitCol], true, ExcelHorizontalAlignment.CenterContinuous);
+                sheet.Cells[row, ToleranceHeaderCol].Value = "Pass/Fail Criteria";
                 row++;
 
-                CalReport.SetMultiCellStyle(sheet.Cells[row, 1, row, 3], false, ExcelHorizontalAlignment.CenterContinuous);
-                sheet.Cells[row, 1].Value = "Maximum rate:";
-                sheet.Cells[row, 4].Value = 100d * UserOptions.LeakTrappedFailTolerance;
-                sheet.Cells[row, 5].Value = "%/s";
+                CalReport.SetMultiCellStyle(sheet.Cells[row, ToleranceHeaderCol, row, 3], false, ExcelHorizontalAlignment.CenterContinuous);
+                sheet.Cells[row, ToleranceHeaderCol].Value = "Maximum rate:";
+                sheet.Cells[row, ToleranceValueCol].Value = 100d * UserOptions.LeakTrappedFailTolerance;
+                sheet.Cells[row, ToleranceUnitCol].Value = "%/s";
                 row++;
-                sheet.Cells[row, 4].Value = UserOptions.LeakTrappedFailTolerance * points.First().Pressure.Value;
-                sheet.Cells[row, 5].Value = points.First().LeakRateUnit;
+                sheet.Cells[row, ToleranceValueCol].Value = UserOptions.LeakTrappedFailTolerance * points.First().Pressure.Value;
+                sheet.Cells[row, ToleranceUnitCol].Value = points.First().LeakRateUnit;
                 row++;
 
-                CalReport.SetMultiCellStyle(sheet.Cells[row, 1, row, 3], true, ExcelHorizontalAlignment.CenterContinuous);
-                sheet.Cells[row, 1].Value = "Test Result:";
-                CalReport.SetMultiCellStyle(sheet.Cells[row, 4, row, 5], true, ExcelHorizontalAlignment.CenterContinuous);
+                CalReport.SetMultiCellStyle(sheet.Cells[row, ToleranceHeaderCol, row, 3], true, ExcelHorizontalAlignment.CenterContinuous);
+                sheet.Cells[row, ToleranceHeaderCol].Value = "Test Result:";
+                CalReport.SetMultiCellStyle(sheet.Cells[row, ToleranceValueCol, row, ToleranceUnitCol], true, ExcelHorizontalAlignment.CenterContinuous);
                 if (pass)
                 {
-                    sheet.Cells[row, 4].Value = "PASS";
+                    sheet.Cells[row, ToleranceValueCol].Value = "PASS";
                 }
                 else
                 {
-                    sheet.Cells[row, 4].Value = "FAIL";
-                    sheet.Cells[row, 4, row, 5].Style.Fill.PatternType = ExcelFillStyle.Solid;
-                    sheet.Cells[row, 4, row, 5].Style.Fill.BackgroundColor.SetColor(Color.Red);
+                    sheet.Cells[row, ToleranceValueCol].Value = "FAIL";
+                    sheet.Cells[row, ToleranceValueCol, row, ToleranceUnitCol].Style.Fill.PatternType = ExcelFillStyle.Solid;
+                    sheet.Cells[row, ToleranceValueCol, row, ToleranceUnitCol].Style.Fill.BackgroundColor.SetColor(Color.Red);
                 }
                 row++;
             }
@@ -283,7 +283,7 @@ namespace Ixbelio.Daq
             sheet.Cells[ScannerSerialNumRow, HeadersCol].Value = module.Scanner.SerialNumber;
             if (String.IsNullOrWhiteSpace(module.Scanner.UserString))
             {
-                sheet.Cells[ScannerUserStringRow, 1].Value = "";
+                sheet.Cells[ScannerUserStringRow, ChannelCol].Value = "";
                 sheet.Cells[ScannerUserStringRow, HeadersCol].Value = "";
             }
             else
@@ -294,7 +294,7 @@ namespace Ixbelio.Daq
             sheet.Cells[ModuleSerialNumRow, HeadersCol].Value = module.SerialNumber;
             if (String.IsNullOrWhiteSpace(module.UserString))
             {
-                sheet.Cells[ModuleUserStringRow, 1].Value = "";
+                sheet.Cells[ModuleUserStringRow, ChannelCol].Value = "";
                 sheet.Cells[ModuleUserStringRow, HeadersCol].Value = "";
             }
             else
@@ -328,35 +328,35 @@ namespace Ixbelio.Daq
 
                 if (!String.IsNullOrWhiteSpace(firstPoint.PSource.SerialNumber) || !String.IsNullOrWhiteSpace(firstPoint.PSource.TrackingNumber) || firstPoint.PSource.CalDue != null)
                 {
-                    CalReport.SetMultiCellStyle(sheet.Cells[row, 1, row, 5], true, ExcelHorizontalAlignment.CenterContinuous);
-                    sheet.Cells[row, 1].Value = "Pressure Controller";
+                    CalReport.SetMultiCellStyle(sheet.Cells[row, ControllerHeaderCol, row, ControllerValColEnd], true, ExcelHorizontalAlignment.CenterContinuous);
+                    sheet.Cells[row, ControllerHeaderCol].Value = "Pressure Controller";
                     row++;
                 }
 
                 if (!String.IsNullOrWhiteSpace(firstPoint.PSource.SerialNumber))
                 {
-                    CalReport.SetMultiCellStyle(sheet.Cells[row, 1, row, 3], false, ExcelHorizontalAlignment.CenterContinuous);
-                    sheet.Cells[row, 1].Value = "Serial Number:";
-                    CalReport.SetMultiCellStyle(sheet.Cells[row, 4, row, 5], false, ExcelHorizontalAlignment.CenterContinuous);
-                    sheet.Cells[row, 4].Value = firstPoint.PSource.SerialNumber;
+                    CalReport.SetMultiCellStyle(sheet.Cells[row, ControllerHeaderCol, row, 3], false, ExcelHorizontalAlignment.CenterContinuous);
+                    sheet.Cells[row, ControllerHeaderCol].Value = "Serial Number:";
+                    CalReport.SetMultiCellStyle(sheet.Cells[row, ControllerValCol, row, ControllerValColEnd], false, ExcelHorizontalAlignment.CenterContinuous);
+                    sheet.Cells[row, ControllerValCol].Value = firstPoint.PSource.SerialNumber;
                     row++;
                 }
 
                 if (!String.IsNullOrWhiteSpace(firstPoint.PSource.TrackingNumber))
                 {
-                    CalReport.SetMultiCellStyle(sheet.Cells[row, 1, row, 3], false, ExcelHorizontalAlignment.CenterContinuous);
-                    sheet.Cells[row, 1].Value = "Tracking Number:";
-                    CalReport.SetMultiCellStyle(sheet.Cells[row, 4, row, 5], false, ExcelHorizontalAlignment.CenterContinuous);
-                    sheet.Cells[row, 4].Value = firstPoint.PSource.TrackingNumber;
+                    CalReport.SetMultiCellStyle(sheet.Cells[row, ControllerHeaderCol, row, 3], false, ExcelHorizontalAlignment.CenterContinuous);
+                    sheet.Cells[row, ControllerHeaderCol].Value = "Tracking Number:";
+                    CalReport.SetMultiCellStyle(sheet.Cells[row, ControllerValCol, row, ControllerValColEnd], false, ExcelHorizontalAlignment.CenterContinuous);
+                    sheet.Cells[row, ControllerValCol].Value = firstPoint.PSource.TrackingNumber;
                     row++;
                 }
 
                 if (firstPoint.PSource.CalDue != null)
                 {
-                    CalReport.SetMultiCellStyle(sheet.Cells[row, 1, row, 3], false, ExcelHorizontalAlignment.CenterContinuous);
-                    sheet.Cells[row, 1].Value = "Calibration Due:";
-                    CalReport.SetMultiCellStyle(sheet.Cells[row, 4, row, 5], false, ExcelHorizontalAlignment.CenterContinuous);
-                    sheet.Cells[row, 4].Value = firstPoint.PSource.CalDue.Value.ToShortDateString();
+                    CalReport.SetMultiCellStyle(sheet.Cells[row, ControllerHeaderCol, row, 3], false, ExcelHorizontalAlignment.CenterContinuous);
+                    sheet.Cells[row, ControllerHeaderCol].Value = "Calibration Due:";
+                    CalReport.SetMultiCellStyle(sheet.Cells[row, ControllerValCol, row, ControllerValColEnd], false, ExcelHorizontalAlignment.CenterContinuous);
+                    sheet.Cells[row, ControllerValCol].Value = firstPoint.PSource.CalDue.Value.ToShortDateString();
                     row++;
                 }
             }
@@ -365,31 +365,31 @@ namespace Ixbelio.Daq
             {
                 row++;
 
-                CalReport.SetMultiCellStyle(sheet.Cells[row, 1, row, 5], true, ExcelHorizontalAlignment.CenterContinuous);
-                sheet.Cells[row, 1].Value = "Pass/Fail Criteria";
+                CalReport.SetMultiCellStyle(sheet.Cells[row, ToleranceHeaderCol, row, ToleranceUnitCol], true, ExcelHorizontalAlignment.CenterContinuous);
+                sheet.Cells[row, ToleranceHeaderCol].Value = "Pass/Fail Criteria";
                 row++;
 
-                CalReport.SetMultiCellStyle(sheet.Cells[row, 1, row, 3], false, ExcelHorizontalAlignment.CenterContinuous);
-                sheet.Cells[row, 1].Value = "Maximum rate:";
-                sheet.Cells[row, 4].Value = 100d * UserOptions.LeakTrappedFailTolerance;
-                sheet.Cells[row, 5].Value = "%/s";
+                CalReport.SetMultiCellStyle(sheet.Cells[row, ToleranceHeaderCol, row, 3], false, ExcelHorizontalAlignment.CenterContinuous);
+                sheet.Cells[row, ToleranceHeaderCol].Value = "Maximum rate:";
+                sheet.Cells[row, ToleranceValueCol].Value = 100d * UserOptions.LeakTrappedFailTolerance;
+                sheet.Cells[row, ToleranceUnitCol].Value = "%/s";
                 row++;
-                sheet.Cells[row, 4].Value = UserOptions.LeakTrappedFailTolerance * points.First().Pressure.Value;
-                sheet.Cells[row, 5].Value = points.First().LeakRateUnit;
+                sheet.Cells[row, ToleranceValueCol].Value = UserOptions.LeakTrappedFailTolerance * points.First().Pressure.Value;
+                sheet.Cells[row, ToleranceUnitCol].Value = points.First().LeakRateUnit;
                 row++;
 
-                CalReport.SetMultiCellStyle(sheet.Cells[row, 1, row, 3], true, ExcelHorizontalAlignment.CenterContinuous);
-                sheet.Cells[row, 1].Value = "Test Result:";
-                CalReport.SetMultiCellStyle(sheet.Cells[row, 4, row, 5], true, ExcelHorizontalAlignment.CenterContinuous);
+                CalReport.SetMultiCellStyle(sheet.Cells[row, ToleranceHeaderCol, row, 3], true, ExcelHorizontalAlignment.CenterContinuous);
+                sheet.Cells[row, ToleranceHeaderCol].Value = "Test Result:";
+                CalReport.SetMultiCellStyle(sheet.Cells[row, ToleranceValueCol, row, ToleranceUnitCol], true, ExcelHorizontalAlignment.CenterContinuous);
                 if (pass)
                 {
-                    sheet.Cells[row, 4].Value = "PASS";
+                    sheet.Cells[row, ToleranceValueCol].Value = "PASS";
                 }
                 else
                 {
-                    sheet.Cells[row, 4].Value = "FAIL";
-                    sheet.Cells[row, 4, row, 5].Style.Fill.PatternType = ExcelFillStyle.Solid;
-                    sheet.Cells[row, 4, row, 5].Style.Fill.BackgroundColor.SetColor(Color.Red);
+                    sheet.Cells[row, ToleranceValueCol].Value = "FAIL";
+                    sheet.Cells[row, ToleranceValueCol, row, ToleranceUnitCol].Style.Fill.PatternType = ExcelFillStyle.Solid;
+                    sheet.Cells[row, ToleranceValueCol, row, ToleranceUnitCol].Style.Fill.BackgroundColor.SetColor(Color.Red);
                 }
                 row++;
             }

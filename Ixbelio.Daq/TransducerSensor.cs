@@ -53,21 +53,16 @@ namespace Ixbelio.Daq
 
         public async Task SetFullScale()
         {
-#pragma warning disable 4014
             FullScale = await TransducerComm.RepeatAsync(() => TransducerComm.ReadFS());
-#pragma warning restore 4014
         }
 
         public async Task InitializeAsync()
         {
-#pragma warning disable 4014
             FullScale = await TransducerComm.RepeatAsync(() => TransducerComm.ReadFS());
-#pragma warning restore 4014
 
             try
             {
-                var manufactDate = await TransducerComm.RepeatAsync(() => TransducerComm.ReadManufactureDate());
-                ManufactureDate = manufactDate;
+                ManufactureDate = await TransducerComm.RepeatAsync(() => TransducerComm.ReadManufactureDate());
             }
             catch (Ixbelio.DevicesAsync.DeviceResultException)
             {
@@ -75,8 +70,7 @@ namespace Ixbelio.Daq
             }
             try
             {
-                var calDate = await TransducerComm.RepeatAsync(() => TransducerComm.ReadCalibrationDate());
-                CalDate = calDate;
+                CalDate = await TransducerComm.RepeatAsync(() => TransducerComm.ReadCalibrationDate());
             }
             catch (Ixbelio.DevicesAsync.DeviceResultException)
             {
@@ -84,8 +78,7 @@ namespace Ixbelio.Daq
             }
             try
             {
-                var calDue = await TransducerComm.RepeatAsync(() => TransducerComm.ReadCalibrationDueDate());
-                CalDueDate = calDue;
+                CalDueDate = await TransducerComm.RepeatAsync(() => TransducerComm.ReadCalibrationDueDate());
             }
             catch (Ixbelio.DevicesAsync.DeviceResultException)
             {
