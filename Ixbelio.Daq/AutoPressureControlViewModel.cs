@@ -14,7 +14,7 @@ namespace Ixbelio.Daq
         public static async Task<AutoPressureControlViewModel> Create(PressureSource controller, Pressure pressure, Pressure pressureTolerance, TimeSpan pressureHoldTime)
         {
             var vm = new AutoPressureControlViewModel(controller, pressure, pressureTolerance, pressureHoldTime);
-            await vm.InitilializeAsync();
+            await vm.InitializeAsync();
             return vm;
         }
 
@@ -47,7 +47,7 @@ namespace Ixbelio.Daq
             Name = "Pressure Control";
         }
 
-        private async Task InitilializeAsync()
+        private async Task InitializeAsync()
         {
             try
             {

@@ -210,7 +210,7 @@ namespace Ixbelio.Daq {
       }
 
       private void _chart_MouseDoubleClick(object sender, System.Windows.Forms.MouseEventArgs e) {
-         var hit = _chart.HitTest(e.X, e.Y);
+         _chart.HitTest(e.X, e.Y);
       }
 
       #endregion

@@ -157,14 +157,12 @@ namespace Ixbelio.Daq
             await base.InitalizeAsync();
 
             // get maximum channels - figure out how many channels are connected
-            int maxChannels = await Comm.RepeatAsync(() => DaqComm.ReadMaxChannels());
-            MaxChannels = maxChannels;
+            MaxChannels = await Comm.RepeatAsync(() => DaqComm.ReadMaxChannels());
 
             // zero channels to start
             _numChannels = 0; 
             // get the serial numbers for each channel on the sensor
-            string[] serialNumList = await Comm.RepeatAsync(() => DaqComm.ReadAllChannelsSerialNum(MaxChannels.Value));
-            _sensorSNList = serialNumList;
+            _sensorSNList = await Comm.RepeatAsync(() => DaqComm.ReadAllChannelsSerialNum(MaxChannels.Value));
 
             // Determine how many channels are connected by looking for all serial number values
             foreach (string serialNum in this._sensorSNList)

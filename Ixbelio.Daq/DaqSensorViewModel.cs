@@ -38,16 +38,16 @@ namespace Ixbelio.Daq
         {
             try
             {
-                var height = await Channel.DaqComm.RepeatAsync<float>(() => 
+                var value = await Channel.DaqComm.RepeatAsync<float>(() => 
                 {
                     return Channel.DaqComm.ReadOutput(Channel.ChannelNumber);
                 });
                 if(Channel.Class == SensorClass.Voltage)
-                    Output = new Voltage(height, VoltageUnit.Volt);
+                    Output = new Voltage(value, VoltageUnit.Volt);
                 else if(Channel.Class == SensorClass.Temperature)
-                    Output = new Temperature(height, Channel.Daq.TemperatureUnit);
+                    Output = new Temperature(value, Channel.Daq.TemperatureUnit);
                 else
-                    Output = new Pressure(height, Channel.Daq.PressureUnit, Channel.PressureType);
+                    Output = new Pressure(value, Channel.Daq.PressureUnit, Channel.PressureType);
                 this.IsChecked = true;
                 this.Channel.IsEnabled = true;
             }

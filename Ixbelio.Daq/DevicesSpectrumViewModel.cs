@@ -124,7 +124,6 @@ namespace Ixbelio.Daq
 
 			if (_spectrums.ContainsKey(name))
 			{
-				Spectrum existingSpectrum = _spectrums[name];
 				RemoveSpectrum(name);
 			}
 			Spectrum newSpectrum = new Spectrum(frequency_Hz, 1);

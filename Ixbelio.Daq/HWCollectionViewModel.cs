@@ -25,8 +25,8 @@ namespace Ixbelio.Daq
 					!scannerUT.Scanner.HasSolenoidPurge &&
 					!scannerUT.Scanner.HasHallSensor) return;
 
-				ScannerHWViewModel revD = await ScannerHWViewModel.Create(scannerUT);
-				Add(revD);
+				ScannerHWViewModel scannerHW = await ScannerHWViewModel.Create(scannerUT);
+				Add(scannerHW);
 			}
 			else
 			{

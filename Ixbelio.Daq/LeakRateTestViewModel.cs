@@ -41,7 +41,7 @@ namespace Ixbelio.Daq
             Name = string.Format(EnumHelper.GetEnumDescription(line));
             _topItems = new CheckedTreeViewModel();
             if (line == LeakTestLine.Cal) {
-                CalLeakRateTextViewModel(scanners);
+                AddCalLines(scanners);
             }
             else {
                 foreach (Scanner scanner in scanners) {
@@ -70,7 +70,7 @@ namespace Ixbelio.Daq
             }
         }
 
-        private void CalLeakRateTextViewModel(IList<Scanner> scanners)
+        private void AddCalLines(IList<Scanner> scanners)
         {
             Dictionary<Pressure, List<Tuple<Scanner, LeakTestLine>>> scannerByFS = new Dictionary<Pressure, List<Tuple<Scanner, LeakTestLine>>>();
             foreach (Scanner scanner in scanners) {

@@ -71,14 +71,14 @@ namespace Ixbelio.Daq
 
         private void AddSource()
         {
-            var sampleControllers = PressureSourcesInfo.Infos.Count + 1;
+            var number = PressureSourcesInfo.Infos.Count + 1;
             
             var info = new PressureSourceInfo()
             {
                 Interface = InterfaceType.Serial,
                 Language = PressureSourceLanguage.CPC6000,
 
-                UserName = string.Format("Pressure Controller #{0}", sampleControllers.ToString()),
+                UserName = string.Format("Pressure Controller #{0}", number.ToString()),
                 Channel = 'A',
                 SerialPort = PressureSourceInfoControl.GetDefaultSerialPort(),
                 Parity = Parity.None,

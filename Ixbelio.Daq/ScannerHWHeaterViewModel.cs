@@ -51,17 +51,13 @@ namespace Ixbelio.Daq
         public override async Task InitializeAsync()
         {
             _temperature = await Scanner.ScannerComm.RepeatAsync(() => Scanner.ScannerComm.ReadReferenceTemperature());
-            var thermostatTemp = await Scanner.ScannerComm.RepeatAsync(() => Scanner.ScannerComm.ReadThermostatTemperature());
-            _thermostatTemperature = thermostatTemp;
-            var refChannel = await Scanner.ScannerComm.RepeatAsync(() => Scanner.ScannerComm.ReadThermostatRefChannel());
-            _refChannel = refChannel;
+            _thermostatTemperature = await Scanner.ScannerComm.RepeatAsync(() => Scanner.ScannerComm.ReadThermostatTemperature());
+            _refChannel = await Scanner.ScannerComm.RepeatAsync(() => Scanner.ScannerComm.ReadThermostatRefChannel());
 
             if (Scanner.HasBake)
             {
-                var value = await Scanner.ScannerComm.RepeatAsync(() => Scanner.ScannerComm.ReadBakeTemperature());
-                _bakeTemperature = value;
-                var time = await Scanner.ScannerComm.RepeatAsync(() => Scanner.ScannerComm.ReadBakeTime());
-                _bakeTime = time;
+                _bakeTemperature = await Scanner.ScannerComm.RepeatAsync(() => Scanner.ScannerComm.ReadBakeTemperature());
+                _bakeTime = await Scanner.ScannerComm.RepeatAsync(() => Scanner.ScannerComm.ReadBakeTime());
                 await SetBakeStatus();
             }
 
@@ -213,8 +209,7 @@ namespace Ixbelio.Daq
             if (!Updating)
             {
                 await Update();
-                var thermostatTemp = await Scanner.ScannerComm.RepeatAsync(() => Scanner.ScannerComm.ReadThermostatTemperature());
-                ThermostatTemperature = thermostatTemp;
+                ThermostatTemperature = await Scanner.ScannerComm.RepeatAsync(() => Scanner.ScannerComm.ReadThermostatTemperature());
                 IsThermostatTemperatureSet = true;
                 NotifyPropertyChanged(nameof(IsThermostatTemperatureSet));
             }

@@ -94,7 +94,7 @@ namespace Ixbelio.Daq
             _busy = true;
             NotifyPropertyChanged("Enabled");
             _startedString = false;
-            int Tries = 0;
+            int tries = 0;
             StringBuilder sb = new StringBuilder();
 
             // send command
@@ -113,8 +113,7 @@ namespace Ixbelio.Daq
             {
                 try
                 {
-                    string fooResult = "";
-                    Tries++;
+                    tries++;
                     var task = await Task.WhenAny(TimeoutTask(500), _device.Comm.Stream.GetLineAsync());
                     // check if we timed-out
                     if (task.Result == "!TIMEOUT") throw new TimeoutException("Reading stream timed-out");
@@ -122,8 +121,7 @@ namespace Ixbelio.Daq
                     if (task.Result != "")
                     {
                         _startedString = true;
-                        fooResult += task.Result;
-                        sb.AppendLine(fooResult);
+                        sb.AppendLine(task.Result);
                     }
                 }
                 // should get exception which will tell us we timedout or we are disposed.
@@ -142,7 +140,7 @@ namespace Ixbelio.Daq
                         // dont worry about if it fails we just want to make sure we created the stream and everything is ready
                         // if failed it should come back
                     }
-                    if (Tries > 20) break;
+                    if (tries > 20) break;
                 }
             }
 

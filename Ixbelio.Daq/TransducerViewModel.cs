@@ -31,8 +31,7 @@ namespace Ixbelio.Daq
         {
             try
             {
-                var value = await Transducer.TransducerComm.RepeatAsync(() => Transducer.TransducerComm.ReadPressure());
-                double pressure = value;
+                var pressure = await Transducer.TransducerComm.RepeatAsync(() => Transducer.TransducerComm.ReadPressure());
                 var unit = await Transducer.TransducerComm.RepeatAsync(() => Transducer.TransducerComm.ReadPressureUnit());
                 var type = await Transducer.TransducerComm.RepeatAsync(() => Transducer.TransducerComm.ReadPressureType());
                 Pressure = new Pressure(pressure, unit, type);

@@ -38,7 +38,6 @@ namespace Ixbelio.Daq
         {
             if (_disposed) throw new System.ObjectDisposedException(ToString());
 
-            var device = deviceUT.Device;
 			deviceUT.StartTimeSet = false;
 
 			XlsxWriter writer = null;
